@@ -134,6 +134,11 @@ public class MBtn : Control
                 ust = alt = Mo.KirmiziZemin;
                 ad = ic = Mo.Kirmizi; sub = T.C("#8A3540"); cizgi = T.C("#F7CBD1");
                 break;
+            case MT.Yesil:
+                ust = T.C("#22A559"); alt = T.C("#15803D");
+                ad = sub = ic = Color.White;
+                cizgi = Color.Empty;
+                break;
             case MT.KirmiziDolu:
                 ust = T.C("#E5303F"); alt = Mo.Kirmizi;
                 ad = sub = ic = Color.White;

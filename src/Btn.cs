@@ -121,7 +121,7 @@ public class Btn : System.Windows.Forms.Control, IFitCheck {
             // forced to white.
             case BK.Dark:    return (T.Bar2, T.Dark ? T.Text : System.Drawing.Color.White, T.Bar2);
             case BK.Ghost:   return (System.Drawing.Color.Transparent, T.Muted, System.Drawing.Color.Transparent);
-            case BK.Secondary: return (T.Surface2, T.Text, T.Border);
+            case BK.Secondary: case BK.Squar: return (T.Surface2, T.Text, T.Border);
             case BK.Tile: {        // Karo: tint varsa tint zemin + kontrast yazı
                 // A tinted tile uses the tint as both fill and stroke, so only a selected tile
                 // shows an accent stroke.
@@ -137,7 +137,7 @@ public class Btn : System.Windows.Forms.Control, IFitCheck {
                 }
                 return Selected ? (T.PillSel, T.PillSelText, T.PillSel) : (T.Surface2, T.Text, T.Border);
             }
-            case BK.Custom: {
+            case BK.Custom: case BK.Plain: {
                 var b = CustomBack.IsEmpty ? T.Key : CustomBack;
                 // CustomFore wins when set; otherwise the text is white on a dark fill and the
                 // theme text colour on a light one.

@@ -22,6 +22,7 @@ public class Choice
     public string Ikon = "", Ton = "";
     public Choice() { }
     public Choice(string text, Action act, string sub = "", int no = 0) { Text = text; Act = act; Sub = sub; No = no; }
+    public Choice(string text, Action act, string sub, BK kind) : this(text, act, sub) { Kind = kind; }
 }
 
 public class ChoiceSheet : Sheet

@@ -26,6 +26,38 @@ namespace OblaLin
         /// <summary>Dizayn dosyalarının klasörü (PRINT).</summary>
         public static string Klasor => FrBelge.Klasor;
 
+        /// <summary>key: FrBelge.Turler anahtarı (fis, fatura, adisyon…); baslik: sayfa başlığı.</summary>
+        public DizaynSheet(string key, string baslik, Ayarlar a) : base(baslik)
+        {
+            this.key = key; this.baslik = baslik; this.a = a;
+            bilgi = new Label { AutoSize = false, ForeColor = T.Text, BackColor = T.Bg2, Font = T.F(13.5f), UseMnemonic = false };
+            onz = new Onizleme();
+            Controls.Add(bilgi);
+            Controls.Add(onz);
+            Btn Tus(string yazi, BK tur, Action act)
+            {
+                var b = new Btn(yazi, tur) { FontPx = 15f };
+                b.Click += (s, e) => Safe(act);
+                tuslar.Add(b);
+                Controls.Add(b);
+                return b;
+            }
+            bTasarim = Tus("Tasarımcıda Aç", BK.Primary, TasarimciAc);
+            bYenile = Tus("Önizlemeyi Yenile", BK.Secondary, () => Yenile(true));
+            bDeneme = Tus("Deneme Çıktısı Al", BK.Secondary, Deneme);
+            bHazir = Tus("Hazır Dizayna Dön", BK.Secondary, () => { FrBelge.VarsayilanYaz(key, a); Yenile(true); });
+            bKaldir = Tus("Dizaynı Kaldır (düz yazıya dön)", BK.Danger, () => Arming.Click(bKaldir, () => { File.Delete(FrBelge.Yol(key)); Yenile(false); }));
+            // Tasarımcıda kaydedilen dizayn, dosyanın yazma zamanı değişince önizlemeye yansır.
+            izle.Tick += (s, e) =>
+            {
+                System.DateTime t;
+                try { t = FrBelge.Var(key) ? File.GetLastWriteTimeUtc(FrBelge.Yol(key)) : System.DateTime.MinValue; } catch { return; }
+                if (t != sonYazma) Yenile(true);
+            };
+            Yenile(false);
+            izle.Start();
+        }
+
         public void Yenile(bool bildir)
         {
             // Both the preview and the info text depend on whether the design file exists, so the

@@ -17,6 +17,7 @@ public class FormSheet : Sheet
     private readonly Func<Dictionary<string, string>, string> _onSave;
     private readonly Panel _body;
     private Osk _osk;
+    private readonly bool _closeOnOk;
     private readonly Dictionary<string, Control> _ctl = new Dictionary<string, Control>();
     private readonly Dictionary<string, Label> _lbl = new Dictionary<string, Label>();
     private readonly Dictionary<string, Btn> _tus = new Dictionary<string, Btn>();
@@ -25,8 +26,9 @@ public class FormSheet : Sheet
     public int IzgaraSatir;
     public int IzgaraAlt;
 
-    public FormSheet(string title, List<Fld> fields, Func<Dictionary<string, string>, string> onSave, string saveText = "Kaydet", bool keyboard = true) : base(title)
+    public FormSheet(string title, List<Fld> fields, Func<Dictionary<string, string>, string> onSave, string saveText = "Kaydet", bool keyboard = true, bool closeOnOk = true) : base(title)
     {
+        _closeOnOk = closeOnOk;
         _fields = fields;
         _onSave = onSave;
         _body = new QuietPanel { BackColor = T.Bg2 };
@@ -188,6 +190,11 @@ public class FormSheet : Sheet
     public bool EnterIlerler;
     public Func<string, bool> EnterAtla;     // true → alan ENTER akışında atlanır (ör. baskı sayısı)
     public Osk Klavye => _osk;
+    public FormSheet KlavyeAcik()
+    {
+        if (_osk != null) _osk.Visible = true;
+        return this;
+    }
     public InputBox Kutu(string key) => _ctl.TryGetValue(key, out var c) ? c as InputBox : null;
 
     /// "_rozet" anahtarlı etikete renkli rozet yazar; boş başlık rozeti temizler.
@@ -333,7 +340,7 @@ public class FormSheet : Sheet
         // A non-empty string returned from onSave is shown as an error and keeps the sheet open.
         // Null or empty closes it.
         if (!string.IsNullOrEmpty(hata)) { ShowError(hata); return; }
-        Close();
+        if (_closeOnOk) Close();
     }
 
     protected override void LayoutBody(Rectangle r)

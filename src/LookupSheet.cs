@@ -102,8 +102,9 @@ public class Sheet : Control
         }
     }
 
-    protected Btn AddFoot(string text, BK kind, Action act, bool right = true, float w = 160f)
+    protected Btn AddFoot(string text, BK kind, Action act, bool right = true, float w = 160f, bool? force = null, bool? close = null)
     {
+        right = force ?? close ?? right;   // force:/close: bazı çağrılarda right'ın adıdır
         var b = new Btn(text, kind) { FontPx = 15f, Tag = w };
         b.Click += (s, e) => Safe(act);
         (right ? FootRight : FootLeft).Add(b);
@@ -218,13 +219,13 @@ public class ListSheet : Sheet
     private System.Windows.Forms.Timer _aramaT;
     public Func<int, int, string> AltBaslik;
 
-    public ListSheet(string title, List<GCol> cols, Func<IEnumerable<object>> rows, Action<object, ListSheet> onOk, string okText = "Seç", Func<object, string> detail = null, string initSearch = "") : base(title)
+    public ListSheet(string title, List<GCol> cols, Func<IEnumerable<object>> rows, Action<object, ListSheet> onOk, string okText = "Seç", Func<object, string> detail = null, string filterText = "") : base(title)
     {
         _rows = rows;
         _detailF = detail;
         _onOk = onOk;
         Search = new InputBox("Ara... (ad, kod, barkod)", false, false) { Icon = "⌕" };
-        Search.Box.Text = initSearch;
+        Search.Box.Text = filterText;
         Search.Box.TextChanged += (s, e) =>
         {
             // A non-positive delay filters on every keystroke. Otherwise each change restarts one

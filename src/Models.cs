@@ -48,7 +48,7 @@ namespace OblaLin
         public static decimal R3(decimal d) => Math.Round(d, 3, MidpointRounding.AwayFromZero);
         public static string F2(decimal d) => R2(d).ToString("0.00", Inv);
         public static string F3(decimal d) => R3(d).ToString("0.000", Inv);
-        public static string Q(decimal q, string unit)   // KG ise 3 hane, değilse gerekirse
+        public static string Q(decimal q, string unit = "")   // KG ise 3 hane, değilse gerekirse
         {
             if (unit == "KG") return F3(q);
             return q == Math.Truncate(q) ? ((long)q).ToString(Inv) : F3(q);

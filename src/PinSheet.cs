@@ -59,9 +59,10 @@ namespace OblaLin
         private static readonly Dictionary<string, (int n, DateTime kilit)> _yanlis = new Dictionary<string, (int, DateTime)>();
         private System.Windows.Forms.Timer _say;
 
-        public PinSheet(string title, string message, Func<string, object> check, Action<object> ok, bool branded = false)
+        public PinSheet(string title, string message, Func<string, object> check, Action<object> ok, bool branded = false, bool digit = false)
             : base(title)
         {
+            branded |= digit;                            // tuş kilidi (digit:) markalı girişle açılır
             _check = check; _ok = ok;
             Branded = branded;
             Message = message;

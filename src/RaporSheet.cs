@@ -222,6 +222,9 @@ public class RaporSheet : Sheet
         };
     }
 
+    /// <summary>Tıklama bittikten sonra, panel hazırken çalıştırır.</summary>
+    void BodyReady(Action a) => BeginInvoke(new Action(() => Safe(a)));
+
     protected override void LayoutBody(Rectangle r)
     {
         _tb.Font = T.Mono(14f);
