@@ -84,7 +84,7 @@ public static class FrBelge
         Turler.FirstOrDefault(t => t.Anahtar == key).YaziciAyar ?? "prnFis";
 
     // ---------- millî format yardımcıları -----------------------------
-    private static string P(decimal d) { return Fmt.R2(d).ToString("#,##0.00", Fmt.Tr); }
+    private static string P(decimal d) { return T.Num(d); }
     /// <summary>
     /// Only "KG" keeps three decimals, so weight always shows grams (1.42 → "1,420"). Other units
     /// drop trailing zeros (2 → "2", 0.5 → "0,5").
