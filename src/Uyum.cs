@@ -111,7 +111,7 @@ namespace OblaLin
 
         extension(TextBox t)
         {
-            /// <summary>Mono'nun TextBox'ında yok: metin saklanır, boş kutuda çizilmez.</summary>
+            /// <summary>Mono'nun TextBox'ında yok: metin saklanır; InputBox boş kutuda ipucu olarak gösterir.</summary>
             public string PlaceholderText
             {
                 get => _ipucu.TryGetValue(t, out var s) ? s : "";
