@@ -168,7 +168,8 @@ public class Osk : Control
     {
         base.OnLayout(e);
         if (_satirlar.Count == 0 || Width < 10 || Height < 10) return;
-        int bos = T.P(6f), ust = T.P(4f);
+        // Dar alanda (ör. RaporSheet'in sol paneli) tuş araları daralır, tuşlar yer kazanır.
+        int bos = Math.Max(2, Math.Min(T.P(6f), Width / 150)), ust = T.P(4f);
         int h = Math.Max(10, (Height - ust * 2 - bos * (_satirlar.Count - 1)) / _satirlar.Count);
         // Tüm satırlar en geniş satırın birim genişliğiyle dizilir, kısa satırlar ortalanır.
         float birimSay = _satirlar.Max(s => s.Sum(x => x.w));
@@ -182,7 +183,8 @@ public class Osk : Control
             foreach (var (b, id, w) in satir)
             {
                 int bw = (int)(w * birim);
-                b.FontPx = id.Length > 1 ? 15f : _tam ? 18f : 22f;
+                // Dar tuşta yazı tuş genişliğine göre küçülür (Btn'in iç boşluğu sabittir).
+                b.FontPx = id.Length > 1 ? 15f : Math.Min(_tam ? 18f : 22f, Math.Max(9f, bw / T.S * .42f));
                 b.SetBounds((int)x, y, bw, h);
                 x += bw + bos;
             }
