@@ -87,7 +87,7 @@ public sealed class ScaleReader : IDisposable
 
     public static (int bps, Parity par, int bits, StopBits stop) ParseSettings(string s)
     {
-        var p = (s ?? "").Split(',', StringSplitOptions.TrimEntries);
+        var p = (s ?? "").Split(',').Select(x => x.Trim()).ToArray();
         // Missing or unparsable fields fall back to 9600, no parity, 8 bits and 1 stop bit. Any
         // stop value other than "2" means one stop bit.
         int bps = p.Length > 0 && int.TryParse(p[0], out var b) ? b : 9600;

@@ -263,7 +263,7 @@ public class HuginOkc : IOkcDevice, IOkcFatura
         return AraToplamTut(r, 0, "ara toplamda");
     }
 
-    public OkcResult Pay(OkcPayType type, decimal amount, int bankIndex, string label)
+    public OkcResult Pay(OkcPayType type, decimal amount, int bankIndex = -1, string label = "")
     {
         if (!_open) return OkcResult.Fail("Yazarkasada açık belge yok.");
         long tl = K(amount);
@@ -375,7 +375,7 @@ public class HuginOkc : IOkcDevice, IOkcFatura
         }
         for (int i = 0; i < satir.Count; i += 10)   // WriteNFLine en çok 10 satırda bir
         {
-            r = C("WriteNFLine", satir.Skip(i).Take(10).ToArray());
+            r = C("WriteNFLine", (object)satir.Skip(i).Take(10).ToArray());
             // On a write error the non-fiscal slip is closed anyway, so the device is not left
             // inside it.
             if (!r.Ok) { C("CloseNFReceipt"); return Hata(r, "Bilgi fişi"); }

@@ -73,9 +73,9 @@ public static class HuginTest
             watek(sapitmazken.Ok && sapitmazken.FisNo.Length > 0,
                 "belge kapanır ve fiş no döner");
             // Worked total: 2 × 20 = 40.00, plus 1.235 × 4.99 = 6.16265, rounded to 6.16. Other
-            // rounding of the two lines would miss 101.63 by a cent.
-            watek(SimulatorOkc.SonKapanis.Item1 == 101.63m && SimulatorOkc.SonKapanis.Item2 == 200,
-                $"cihaz toplamı 101,63 olmalı (ayraç {ayrac}): {SimulatorOkc.SonKapanis.Item1}");
+            // rounding of the two lines would miss 46.16 by a cent.
+            watek(SimulatorOkc.SonKapanis.Item1 == 46.16m && SimulatorOkc.SonKapanis.Item2 == 200,
+                $"cihaz toplamı 46,16 olmalı (ayraç {ayrac}): {SimulatorOkc.SonKapanis.Item1}");
             // The exact order is required. Dropping or reordering PrintSubtotal or
             // GetLastDocumentInfo fails the check even when the totals are correct.
             watek(HuginTest.Akildaki() == "PrintDocumentHeader>PrintDepartment>PrintDepartment>"

@@ -6,7 +6,7 @@ namespace OblaLin.Okc;
 public interface IHuginYazici : IDisposable
 {
     bool Bagli { get; }
-    (bool, string) Baglan(HuginAyar a);
+    (bool ok, string mesaj) Baglan(HuginAyar a);
     /// <summary>
     /// Sends a named command with arguments and returns the reply as text.
     /// </summary>

@@ -13,6 +13,7 @@ using Inpos;
 
 
 namespace OblaLin.Okc;
+using InposExt = Inpos.InposExt; // InposExt aynı zamanda rapor yazıcı kütüphanesinin ad alanı
 
 
 

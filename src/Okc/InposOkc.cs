@@ -428,7 +428,7 @@ public static class OkcFactory
         if (typ == "TOKEN" || (typ == "TOKEN_TEST" && SahteIzin))
         {
             ITokenHub hub = typ == "TOKEN_TEST"
-                ? new TokenSahte(a?.Depts, kasadaEtkisiz: true)
+                ? new TokenSahte(a?.Depts, tumunuTanimla: true)
                 : new TokenGercek();
             var dt = new TokenOkc(hub, "OBLALIN", a?.Depts)
             {
@@ -451,7 +451,7 @@ public static class OkcFactory
                 KasiyerNo = cfg.OkcKasiyerNo, KasiyerSifre = cfg.OkcKasiyerSifre ?? "",
             };
             IHuginYazici hcihaz = typ == "HUGIN_TEST"
-                ? new HuginSahte(a?.Depts, kasadaEtkisiz: true)
+                ? new HuginSahte(a?.Depts, tumunuTanimla: true)
                 : new HuginGercek();
             var dh = new HuginOkc(hcihaz, hac, a?.Depts)
             {

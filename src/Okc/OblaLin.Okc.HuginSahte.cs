@@ -82,7 +82,7 @@ public class HuginSahte : IHuginYazici, IDisposable
         lock (SimulatorOkc.Ihlaller) SimulatorOkc.Ihlaller.Add("HUGIN: " + s);
     }
 
-    public (bool Ok, string Hata) Baglan(HuginAyar a) { Bagli = true; _durum = LOGIN; return (true, ""); }
+    public (bool ok, string mesaj) Baglan(HuginAyar a) { Bagli = true; _durum = LOGIN; return (true, ""); }
 
     static decimal D(object o) => Convert.ToDecimal(o, CultureInfo.InvariantCulture);
 

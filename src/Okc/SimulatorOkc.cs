@@ -22,7 +22,7 @@ public class SimulatorOkc : IOkcDevice, IDisposable
     private long _subInd;                          // ara toplam indirimi, kuruş
     public static readonly List<string> Ihlaller = new();   // doğrulama tahtası
     // son kapatılan belge: toplam, ödenen, fiş no
-    public static (decimal brut, decimal indirim, int belge) SonKapanis;
+    public static (decimal Toplam, decimal Odenen, int Fis) SonKapanis;
     public static int AcikIptal;                   // açık belge iptal sayısı
 
     public string Name => "ÖKC SİMÜLATÖR";
