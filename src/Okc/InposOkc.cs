@@ -172,7 +172,8 @@ public class InposOkc : IOkcDevice, IOkcFatura
         // A reply starting with "#" is success and carries the document number after the "#", e.g.
         // "#0042" gives FisNo "0042". "OK" is success with no number; any other text is passed
         // back to the caller as the failure message.
-        if (resp.StartsWith("#")) return OkcResult.Success(resp[1..].Trim());
+        // Report requests (CZ, ZD, FZ, FD) read the data from Veri, so it is set as well.
+        if (resp.StartsWith("#")) { var ok = OkcResult.Success(resp[1..].Trim()); ok.Veri = ok.FisNo; return ok; }
         if (resp.Equals("OK", StringComparison.OrdinalIgnoreCase)) return OkcResult.Success();
         if (resp.Length == 0) return OkcResult.Fail("Arabirimden boş cevap geldi.");
         // A reply starting with "Cihaz Bağlantısı" clears IsConnected even though the bridge
