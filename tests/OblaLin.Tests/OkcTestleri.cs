@@ -140,6 +140,56 @@ public class OkcTestleri
         finally { OkcFactory.SahteIzin = false; }
     }
 
+    /// <summary>Kütüphane stand-in'leri sürücünün aradığı klasöre yalnız bu testin süresince konur.</summary>
+    static void Kutuphaneyle(string klasor, string[] dosyalar, Action calis)
+    {
+        Directory.CreateDirectory(klasor);
+        try
+        {
+            foreach (var d in dosyalar) File.Copy(Path.Combine(AppContext.BaseDirectory, d), Path.Combine(klasor, d), true);
+            calis();
+        }
+        finally { Directory.Delete(klasor, true); }
+    }
+
+    [Fact]
+    public void Hugin_kutuphanesiyle_fis_X_ve_Z()
+    {
+        // Yazarkasanın ağdaki ucu: bağlantıyı kabul eden yerel dinleyici
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var kabul = l.AcceptTcpClientAsync();
+        try
+        {
+            Kutuphaneyle(HuginGercek.Klasor, HuginGercek.Dosyalar, () =>
+            {
+                var cfg = new LocalConfig { OkcIp = "127.0.0.1", OkcCihazPort = ((IPEndPoint)l.LocalEndpoint).Port.ToString(), OkcSicil = "FP00000001", OkcKasiyerNo = 1 };
+                using var okc = Yarat("HUGIN", cfg);
+                Assert.IsType<HuginOkc>(okc);
+                var k = Fis(okc);
+                Assert.True(k.Ok && k.FisNo == "1" && k.FisZ == 1, k.Message + " " + k.FisNo);
+                Assert.True(okc.XReport().Ok);
+                var z = okc.ZReport();
+                Assert.True(z.Ok && z.ZNo == "1", z.Message);
+                Assert.True(okc.PrintInfo("HESAP\n" + new string('X', 40)).Ok);
+            });
+        }
+        finally { l.Stop(); if (kabul.Status == TaskStatus.RanToCompletion) kabul.Result.Close(); }
+    }
+
+    [Fact]
+    public void Token_kutuphanesiyle_fis()
+    {
+        Kutuphaneyle(TokenGercek.Klasor, new[] { "IntegrationHub.dll" }, () =>
+        {
+            using var okc = Yarat("TOKEN");
+            Assert.IsType<TokenOkc>(okc);
+            var k = Fis(okc);
+            Assert.True(k.Ok && k.FisNo.Length > 0 && k.FisZ == 1, k.Message);
+            Assert.False(okc.ZReport().Ok);
+        });
+    }
+
     [Fact]
     public void Arabirim_koprusuyle_fis_X_Z_ve_Z_verisi()
     {
