@@ -79,6 +79,7 @@ public sealed class BarkodOkuyucu : IDisposable
                 catch (Exception ex) { Hata = ex.Message; }
             };
             _port.Open();
+            _port.MonoVeriOlayi();
             Log.Write($"BARKOD: {port} açıldı ({ayar})");
         }
         catch (Exception ex)

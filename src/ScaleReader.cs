@@ -114,6 +114,7 @@ public sealed class ScaleReader : IDisposable
             };
             _port.DataReceived += (_, _) => { try { Feed(_port.ReadExisting()); } catch (Exception ex) { Error = ex.Message; } };
             _port.Open();
+            _port.MonoVeriOlayi();
             Error = "";
             // An empty-string query means the command is taken from the config, with escapes like
             // \r expanded. If that is empty too, "W" is used. A null query means nothing is sent.

@@ -135,3 +135,31 @@ namespace OblaLin
         }
     }
 }
+
+namespace OblaLin
+{
+    /// <summary>Mono'nun SerialPort'u DataReceived olayını hiç kaldırmaz (veri gelse de): açık port yoklanır, bekleyen
+    /// bayt varsa olay .NET Framework'teki gibi ayrı bir iş parçacığında kaldırılır.</summary>
+    internal static class SeriUyum
+    {
+        extension(System.IO.Ports.SerialPort p)
+        {
+            public void MonoVeriOlayi()
+            {
+                if (Type.GetType("Mono.Runtime") == null) return;   // .NET Framework olayı kendisi kaldırır
+                const BindingFlags ic = BindingFlags.NonPublic | BindingFlags.Instance;
+                var olay = typeof(System.IO.Ports.SerialPort).GetMethod("OnDataReceived", ic, null, new[] { typeof(System.IO.Ports.SerialDataReceivedEventArgs) }, null);
+                var arg = Activator.CreateInstance(typeof(System.IO.Ports.SerialDataReceivedEventArgs), ic, null, new object[] { System.IO.Ports.SerialData.Chars }, null);
+                if (olay == null || arg == null) return;
+                new Thread(() =>
+                {
+                    while (p.IsOpen)
+                    {
+                        try { if (p.BytesToRead > 0) olay.Invoke(p, new[] { arg }); } catch { }
+                        Thread.Sleep(20);
+                    }
+                }) { IsBackground = true, Name = "SeriPortVeri" }.Start();
+            }
+        }
+    }
+}

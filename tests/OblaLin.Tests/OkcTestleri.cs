@@ -149,7 +149,12 @@ public class OkcTestleri
             foreach (var d in dosyalar) File.Copy(Path.Combine(AppContext.BaseDirectory, d), Path.Combine(klasor, d), true);
             calis();
         }
-        finally { Directory.Delete(klasor, true); }
+        finally
+        {
+            Directory.Delete(klasor, true);
+            var ust = Path.GetDirectoryName(klasor)!;
+            if (!Directory.EnumerateFileSystemEntries(ust).Any()) Directory.Delete(ust);
+        }
     }
 
     [Fact]
