@@ -134,7 +134,7 @@ namespace Inpos
                 if (satisDurumu == InposEcrSaleState.PaymentInProgress) satisDurumu = Odenen >= Toplam ? InposEcrSaleState.Paid : InposEcrSaleState.Selling;
                 st = satisDurumu;
                 totals = Toplamlar();
-                receipt = satisDurumu == InposEcrSaleState.None ? sonFis : new InposSaleReceipt { receiptNo = fisNo + 1, zNo = zNo, eruNo = ekuNo };
+                receipt = satisDurumu == InposEcrSaleState.None || satisDurumu == InposEcrSaleState.Paid ? sonFis : new InposSaleReceipt { receiptNo = fisNo + 1, zNo = zNo, eruNo = ekuNo };
                 return InposExtError.Success;
             }
         }
