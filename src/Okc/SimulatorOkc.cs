@@ -274,9 +274,9 @@ public class SimulatorOkc : IOkcDevice, IDisposable
         if (e.Vat is not (0 or 1 or 8 or 10 or 18 or 20)) Ihlal($"geçersiz KDV oranı %{e.Vat}: {e.Name}");
         _sat.Add((tutar, 0, (int)Math.Round(e.Vat), e.Name));
         _kal.Add((e.Name ?? "", e.Qty, e.Unit, e.Price, e.LineTotal, (int)Math.Round(e.Vat), 0));
+        _total += e.LineTotal;
         Goster(e.Name ?? "", Para(e.LineTotal));
         Ak("satir");
-        _total += e.LineTotal;
         W($"SATIS dept={e.Dept} kdv={e.Vat} ad={e.Name} barkod={e.Code} miktar={e.Qty} birim={e.Unit} fiyat={e.Price} tutar={e.LineTotal}");
         return OkcResult.Success();
     }
