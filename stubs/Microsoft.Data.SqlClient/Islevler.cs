@@ -49,17 +49,29 @@ namespace Microsoft.Data.SqlClient
             return c < 'A' ? c : 100000 + c;
         }
 
+        /// <summary>Türkçe büyük harf (i→İ, ı→I); ASCII'de ayırma yapmadan.</summary>
+        static char Buyuk(char c)
+        {
+            if (c < 128) return c >= 'a' && c <= 'z' ? (c == 'i' ? 'İ' : (char)(c - 32)) : c;
+            if (c == 'ı') return 'I';
+            return Tr.TextInfo.ToUpper(c);
+        }
+
         public static int TrKarsilastir(string a, string b)
         {
-            a = Tr.TextInfo.ToUpper(a ?? "").TrimEnd(' ');
-            b = Tr.TextInfo.ToUpper(b ?? "").TrimEnd(' ');
-            var n = Math.Min(a.Length, b.Length);
+            a = a ?? ""; b = b ?? "";
+            int na = a.Length, nb = b.Length;
+            while (na > 0 && a[na - 1] == ' ') na--;
+            while (nb > 0 && b[nb - 1] == ' ') nb--;
+            var n = Math.Min(na, nb);
             for (var i = 0; i < n; i++)
             {
                 if (a[i] == b[i]) continue;
-                return Agirlik(a[i]).CompareTo(Agirlik(b[i]));
+                char x = Buyuk(a[i]), y = Buyuk(b[i]);
+                if (x == y) continue;
+                return Agirlik(x).CompareTo(Agirlik(y));
             }
-            return a.Length.CompareTo(b.Length);
+            return na.CompareTo(nb);
         }
 
         [SqliteFunction(Name = "TRNOCASE", FuncType = FunctionType.Collation)]
