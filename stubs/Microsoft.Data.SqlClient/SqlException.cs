@@ -36,6 +36,8 @@ namespace Microsoft.Data.SqlClient
             { n = 102; metin = "Incorrect syntax. "; }
             else if (m.IndexOf("locked", StringComparison.OrdinalIgnoreCase) >= 0 || m.IndexOf("busy", StringComparison.OrdinalIgnoreCase) >= 0)
             { n = 1222; metin = "Lock request time out period exceeded. "; }
+            else if (m.IndexOf("Insufficient parameters", StringComparison.OrdinalIgnoreCase) >= 0)
+            { n = 137; metin = "Must declare the scalar variable. "; }
             else { n = 50000; metin = ""; }
             return new SqlException(n, metin + "[SQLite] " + m.Replace("\r\n", " ").Replace('\n', ' ') + (sql == null ? "" : " «" + sql + "»"), e);
         }

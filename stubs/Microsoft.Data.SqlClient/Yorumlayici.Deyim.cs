@@ -62,8 +62,11 @@ namespace Microsoft.Data.SqlClient
                 case "EXEC": case "EXECUTE": return Tek1(Adim.Eylem(() => { var (ad, s) = Calistir(l, 1); if (ad != null) SonucEkle(ad, s); }));
                 case "BACKUP": return Yedekle(l);
                 case "DBCC":
-                    if (l.Count > 1 && (l[1].Is("SHRINKFILE") || l[1].Is("SHRINKDATABASE") || l[1].Is("SHRINKLOG")))
+                    // günlük küçültme → WAL dosyasını boşaltan checkpoint; veritabanı küçültme → VACUUM (işlem dışında)
+                    if (l.Count > 1 && (l[1].Is("SHRINKFILE") || l[1].Is("SHRINKLOG")))
                         return c.Master ? Hic : Tek1(Adim.Yaz("PRAGMA wal_checkpoint(TRUNCATE)"));
+                    if (l.Count > 1 && l[1].Is("SHRINKDATABASE"))
+                        return c.Master ? Hic : Tek1(Adim.Eylem(() => { if (c.Aktif == null && icIslem.Count == 0) Ham("VACUUM"); Ham("PRAGMA wal_checkpoint(TRUNCATE)"); }));
                     return Hic;
                 case "CHECKPOINT": return c.Master ? Hic : Tek1(Adim.Yaz("PRAGMA wal_checkpoint(PASSIVE)"));
                 case "PRINT": case "USE": case "SET": case "RETURN": return Hic;

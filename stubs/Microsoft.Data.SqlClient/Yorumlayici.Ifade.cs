@@ -328,13 +328,13 @@ namespace Microsoft.Data.SqlClient
             {
                 case "tables":
                 case "objects":
-                    return "SELECT name, rootpage AS object_id, 1 AS schema_id, 'U' AS type, 'USER_TABLE' AS type_desc FROM sqlite_master WHERE type='table' AND substr(name,1,7)<>'sqlite_'";
+                    return "SELECT name COLLATE NOCASE AS name, rootpage AS object_id, 1 AS schema_id, 'U' AS type, 'USER_TABLE' AS type_desc FROM sqlite_master WHERE type='table' AND substr(name,1,7)<>'sqlite_'";
                 case "schemas": return "SELECT 1 AS schema_id, 'dbo' AS name";
                 case "indexes":
-                    return "SELECT CASE WHEN instr(i.name,'$')>0 THEN substr(i.name,1,instr(i.name,'$')-1) ELSE i.name END AS name, t.rootpage AS object_id, 2 AS index_id"
+                    return "SELECT CASE WHEN instr(i.name,'$')>0 THEN substr(i.name,1,instr(i.name,'$')-1) ELSE i.name END COLLATE NOCASE AS name, t.rootpage AS object_id, 2 AS index_id"
                            + " FROM sqlite_master i JOIN sqlite_master t ON t.type='table' AND t.name=i.tbl_name WHERE i.type='index'";
                 case "columns":
-                    return "SELECT t.rootpage AS object_id, c.name AS name, c.cid+1 AS column_id,"
+                    return "SELECT t.rootpage AS object_id, c.name COLLATE NOCASE AS name, c.cid+1 AS column_id,"
                            + " CASE WHEN c.pk=1 AND upper(c.type)='INTEGER' AND instr(upper(t.sql),'AUTOINCREMENT')>0 THEN 1 ELSE 0 END AS is_identity,"
                            + " 0 AS is_computed, 1-c.\"notnull\" AS is_nullable FROM sqlite_master t JOIN pragma_table_info(t.name) c WHERE t.type='table'";
                 case "foreign_keys":
