@@ -5,16 +5,16 @@ namespace OblaLin.Tests;
 
 /// <summary>SQL Server yerine geçen SQLite istemcisinin (stubs/Microsoft.Data.SqlClient) işlerin dayandığı çeviri kuralları:
 /// koruma (IF OBJECT_ID/COL_LENGTH), TOP, MERGE, OUTPUT INSERTED, tekil anahtar → 2627, Türkçe harf büyüklüğü, yedek dosyası.
-/// Veritabanları geçici bir klasörde durur (OBLALIN_SQL_KLASOR).</summary>
+/// Veritabanları geçici bir klasörde durur (OBLALIN_SQL_KLASOR); bu değişkeni kuran testlerle aynı koleksiyonda, sırayla çalışır.</summary>
+[Collection("Veri")]
 public class SqlTestleri : IDisposable
 {
-    readonly string db = "SQLTEST_" + Guid.NewGuid().ToString("N").Substring(0, 8);
-    readonly string kok;
+    const string db = "SQLTEST";
+    readonly string kok = Path.Combine(Path.GetTempPath(), "oblalin-sql-" + Guid.NewGuid().ToString("N"));
 
     public SqlTestleri()
     {
-        kok = Environment.GetEnvironmentVariable("OBLALIN_SQL_KLASOR") ?? "";
-        if (kok == "") Environment.SetEnvironmentVariable("OBLALIN_SQL_KLASOR", kok = Path.Combine(Path.GetTempPath(), "oblalin-sql-" + Guid.NewGuid().ToString("N")));
+        Environment.SetEnvironmentVariable("OBLALIN_SQL_KLASOR", kok);
         using var m = Ac("master");
         Calis(m, "IF DB_ID(@n) IS NULL EXEC('CREATE DATABASE [' + @n + '] COLLATE Turkish_CI_AS')", ("@n", db));
         using var c = Ac(db);
@@ -24,7 +24,7 @@ public class SqlTestleri : IDisposable
 
     public void Dispose()
     {
-        foreach (var f in Directory.GetFiles(kok, db + "*", SearchOption.AllDirectories)) File.Delete(f);
+        try { Directory.Delete(kok, true); } catch { }
     }
 
     static SqlConnection Ac(string katalog)
