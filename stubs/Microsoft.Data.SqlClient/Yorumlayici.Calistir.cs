@@ -356,7 +356,19 @@ namespace Microsoft.Data.SqlClient
         void AdimCalistir(Adim a)
         {
             if (a.Is != null) { a.Is(); return; }
-            if (a.Msdb) MsdbBagla();
+            if (!a.Msdb) { AdimYurut(a); return; }
+            // msdb yalnız bu adım için eklenir: ekli kalırsa bu bağlantının işlemleri msdb'yi de kilitler.
+            MsdbBagla();
+            try { AdimYurut(a); }
+            finally
+            {
+                if (c.Aktif == null && icIslem.Count == 0)
+                    try { Ham("DETACH DATABASE msdb"); c.MsdbBagli = false; } catch { }
+            }
+        }
+
+        void AdimYurut(Adim a)
+        {
             if (a.Satir)
             {
                 var (ad, l) = Oku(a.Sql);
