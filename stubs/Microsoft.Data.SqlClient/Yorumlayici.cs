@@ -45,6 +45,7 @@ namespace Microsoft.Data.SqlClient
                 case Guid g: return g.ToString().ToUpperInvariant();
                 case bool b: return b ? 1L : 0L;
                 case char ch: return ch.ToString();
+                case Enum e: return Convert.ToInt64(e, CultureInfo.InvariantCulture);
                 default: return v;
             }
         }
