@@ -99,33 +99,7 @@ public partial class PosView : Control
                 Value = p?.Image ?? "",
                 Hint = "boş = barkod.jpg / .png",
                 Tus = "…",
-                TusAct = delegate(FormSheet f)
-                {
-                    using OpenFileDialog openFileDialog = new OpenFileDialog();
-                    openFileDialog.Title = "Ürün resmi";
-                    openFileDialog.Filter = "Resim|*.jpg;*.jpeg;*.png;*.bmp";
-                    if (openFileDialog.ShowDialog() == DialogResult.OK)
-                    {
-                        // If copying into the help folder fails, the bare file name is still
-                        // written to the field, so the image is looked up by name later.
-                        string text = Path.GetFileName(openFileDialog.FileName);
-                        try
-                        {
-                            string helpDir = AppPaths.HelpDir;
-                            Directory.CreateDirectory(helpDir);
-                            string fileName = Path.GetFileName(openFileDialog.FileName);
-                            string destFileName = Path.Combine(helpDir, fileName);
-                            // Overwrite is on, so choosing a file whose name matches an existing
-                            // image replaces that image for every product using it.
-                            File.Copy(openFileDialog.FileName, destFileName, overwrite: true);
-                            text = fileName;
-                        }
-                        catch (Exception)
-                        {
-                        }
-                        f.Set("img", text);
-                    }
-                }
+                TusAct = UrunResmiSec
             },
             new Fld
             {
@@ -239,6 +213,23 @@ public partial class PosView : Control
             after();
             return null;
         }, "Kaydet", closeOnOk: true));
+    }
+
+    // Ürün kartı alanlarının okunması: boş alan, tutar ve tam sayı.
+    static bool IsNull(string s) => string.IsNullOrWhiteSpace(s);
+    static bool F(string s, out decimal v) => Fmt.TryNum(s, out v);
+    static bool M(string s, out int v) => int.TryParse((s ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
+    static int M(string s, int varsayilan) => M(s, out var v) ? v : varsayilan;
+
+    /// <summary>Yeni (p null) ya da düzenlenen ürünü doldurur ve kaydeder; kaydedilemezse false.</summary>
+    bool Prod(Product? p, Action<Product> doldur)
+    {
+        // Kayıt başarısız olursa listedeki ürün değişmesin diye kopya doldurulur.
+        var q = new Product { Id = p?.Id ?? 0, Plu = p?.Plu ?? "", StokKodu = p?.StokKodu ?? "" };
+        doldur(q);
+        try { Repo.SaveProduct(q); }
+        catch (Exception ex) { Log.Sessiz(ex, "EditProduct"); return false; }
+        return true;
     }
 
     private void CustomerManager()

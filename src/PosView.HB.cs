@@ -204,7 +204,7 @@ namespace OblaLin
 
         private void EditCustomer(Customer c, Action after, Customer taslak = null, bool faturaIcin = false)
         {
-            var kart = new CariKartFormu { faturaIcin = faturaIcin, c = c, pos = this, after = after };
+            var kart = new CustomerEditor { faturaIcin = faturaIcin, c = c, view = this, after = after };
             var gercek = c ?? taslak; // taslak, Hızlı Bilişim listesinden gelen hazır bilgi (adres dahil)
             kart.hedef = c;            // yalnızca kayıtlı cari düzenleniyor mu
             kart.oto = new Dictionary<string, string>(); // sorgudan gelip kutuya kilitlenen değerler
@@ -225,10 +225,10 @@ namespace OblaLin
                 new Fld{ Key="ilce", Label="İlçe", Type=FT.Select },
                 new Fld{ Key="eposta", Label="E-Posta (zorunlu değil)", Value = gercek?.Email ?? "", Span=2 },
                 new Fld{ Key="code", Label="Cari Kodu", Value = gercek?.Code ?? "", Hint="boşsa kendiliğinden verilir" }
-            }, kart.Kaydet, "Kaydet", true) { Sutun = 4, Area = SheetArea.Full, EnterIlerler = true };
-            kart.fs.EnterAtla = kart.EnterAtla;
-            var pbIl = kart.fs.Secim("il");
-            var pbIlce = kart.fs.Secim("ilce");
+            }, kart.Save, "Kaydet", true) { Sutun = 4, Area = SheetArea.Full, EnterIlerler = true };
+            kart.fs.EnterAtla = kart.IsOptional;
+            var pbIl = kart.pbIl = kart.fs.Secim("il");
+            var pbIlce = kart.pbIlce = kart.fs.Secim("ilce");
             pbIl.Liste = pbIlce.Liste = true;
             pbIl.Title = "İl Seçin";
             pbIlce.Title = "İlçe Seçin";
@@ -239,10 +239,10 @@ namespace OblaLin
                 if(il0.Length > 0 && !iller.Any(o => o.Item1 == il0)) iller.Add((il0, il0));
                 pbIl.SetOptions(iller, il0);
             }
-            kart.IlceDoldur(gercek?.District, true);
-            pbIl.Changed += kart.IlDegisti;
-            pbIl.Secildi += kart.IlSecildi;
-            pbIlce.Secildi += kart.IlceSecildi;
+            kart.FillDistricts(gercek?.District, true);
+            pbIl.Changed += kart.CityChanged;
+            pbIl.Secildi += kart.CityPicked;
+            pbIlce.Secildi += kart.DistrictPicked;
             foreach(var key in new[] { "name", "vd", "adres" })
             {
                 var bx = kart.fs.Kutu(key)?.Box;
@@ -255,32 +255,32 @@ namespace OblaLin
                     };
                 }
             }
-            kart.telKutu = kart.fs.Kutu("phone")?.Box;
-            if(kart.telKutu != null) kart.telKutu.TextChanged += kart.TelefonDegisti;
+            kart.tb = kart.fs.Kutu("phone")?.Box;
+            if(kart.tb != null) kart.tb.TextChanged += kart.PhoneChanged;
             foreach(var key in new[] { "name", "vd", "adres" })
                 kart.fs.Set(key, Fmt.Up(kart.fs.Get(key)));
-            kart.epostaKutu = kart.fs.Kutu("eposta")?.Box;
-            if(kart.epostaKutu != null) kart.epostaKutu.TextChanged += kart.EpostaDegisti;
+            kart.epb = kart.fs.Kutu("eposta")?.Box;
+            if(kart.epb != null) kart.epb.TextChanged += kart.EmailChanged;
             kart.fs.Set("eposta", EBelge.EpostaKucuk(kart.fs.Get("eposta")));
             foreach(var key in new[] { "vkn", "tc" })
             {
-                var vk = new VergiKutusu { kart = kart };
+                var vk = new IdBoxGuard { form = kart };
                 var kb = kart.fs.Kutu(key);
                 if(kb != null)
                 {
-                    vk.kutu = kb.Box;
+                    vk.kb = kb;
                     vk.enCok = key == "vkn" ? 10 : 11;
-                    vk.anahtar = key;
+                    vk.kk = key;
                     kb.Box.MaxLength = vk.enCok;
-                    kb.Box.TextChanged += vk.MetinDegisti;
-                    kb.Box.Leave += vk.Ayrildi;
+                    kb.Box.TextChanged += vk.TextChanged;
+                    kb.Box.Leave += vk.Left;
                 }
             }
-            kart.RozetGuncelle();
+            kart.UpdateIdStatus();
             if(faturaIcin)
-                kart.fs.AddIslem("👥  Kayıtlı Müşterilerden Seç", kart.KayitliMusteriSec, 280);
+                kart.fs.AddIslem("👥  Kayıtlı Müşterilerden Seç", kart.PickExisting, 280);
             if(EBelge.Aktif(A))
-                kart.fs.AddIslem("🔎  Vergi No'dan Getir", kart.VergiNodanGetir, 230);
+                kart.fs.AddIslem("🔎  Vergi No'dan Getir", kart.FetchFromTaxNo, 230);
             ShowSheet(kart.fs);
         }
 
@@ -381,11 +381,13 @@ namespace OblaLin
 
         private void CariDetayDoldur(FormSheet fs, string no, string unvan)
         {
-            var sorgu = new CariDetaySorgusu { no = no, pos = this, unvan = unvan, fs = fs, a = A };
+            var sorgu = new TaxpayerLookup { no = no, view = this, unvan = unvan, fs = fs, a = A };
             this.Toast("Adres ve vergi dairesi sorgulanıyor…", BK.Info, 2500);
-            Task.Run(() => sorgu.Sorgula());
+            Task.Run(() => sorgu.Run());
         }
 
+        // EditCustomer ve CariDetayDoldur, bu alanların dolu ikizlerini kullanır: CustomerEditor,
+        // IdBoxGuard, TaxpayerLookup (PosView.20.cs).
         private sealed partial class CariKartFormu
         {
             public bool faturaIcin;
