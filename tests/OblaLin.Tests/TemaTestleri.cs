@@ -4,11 +4,12 @@ using System.Windows.Forms;
 using OblaLin;
 using Xunit;
 
+// T durağandır (tema, ölçek) ve Mono WinForms denetimleri tek iş parçacığında ister: testler sırayla koşar.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace OblaLin.Tests;
 
-/// <summary>Ekranların dayandığı tema kuralları: tema değişimi, 1366×768 ölçeği, biçimler.
-/// T durağandır; onu değiştiren testler "Tema" koleksiyonunda sırayla koşar.</summary>
-[Collection("Tema")]
+/// <summary>Ekranların dayandığı tema kuralları: tema değişimi, 1366×768 ölçeği, biçimler.</summary>
 public class TemaTestleri
 {
     [Fact]
