@@ -1,0 +1,69 @@
+using System.Drawing;
+using OblaLin;
+using Xunit;
+
+namespace OblaLin.Tests;
+
+/// <summary>Belge dizaynları (PRINT\*.frx): hazır dizaynın yazılması, yeniden okunup satış belgesiyle sayfa sayfa çizilmesi.</summary>
+public partial class FastReportTestleri
+{
+    /// <summary>PRINT klasörü programın yanındadır; test yazdığı dizaynları siler, klasör önceden yoksa onu da.</summary>
+    static void DizaynlarlaCalis(Action<Ayarlar> is_)
+    {
+        var vardi = Directory.Exists(FrBelge.Klasor);
+        try { is_(Ayarlar.Default()); }
+        finally
+        {
+            foreach (var t in FrBelge.Turler) File.Delete(FrBelge.Yol(t.Anahtar));
+            if (!vardi && Directory.Exists(FrBelge.Klasor)) Directory.Delete(FrBelge.Klasor, true);
+        }
+    }
+
+    static Doc Satis(string key, int ekKalem)
+    {
+        var d = FrBelge.OrnekBelge(key);
+        for (var i = 0; i < ekKalem; i++)
+            d.Rc.Entries.Add(new Entry { K = "I", Code = "K" + i, Name = "ÜRÜN " + i, Qty = 1, Price = 10, Vat = 20, Unit = "ADET" });
+        return d;
+    }
+
+    [Fact]
+    public void Hazir_dizaynlar_yazilir_okunur_ve_satis_belgesi_sayfa_sayfa_cizilir() => DizaynlarlaCalis(a =>
+    {
+        foreach (var t in FrBelge.Turler)
+        {
+            FrBelge.VarsayilanYaz(t.Anahtar, a);
+            Assert.True(FrBelge.Var(t.Anahtar), t.Anahtar);
+            var s = FrBelge.Sayfalar(t.Anahtar, FrBelge.OrnekVeri(t.Anahtar, a), out var hata);
+            Assert.Null(hata);
+            Assert.Single(s);
+            Assert.Equal(t.Rulo ? 640 : 1679, s[0].Width);   // 80 mm rulo ya da A4, 203 dpi
+            s[0].Dispose();
+        }
+
+        // Rulo sınırsız boydadır: satır bandı her kalem için yinelendiğinden kalem ekledikçe fiş uzar.
+        var kisa = FrBelge.Sayfalar("fis", FrBelge.Veri(Satis("fis", 0), a), out _);
+        var uzun = FrBelge.Sayfalar("fis", FrBelge.Veri(Satis("fis", 10), a), out _);
+        Assert.True(uzun[0].Height > kisa[0].Height + 10 * 30, kisa[0].Height + " → " + uzun[0].Height);
+
+        // A4 faturada sığmayan kalemler yeni sayfaya geçer; her sayfa ayrı resimdir.
+        var sayfalar = FrBelge.Sayfalar("fatura", FrBelge.Veri(Satis("fatura", 70), a), out var h);
+        Assert.Null(h);
+        Assert.True(sayfalar.Count >= 2, sayfalar.Count.ToString());
+        Assert.All(sayfalar, p => Assert.Equal(new Size(1679, 2374), p.Size));
+        foreach (var b in kisa.Concat(uzun).Concat(sayfalar)) b.Dispose();
+    });
+
+    [Fact]
+    public void Dizayn_yoksa_ya_da_bozuksa_hata_Dizayn_ile_baslar() => DizaynlarlaCalis(a =>
+    {
+        // «Dizayn» ile başlayan hata belge baskısını düz yazıya düşürür (PosView.BelgeYazdir).
+        var veri = FrBelge.OrnekVeri("iade", a);
+        Assert.Empty(FrBelge.Sayfalar("iade", veri, out var yok));
+        Assert.StartsWith("Dizayn dosyası yok", yok);
+        Directory.CreateDirectory(FrBelge.Klasor);
+        File.WriteAllText(FrBelge.Yol("iade"), "<Report><ReportPage PaperWidth=\"sekiz\" /></Report>");
+        Assert.Empty(FrBelge.Sayfalar("iade", veri, out var bozuk));
+        Assert.StartsWith("Dizayn hatası", bozuk);
+    });
+}
