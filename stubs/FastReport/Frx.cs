@@ -73,7 +73,7 @@ namespace FastReport
                 r.Pages.Add(p);
                 foreach (var be in pe.Elements())
                 {
-                    var b = Bant(be, r);
+                    var b = Bant(be);
                     if (b is ReportTitleBand t) p.ReportTitle = t;
                     else if (b is ReportSummaryBand s) p.ReportSummary = s;
                     else if (b != null) p.Bands.Add(b);
@@ -81,7 +81,7 @@ namespace FastReport
             }
         }
 
-        static BandBase Bant(XElement e, Report r)
+        static BandBase Bant(XElement e)
         {
             BandBase b;
             switch (e.Name.LocalName)
@@ -92,7 +92,7 @@ namespace FastReport
                 case "DataBand":
                     var d = new DataBand();
                     if (e.Attribute("DataSource") != null) d.DataSource = new Data.DataSourceBase(S(e, "DataSource"));
-                    d.Header = e.Elements("DataHeaderBand").Select(h => (DataHeaderBand)Bant(h, r)).FirstOrDefault();
+                    d.Header = e.Elements("DataHeaderBand").Select(h => (DataHeaderBand)Bant(h)).FirstOrDefault();
                     b = d;
                     break;
                 default: return null;
