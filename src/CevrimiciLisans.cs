@@ -35,7 +35,8 @@ public static class CevrimiciLisans
         "-----END PUBLIC KEY-----\n";
 
     public static string AcikAnahtarPem = GomuluAcikAnahtar;
-    public static string Sunucu = "https://lisans.example/api.php";
+    /// <summary>Sunucu adresi; OBLALIN_LISANS_SUNUCU yalnız adresi değiştirir (örn. bu makinedeki stubs/LisansSunucusu).</summary>
+    public static string Sunucu = Environment.GetEnvironmentVariable("OBLALIN_LISANS_SUNUCU") is { Length: > 0 } adres ? adres : "https://lisans.example/api.php";
     public static string Dosya = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OblaLin", "LISANS.CEV");
     public static string KasaNo = "";
     public static string CihazKoduTest;                                // yalnız test için; boşsa gerçek cihaz kodu
