@@ -1450,9 +1450,9 @@ public static partial class EBelge
                 // filter can retry with a fresh token. A 403 is reported with the same text but is
                 // not retried.
                 if (yanit.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
-                    throw new HttpRequestException("Kullanıcı adı veya şifre hatalı (HTTP " + (int)yanit.StatusCode + ").", null, yanit.StatusCode);
+                    throw new HttpDurumHatasi("Kullanıcı adı veya şifre hatalı (HTTP " + (int)yanit.StatusCode + ").", null, yanit.StatusCode);
                 if (!yanit.IsSuccessStatusCode)
-                    throw new HttpRequestException("Hızlı servisi HTTP " + (int)yanit.StatusCode + " döndü"
+                    throw new HttpDurumHatasi("Hızlı servisi HTTP " + (int)yanit.StatusCode + " döndü"
                         + (govde.Trim().Length > 0 && !govde.TrimStart().StartsWith("<") ? ": " + Kes(govde, 200) : ".")
                         + " Ayrıntı: LOG\\E-BELGE", null, yanit.StatusCode);
                 return govde;
@@ -1474,7 +1474,7 @@ public static partial class EBelge
                 Iz($"GET {istek.RequestUri?.AbsolutePath}{istek.RequestUri?.Query} → HTTP {(int)yanit.StatusCode} {yanit.ReasonPhrase} · (dosya, {yanit.Content.Headers.ContentLength?.ToString() ?? "?"} bayt)");
                 if (yanit.StatusCode == HttpStatusCode.Unauthorized && deneme == 0) continue;   // token yenilenip bir kez daha denenir
                 if (!yanit.IsSuccessStatusCode)
-                    throw new HttpRequestException("Hızlı servisi HTTP " + (int)yanit.StatusCode + " döndü. Ayrıntı: LOG\\E-BELGE", null, yanit.StatusCode);
+                    throw new HttpDurumHatasi("Hızlı servisi HTTP " + (int)yanit.StatusCode + " döndü. Ayrıntı: LOG\\E-BELGE", null, yanit.StatusCode);
                 using var akis = yanit.Content.ReadAsStream(zaman.Token);
                 // File.Create truncates an existing file at hedef.
                 using var dosya = File.Create(hedef);

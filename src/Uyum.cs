@@ -76,6 +76,12 @@ namespace OblaLin
             public Stream ReadAsStream(CancellationToken ct = default) => c.ReadAsStreamAsync().GetAwaiter().GetResult();
         }
 
+        extension(HttpRequestException e)
+        {
+            /// <summary>.NET 5+ HTTP durumu; Mono'nun HttpRequestException'ında yok, HttpDurumHatasi taşır.</summary>
+            public System.Net.HttpStatusCode? StatusCode => (e as HttpDurumHatasi)?.Durum;
+        }
+
         extension(Process p)
         {
             /// <summary>Mono süreç ağacını bilmez: yalnız sürecin kendisi kapanır.</summary>
@@ -120,6 +126,15 @@ namespace OblaLin
         }
 
         public static void Deconstruct<K, V>(this KeyValuePair<K, V> kv, out K key, out V value) { key = kv.Key; value = kv.Value; }
+    }
+}
+
+namespace OblaLin
+{
+    /// <summary>.NET 5+ HttpRequestException(mesaj, iç, durum) kurucusunun net48 karşılığı.</summary>
+    public sealed class HttpDurumHatasi(string mesaj, Exception? ic, System.Net.HttpStatusCode? durum) : HttpRequestException(mesaj, ic)
+    {
+        public System.Net.HttpStatusCode? Durum { get; } = durum;
     }
 }
 
