@@ -3,6 +3,7 @@
 // ({"ok":false,"mesaj":…}; servis girişinde "kod" da). Yalnız 127.0.0.1'de dinler.
 // Program buna OBLALIN_LISANS_SUNUCU ile (ya da --lisans-testi <rapor> <adres> ile) yöneltilir.
 //   mono LisansSunucusu.exe [port=8765]   →   http://127.0.0.1:<port>/api.php
+// ornek.json (yanında): --lisans-testi için örnek; gömülü açık anahtar ve bu sunucunun tanımadığı anahtarlar.
 using System.Net;
 using System.Text;
 using System.Text.Json;
