@@ -1148,6 +1148,28 @@ public static partial class EBelge
         return Ara(n);
     }
 
+    /// <summary>Kalan kontörü Hızlı'dan sorar: KontorKalan, KontorTs, KontorHata ve KontorBitti tazelenir.
+    /// Dönüş: (sorgulandı mı, gösterilecek metin ya da hata).</summary>
+    public static (bool ok, string mesaj) KontorYenile(Ayarlar a)
+    {
+        // Tried or not, the time is stamped so the 30-minute background refresh does not retry at once.
+        KontorTs = DateTime.Now;
+        try
+        {
+            string yanit = Api(a, 20).Get("GetCreditCount", "AppType=1");
+            int? kalan = KontorCoz(yanit);
+            if (kalan is not int k)
+            {
+                var (ok, hata) = Sonuc(yanit);
+                KontorHata = ok ? "Yanıtta kontör bilgisi yok: " + Kes(yanit, 200) : hata;
+                return (false, KontorHata);
+            }
+            KontorKalan = k; KontorBitti = k <= 0; KontorHata = "";
+            return (true, KontorMetni(a).metin);
+        }
+        catch (Exception ex) { KontorHata = Kisa(ex); return (false, KontorHata); }
+    }
+
     public static bool KontorMesaji(string m)
     {
         string s = (m ?? "").ToLowerInvariant();
