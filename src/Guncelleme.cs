@@ -16,7 +16,7 @@ namespace OblaLin;
 public static class Guncelleme
 {
     /// <summary>Sitenin adresi; OBLALIN_GUNCELLEME_KOK yalnız adresi değiştirir (örn. bu makinedeki stubs/GuncellemeSitesi).</summary>
-    public static readonly string Kok = Environment.GetEnvironmentVariable( "OBLALIN_GUNCELLEME_KOK" ) is { Length: > 0 } adres ? adres : "https://pos-guncelleme.example/ver/pos/";
+    public static string Kok = Environment.GetEnvironmentVariable( "OBLALIN_GUNCELLEME_KOK" ) is { Length: > 0 } adres ? adres : "https://pos-guncelleme.example/ver/pos/";
 
     /// <summary>İndirme sırasında siteden art arda bu kadar saniye hiç veri gelmezse indirme durdurulur,
     ///  o noktaya kadar inenler silinir ve kullanıcı "durdu, yeniden deneyin" görür.</summary>

@@ -18,7 +18,7 @@ namespace OblaLin.Tests;
 /// gömülü anahtar yerinde kalır, hiçbir kayıt gerçek bir yere yazılmaz.
 /// </summary>
 [Collection("CevrimiciLisans")]
-public class LisansTestleri
+public partial class LisansTestleri
 {
     const string Cihaz = "A1B2-C3D4-E5F6-0718";
     static readonly DateTime T0 = new(2026, 11, 25, 9, 0, 0, DateTimeKind.Utc);
