@@ -34,7 +34,12 @@ public partial class LisansTestleri
         baska.Sha256 = string.Concat(Enumerable.Repeat("ef", 32));
         Assert.Contains("bu sürüme ait değil", Guncelleme.ImzaHatasi(baska, a.Pem));
     }
+}
 
+/// <summary>Tanıtım programının veritabanı (SQL stand-in'inin klasöründe; diğer veri testleriyle aynı koleksiyonda, sırayla).</summary>
+[Collection("Veri")]
+public class TanitimTestleri
+{
     [Fact]
     public void Tanitim_veritabani_ayri_yenileyince_silinir()
     {
