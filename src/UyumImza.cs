@@ -53,20 +53,20 @@ namespace OblaLin
         /// <summary>"PUBLIC KEY" bloğundaki EC genel anahtarını alır; EC değilse CryptographicException.</summary>
         public void ImportFromPem(string pem)
         {
-            acik = Imza.PemAnahtar(pem) as ECPublicKeyParameters
+            acik = ImzaUyum.PemAnahtar(pem) as ECPublicKeyParameters
                    ?? throw new CryptographicException("PEM'deki anahtar EC anahtarı değil.");
             gizli = null;
         }
 
         public string ExportSubjectPublicKeyInfoPem()
-            => Imza.Pem(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(Acik).GetDerEncoded());
+            => ImzaUyum.Pem(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(Acik).GetDerEncoded());
 
         public byte[] SignData(byte[] veri, HashAlgorithmName ozet, DSASignatureFormat bicim)
         {
             if (gizli == null) throw new CryptographicException("İmzalamak için gizli anahtar yok.");
             var s = new ECDsaSigner(new HMacDsaKCalculator(new Org.BouncyCastle.Crypto.Digests.Sha256Digest()));
             s.Init(true, gizli);
-            var rs = s.GenerateSignature(Imza.Ozet(veri, ozet));
+            var rs = s.GenerateSignature(ImzaUyum.Ozet(veri, ozet));
             return Kodlama(bicim).Encode(gizli.Parameters.N, rs[0], rs[1]);
         }
 
@@ -79,7 +79,7 @@ namespace OblaLin
             catch (Exception) { return false; }
             var s = new ECDsaSigner();
             s.Init(false, a);
-            return s.VerifySignature(Imza.Ozet(veri, ozet), rs[0], rs[1]);
+            return s.VerifySignature(ImzaUyum.Ozet(veri, ozet), rs[0], rs[1]);
         }
 
         public override byte[] SignHash(byte[] hash)
@@ -106,7 +106,7 @@ namespace OblaLin
         {
             var b = new byte[count];
             Buffer.BlockCopy(data, offset, b, 0, count);
-            return Imza.Ozet(b, hashAlgorithm);
+            return ImzaUyum.Ozet(b, hashAlgorithm);
         }
 
         protected override byte[] HashData(Stream data, HashAlgorithmName hashAlgorithm)
@@ -122,7 +122,7 @@ namespace OblaLin
     }
 
     /// <summary>PEM/SPKI ve özet yardımcıları; RSA için .NET 5+/7+ üyeleri (Mono'da RSA'nın SPKI alıp vermesi çalışmaz).</summary>
-    internal static class Imza
+    internal static class ImzaUyum
     {
         extension(RSA r)
         {
