@@ -20,6 +20,14 @@ public partial class LisansTestleri
     }
 
     [Fact]
+    public void Guncelleme_testi_hatasiz()
+    {
+        // --guncelleme-testi'nin çağırdığı öz denetim: surum.txt çözümü, sürüm karşılaştırması, indirilen dosyanın
+        // denetimi, yer değiştirme ve geri alma (geçici klasörde, ağa çıkmadan).
+        Assert.StartsWith("GÜNCELLEME: 13 kontrol, 0 hata", Guncelleme.Denetle());
+    }
+
+    [Fact]
     public void Guncelleme_imzasi_bozuk_ya_da_yoksa_kurulmaz()
     {
         var a = new TestAnahtari();
