@@ -247,10 +247,6 @@ public partial class PosView : Control
     // Görünmez: kod, servis oturumunda (servis girişiyle açılan ekran) normal
     // satış tuşlarına girilen rakamlardan toplanır; hiçbir ayar
     // ya da düğme yoktur, kasiyer bir şey göremez.
-    // Kodun gizli değeri: bu kaynakta yoktur, yerine çalışan bir kod yazılmadı. Ad, hiçbir
-    // rakam dizisiyle eşleşmez; servis tuşu kapalı kalır.
-    static readonly string GizliLisansKodu = nameof(GizliLisansKodu);
-
     public bool GizliTus(int rakam)
     {
         // The secret key sequence is collected only in service mode with a signed-in user. In any
@@ -271,6 +267,10 @@ public partial class PosView : Control
         }
         return true; // normal satış tuşu olarak iletilmesin
     }
+
+    // Kodun gizli değeri: bu kaynakta yoktur, yerine çalışan bir kod yazılmadı. Ad, hiçbir
+    // rakam dizisiyle eşleşmez; servis tuşu kapalı kalır.
+    static readonly string GizliLisansKodu = nameof(GizliLisansKodu);
 
     void EskiLisansFormu()
     {
