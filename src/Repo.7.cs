@@ -15,7 +15,7 @@ public static partial class Repo
 {
     // ========== eski veritabanının Barpos yapısına aktarımı ==========
 
-    private static readonly (string Anahtar, string Tercih)[] YetkiTanimlari =
+    private static readonly (string Kod, string Ad)[] YetkiTanimlari =
     {
         ("URNIND", "Ürün İndirimi"),
         ("ARAIND", "Ara Toplam İndirimi"),
@@ -302,7 +302,7 @@ public static partial class Repo
         public bool Ek;
     }
 
-    internal static Product aia(string name, string code, decimal price, int dept, string unit = "ADET", string group = "", int? slot = null)
+    internal static Product P(string name, string code, decimal price, int dept, string unit = "ADET", string group = "", int? slot = null)
         => new() { Name = name, Code = code, Prices = new[] { price, price, price }, Dept = dept, Unit = unit, Group = group, Slot = slot };
 
     private static readonly Dictionary<int, string> cariKodCache = new();
