@@ -42,8 +42,8 @@ public static class Orion
     static readonly StringComparer Ayni = StringComparer.Create(new CultureInfo("tr-TR"), true);
 
     /// <summary>
-    /// Yeni bir MESAJ.&lt;kasa&gt; varsa (son işlenenden sonra yazılmışsa) komutunu döner ve işlendi diye işaretler;
-    /// yoksa null.
+    /// Yeni bir MESAJ.&lt;kasa&gt; varsa (son işlenenden sonra yazılmışsa) komutunu döner ve cfg.OrionLastMsg'e işler
+    /// (kaydetmek çağırana kalır); yoksa null.
     /// </summary>
     public static string? Mesaj(Ayarlar a, LocalConfig cfg)
     {
@@ -55,7 +55,6 @@ public static class Orion
         try { metin = File.ReadAllText(yol, Kod).Trim(); }
         catch (IOException) { return null; }   // yazılırken yakalandı; sonraki turda
         cfg.OrionLastMsg = t;
-        lock (cfg) cfg.Save();
         var kod = metin.Length >= 4 ? metin.Substring(0, 4) : metin;
         return Commands.ContainsKey(kod) ? kod : null;
     }
@@ -127,16 +126,19 @@ public static class Orion
             if (p.Length < 2 || p[0].Trim().Length == 0 || p[1].Trim().Length == 0) continue;
             satirlar.Add((p[0].Trim(), p[1].Trim(), p.Length > 2 ? p[2].Trim() : ""));
         }
+        var yeni = new List<(string No, string Ad)>();
         var eski = (a.XV("orionReyon") ?? "").Split('|').Where(x => x.Contains('='))
             .Select(x => (No: x.Substring(0, x.IndexOf('=')), Ad: x.Substring(x.IndexOf('=') + 1))).ToList();
-        var yeni = satirlar.Select(x => (x.No, x.Ad)).Distinct().GroupBy(x => x.Ad, Ayni).Select(g => g.First()).ToList();
-        bool Yeni(string ad) => yeni.Any(y => Ayni.Equals(y.Ad, ad));
 
         using var c = Db.Open();
         using var tx = c.BeginTransaction();
         try
         {
             var stok = new HashSet<string>(Db.Query(c, tx, "SELECT BARKOD FROM TBL_STOK_MAIN", x => Db.S(x, "BARKOD").Trim()), Ayni);
+            // ürünü bulunan reyonlar (dosyadaki sırayla)
+            yeni = satirlar.Where(x => stok.Contains(x.Barkod)).Select(x => (x.No, x.Ad)).Distinct()
+                .GroupBy(x => x.Ad, Ayni).Select(g => g.First()).ToList();
+            bool Yeni(string ad) => yeni.Any(y => Ayni.Equals(y.Ad, ad));
             var grup = new Dictionary<string, string>(Ayni);
             foreach (var (bk, g) in Db.Query(c, tx, "SELECT BARKOD, GRUP FROM TBL_PM_STOK WHERE GRUP IS NOT NULL",
                 x => (Db.S(x, "BARKOD").Trim(), Db.S(x, "GRUP"))))

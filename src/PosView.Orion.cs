@@ -15,6 +15,7 @@ public partial class PosView
         if (kod.Length == 0)
         {
             try { kod = Orion.Mesaj(A, cfg) ?? ""; } catch (Exception ex) { Log.Sessiz(ex); return; }
+            if (kod.Length > 0) lock (cfg) cfg.Save();
             if (kod.Length == 0) return;
         }
         orionBusy = true;
