@@ -1148,6 +1148,28 @@ public static partial class EBelge
         return Ara(n);
     }
 
+    /// <summary>Kalan kontörü Hızlı'dan sorar: KontorKalan, KontorTs, KontorHata ve KontorBitti tazelenir.
+    /// Dönüş: (sorgulandı mı, gösterilecek metin ya da hata).</summary>
+    public static (bool ok, string mesaj) KontorYenile(Ayarlar a)
+    {
+        // Tried or not, the time is stamped so the 30-minute background refresh does not retry at once.
+        KontorTs = DateTime.Now;
+        try
+        {
+            string yanit = Api(a, 20).Get("GetCreditCount", "AppType=1");
+            int? kalan = KontorCoz(yanit);
+            if (kalan is not int k)
+            {
+                var (ok, hata) = Sonuc(yanit);
+                KontorHata = ok ? "Yanıtta kontör bilgisi yok: " + Kes(yanit, 200) : hata;
+                return (false, KontorHata);
+            }
+            KontorKalan = k; KontorBitti = k <= 0; KontorHata = "";
+            return (true, KontorMetni(a).metin);
+        }
+        catch (Exception ex) { KontorHata = Kisa(ex); return (false, KontorHata); }
+    }
+
     public static bool KontorMesaji(string m)
     {
         string s = (m ?? "").ToLowerInvariant();
@@ -1450,9 +1472,9 @@ public static partial class EBelge
                 // filter can retry with a fresh token. A 403 is reported with the same text but is
                 // not retried.
                 if (yanit.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
-                    throw new HttpRequestException("Kullanıcı adı veya şifre hatalı (HTTP " + (int)yanit.StatusCode + ").", null, yanit.StatusCode);
+                    throw new HttpDurumHatasi("Kullanıcı adı veya şifre hatalı (HTTP " + (int)yanit.StatusCode + ").", null, yanit.StatusCode);
                 if (!yanit.IsSuccessStatusCode)
-                    throw new HttpRequestException("Hızlı servisi HTTP " + (int)yanit.StatusCode + " döndü"
+                    throw new HttpDurumHatasi("Hızlı servisi HTTP " + (int)yanit.StatusCode + " döndü"
                         + (govde.Trim().Length > 0 && !govde.TrimStart().StartsWith("<") ? ": " + Kes(govde, 200) : ".")
                         + " Ayrıntı: LOG\\E-BELGE", null, yanit.StatusCode);
                 return govde;
@@ -1474,7 +1496,7 @@ public static partial class EBelge
                 Iz($"GET {istek.RequestUri?.AbsolutePath}{istek.RequestUri?.Query} → HTTP {(int)yanit.StatusCode} {yanit.ReasonPhrase} · (dosya, {yanit.Content.Headers.ContentLength?.ToString() ?? "?"} bayt)");
                 if (yanit.StatusCode == HttpStatusCode.Unauthorized && deneme == 0) continue;   // token yenilenip bir kez daha denenir
                 if (!yanit.IsSuccessStatusCode)
-                    throw new HttpRequestException("Hızlı servisi HTTP " + (int)yanit.StatusCode + " döndü. Ayrıntı: LOG\\E-BELGE", null, yanit.StatusCode);
+                    throw new HttpDurumHatasi("Hızlı servisi HTTP " + (int)yanit.StatusCode + " döndü. Ayrıntı: LOG\\E-BELGE", null, yanit.StatusCode);
                 using var akis = yanit.Content.ReadAsStream(zaman.Token);
                 // File.Create truncates an existing file at hedef.
                 using var dosya = File.Create(hedef);

@@ -102,7 +102,7 @@ public class SetupForm : Form
                         // the engine and SSMS are both present.
                         sqlKur.Visible = !SqlKurulum.YerelSqlVar() || !SqlKurulum.SsmsVar();
                         err.ForeColor = r.ok ? T.Green : T.Red;
-                        err.Text = (r.ok ? "✓ " : "") + r.msg;
+                        err.Text = (r.ok ? "✓ " : "") + r.mesaj;
                         // Only a fresh engine install switches to the local SQLEXPRESS instance
                         // with Windows login and creates the database; an SSMS-only install leaves
                         // the fields as they were.

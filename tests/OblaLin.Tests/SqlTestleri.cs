@@ -6,6 +6,7 @@ namespace OblaLin.Tests;
 /// <summary>SQL Server yerine geçen SQLite istemcisinin (stubs/Microsoft.Data.SqlClient) işlerin dayandığı çeviri kuralları:
 /// koruma (IF OBJECT_ID/COL_LENGTH), TOP, MERGE, OUTPUT INSERTED, tekil anahtar → 2627, Türkçe harf büyüklüğü, yedek dosyası.
 /// Veritabanları geçici bir klasörde durur (OBLALIN_SQL_KLASOR).</summary>
+[Collection("Veri")]
 public class SqlTestleri : IDisposable
 {
     readonly string db = "SQLTEST_" + Guid.NewGuid().ToString("N").Substring(0, 8);

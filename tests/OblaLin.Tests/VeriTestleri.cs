@@ -1,4 +1,5 @@
 using System.Text;
+using Microsoft.Data.SqlClient;
 using OblaLin;
 using Xunit;
 
@@ -12,14 +13,18 @@ namespace OblaLin.Tests;
 public class VeriTestleri : IDisposable
 {
     readonly string kok = Path.Combine(Path.GetTempPath(), "oblalin-veri-" + Guid.NewGuid().ToString("N"));
+    readonly string sqlKok, katalog = "VERI_" + Guid.NewGuid().ToString("N").Substring(0, 8);
     readonly LocalConfig cfg = new();
     readonly Ayarlar a;
 
     public VeriTestleri()
     {
         Directory.CreateDirectory(kok);
-        Environment.SetEnvironmentVariable(VeriKlasoruDegiskeni, kok);
-        Db.Init(cfg.ConnectionString);      // programın varsayılan bağlantı dizesi
+        // Stand-in'in veritabanı klasörü (OBLALIN_SQL_KLASOR) süreç boyunca tek geçici klasör; onu değiştiren SqlTestleri
+        // aynı koleksiyonda (sırayla) çalışır. Her test kendi veritabanında.
+        sqlKok = Environment.GetEnvironmentVariable("OBLALIN_SQL_KLASOR") ?? "";
+        if (sqlKok == "") Environment.SetEnvironmentVariable("OBLALIN_SQL_KLASOR", sqlKok = Path.Combine(Path.GetTempPath(), "oblalin-sql-" + Guid.NewGuid().ToString("N")));
+        Db.Init(new SqlConnectionStringBuilder(cfg.ConnectionString) { InitialCatalog = katalog }.ConnectionString);
         a = Repo.LoadSettings();
         a.X["moveDir"] = Path.Combine(kok, "HAREKET");
         a.X["dataDir"] = Path.Combine(kok, "DATA");
@@ -28,10 +33,10 @@ public class VeriTestleri : IDisposable
     public void Dispose()
     {
         try { Directory.Delete(kok, true); } catch { }
+        foreach (var f in Directory.GetFiles(sqlKok, "*", SearchOption.AllDirectories)
+                     .Where(f => Path.GetFileName(f).StartsWith(katalog, StringComparison.OrdinalIgnoreCase) || Path.GetFileName(f).StartsWith("OBLALIN.")))
+            File.Delete(f);
     }
-
-    /// <summary>Stand-in'in veritabanı dosyalarını koyduğu klasörü gösteren ortam değişkeni.</summary>
-    const string VeriKlasoruDegiskeni = "OBLALIN_SQL_KLASOR";
 
     static Product Urun(string kod) => Repo.Products().First(p => p.Code == kod);
     static Entry Kalem(Product p, decimal q) => new() { Pid = p.Id, Plu = p.Plu, Name = p.Name, Code = p.Code, Unit = p.Unit, Dept = p.Dept,
@@ -48,12 +53,22 @@ public class VeriTestleri : IDisposable
     [Fact]
     public void Init_veritabanini_tablolari_ve_ornek_veriyi_kurar()
     {
+        Db.Init(cfg.ConnectionString);      // programın varsayılan bağlantı dizesi: OBLALIN veritabanı
+        Assert.True(File.Exists(Path.Combine(sqlKok, "localhost_sqlexpress", "OBLALIN.sqlite")));
         Assert.Equal(30, Repo.Products().Count);
         Assert.Equal("PERAKENDE MÜŞTERİ", Repo.CustomerByCode("1001")!.Name);
         Assert.NotEmpty(Repo.LoadSettings().Cashiers);
         Db.Init(cfg.ConnectionString);      // ikinci açılış örnekleri çoğaltmaz
         Assert.Equal(30, Repo.Products().Count);
         Assert.Single(Repo.Customers());
+    }
+
+    [Fact]
+    public void Veri_testi_programin_kendi_denetimlerinden_gecer()
+    {
+        // --veri-testi: satış, iptal, sepet iptali, askı, Hr/Hi, Z, Orion aktarımı, ürün ve cari yaz-oku.
+        int r = VeriTesti.Run(new SqlConnectionStringBuilder(cfg.ConnectionString) { InitialCatalog = katalog + "VT" }.ConnectionString, kok);
+        Assert.True(r == 0, File.ReadAllText(Path.Combine(kok, "veri-raporu.txt")));
     }
 
     [Fact]
@@ -207,11 +222,12 @@ public class VeriTestleri : IDisposable
     public void Hr_kurallari_iade_fis_ici_iptal_indirim_kart_ve_kdv_kurus_farki()
     {
         var rc = new Receipt { Cashier = a.Cashiers[0].Name };
-        rc.Entries.Add(Kalem(Urun("8682225884300"), 1));              // %20
-        rc.Entries.Add(Kalem(Urun("00001"), 0.333m));                 // %1, KG
-        rc.Entries.Add(Kalem(Urun("2000000000017"), 1));              // %10
+        // üç KDV diliminde 1,00'er TL, 0,01 ara toplam indirimi: dilimler ayrı yuvarlanınca toplam 3,00 olur, belge 2,99
+        rc.Entries.Add(Kalem(Urun("8682225884300"), 1));              // 1,00 %20
+        rc.Entries.Add(Kalem(Urun("00001"), 1)); rc.Entries.Last().Price = 1; rc.Entries.Last().Vat = 10;
+        rc.Entries.Add(Kalem(Urun("2000000000017"), 1)); rc.Entries.Last().Price = 1; rc.Entries.Last().Vat = 1;
         rc.Entries.Add(Kalem(Urun("00002"), 1)); rc.Entries.Last().X = true;   // fiş içi iptal
-        rc.Entries.Add(new Entry { K = "A", Amt = -3.33m, Sub = true }); // ara toplam indirimi → kuruş farkı
+        rc.Entries.Add(new Entry { K = "A", Amt = -0.01m, Sub = true });
         rc.Payments.Add(new Payment { Type = "VERESIYE", Amount = rc.Calc().Total });
         var cu = new Customer { Name = "VERESİYE MÜŞTERİ" }; Repo.SaveCustomer(cu); rc.CustId = cu.Id;
         Repo.SaveDoc(rc, a, cfg.KasaNo, rc.Cashier, "");
@@ -295,15 +311,16 @@ public class VeriTestleri : IDisposable
     public void Reyon_dat_urunleri_reyona_atar_ad_degisince_tasir()
     {
         string dosya = Path.Combine(kok, "REYON.DAT");
-        var kod = new[] { "00011", "00012", "00013", "00021", "00022" };   // MEYVELER / ŞARKÜTERİ örnekleri
+        var kod = Enumerable.Range(1, 5).Select(i => "RYN000" + i).ToArray();
+        foreach (var k in kod) Repo.SaveProduct(new Product { Name = "REYONSUZ " + k, Code = k, Prices = new[] { 1m, 1m, 1m } });
         int Say(string g) => Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM TBL_PM_STOK WHERE GRUP=@g", ("@g", g)));
         void Yaz(string ad1, string ad2, int ikinciAdet) => File.WriteAllLines(dosya,
             kod.Take(3).Select(b => $"{b},{ad1,-30},7").Concat(kod.Skip(3).Take(ikinciAdet).Select(b => $"{b},{ad2,-30}"))
-                .Append("9999999999999,YOK                           "), Encoding.GetEncoding(1254));
+                .Append("9999999999999,YOK                           ").Append($"00011,{ad1,-30},7"), Encoding.GetEncoding(1254));
 
         Yaz("SİGARA", "İÇECEK", 2);
         var r = Orion.ImportReyon(dosya, a, new List<string>());
-        Assert.Equal((5, 2, 1), (r.Atanan, r.Yeni, r.Bulunamayan));
+        Assert.Equal((5, 2, 1, 1), (r.Atanan, r.Yeni, r.Bulunamayan, r.Elle));   // elle reyonu olan ürün (MEYVELER) korunur
         var b = Repo.LoadSettings();
         Assert.Contains("SİGARA", b.Groups); Assert.Contains("İÇECEK", b.Groups);
         int tus = b.Groups.Count(g => g != ".");
@@ -312,7 +329,7 @@ public class VeriTestleri : IDisposable
         var r2 = Orion.ImportReyon(dosya, b, new List<string>());
         b = Repo.LoadSettings();
         Assert.Equal((2, 1), (r2.AdDegisen, r2.Cikarilan));
-        Assert.Equal((3, 1, 0, 0), (Say("TÜTÜN"), Say("MEŞRUBAT"), Say("SİGARA"), Say("İÇECEK")));
+        Assert.Equal((3, 1, 0, 0, "MEYVELER"), (Say("TÜTÜN"), Say("MEŞRUBAT"), Say("SİGARA"), Say("İÇECEK"), Urun("00011").Group));
         Assert.DoesNotContain("SİGARA", b.Groups); Assert.DoesNotContain("İÇECEK", b.Groups);
         Assert.Equal(tus, b.Groups.Count(g => g != "."));
     }
