@@ -31,6 +31,7 @@ public static class Hareket
         string.IsNullOrWhiteSpace(a.XV("moveDir")) ? Klasorler.Hareket : a.XV("moveDir").Trim();
 
     static Encoding Kod => Encoding.GetEncoding(1254);
+    static readonly object Kilit = new();
 
     /// <summary>Bugünün dosyalarını her satış / iptalden sonra yeniden yazar; hata satışı durdurmaz.</summary>
     public static void Anlik(Ayarlar a, LocalConfig cfg)
@@ -51,8 +52,12 @@ public static class Hareket
             var satis = docs.Where(d => !d.Cancelled).ToList();
             var iptal = docs.Where(d => d.Cancelled).Concat(Repo.SepetIptalleri(cfg.KasaNo, g, g.AddDays(1))).OrderBy(d => d.Ts).ToList();
             string hr = Path.Combine(dir, $"Hr{g:ddMMyy}.{kasa3}"), hi = Path.Combine(dir, $"Hi{g:ddMMyy}.{kasa3}");
-            Yaz(hr, Satirlar(a, kasa3, satis, true));
-            Yaz(hi, Satirlar(a, kasa3, iptal, false));
+            // Satış sonrası (arayüz) ile POS Online (arka plan) aynı günü aynı anda yazabilir.
+            lock (Kilit)
+            {
+                Yaz(hr, Satirlar(a, kasa3, satis, true));
+                Yaz(hi, Satirlar(a, kasa3, iptal, false));
+            }
             if (satis.Count + iptal.Count > 0)
                 sb.AppendLine($"{Path.GetFileName(hr)}: {satis.Count} belge · {Path.GetFileName(hi)}: {iptal.Count} iptal");
         }
