@@ -20,10 +20,7 @@ public class VeriTestleri : IDisposable
     public VeriTestleri()
     {
         Directory.CreateDirectory(kok);
-        // Stand-in'in veritabanı klasörü (OBLALIN_SQL_KLASOR) süreç boyunca tek geçici klasör; onu değiştiren SqlTestleri
-        // aynı koleksiyonda (sırayla) çalışır. Her test kendi veritabanında.
-        sqlKok = Environment.GetEnvironmentVariable("OBLALIN_SQL_KLASOR") ?? "";
-        if (sqlKok == "") Environment.SetEnvironmentVariable("OBLALIN_SQL_KLASOR", sqlKok = Path.Combine(Path.GetTempPath(), "oblalin-sql-" + Guid.NewGuid().ToString("N")));
+        sqlKok = Environment.GetEnvironmentVariable("OBLALIN_SQL_KLASOR")!;   // SqlKlasoru verir; her test kendi veritabanında
         Db.Init(new SqlConnectionStringBuilder(cfg.ConnectionString) { InitialCatalog = katalog }.ConnectionString);
         a = Repo.LoadSettings();
         a.X["moveDir"] = Path.Combine(kok, "HAREKET");
@@ -342,5 +339,24 @@ public class VeriTestleri : IDisposable
         File.SetLastWriteTime(Path.Combine(kok, "MESAJ.007"), DateTime.Now.AddSeconds(-5));
         Assert.Equal("1260", Orion.Mesaj(a, cfg));
         Assert.Null(Orion.Mesaj(a, cfg));
+    }
+}
+
+/// <summary>Veritabanı kullanan test sınıfları bu koleksiyonda sırayla çalışır; stand-in'in klasörü (OBLALIN_SQL_KLASOR)
+/// hiçbiri başlamadan geçici bir klasöre çevrilir, sonunda silinir.</summary>
+[CollectionDefinition("Veri")]
+public class VeriKoleksiyonu : ICollectionFixture<SqlKlasoru> { }
+
+public sealed class SqlKlasoru : IDisposable
+{
+    readonly string? bizim;
+    public SqlKlasoru()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OBLALIN_SQL_KLASOR")))
+            Environment.SetEnvironmentVariable("OBLALIN_SQL_KLASOR", bizim = Path.Combine(Path.GetTempPath(), "oblalin-sql-" + Guid.NewGuid().ToString("N")));
+    }
+    public void Dispose()
+    {
+        if (bizim != null) try { Directory.Delete(bizim, true); } catch { }
     }
 }
