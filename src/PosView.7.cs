@@ -109,14 +109,14 @@ public partial class PosView : Control {
                 // hazir true puts the result text into the sheet. hazir false means the register
                 // printed, and Veri is shown as a success message.
                 if (!r.Ok) this.Toast(r.Message, BK.Danger, 0);
-                else if (k.hazir) s.Metin = MbMetin(r);
+                else if (k.hazir) s.Goster(MbMetin(r), true);
                 else this.Toast(r.Veri, BK.Success, 4000);
             });
         }
-        ShowSheet(new RaporSheet(baslik, etiketler, ilk,
+        ShowSheet(new RaporSheet(baslik, not,
             (v, s) => Isle(goruntule(v, s), s),
             (v, s) => Isle(yazdir(v, s), s),
-            not, tarih));
+            etiketler, null, tarih));
     }
 
     // Son alınmış Z raporu numarası; bundan büyük Z isteyenin raporu henüz alınmamış demektir
@@ -165,47 +165,88 @@ public partial class PosView : Control {
     void MbZKopya() {
         var ip = InposKasa(); if (ip == null) return;
         MbEkran("Z Kopyası", new[] { "Z No" }, null,
-            (v, s) => int.TryParse(v[0], out int z) && z > 0 && z <= 65535
-                ? (null, "Z " + z + " kopyası yazarkasadan okunuyor", () => {
+            (v, s) => int.TryParse(v[0], out int z) ? Raporlar.ZKopyasi(ip, z, false) : ("Z numarasını girin", null, null, false),
+            (v, s) => int.TryParse(v[0], out int z) ? Raporlar.ZKopyasi(ip, z, true, s.Metin) : ("Z numarasını girin", null, null, false));
+    }
+
+    // Rapor merkezinin ve Mb* ekranlarının ortak yazarkasa raporları: (hata, başlık, yazarkasa işi, metin gösterilsin)
+    internal static class Raporlar {
+        // Z Kopyası: yazdir=false önizleme (kağıt çıkmaz), true ise metin'deki (ya da okunan) Z'nin kopyası basılır
+        internal static (string, string, Func<OkcResult>, bool) ZKopyasi(InposOkc ip, int z, bool yazdir, string metin = "") {
+            if (ip == null) return RaporYok();
+            if (z <= 0 || z > 65535) return ("Z numarasını girin", null, null, false);
+            if (!yazdir)
+                return (null, "Z " + z + " kopyası yazarkasadan okunuyor", () => {
                     var (sonZ, hata) = AlinmisSonZ(ip);
                     if (hata != null) return hata;
                     if (z > sonZ) return OkcResult.Fail($"Z {z} henüz alınmamış. Yazarkasada alınmış son Z raporu: {sonZ}.");
                     return ip.ZVerisi(z);
-                }, true)
-                : ("Z numarasını girin", null, null, false),
-            (v, s) => {
-                if (!int.TryParse(v[0], out int z) || z <= 0 || z > 65535) return ("Z numarasını girin", (string)null, (Func<OkcResult>)null, false);
-                // The text is captured here on the UI thread, before the background task runs. If
-                // nothing has been previewed, it is empty and the report is fetched from the
-                // register instead.
-                string metin = s.Metin; // önce görüntülenen rapordan (doğrulanmış EKÜ / belge); yoksa yazarkasadan
-                return (null, "Z " + z + " kopyası yazarkasadan yazdırılıyor", () => {
-                    if (metin.Length == 0) {
-                        var (sonZ, hata) = AlinmisSonZ(ip);
-                        if (hata != null) return hata;
-                        if (z > sonZ) return OkcResult.Fail($"Z {z} henüz alınmamış. Yazarkasada alınmış son Z raporu: {sonZ}.");
-                        var raporu = ip.ZVerisi(z);
-                        if (!raporu.Ok) return raporu;
-                        metin = MbMetin(raporu);
+                }, true);
+            // The previewed text comes from the UI thread, before the background task runs. If
+            // nothing has been previewed, it is empty and the report is fetched from the
+            // register instead.
+            metin ??= ""; // önce görüntülenen rapordan (doğrulanmış EKÜ / belge); yoksa yazarkasadan
+            return (null, "Z " + z + " kopyası yazarkasadan yazdırılıyor", () => {
+                if (metin.Length == 0) {
+                    var (sonZ, hata) = AlinmisSonZ(ip);
+                    if (hata != null) return hata;
+                    if (z > sonZ) return OkcResult.Fail($"Z {z} henüz alınmamış. Yazarkasada alınmış son Z raporu: {sonZ}.");
+                    var raporu = ip.ZVerisi(z);
+                    if (!raporu.Ok) return raporu;
+                    metin = MbMetin(raporu);
+                }
+                // \S stands in for the single non-ASCII letter in the label, so the match does
+                // not depend on how that character was encoded.
+                var fiMatch = Regex.Match(metin, @"Fi\S\s*No\s*:\s*(\d+)", RegexOptions.IgnoreCase);
+                var ekMatch = Regex.Match(metin, @"EK\S\s*No\s*:\s*(\d+)", RegexOptions.IgnoreCase);
+                // Son belge / EKÜ numarası Z raporunda bulunursa kopya doğrudan istenen Z'den basılır
+                if (fiMatch.Success && ekMatch.Success
+                    && uint.TryParse(fiMatch.Groups[1].Value, out uint belgeNo)
+                    && uint.TryParse(ekMatch.Groups[1].Value, out uint eruNo) && belgeNo > 0 && eruNo > 0) {
+                    var r = ip.FisKopya(eruNo, (uint)z, belgeNo);
+                    // A failure is only returned if its message lacks "InvalidOperation". With
+                    // that message the copy is still reported as printed, because the register
+                    // can print and still answer this way.
+                    if (!r.Ok && !r.Message.Contains("InvalidOperation")) return r; // yazılmış gibi dönebiliyor: teşhis edilemeyene güven
+                    return new OkcResult { Ok = true, Veri = $"Z KOPYASI YAZARKASADAN YAZDIRILDI (EKÜ {eruNo} · Z {z} · belge {belgeNo})" };
+                }
+                return OkcResult.Fail("Z raporunun EKÜ ve belge numarası rapor metninden okunamadı; kopya basılamadı.");
+            }, false);
+        }
+
+        // İki Z Arası: yazdir=false programda derlenen önizleme (en çok 100 Z), true ise resmî rapor yazarkasadan
+        internal static (string, string, Func<OkcResult>, bool) IkiZArasi(InposOkc ip, int z1, int z2, bool yazdir, string metin = "") {
+            if (ip == null) return RaporYok();
+            if (z1 <= 0 || z2 < z1 || z2 > 65535) return ("Z numaralarını girin (ilk ≤ son)", null, null, false);
+            if (!yazdir) {
+                // Each Z in the preview is a separate register read, so the range is capped. For
+                // example, 1 to 100 is refused, while 1 to 99 (99 reads) is allowed.
+                if (z2 - z1 >= 100) return ("Önizleme en çok 100 Z içindir; daha geniş aralığı doğrudan «Yazarkasadan Yazdır» ile alın", (string)null, (Func<OkcResult>)null, false);
+                return (null, $"Z {z1} – {z2} önizlemesi hazırlanıyor (kağıt çıkmaz)", () => {
+                    var (sonZ, hata) = AlinmisSonZ(ip);
+                    if (hata != null) return hata;
+                    if (z1 > sonZ) return OkcResult.Fail($"Z {z1} henüz alınmamış. Yazarkasada alınmış son Z raporu: {sonZ}.");
+                    var liste = new List<(int, DateTime?, string, string)>();
+                    // The upper bound is cut to the last Z taken. A range that reaches into Z
+                    // reports not yet taken still previews the part that exists.
+                    for (int z = z1; z <= Math.Min(z2, sonZ); z++) {
+                        var r = ip.ZVerisi(z);
+                        if (!r.Ok) return r;
+                        var o = ZOzet(MbMetin(r));
+                        liste.Add((z, o.gun, o.devir, o.kdv));
                     }
-                    // \S stands in for the single non-ASCII letter in the label, so the match does
-                    // not depend on how that character was encoded.
-                    var fiMatch = Regex.Match(metin, @"Fi\S\s*No\s*:\s*(\d+)", RegexOptions.IgnoreCase);
-                    var ekMatch = Regex.Match(metin, @"EK\S\s*No\s*:\s*(\d+)", RegexOptions.IgnoreCase);
-                    // Son belge / EKÜ numarası Z raporunda bulunursa kopya doğrudan istenen Z'den basılır
-                    if (fiMatch.Success && ekMatch.Success
-                        && uint.TryParse(fiMatch.Groups[1].Value, out uint belgeNo)
-                        && uint.TryParse(ekMatch.Groups[1].Value, out uint eruNo) && belgeNo > 0 && eruNo > 0) {
-                        var r = ip.FisKopya(eruNo, (uint)z, belgeNo);
-                        // A failure is only returned if its message lacks "InvalidOperation". With
-                        // that message the copy is still reported as printed, because the register
-                        // can print and still answer this way.
-                        if (!r.Ok && !r.Message.Contains("InvalidOperation")) return r; // yazılmış gibi dönebiliyor: teşhis edilemeyene güven
-                        return new OkcResult { Ok = true, Veri = $"Z KOPYASI YAZARKASADAN YAZDIRILDI (EKÜ {eruNo} · Z {z} · belge {belgeNo})" };
-                    }
-                    return OkcResult.Fail("Z raporunun EKÜ ve belge numarası rapor metninden okunamadı; kopya basılamadı.");
-                }, false);
-            });
+                    return new OkcResult { Ok = true, Veri = MbOnIzleme($"Z {z1} – {z2}", liste) };
+                }, true);
+            }
+            return (null, $"Mali bellek raporu (Z {z1} – {z2}) yazarkasadan yazdırılıyor", () => {
+                var (sonZ, hata) = AlinmisSonZ(ip);
+                if (hata != null) return hata;
+                if (z1 > sonZ) return OkcResult.Fail($"Z {z1} henüz alınmamış. Yazarkasada alınmış son Z raporu: {sonZ}.\nYazarkasaya gönderilmedi.");
+                // Only z1 is checked against sonZ. z2 is clamped, so the register never gets a
+                // Z number beyond the last one taken.
+                return ip.MaliBellekZ(z1, Math.Min(z2, sonZ));
+            }, true);
+        }
     }
 
     // Z raporu otomatik verisinden gün ve toplam satış/KDV ayıklanır
@@ -260,38 +301,8 @@ public partial class PosView : Control {
     void MbIkiZ() {
         var ip = InposKasa(); if (ip == null) return;
         MbEkran("Mali Bellek · İki Z Arası", new[] { "İlk Z No", "Son Z No" }, null,
-            (v, s) => {
-                if (!aov(v, out int z1, out int z2)) return ("Z numaralarını girin (ilk ≤ son)", (string)null, (Func<OkcResult>)null, false);
-                // Each Z in the preview is a separate register read, so the range is capped. For
-                // example, 1 to 100 is refused, while 1 to 99 (99 reads) is allowed.
-                if (z2 - z1 >= 100) return ("Önizleme en çok 100 Z içindir; daha geniş aralığı doğrudan «Yazarkasadan Yazdır» ile alın", (string)null, (Func<OkcResult>)null, false);
-                return (null, $"Z {z1} – {z2} önizlemesi hazırlanıyor (kağıt çıkmaz)", () => {
-                    var (sonZ, hata) = AlinmisSonZ(ip);
-                    if (hata != null) return hata;
-                    if (z1 > sonZ) return OkcResult.Fail($"Z {z1} henüz alınmamış. Yazarkasada alınmış son Z raporu: {sonZ}.");
-                    var liste = new List<(int, DateTime?, string, string)>();
-                    // The upper bound is cut to the last Z taken. A range that reaches into Z
-                    // reports not yet taken still previews the part that exists.
-                    for (int z = z1; z <= Math.Min(z2, sonZ); z++) {
-                        var r = ip.ZVerisi(z);
-                        if (!r.Ok) return r;
-                        var o = ZOzet(MbMetin(r));
-                        liste.Add((z, o.gun, o.devir, o.kdv));
-                    }
-                    return new OkcResult { Ok = true, Veri = MbOnIzleme($"Z {z1} – {z2}", liste) };
-                }, true);
-            },
-            (v, s) => {
-                if (!aov(v, out int z1, out int z2)) return ("Z numaralarını girin (ilk ≤ son)", (string)null, (Func<OkcResult>)null, false);
-                return (null, $"Mali bellek raporu (Z {z1} – {z2}) yazarkasadan yazdırılıyor", () => {
-                    var (sonZ, hata) = AlinmisSonZ(ip);
-                    if (hata != null) return hata;
-                    if (z1 > sonZ) return OkcResult.Fail($"Z {z1} henüz alınmamış. Yazarkasada alınmış son Z raporu: {sonZ}.\nYazarkasaya gönderilmedi.");
-                    // Only z1 is checked against sonZ. z2 is clamped, so the register never gets a
-                    // Z number beyond the last one taken.
-                    return ip.MaliBellekZ(z1, Math.Min(z2, sonZ));
-                }, true);
-            },
+            (v, s) => AralikOku(v, out int z1, out int z2) ? Raporlar.IkiZArasi(ip, z1, z2, false) : ("Z numaralarını girin (ilk ≤ son)", null, null, false),
+            (v, s) => AralikOku(v, out int z1, out int z2) ? Raporlar.IkiZArasi(ip, z1, z2, true) : ("Z numaralarını girin (ilk ≤ son)", null, null, false),
             "Numaraları girip «Belge Görüntüle»ye basın: önizleme\nkağıt çıkarmadan burada görünür.\n\n«Yazarkasadan Yazdır» resmî raporu yazarkasadan basar.");
     }
 

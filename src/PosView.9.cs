@@ -711,7 +711,7 @@ public partial class PosView : Control
     /// Only digits are kept before parsing, so "01.03.2024" and "01032024" both parse as ddMMyyyy;
     /// null input parses as empty and fails.
     /// </summary>
-    private static bool RTarih(string s, out DateTime d)
+    internal static bool RTarih(string s, out DateTime d)
     {
         return DateTime.TryParseExact(new string((s ?? "").Where(char.IsDigit).ToArray()), "ddMMyyyy", null, DateTimeStyles.None, out d);
     }

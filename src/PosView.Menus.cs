@@ -292,9 +292,15 @@ public partial class PosView
                 // returns and cancels. The unit of the last line seen wins.
                 map[e.Name] = (x.Qty + d.Sign * e.Qty, x.Tot + d.Sign * e.LineTotal, e.Unit);
             }
+        ShowSheet(new TextSheet("Satış Adetleri", SatisAdetMetni(map, a, b, _allKasa)));
+    }
+
+    // Satış adetleri metni (b hariç); rapor merkezi de SatisAdetleri verisiyle bunu kullanır.
+    private string SatisAdetMetni(Dictionary<string, (decimal Qty, decimal Tot, string Unit)> map, DateTime a, DateTime b, bool tum)
+    {
         var st = new System.Text.StringBuilder();
         st.AppendLine("SATIŞ ADETLERİ RAPORU");
-        st.AppendLine($"{Fmt.D(a)} - {Fmt.D(b.AddDays(-1))}  {(_allKasa ? "TÜM KASALAR" : "KASA " + Kasa)}");
+        st.AppendLine($"{Fmt.D(a)} - {Fmt.D(b.AddDays(-1))}  {(tum ? "TÜM KASALAR" : "KASA " + Kasa)}");
         st.AppendLine(Fmt.Line);
         // Rows are ordered by net amount, so products with net returns land at the bottom.
         foreach (var kv in map.OrderByDescending(x => x.Value.Tot))
@@ -302,7 +308,7 @@ public partial class PosView
                           + Fmt.Pad(Fmt.F2(kv.Value.Tot), 11, true));
         st.AppendLine(Fmt.Line);
         st.AppendLine(Fmt.LR("TOPLAM", Fmt.F2(map.Values.Sum(x => x.Tot))));
-        ShowSheet(new TextSheet("Satış Adetleri", st.ToString()));
+        return st.ToString();
     }
 
     // Aylık mali rapor: günlük belge sayısı, tutar ve KDV.
@@ -314,24 +320,28 @@ public partial class PosView
             new() { Key = "all", Label = "Tüm Kasalar", Type = FT.Check, Value = "0" },
         }, v =>
         {
-            var m = DateTime.Parse(v["m"]);
-            var allK = v["all"] == "1";
-            var days = Repo.MonthDays(m, Kasa, allK);
-            var st = new System.Text.StringBuilder();
-            st.AppendLine($"AYLIK MALİ RAPOR - {m:MM.yyyy}");
-            st.AppendLine(Fmt.Line);
-            st.AppendLine(Fmt.Pad("GÜN", 12) + Fmt.Pad("BELGE", 6, true)
-                          + Fmt.Pad("TUTAR", 12, true) + Fmt.Pad("KDV", 10, true));
-            foreach (var k in days)
-                st.AppendLine(Fmt.Pad(Fmt.D(k.Item1), 12) + Fmt.Pad(k.Item2.ToString(), 6, true)
-                              + Fmt.Pad(Fmt.F2(k.Item3), 12, true) + Fmt.Pad(Fmt.F2(k.Item4), 10, true));
-            st.AppendLine(Fmt.Line);
-            st.AppendLine(Fmt.LR("TOPLAM", Fmt.F2(days.Sum(x => x.Item3))));
-            st.AppendLine(Fmt.LR("TOPLAM KDV", Fmt.F2(days.Sum(x => x.Item4))));
-            var text = st.ToString();
+            var text = AyMetni(DateTime.Parse(v["m"]), v["all"] == "1");
             BeginInvoke(() => ShowSheet(new TextSheet("Aylık Mali Rapor", text)));
             return null;
         }, "Göster", true));
+    }
+
+    // Aylık mali rapor metni: m'nin ayındaki günler; rapor merkezi de bunu kullanır.
+    private string AyMetni(DateTime m, bool allK)
+    {
+        var days = Repo.MonthDays(m, Kasa, allK);
+        var st = new System.Text.StringBuilder();
+        st.AppendLine($"AYLIK MALİ RAPOR - {m:MM.yyyy}");
+        st.AppendLine(Fmt.Line);
+        st.AppendLine(Fmt.Pad("GÜN", 12) + Fmt.Pad("BELGE", 6, true)
+                      + Fmt.Pad("TUTAR", 12, true) + Fmt.Pad("KDV", 10, true));
+        foreach (var k in days)
+            st.AppendLine(Fmt.Pad(Fmt.D(k.Item1), 12) + Fmt.Pad(k.Item2.ToString(), 6, true)
+                          + Fmt.Pad(Fmt.F2(k.Item3), 12, true) + Fmt.Pad(Fmt.F2(k.Item4), 10, true));
+        st.AppendLine(Fmt.Line);
+        st.AppendLine(Fmt.LR("TOPLAM", Fmt.F2(days.Sum(x => x.Item3))));
+        st.AppendLine(Fmt.LR("TOPLAM KDV", Fmt.F2(days.Sum(x => x.Item4))));
+        return st.ToString();
     }
 
     // CSV Excel'de Türkçe karışmasın: UTF-8 BOM. Klasör ayarlı değilse

@@ -49,17 +49,18 @@ public partial class PosView : Control
         // The title is read in the background and not awaited, so the menu opens at once. Previews
         // built before the read finishes may still lack the register title.
         if (ipz != null && !unvanDenendi) _ = Task.Run(() => UnvanOku(ipz));
+        var r = new rl { ip = ipz, dsr = this };
         var GunSonuR = new List<RaporOge>
         {
             new() { Ikon = "sayfa", Ad = "X Raporu", Alt = "bilgi amaçlı, kapatmaz", Yetki = Yetki.XRapor,
                 Not = "«Belge Görüntüle»: programın X raporu burada görünür (kağıt çıkmaz).\n«Yazarkasadan Yazdır»: yazarkasadan X raporu alır.",
-                Yerel = v => (null, PlainText(RaporNesneleri.X(Db, cfg.Cashbox, MbUnvan())), true),
-                Yazdir = (v, m) => Raporlar.XRaporu(ipz, m, true) },
+                Yerel = v => (null, Reports.ZText(A, Kasa, false, 0, Repo.OpenDocs(Kasa), Repo.OpenMoves(Kasa), Repo.OpenCancels(Kasa)), true),
+                YazdirDogrudan = p => XReport() },
             new() { Ikon = "fis", Ad = "Z Raporu", Alt = "yazarkasa + program gün sonu", Yetki = Yetki.ZRapor,
                 Not = "«Belge Görüntüle»: gün sonu önizlemesi (kağıt çıkmaz, gün kapanmaz).\n\n«Z RAPORU AL»: yazarkasadan Z raporunu alır ve günü kapatır.\nGeri alınamaz; düğme ikinci basışta çalışır.",
-                Yerel = v => (null, PlainText(RaporNesneleri.Z(Db, cfg.Cashbox, MbUnvan())), true),
+                Yerel = v => (null, Reports.ZText(A, Kasa, true, Repo.LastZ(Kasa) + 1, Repo.OpenDocs(Kasa), Repo.OpenMoves(Kasa), Repo.OpenCancels(Kasa)), true),
                 YazdirAd = "Z RAPORU AL", YazdirOnayli = true,
-                YazdirDogrudan = p => ZAl(ipz, p) },
+                YazdirDogrudan = p => ZReport() },
             new() { Ikon = "hesap", Ad = "Kasiyer Hesap Alım", Alt = "sayım ve kasa teslim föyü",
                 Ac = HesapAlimAc }
         };
@@ -71,21 +72,19 @@ public partial class PosView : Control
                 {
                     if (!tr[0].TryParseDate(out var d1)) return ("Birinci tarihi geçersiz.", "", false);
                     if (!tr[1].TryParseDate(out var d2)) return ("İkinci tarihi geçersiz.", "", false);
-                    return (null, RaporNesneleri.Satis(Db, Kasa, A.ProgramUnvan, MbUnvan(), d1, d2,
-                        BolumNo(Repo.Arac(Db, "BOLUM", 6)), BolumNo(Repo.Arac(Db, "BOLUM", 7))), false);
+                    return (null, SatisAdetMetni(SatisAdetleri(d1, d2), d1, d2.AddDays(1), false), false);
                 },
                 Dar = tr => { if (!tr[0].TryParseDate(out var d1) || !tr[1].TryParseDate(out var d2)) return null;
-                    return RaporNesneleri.SatisAdet(Db, Kasa, A.ProgramUnvan, MbUnvan(), d1, d2,
-                        BolumNo(Repo.Arac(Db, "BOLUM", 6)), BolumNo(Repo.Arac(Db, "BOLUM", 7))); } },
+                    return SatisAdetMetni(SatisAdetleri(d1, d2), d1, d2.AddDays(1), false); } },
             new() { Ikon = "takvim", Ad = "Aylık Mali Rapor", Alt = "gün gün ciro ve KDV", Tarih = true, Etiket = ["Ay (içinden bir gün seçin)"],
                 Not = "Raporu istediğiniz aydan herhangi bir güne dokunun,\nsonra «Belge Görüntüle»ye basın.",
                 Yerel = tr =>
                 {
                     if (!tr[0].TryParseDate(out var d)) return ("Tarihi geçersiz.", "", false);
-                    return (null, RaporNesneleri.Ay(Db, Kasa, A.ProgramUnvan, MbUnvan(), d), false);
+                    return (null, AyMetni(d, false), false);
                 },
-                Dar = tr => tr[0].TryParseDate(out var d) ? RaporNesneleri.AyDar(Db, Kasa, A.ProgramUnvan, MbUnvan(), d) : null },
-            new() { Ikon = "katman", Ad = "Belge Listesi", Alt = "tüm belgeler", Ac = BelgeListesi },
+                Dar = tr => tr[0].TryParseDate(out var d) ? AyMetni(d, false) : null },
+            new() { Ikon = "katman", Ad = "Belge Listesi", Alt = "tüm belgeler", Ac = () => DocList(false) },
             new() { Ikon = "etiket", Ad = "Promosyonlu Ürünler", Alt = "rapor", Yerel = v => (null, "PROMOSYONLU ÜRÜNLER\n\nTanımlı promosyon yok.\n", true) },
         };
         var MaliR = new List<RaporOge>
@@ -94,15 +93,15 @@ public partial class PosView : Control
                 Not = "Z numarasını girip «Belge Görüntüle»ye basın:\nrapor yazarkasadan okunur, kağıt çıkmaz.\n\n«Yazarkasadan Yazdır» kopyayı yazarkasadan basar.",
                 Goruntule = tr => int.TryParse(tr[0], out var zNo) ? Raporlar.ZKopyasi(ipz, zNo, false) : ("Geçerli bir Z numarası girin.", "", null, false),
                 Yazdir = (tr, m) => int.TryParse(tr[0], out var zNo) ? Raporlar.ZKopyasi(ipz, zNo, true, m) : ("Geçerli bir Z numarası girin.", "", null, false) },
-            new() { Ikon = "fis", Ad = "Fiş Kopyası", Alt = "belge listesinden", Ac = BelgeListesi },
+            new() { Ikon = "fis", Ad = "Fiş Kopyası", Alt = "belge listesinden", Ac = () => DocList(false) },
             new() { Ikon = "degis", Ad = "İki Z Arası", Alt = "mali bellek raporu", Yetki = Yetki.ZRapor, Etiket = ["İlk Z No", "Son Z No"],
                 Not = "Numaraları girip «Belge Görüntüle»ye basın:\nönizleme kağıt çıkarmadan burada görünür.\n\n«Yazarkasadan Yazdır» resmî raporu yazarkasadan basar.",
                 Goruntule = tr => int.TryParse(tr[0], out var ilk) && int.TryParse(tr[1], out var son) ? Raporlar.IkiZArasi(ipz, ilk, son, false) : ("Geçerli Z numaraları girin.", "", null, false),
                 Yazdir = (tr, m) => int.TryParse(tr[0], out var ilk) && int.TryParse(tr[1], out var son) ? Raporlar.IkiZArasi(ipz, ilk, son, true, m) : ("Geçerli Z numaraları girin.", "", null, false) },
             new() { Ikon = "takvim", Ad = "İki Tarih Arası", Alt = "mali bellek raporu", Yetki = Yetki.ZRapor, Tarih = true, Etiket = ["İlk Tarih", "Son Tarih"],
                 Not = "Tarihe dokunup takvimden günü seçin, sonra «Belge Görüntüle»ye basın.\nÖnizleme kağıt çıkarmadan burada görünür.\n\n«Yazarkasadan Yazdır» resmî raporu yazarkasadan basar.\nZ raporu alınmamış günler yazarkasaya gönderilmez.",
-                Goruntule = tr => tr[0].TryParseDate(out var d1) && tr[1].TryParseDate(out var d2) ? Raporlar.IkiTarihArasi(ipz, d1, d2, false) : ("Geçerli tarihler girin.", "", null, false),
-                Yazdir = (tr, m) => tr[0].TryParseDate(out var d1) && tr[1].TryParseDate(out var d2) ? Raporlar.IkiTarihArasi(ipz, d1, d2, true, m) : ("Geçerli tarihler girin.", "", null, false) },
+                Goruntule = r.ZOnIzleme,
+                Yazdir = r.MaliBellekYazdir },
         };
         var HareketlerR = new List<RaporOge>
         {
@@ -112,31 +111,31 @@ public partial class PosView : Control
                 {
                     if (!tr[0].TryParseDate(out var d1)) return ("Birinci tarihi geçersiz.", "", false);
                     if (!tr[1].TryParseDate(out var d2)) return ("İkinci tarihi geçersiz.", "", false);
-                    return (null, HareketDosyalari.Rapor(d1, d2), false);
+                    return r.HareketOnIzleme(tr);
                 },
                 YazdirAd = "Dosyaları Tekrar Oluştur", YazdirIkon = "yenile",
-                YazdirDogrudan = p => HareketDosyalari.YenidenOlustur(p) },
+                YazdirDogrudan = r.HareketOlustur },
             new() { Ikon = "belge", Ad = "e-Arşiv Dosyası", Alt = "faturaların listesi", Tarih = true, Etiket = ["İlk Tarih", "Son Tarih"], TermalYok = true,
                 Not = "Tarihleri seçin.\n\n«Belge Görüntüle»: o aralıktaki faturaları listeler.\n\n«Dosyaları Tekrar Oluştur»: fatura listesini dosyaya yazar; dosyanın yeri ekranın altında bildirilir.",
                 Yerel = tr =>
                 {
                     if (!tr[0].TryParseDate(out var d1)) return ("Birinci tarihi geçersiz.", "", false);
                     if (!tr[1].TryParseDate(out var d2)) return ("İkinci tarihi geçersiz.", "", false);
-                    return (null, HareketDosyalari.EArsivListe(d1, d2), false);
+                    return r.EArsivOnIzleme(tr);
                 },
                 YazdirAd = "Dosyaları Tekrar Oluştur", YazdirIkon = "yenile",
-                YazdirDogrudan = p => HareketDosyalari.EArsivDosyasi(p) },
+                YazdirDogrudan = r.EArsivDosya },
         };
         var IslemlerR = new List<RaporOge>
         {
-            new() { Ikon = "kart", Ad = "POS İşlemleri", Alt = "Z alınmamış kart işlemleri", Not = "«Belge Görüntüle»: son Z raporundan bu yana kartla alınan tüm ödemeleri listeler.", Yerel = _ => (null, POSIslemleri.Liste(), false) },
+            new() { Ikon = "kart", Ad = "POS İşlemleri", Alt = "Z alınmamış kart işlemleri", Not = "«Belge Görüntüle»: son Z raporundan bu yana kartla alınan tüm ödemeleri listeler.", Yerel = r.PosIslemleri },
             new() { Ikon = "yazarkasa", Ad = "Banka Uygulaması", Alt = "gün sonu, slip tekrarı", TermalYok = true,
                 Not = "POS gün sonu raporu, gün sonu tekrarı ve slip tekrarı yazarkasanın kendi banka uygulamasından alınır.\n\n«Banka Uygulamasını Aç»a basın: yazarkasada banka menüsü açılır; işlemi cihazın ekranından seçin.",
                 Yerel = _ => (null, "POS gün sonu raporu, gün sonu tekrarı ve slip tekrarı\nyazarkasanın kendi banka uygulamasından alınır.\n\n«Banka Uygulamasını Aç»a basın: yazarkasada banka menüsü\naçılır; işlemi cihazın ekranından seçin.", false),
                 YazdirAd = "Banka Uygulamasını Aç", YazdirIkon = "kart",
                 Yazdir = (tr, m) => ipz == null
                     ? ("", "", null, false)
-                    : POSIslemleri.Al(ipz, 1, m) },
+                    : r.BankaUygulamasi(tr, m) },
         };
         // Any card that only has an on-screen view gets a print action here, and only when the
         // register is an InposOkc. It prints the narrow Dar text if the card has one, otherwise
@@ -153,8 +152,7 @@ public partial class PosView : Control
                 ("belge", "Mali Bellek Raporu", MaliR),
                 ("degis", "Hareketler", HareketlerR),
                 ("kart", "Banka Raporları", IslemlerR),
-        ], RaporCalistir, (bolum, ok) => { A.NRFX["bolum"] = bolum.ToString(); SaveSetting("bolum", bolum.ToString(), ok); },
-           bolum => RaporNesneleri.BolumAd(Db, Kasa, bolum), raporIlkBolum));
+        ], RaporCalistir, r.YetkiIle, r.YetkiVar, raporIlkBolum));
         // The section choice is used for one opening only, and later openings start from section
         // 0.
         raporIlkBolum = 0;
@@ -202,45 +200,15 @@ public partial class PosView : Control
     /// Yazdırma yazarkasada, arka planda yapılır.</summary>
     void HesapAlimAc()
     {
-        var ip = okc as InposOkc;
-        var kasiyer = user?.Name ?? "";
-        // Only documents closed strictly after DonemBas are counted. In user-based mode the filter
-        // also compares upper-cased cashier names.
-        var belgeler = Repo.OpenDocs(Kasa).Where(d => retired.DonemBas < d.ClosedDt
-            && (!cfg.UserBased || Fmt.Up(d.CashierName ?? "") == Fmt.Up(kasiyer))).ToList();
-        var moves = Repo.OpenMoves(Kasa).Where(m => retired.DonemBas < m.Dt
-            && (!cfg.UserBased || Fmt.Up(m.CashierEmail ?? "") == Fmt.Up(kasiyer))).ToList();
-        var s = Reports.Summarize(belgeler, moves, []);
+        // Only this cashier's open documents and cash moves are counted, matched by name.
+        var k = new KasaTeslimKapsam { View = this, ip = okc as InposOkc, kasiyer = user?.Name ?? "" };
+        var belgeler = Repo.OpenDocs(Kasa).Where(k.KasiyerinBelgesi).ToList();
+        k.moves = Repo.OpenMoves(Kasa).Where(k.KasiyerinHareketi).ToList();
+        var s = Reports.Summarize(belgeler, k.moves, []);
         var bankalar = A.Banks.Select(b => Regex.Replace(b.Label ?? "", @"^\s*\d+\s*-\s*", "").Trim())
             .Where(x => x.Length > 0).ToArray();
-        decimal Says(string tur) => Fmt.R2(moves.Where(m => m.Type == tur).Sum(m => m.Amount));
-        ShowSheet(new HesapAlimSheet(kasiyer, Kasa, bankalar, [Says("KASA GİRİŞ"), Says("KASA ÇIKIŞ"), Says("TAHSİLAT"), Says("ÖDEME")],
-            Fmt.R2(s.Returns), Fmt.R2(s.Sales),
-            m => GunSonuParam(m == "OKC" ? "4102" : m == "YM" ? "4103" : "4104"),
-            ip == null ? null : (string z, Action<string, bool> bildir) => { z = (z ?? "").Trim(); if (!int.TryParse(z, out _)) { bildir("Z numarası sayı olmalı.", false); return; }
-                _ = Task.Run(() =>
-                {
-                    Raporlar.OkcDurum r;
-                    InposExt.Printers.ReportPrinter.AuthInfo pers;
-                    // All use of the external printer library goes through ExtLock, so this
-                    // background job cannot interleave with other register work. The persistent
-                    // data is copied inside the lock and saved after it is released.
-                    lock (ExtLock)
-                    {
-                        Yetkilendir(ip);
-                        ip.Onlines();
-                        var yaz = new InposExt.Printers.ReportPrinter.NonFiscalPrinter(ip);
-                        Raporlar.IptalRapor(yaz);
-                        yaz.Endorsement(new Endorsement($"{z}  -  {kasiyer}"));
-                        r = Raporlar.Bas(yaz);
-                        pers = new InposExt.Printers.ReportPrinter.AuthInfo(yaz.GetPrinted().getPersistentData()).copy();
-                    }
-                    Raporlar.PersSakla(cfg, pers);
-                    // This runs on a worker thread, so the callback is marshalled back to the UI
-                    // thread with BeginInvoke.
-                    BeginInvoke(new Action(() => bildir(r.Ok ? "Hesap Alım çıktısı alındı." : r.Mesaj, r.Ok)));
-                });
-            }));
+        ShowSheet(new HesapAlimSheet(k.kasiyer, Kasa, bankalar, [k.TipToplami("KASA GİRİŞ"), k.TipToplami("KASA ÇIKIŞ"), k.TipToplami("TAHSİLAT"), k.TipToplami("ÖDEME")],
+            Fmt.R2(s.Returns), Fmt.R2(s.Sales), k.Yazdir, k.ip == null ? null : k.YazarkasadaBas));
     }
 
     /// <summary>Satış raporunun veri tarafı — doğrudan dönem belgelerinden.</summary>

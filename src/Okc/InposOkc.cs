@@ -360,6 +360,9 @@ public class InposOkc : IOkcDevice, IOkcFatura
     /// <summary>Fiş kopyasını yazıcıdan dök.</summary>
     public OkcResult FisKopya(uint eku, uint zNo, uint fisNo)
         => Exchange(new Req { BelgeTipi = "K", FisNo = $"{eku}|{zNo}|{fisNo}" }, Math.Max(_timeoutMs, 90000));
+    /// <summary>EKÜ'deki belgenin verisini okur. Arabirimin ve kütüphanenin bu işi yok: yalnız kopyası (K) basılabilir.</summary>
+    public OkcResult FisVerisi(uint eku, uint zNo, uint fisNo) => OkcResult.Fail(
+        "INPOS arabirimi EKÜ'den belge okumayı desteklemiyor. Belge kopyasını «Yazarkasadan Yazdır» ile basabilirsiniz.");
     /// <summary>Güncel Z bilgisini oku.</summary>
     public OkcResult GuncelZ() => Exchange(new Req { BelgeTipi = "CZ" }, 30000);
     /// <summary>Belirtilen Z raporunun verisini okur.</summary>
