@@ -12,8 +12,13 @@ public partial class PosView
         Func<OkcResult> dst;
     }
 
-    /// <summary>Rapor kartının (hata, başlık, yazarkasa işi, metin gösterilsin) isteğini panelde çalıştırır.</summary>
-    void Birlestir(RaporPanel p, (string, string, Func<OkcResult>, bool) h) => new MbIslemKapsam { p = p, View = this }.Calistir(h);
+    /// <summary>Rapor kartının (hata, başlık, yazarkasa işi, metin gösterilsin) isteğini panelde çalıştırır.
+    /// ReportMenu'nün kartları hatasızı "" ile, rl / Raporlar null ile verir; işi olmayan istek hiçbir şey yapmaz.</summary>
+    void Birlestir(RaporPanel p, (string, string, Func<OkcResult>, bool) h)
+    {
+        if (string.IsNullOrEmpty(h.Item1) && h.Item3 == null) return;
+        new MbIslemKapsam { p = p, View = this }.Calistir(string.IsNullOrEmpty(h.Item1) ? (null, h.Item2, h.Item3, h.Item4) : h);
+    }
 }
 
 static class RaporTarihi
