@@ -50,12 +50,12 @@ public class RaporMerkeziTestleri : IDisposable
         return Repo.SaveDoc(rc, a, cfg.KasaNo, rc.Cashier, "");
     }
 
-    /// <summary>Üst çubuğun Raporlar'ı, verilen bölümle açılır (ScreenTest'in raporIlkBolum'u gibi).</summary>
+    /// <summary>Raporlar verilen bölümle açılır (ScreenTest gibi raporIlkBolum ile).</summary>
     RaporMerkezSheet Merkez(int bolum, PosView? pv = null)
     {
         pv ??= v;
         typeof(PosView).GetField("raporIlkBolum", H)!.SetValue(pv, bolum);
-        Cagir(pv, "ReportMenu");
+        Cagir(pv, "OnReportsClick", null!, EventArgs.Empty);     // üst çubuğun Raporlar düğmesi
         return Assert.IsType<RaporMerkezSheet>(Ust(pv));
     }
 
