@@ -35,7 +35,7 @@ public class RaporMerkeziTestleri : IDisposable
     public void Dispose() { v.Dispose(); try { Directory.Delete(kok, true); } catch { } }
 
     const BindingFlags H = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-    static object Al(object o, string ad) => o.GetType().GetField(ad, H)?.GetValue(o) ?? o.GetType().GetProperty(ad, H)!.GetValue(o);
+    static object Al(object o, string ad) => o.GetType().GetField(ad, H) is { } f ? f.GetValue(o) : o.GetType().GetProperty(ad, H)!.GetValue(o);
     static object Cagir(object o, string ad, params object[] p) => o.GetType().GetMethods(H).First(m => m.Name == ad && m.GetParameters().Length == p.Length).Invoke(o, p);
 
     Doc Sat(string tip, (string Kod, decimal Q)[] kalemler, string odeme = "NAKIT", string etiket = "NAKİT", decimal ekNakit = 0)
@@ -142,6 +142,22 @@ public class RaporMerkeziTestleri : IDisposable
         Assert.Equal(u.Prices[0], (decimal)Al(h, "_iade"));
         var hareket = (MGiris[])Al(h, "_hareket");
         Assert.Equal(["", Fmt.F2(7.5m).Replace('.', ','), "", ""], hareket.Select(g => g.Box.Text));
+    }
+
+    [Fact]
+    public void Yetkisiz_kasiyer_Z_kartini_yonetici_sifresiyle_acar()
+    {
+        using var pv = new PosView(cfg) { Size = new System.Drawing.Size(1366, 768) };    // deneme modu değil
+        pv.CreateControl();
+        typeof(PosView).GetField("user", H)!.SetValue(pv, a.Cashiers.First(c => c.Role == "R"));
+        var s = Merkez(0, pv);
+        Assert.Null(Al(s, "_panel"));                               // X ve Z yetki ister: bölüm boş açılır
+        s.TestOgeSec(1);
+        var pin = Assert.IsType<PinSheet>(Ust(pv));
+        var dene = (Func<string, object>)Al(pin, "_check");
+        Assert.Null(dene("1"));                                     // kasiyerin kendi şifresi Z yetkisi vermez
+        ((Action<object>)Al(pin, "_ok"))(dene(a.Cashiers.First(c => c.Role == "A").Pass));
+        Assert.Equal("Z Raporu", ((RaporPanel)Al(s, "_panel")).Oge.Ad);
     }
 
     static void Yaz(RaporPanel p, params string[] d)
