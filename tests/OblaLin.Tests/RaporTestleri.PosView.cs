@@ -14,14 +14,18 @@ namespace OblaLin.Tests;
 public class RaporMerkeziTestleri : IDisposable
 {
     readonly string kok = Path.Combine(Path.GetTempPath(), "oblalin-rapor-" + Guid.NewGuid().ToString("N"));
+    readonly string db = "RAPORTEST_" + Guid.NewGuid().ToString("N").Substring(0, 8);
     readonly LocalConfig cfg = new() { KasaNo = "001", OkcType = "SIMULATOR" };
     readonly PosView v;
     readonly Ayarlar a;
 
     public RaporMerkeziTestleri()
     {
+        // Veritabanı stand-in'in klasöründe kendi adıyla (klasör başka testlerle ortak: değiştirilmez)
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OBLALIN_SQL_KLASOR")))
+            Environment.SetEnvironmentVariable("OBLALIN_SQL_KLASOR", Path.Combine(Path.GetTempPath(), "oblalin-sql-" + Guid.NewGuid().ToString("N")));
+        cfg.ConnectionString = $@"Server=.\SQLEXPRESS;Database={db};Trusted_Connection=True;TrustServerCertificate=True";
         Directory.CreateDirectory(kok);
-        Environment.SetEnvironmentVariable("OBLALIN_SQL_KLASOR", kok);
         Db.Init(cfg.ConnectionString);
         a = Repo.LoadSettings();
         a.X["moveDir"] = Path.Combine(kok, "HAREKET");
@@ -32,7 +36,12 @@ public class RaporMerkeziTestleri : IDisposable
         v.CreateControl();
     }
 
-    public void Dispose() { v.Dispose(); try { Directory.Delete(kok, true); } catch { } }
+    public void Dispose()
+    {
+        v.Dispose();
+        try { Directory.Delete(kok, true); } catch { }
+        foreach (var f in Directory.GetFiles(Environment.GetEnvironmentVariable("OBLALIN_SQL_KLASOR")!, db + "*", SearchOption.AllDirectories)) File.Delete(f);
+    }
 
     const BindingFlags H = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
     static object Al(object o, string ad) => o.GetType().GetField(ad, H) is { } f ? f.GetValue(o) : o.GetType().GetProperty(ad, H)!.GetValue(o);
