@@ -195,12 +195,14 @@ namespace InposArabirim
             return "#" + fisNo.ToString("D4");
         }
 
+        // Yazarkasanın Z verisi gibi: gün satır başında, son belge «Fiş No», ciro «NET CİRO» (PosView.ZOzet / Z kopyası okur)
         string GunMetni() =>
-            "Z NO: " + zNo + "  EKÜ NO: " + ekuNo + "  SİCİL: " + sicil + "\n"
-            + "TARİH: " + DateTime.Now.ToString("dd.MM.yyyy HH:mm") + "\n"
+            DateTime.Now.ToString("dd.MM.yyyy") + "  SAAT: " + DateTime.Now.ToString("HH:mm") + "\n"
+            + "Z NO: " + zNo + "  EKÜ NO: " + ekuNo + "  SİCİL: " + sicil + "\n"
+            + "Fiş No: " + fisNo + "\n"
             + "FİŞ ADEDİ: " + gFis + "\nFATURA BİLGİ FİŞİ: " + gFatura + "\n"
             + "NAKİT: " + Para(gNakit) + "\nKREDİ KARTI: " + Para(gKart) + "\nDİĞER: " + Para(gDiger) + "\n"
-            + "GÜNLÜK TOPLAM: " + Para(gToplam) + "\n";
+            + "GÜNLÜK TOPLAM: " + Para(gToplam) + "\nNET CİRO  *" + Para(gToplam) + "\n";
 
         string Z()
         {

@@ -198,21 +198,31 @@ public class RaporMerkeziTestleri : IDisposable
             using var pv = new PosView(c, seed: true);
             pv.CreateControl();
             var ip = Assert.IsType<InposOkc>(Al(pv, "okc"));
-            Assert.True(ip.ZReport().Ok);                               // yazarkasada Z 1
+            Assert.True(ip.OpenReceipt("FIS", new Receipt()).Ok);
+            Assert.True(ip.SellItem(new Entry { Name = "EKMEK", Qty = 2, Price = 20, Dept = 2, Vat = 20 }).Ok);
+            Assert.True(ip.Pay(OkcPayType.Nakit, 40, -1, "NAKİT").Ok);
+            Assert.True(ip.CloseReceipt().Ok);
+            Assert.True(ip.ZReport().Ok);                               // yazarkasada Z 1: fiş 1, 40,00
 
             var zk = Panel(Merkez(2, pv), 0);
             Yaz(zk, "1");
             zk.GoruntuleIstendi!(zk);
             Assert.Contains("Z NO: 1", Bekle(zk, t => t.Contains("GÜNLÜK TOPLAM")));
+            zk.YazdirIstendi!(zk);
+            Assert.Contains("Z KOPYASI YAZARKASADAN YAZDIRILDI (EKÜ 1 · Z 1 · belge 1)", Bekle(zk, t => t.Contains("YAZDIRILDI") || t.Contains("YAPILAMADI")));
             Yaz(zk, "5");
             zk.GoruntuleIstendi!(zk);
             Assert.Contains("Z 5 henüz alınmamış", Bekle(zk, t => t.Contains("YAPILAMADI")));
+            var iki = Panel(Merkez(2, pv), 3);                          // iki tarih arası: bugün
+            iki.GoruntuleIstendi!(iki);
+            Assert.Contains("TOPLAM".PadRight(18) + "*40,00".PadLeft(12), Bekle(iki, t => t.Contains("ÖN İZLEME") || t.Contains("YAPILAMADI")));
 
             var pos = Panel(Merkez(4, pv), 0);
             pos.GoruntuleIstendi!(pos);
             pos.YazdirIstendi!(pos);
             Bekle(pos, t => t.Contains("tamamlandı"));
             for (var t = DateTime.Now; DateTime.Now - t < TimeSpan.FromSeconds(5) && !cikti.ToString().Contains("MALİ DEĞERİ YOKTUR"); Thread.Sleep(20)) { }
+            Assert.Contains("FİŞ KOPYASI EKÜ 1 Z 1 FİŞ 1", cikti.ToString());
             Assert.Contains("POS İŞLEMLERİ (Z ALINMAMIŞ)", cikti.ToString());
             Assert.Contains("MALİ DEĞERİ YOKTUR", cikti.ToString());
         }
