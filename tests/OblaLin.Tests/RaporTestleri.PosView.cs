@@ -9,7 +9,8 @@ using Xunit;
 namespace OblaLin.Tests;
 
 /// <summary>Üst çubuğun Raporlar'ı (ReportMenu → RaporMerkezSheet) ve Kasiyer Hesap Alım, satışların kaydettiği
-/// belgelerle (Repo.SaveDoc, FinishDoc'un yolu). Görünüm deneme modunda (yetki sorulmaz, ÖKC simülatör).</summary>
+/// belgelerle (Repo.SaveDoc, FinishDoc'un yolu). Görünüm çoğunlukla deneme modunda (yetki sorulmaz, ÖKC simülatör);
+/// yazarkasa raporları ARABIRIM köprüsü stand-in'iyle.</summary>
 [Collection("Veri")]
 public class RaporMerkeziTestleri : IDisposable
 {
@@ -221,10 +222,13 @@ public class RaporMerkeziTestleri : IDisposable
             pos.GoruntuleIstendi!(pos);
             pos.YazdirIstendi!(pos);
             Bekle(pos, t => t.Contains("tamamlandı"));
-            for (var t = DateTime.Now; DateTime.Now - t < TimeSpan.FromSeconds(5) && !cikti.ToString().Contains("MALİ DEĞERİ YOKTUR"); Thread.Sleep(20)) { }
+            Merkez(0, pv).TestOgeSec(2);                                // Kasiyer Hesap Alım → Yazarkasadan Yazdır
+            typeof(Control).GetMethod("OnClick", H)!.Invoke(Al(Assert.IsType<HesapAlimSheet>(Ust(pv)), "_okcBtn"), [EventArgs.Empty]);
+            for (var t = DateTime.Now; DateTime.Now - t < TimeSpan.FromSeconds(10) && !cikti.ToString().Contains("KASA TESLİM FÖYÜ"); Thread.Sleep(20)) Application.DoEvents();
             Assert.Contains("FİŞ KOPYASI EKÜ 1 Z 1 FİŞ 1", cikti.ToString());
             Assert.Contains("POS İŞLEMLERİ (Z ALINMAMIŞ)", cikti.ToString());
             Assert.Contains("MALİ DEĞERİ YOKTUR", cikti.ToString());
+            Assert.Contains("KASA TESLİM FÖYÜ", cikti.ToString());
         }
         finally { try { kopru.Kill(); } catch { } kopru.Dispose(); }
     }
