@@ -268,6 +268,10 @@ public partial class PosView : Control
         return true; // normal satış tuşu olarak iletilmesin
     }
 
+    // Kodun gizli değeri: bu kaynakta yoktur, yerine çalışan bir kod yazılmadı. Ad, hiçbir
+    // rakam dizisiyle eşleşmez; servis tuşu kapalı kalır.
+    static readonly string GizliLisansKodu = nameof(GizliLisansKodu);
+
     void EskiLisansFormu()
     {
         if (!serviceMode) return;
