@@ -174,7 +174,7 @@ internal static class Program
                 // DoEvents lets the form lay out and paint before it is drawn into the bitmap.
                 soz.Show(); Application.DoEvents();
                 using var snap = new Bitmap(soz.ClientSize.Width, soz.ClientSize.Height);
-                soz.DrawToBitmap(snap, new Rectangle(Point.Empty, soz.ClientSize));
+                ScreenTest.Ciz(soz, snap, new Rectangle(Point.Empty, soz.ClientSize));
                 snap.Save(sozPng, System.Drawing.Imaging.ImageFormat.Png);
                 sb.AppendLine("SÖZLEŞME: ekran görüntüsü alındı");
             }

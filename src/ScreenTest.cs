@@ -12,7 +12,7 @@ using WF = System.Windows.Forms;
 /// Her ekran/tema/boyut kombinasyonu için bir görüntü alan geliştirici aracı.
 /// Görüntüler bir klasöre yazılır; taşma/sığmama denetimi rapor.txt'ye döker.
 /// </summary>
-public static class ScreenTest
+public static partial class ScreenTest
 {
     readonly static (int W, int H, float Z)[] AllSizes =
     {
@@ -196,7 +196,7 @@ public static class ScreenTest
                 // Doğrudan çizim: Screen kopyalama (çok ekranda) her kombinasyonda ana ekranın
                 // üzerine çizilip durumu bozuyordu; DrawToBitmap sessiz ve etkileşim almıyor.
                 using var bmp = new Bitmap(w, h);
-                view.DrawToBitmap(bmp, new Rectangle(0, 0, w, h));
+                Ciz(view, bmp, new Rectangle(0, 0, w, h));
                 // kilit kartı açıksa üzerine çiz
                 var lc = view.Controls.OfType<LockCard>().FirstOrDefault(t => t.Visible);
                 // The lock card and toast are drawn from their own bitmaps and pasted at their
@@ -204,7 +204,7 @@ public static class ScreenTest
                 if (lc != null && lc.Width > 0)
                 {
                     using var lcBmp = new Bitmap(lc.Width, lc.Height);
-                    lc.DrawToBitmap(lcBmp, new Rectangle(0, 0, lcBmp.Width, lcBmp.Height));
+                    Ciz(lc, lcBmp, new Rectangle(0, 0, lcBmp.Width, lcBmp.Height));
                     using var g2 = Graphics.FromImage(bmp);
                     g2.DrawImage(lcBmp, lc.Location);
                 }
@@ -213,7 +213,7 @@ public static class ScreenTest
                 if (tos != null && tos.Width > 0 && tos.Height > 0)
                 {
                     using var tosBmp = new Bitmap(tos.Width, tos.Height);
-                    tos.DrawToBitmap(tosBmp, new Rectangle(0, 0, tosBmp.Width, tosBmp.Height));
+                    Ciz(tos, tosBmp, new Rectangle(0, 0, tosBmp.Width, tosBmp.Height));
                     using var g3 = Graphics.FromImage(bmp);
                     g3.DrawImage(tosBmp, tos.Location);
                 }
@@ -222,7 +222,7 @@ public static class ScreenTest
                 foreach (var lst in sc4.Controls.OfType<DropList>().Where(x => x.Visible && x.Width > 0 && x.Height > 0))
                 {
                     using var ldBmp = new Bitmap(lst.Width, lst.Height);
-                    lst.DrawToBitmap(ldBmp, new Rectangle(0, 0, ldBmp.Width, ldBmp.Height));
+                    Ciz(lst, ldBmp, new Rectangle(0, 0, ldBmp.Width, ldBmp.Height));
                     using var gLd = Graphics.FromImage(bmp);
                     // Drop lists sit inside a Sheet, so their Location is relative to the sheet.
                     // Going through screen coordinates maps them into the view's client space.
@@ -293,7 +293,7 @@ public static class ScreenTest
                 // The client area is drawn rather than the form bounds. Without a border both are
                 // 1366 × 768.
                 using var cdBmp = new Bitmap(cd.ClientSize.Width, cd.ClientSize.Height);
-                cd.DrawToBitmap(cdBmp, new Rectangle(0, 0, cdBmp.Width, cdBmp.Height));
+                Ciz(cd, cdBmp, new Rectangle(0, 0, cdBmp.Width, cdBmp.Height));
                 cdBmp.Save(Path.Combine(outDir, ad + "_1366x768.png"), System.Drawing.Imaging.ImageFormat.Png);
                 toplam++;
                 rep.AppendLine($"{ad + "_1366x768",-34} müşteri ekranı");
@@ -347,7 +347,7 @@ public static class ScreenTest
                     if (menu.Length > 0) panel.TestEkran(menu);
                     WF.Application.DoEvents();
                     using var bmp = new Bitmap(f.ClientSize.Width, f.ClientSize.Height);
-                    f.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                    Ciz(f, bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
                     bmp.Save(Path.Combine(outDir, ad + "_560x1000.png"), System.Drawing.Imaging.ImageFormat.Png);
                     toplam++;
                     rep.AppendLine($"{ad + "_560x1000",-34} sanal yazarkasa");
@@ -385,7 +385,7 @@ public static class ScreenTest
                     for (var gecis = 0; gecis < 3; gecis++) { System.Windows.Forms.Application.DoEvents(); view.PerformLayout(); }
                     CreateAll(view);
                     using var bmp = new Bitmap(1366, 768);
-                    view.DrawToBitmap(bmp, new Rectangle(0, 0, 1366, 768));
+                    Ciz(view, bmp, new Rectangle(0, 0, 1366, 768));
                 }
                 catch (Exception ex) { rep.AppendLine("çeviri denetimi: " + ek + " çizilemedi: " + ex.Message); }
             }
