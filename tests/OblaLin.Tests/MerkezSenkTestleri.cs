@@ -3,8 +3,6 @@ using Xunit;
 
 namespace OblaLin.Tests;
 
-// SenkServis/SenkTesti (Hareket, Orion) ve SQL stand-in'i derlemeye girince test projesindeki Compile Remove satırı silinir
-// ve stubs/MerkezSunucusu'na ProjectReference eklenir; deneme derlemesinde geçiyor.
 /// <summary>POS Online: --senk-testi'nin çağırdığı SenkTesti.Run, stubs/MerkezSunucusu'na (HTTPS, parmak izi) karşı.
 /// Kasa ve merkez veritabanları SQL stand-in'inin geçici klasöründe, bu testin kendi adlarıyla.</summary>
 [Collection("Veri")]

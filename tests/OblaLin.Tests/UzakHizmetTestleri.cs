@@ -3,8 +3,6 @@ using Xunit;
 
 namespace OblaLin.Tests;
 
-// EBelge, Guncelleme ve App.cs (QrMenuSenk) derlemeye girince test projesindeki Compile Remove satırı silinir;
-// deneme derlemesinde geçiyorlar.
 /// <summary>
 /// Programın uzak hizmet istemcileri, stubs/ altındaki yerine geçen sunuculara (127.0.0.1) karşı: güncelleme sitesi,
 /// QR Menü sunucusu, e-Belge entegratörü. Her sunucu testin içinde boş bir portta açılır; program ona kendi ayarıyla
