@@ -214,6 +214,22 @@ public class LisansTestleri
     }
 
     [Fact]
+    public void Reddeden_sunucu_mukellef_listesi_vermez()
+    {
+        ReddedenSunucuyla(klasor =>
+        {
+            var c = EfMukellef.SunucuSor("AAAAA-BBBBB-CCCCC-DDDDD", "");
+            Assert.False(c.Ok);
+            Assert.Contains("tanınmadı", c.Hata);
+            var (ok, mesaj) = EfMukellef.SunucuIndir("AAAAA-BBBBB-CCCCC-DDDDD",
+                new EfMukellef.SunucuDosya("tam-20261201.txt.gz", 0, "", "20261201"), Path.Combine(klasor, "tam.gz"), null);
+            Assert.False(ok);
+            Assert.Contains("HTTP 403", mesaj);
+            Assert.False(File.Exists(Path.Combine(klasor, "tam.gz")));
+        });
+    }
+
+    [Fact]
     public void Reddeden_sunucuda_servis_kodu_gecmez_gunun_sifresi_kuyruga_yazilir()
     {
         ReddedenSunucuyla(_ =>
