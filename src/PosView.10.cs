@@ -459,8 +459,8 @@ namespace OblaLin
         {
             var renkler = MasaRenkleri.Select(r => new Choice(r.Ad, () =>
             {
-                BolumRengiYaz(bolum, r.Hex); MasaEkrani(bolum, duzen);
-            }, "", 0) { Back = T.C(r.Hex) }).ToList();
+                BolumRengiYaz(bolum, r.Renk); MasaEkrani(bolum, duzen);
+            }, "", 0) { Back = T.C(r.Renk) }).ToList();
             renkler.Add(new Choice("Renksiz", () => { BolumRengiYaz(bolum, ""); MasaEkrani(bolum, duzen); }, "", 0)
             { Kind = BK.Secondary, Selected = !MasaBolumRengi(bolum).HasValue });
 

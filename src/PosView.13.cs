@@ -192,15 +192,26 @@ public partial class PosView : Control
 
         void Add()
         {
-            var e = new Entry { K = "I", Pid = p.Id, Code = p.Code, Name = p.Name, Unit = p.Unit, Dept = p.Dept, Vat = p.Vat, Price = pr, Qty = qq };
-            cur!.Entries.Add(e);
+            // aynı ürün aynı fiyatla arka arkaya eklenirse yeni satır açılmaz, son satırın miktarı artar
+            var son = cur!.Entries.Count > 0 ? cur.Entries[^1] : null;
+            Entry e;
+            if (A.O("mergeQty") && son is { K: "I", X: false } && son.Pid == p.Id && son.Price == pr
+                && (son.Pl ?? "") == (cur.Pl ?? "") && string.IsNullOrEmpty(son.Not)
+                && (son.Unit == "KG" || son.Qty == Math.Truncate(son.Qty)))
+            { e = son; e.Qty = Fmt.R3(e.Qty + qq); }
+            else
+            {
+                e = new Entry { K = "I", Pid = p.Id, Plu = p.Plu ?? "", Code = p.Code, Name = p.Name, Unit = p.Unit, Dept = p.Dept,
+                                Vat = A.DeptOf(p.Dept).Vat, Price = pr, Qty = qq, Pl = cur.Pl ?? "" };
+                cur.Entries.Add(e);
+            }
             // The new line becomes the selection, so a following discount or void applies to it.
             // lastAdd feeds Repeat.
-            sel = cur.Entries.Count - 1;
+            sel = cur.Entries.IndexOf(e);
             lastAdd = (p.Id, qq, pr);
             ClearPend();
             SaveCur();
-            SetDisp(p.Name, $"{Fmt.Q(qq, p.Unit)} × {T.Num(pr)}", T.Num(e.LineTotal));
+            SetDisp(p.Name, $"{Fmt.Q(e.Qty, p.Unit)} × {T.Num(pr)}", T.Num(e.LineTotal));
             RenderCart();
             // The limit check runs after every added line, using the recalculated total.
             FisLimitYakin(cur.Calc().Total);
@@ -269,7 +280,7 @@ public partial class PosView : Control
         return son != null && son.K == "S";
     }
 
-    void Adjust(int sign, bool isPct)
+    void Adjust(int sign, bool isPct = false, bool keepAlert = false)
     {
         if (cur == null || !cur.Live.Any())
         { buf = ""; Toast("Sepette ürün yok.", BK.Warning, 3500); RenderDisp(); return; }
@@ -471,9 +482,9 @@ public partial class PosView : Control
             if (buf.Length > 0)
             {
                 var txt = TakeBuf(); RenderDisp();
-                if (Fmt.TryNum(txt, out var v) && v > 0) { QtyVoidUygula(v); return; }
+                if (Fmt.TryNum(txt, out var v) && v > 0) { VoidMiktar(v); return; }
             }
-            AskNum("İptal Edilecek Miktar", v => QtyVoidUygula(v), "",
+            AskNum("İptal Edilecek Miktar", v => VoidMiktar(v), "",
                    9999);
             if (prompt is { } qp) { qp.MiktarOnay = true; qp.OnProduct = p =>
             {

@@ -89,7 +89,7 @@ namespace OblaLin
             ChooseCustomer(null);
         }
 
-        void ChoosePlasiyer(Action after)
+        void ChoosePlasiyer(Action after = null)
         {
             Perm(17, () =>
             {
@@ -126,7 +126,7 @@ namespace OblaLin
             if (e.K == "I") SetDisp(e.Name, Fmt.Q(e.Qty, e.Unit) + (e.Unit == "KG" ? " kg" : " adet") + " × " + T.Num(e.Price), T.Num(e.LineTotal));
         }
 
-        void LineAction(string act, Btn src)
+        void LineAction(string act, Btn src = null)
         {
             var e = SelItem();
             if (e == null || done != null) return;

@@ -18,7 +18,7 @@ public partial class PosView : Control
             else AddProduct(p, r.Next(10) == 0 ? r.Next(2, 12) : 1);
         }
     }
-    bool SimKapat(int m, string sen, SimDurum d, Random r, string yol)
+    bool SimKapat(int m, string sen, SimDurum d, Random r, string yol = "nakit")
     {
         if (FisLimitiAsildi())
         {

@@ -65,7 +65,7 @@ namespace OblaLin
         void DismissLockCard() { lockDismissed = true; PlaceLockCard(); Toast("Kilit kartı kapatıldı. Satış, bağlantı kurulunca açılır; menüler kullanılabilir.", BK.Info, 4000); }
         internal static IEnumerable<Control> AllControls(Control c) { foreach (Control ch in c.Controls) { yield return ch; foreach (var d in AllControls(ch)) yield return d; } }
         /// Denetimi ızgaradaki sütun/satır konumuna yerleştirir.
-        static void Yerlestir(Control? b, int col, float row, [Optional, DefaultParameterValue(1f)] float rs, [Optional, DefaultParameterValue(1)] int cs, ref nx a)
+        static void Yerlestir(Control? b, int col, float row, [Optional, DefaultParameterValue(1f)] float rs, [Optional, DefaultParameterValue(1)] int cs, ref IzgaraOlcusu a)
         { if (b == null) return; int x = a.pad + (int)(col * (a.cw + a.gap)), y = a.pad + (int)(row * (a.ch + a.gap));
             // Placed controls are forced visible and, if they are Btn, get square corners.
             int w = (int)(cs * a.cw + (cs - 1) * a.gap), h = (int)(rs * a.ch + (rs - 1) * a.gap); b.SetBounds(x, y, w, h); b.Visible = true; if (b is Btn bb) bb.Radius = 0f; }
@@ -153,9 +153,8 @@ namespace OblaLin
             ["hold"] = "BEKLETME", ["drawer"] = "ÇEKMECE AÇ", ["cancel"] = "BELGE İPTAL", ["price"] = "FİYAT TİPİ",
             ["stock"] = "STOK LİSTESİ", ["docs"] = "BELGE LİSTESİ", ["bs"] = "<- SİL", ["."] = ".", ["enter"] = "ENTER"
         };
-        internal static readonly (decimal v, string a)[] Porsiyonlar =
-            [(0.25m, "Çeyrek"), (0.5m, "Yarım"), (1m, "Tek"), (1.5m, "Bir buçuk"), (2m, "Duble")];
-        static readonly (string, string)[] MasaRenkleri =
+        // Porsiyonlar Program.2.cs'de (K/Ad): PorsiyonAd/PorsiyonUygula o tabloya göre.
+        static readonly (string Ad, string Renk)[] MasaRenkleri =
             [("Sarı", "#FDE68A"), ("Yeşil", "#BBF7D0"), ("Mavi", "#BFDBFE"), ("Pembe", "#FBCFE8"),
              ("Mor", "#DDD6FE"), ("Turuncu", "#FED7AA"), ("Turkuaz", "#99F6E4"), ("Gri", "#D1D5DB")];
         static readonly (string k, string e)[] NumKeys =
@@ -223,7 +222,7 @@ namespace OblaLin
         /// minor units. A mismatch list of at most 12 notes joins the count of malformed lines in
         /// the warning text; format notes stop at 5.
         /// </summary>
-        static (int fis, long toplam, long nakit, long kredi, string uyari) DosyaDenetle(string yol, bool odemeli, ref wz a)
+        static (int fis, long toplam, long nakit, long kredi, string uyari) DosyaDenetle(string yol, bool odemeli, ref KrediKodlari a)
         {
             int fis = 0, bozuk = 0; long t = 0, n = 0, krd = 0, od = 0, kdvI = 0, sat = 0, iptC = 0, topT = 0, ind = 0; string fisId = "";
             int sira = 1; var n2 = new List<string>();

@@ -237,7 +237,7 @@ public partial class PosView : Control
                 // minute are light.
                 bool tam = DateTime.Now - ebSonHatali > TimeSpan.FromMinutes(30);
                 if (tam) ebSonHatali = DateTime.Now;
-                EBelgeArkaPlan(tam: false, kuyrukTam: tam);
+                EBelgeArkaPlan(satistan: false, hatalilarDahil: tam);
             }
             if (!TestMode && EBelge.Aktif(A) && user != null && DateTime.Now - ebSonGib > TimeSpan.FromMinutes(5))
             {

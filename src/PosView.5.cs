@@ -6,7 +6,7 @@ public partial class PosView : Control
 {
     public bool HasOpenDoc => cur != null && cur.Entries.Count > 0;
 
-    public IEnumerable<Control> AllControls() => anr(this);
+    public IEnumerable<Control> AllControls() => AllControls(this);
 
     void Login()
     {

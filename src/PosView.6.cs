@@ -349,8 +349,8 @@ public partial class PosView : Control
                     Tip("IRSALIYE", "İrsaliye", "ÖKC'ye gönderilmez", "kamyon") }),
                 ("ayar", "Belge İşlemleri", new() {
                     new Choice("Son Belgeyi Göster", ShowLastDoc, "yazdır / kopyala") { Ikon = "yazici" },
-                    new Choice("Bugünün Belgeleri", () => { var ls = new ListSheet("Bugünün Belgeleri", DocCols(), () => Repo.DocList(true, A.DefranWork), FrPanel.Show, DocActs(), "Belge ara…"); ShowSheet(ls); ls.KlavyeAcik(); }, "") { Ikon = "takvim" },
-                    new Choice("Tüm Belgeler", () => { var ls = new ListSheet("Tüm Belgeler", DocCols(), () => Repo.DocList(false, A.AccumWork), FrPanel.Show, DocActs(), "Belge ara…"); ShowSheet(ls); ls.KlavyeAcik(); }, "") { Ikon = "katman" },
+                    new Choice("Bugünün Belgeleri", () => DocList(true), "") { Ikon = "takvim" },
+                    new Choice("Tüm Belgeler", () => DocList(false), "") { Ikon = "katman" },
                     new Choice("e-Belge Gönderimleri", EBelgeListesi, "Hızlı Bilişim · gönderilen / hatalı") { Ikon = "belge" },
                     new Choice("Belgeyi İptal Et", CancelDoc, "") { Kind = BK.Danger, Disabled = cur == null, Ikon = "carpidaire" },
                 }),
@@ -381,9 +381,9 @@ public partial class PosView : Control
             new("Tarih", x => Fmt.D(((EBelge.Kayit)x).Ts) + " " + ((EBelge.Kayit)x).Ts.ToString("HH:mm"), 1.5f),
             new("Müşteri", x => ((EBelge.Kayit)x).Cari, 2f),
             new("Tutar", x => T.Num(((EBelge.Kayit)x).Tutar), 1f, true),
-            new("Durum", x => EbDurumYazisi((EBelge.Kayit)x), 2.1f),
+            new("Durum", x => GibDurumYazi((EBelge.Kayit)x), 2.1f),
         }, () => EBelge.Liste(A).Cast<object>(), null, "", x => { var k = (EBelge.Kayit)x; return
-            $"FATURA NO : {k.No}\nTÜR       : {(k.Tip == "EFATURA" ? "e-Fatura" : "e-Arşiv")}\nETTN      : {k.Ettn}\nTARİH     : {k.Ts:dd/MM/yyyy HH:mm}\nMÜŞTERİ   : {k.Cari}\nVERGİ/TC  : {k.Vkn}\nTUTAR     : {k.Tutar:N2} TL\nKASA/BELGE: {k.Kasa} / {k.BelgeNo:D6}\n\nDURUM     : {EbDurumYazisi(k)}\nDENEME    : {k.Deneme}" +
+            $"FATURA NO : {k.No}\nTÜR       : {(k.Tip == "EFATURA" ? "e-Fatura" : "e-Arşiv")}\nETTN      : {k.Ettn}\nTARİH     : {k.Ts:dd/MM/yyyy HH:mm}\nMÜŞTERİ   : {k.Cari}\nVERGİ/TC  : {k.Vkn}\nTUTAR     : {k.Tutar:N2} TL\nKASA/BELGE: {k.Kasa} / {k.BelgeNo:D6}\n\nDURUM     : {GibDurumYazi(k)}\nDENEME    : {k.Deneme}" +
             (k.Deneme > 0 ? " (son: " + k.SonDeneme.ToString("dd/MM HH:mm") + ")" : "") +
             (k.Durum == "GIDEN_BELGE" ? (k.GibDurum < 0 ? "\n\nGİB DURUMU: henüz sorulmadı («GİB Durumu» tuşu)"
                     : "\n\nGİB DURUMU: " + k.GibDurum + " · " + k.GibAciklama + (k.ZarfDurum > 0 ? "\nZARF      : " + k.ZarfDurum + " · " + k.ZarfAciklama : "") + "\nSORGU     : " + k.GibTs.ToString("dd/MM HH:mm")) : "") +
@@ -393,11 +393,11 @@ public partial class PosView : Control
             if (o is not EBelge.Kayit k) return;
             if (k.Durum == "GIDEN_BELGE") { sh.ShowError("Bu fatura zaten gönderildi"); return; }
             if (!EBelge.Aktif(A)) { sh.ShowError("Ayarlar › e-Belge › Entegratör bilgilerini girin"); return; }
-            EbIslemYap(sh, k.No + " gönderiliyor…", () => EBelge.Gonder(A, k), true);
+            EBelgeIsi(sh, k.No + " gönderiliyor…", () => EBelge.Gonder(A, k), true);
         }, 150);
         ls.AddAction("Tümünü Gönder", BK.Secondary, (o, sh) => {
             if (!EBelge.Aktif(A)) { sh.ShowError("Ayarlar › e-Belge › Entegratör bilgilerini girin"); return; }
-            EbIslemYap(sh, "Bekleyen ve hatalı faturalar gönderiliyor…", () =>
+            EBelgeIsi(sh, "Bekleyen ve hatalı faturalar gönderiliyor…", () =>
             { var (gonden, gonderilemedi) = EBelge.BekleyenleriGonder(A, true, false, false); return (gonderilemedi == 0, "Gönderilen: " + gonden + " · gönderilemeyen: " + gonderilemedi + (gonderilemedi > 0 && EBelge.SonGonderimHatasi.Length > 0 ? "\nSon neden: " + EBelge.SonGonderimHatasi : "")); }, true); }, 170);
         ls.AddAction("📄  Faturayı Göster", BK.Primary, (o, sh) => { if (o is EBelge.Kayit k) EbFaturaGoster(k, sh); }, 190);
         ls.AddAction("🔄  GİB Durumu", BK.Secondary, (o, sh) => {
@@ -405,17 +405,17 @@ public partial class PosView : Control
             // outside that list is added to it.
             var list = EBelge.DurumuBekleyenler(A, 7);
             if (o is EBelge.Kayit k && k.Durum == "GIDEN_BELGE" && !list.Any(x => x.No == k.No)) list.Add(k);
-            GibDurumSor(sh, list, true); }, 160);
+            DurumSor(sh, list, true); }, 160);
         ls.AddAction("👁  Önizle", BK.Secondary, (o, sh) => {
             if (o is not EBelge.Kayit k) return;
             if (!EBelge.Aktif(A)) { sh.ShowError("Ayarlar › e-Belge › Entegratör bilgilerini girin"); return; }
-            EbIslemYap(sh, k.No + " Hızlı'da denetleniyor (GİB'e gönderilmez)…", () => EBelge.Onizle(A, k), false); }, 140);
+            EBelgeIsi(sh, k.No + " Hızlı'da denetleniyor (GİB'e gönderilmez)…", () => EBelge.Onizle(A, k), false); }, 140);
         ls.AddAction("📂  Klasör", BK.Secondary, (o, sh) => {
             try { Process.Start(new ProcessStartInfo("explorer.exe", EBelge.Kok(A)) { UseShellExecute = true }); } catch (Exception e) { sh.ShowError(e.Message); } }, 130);
         ShowSheet(ls);
         // Opening the list also starts a status check for pending items, with false as the third
         // argument, unlike the button, which passes true.
-        GibDurumSor(ls, EBelge.DurumuBekleyenler(A, 7), false);
+        DurumSor(ls, EBelge.DurumuBekleyenler(A, 7), false);
     }
 
     void GibSorunKart(List<EBelge.Kayit>? l)

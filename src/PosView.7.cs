@@ -261,7 +261,7 @@ public partial class PosView : Control {
         var ip = InposKasa(); if (ip == null) return;
         MbEkran("Mali Bellek · İki Z Arası", new[] { "İlk Z No", "Son Z No" }, null,
             (v, s) => {
-                if (!aov(v, out int z1, out int z2)) return ("Z numaralarını girin (ilk ≤ son)", (string)null, (Func<OkcResult>)null, false);
+                if (!AralikOku(v, out int z1, out int z2)) return ("Z numaralarını girin (ilk ≤ son)", (string)null, (Func<OkcResult>)null, false);
                 // Each Z in the preview is a separate register read, so the range is capped. For
                 // example, 1 to 100 is refused, while 1 to 99 (99 reads) is allowed.
                 if (z2 - z1 >= 100) return ("Önizleme en çok 100 Z içindir; daha geniş aralığı doğrudan «Yazarkasadan Yazdır» ile alın", (string)null, (Func<OkcResult>)null, false);
@@ -282,7 +282,7 @@ public partial class PosView : Control {
                 }, true);
             },
             (v, s) => {
-                if (!aov(v, out int z1, out int z2)) return ("Z numaralarını girin (ilk ≤ son)", (string)null, (Func<OkcResult>)null, false);
+                if (!AralikOku(v, out int z1, out int z2)) return ("Z numaralarını girin (ilk ≤ son)", (string)null, (Func<OkcResult>)null, false);
                 return (null, $"Mali bellek raporu (Z {z1} – {z2}) yazarkasadan yazdırılıyor", () => {
                     var (sonZ, hata) = AlinmisSonZ(ip);
                     if (hata != null) return hata;
@@ -300,7 +300,7 @@ public partial class PosView : Control {
         var ip = InposKasa(); if (ip == null) return;
         MbEkran("Mali Bellek · İki Tarih Arası", new[] { "İlk Tarih", "Son Tarih" }, null,
             (v, s) => {
-                if (!aow(v[0], out DateTime d1) || !aow(v[1], out DateTime d2) || d2 < d1) return ("Son tarih ilk tarihten önce olamaz", (string)null, (Func<OkcResult>)null, false);
+                if (!TarihOku(v[0], out DateTime d1) || !TarihOku(v[1], out DateTime d2) || d2 < d1) return ("Son tarih ilk tarihten önce olamaz", (string)null, (Func<OkcResult>)null, false);
                 return (null, Fmt.D(d1) + " – " + Fmt.D(d2) + " önizlemesi hazırlanıyor (kağıt çıkmaz)", () => {
                     var (zler, hata) = TarihtekiZler(ip, d1, d2);
                     if (hata != null) return hata;
@@ -308,7 +308,7 @@ public partial class PosView : Control {
                 }, true);
             },
             (v, s) => {
-                if (!aow(v[0], out DateTime d1) || !aow(v[1], out DateTime d2) || d2 < d1) return ("Son tarih ilk tarihten önce olamaz", (string)null, (Func<OkcResult>)null, false);
+                if (!TarihOku(v[0], out DateTime d1) || !TarihOku(v[1], out DateTime d2) || d2 < d1) return ("Son tarih ilk tarihten önce olamaz", (string)null, (Func<OkcResult>)null, false);
                 return (null, $"Mali bellek raporu ({Fmt.D(d1)} – {Fmt.D(d2)}) yazarkasadan yazdırılıyor", () => {
                     var (zler, hata) = TarihtekiZler(ip, d1, d2);
                     // If there is no error, TarihtekiZler has returned at least one Z, so indexing

@@ -305,7 +305,7 @@ public partial class PosView : Control
         ShowSheet(sheet);
     }
 
-    private void DocList(bool today, List<Doc>? ornek = null)
+    private void DocList(bool today = false, List<Doc>? ornek = null)
     {
         var docs = ornek ?? (TestMode ? new List<Doc>() : Repo.Docs(Kasa, null, null, 2000, countOnly: true));
         // Reverse runs only on the list from the repository; a supplied sample list keeps its own

@@ -345,7 +345,7 @@ public partial class PosView : Control
             new SettingsSheet.ServisOge(3, "Kasa Bağlantı Paneli", "Durum, eşleştirme, arabirim ayarları", KasaPaneli),
             new SettingsSheet.ServisOge(3, "Kasa Bağlantısını Yenile", "Arabirimi yeniden başlatır", delegate
             {
-                OkcReconnect(byDemand: true, setFlag: true);
+                OkcReconnect(restart: true, elle: true);
             }),
             new SettingsSheet.ServisOge(3, "Terazi Testi", cfg.ScaleEnabled ? cfg.ScalePort : "Kapalı", delegate
             {
@@ -561,7 +561,7 @@ public partial class PosView : Control
                 }
                 // Demo mode always uses the simulator regardless of the saved device type.
                 okc = OkcFactory.Create(Tanitim.Acik ? new LocalConfig { OkcType = "SIMULATOR" } : cfg, A);
-                OkcReconnect(byDemand: false, setFlag: false);
+                OkcReconnect(restart: false, elle: false);
             }
 
             if (s.HeldCleared)

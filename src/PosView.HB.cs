@@ -165,7 +165,7 @@ namespace OblaLin
 
         // ======================= Müşteri seçme =======================
 
-        private void ChooseCustomer(Action after)
+        private void ChooseCustomer(Action after = null)
         {
             Perm(Autho.UYEYI_SECTIRME, () =>
             {

@@ -49,7 +49,7 @@ public partial class PosView
             : "Faturalı satış için eksik ayar var (Ayarlar > e-Belge):\n" + string.Join("\n", eksik);
     }
 
-    void Pay(string type, string label, decimal? amount = null, int bank = -1, string refCode = "", bool noChange = false)
+    void Pay(string type, string label, decimal? amount = null, int bank = -1, string refCode = "", bool noChange = false, bool atla = false)
     {
         IstegiBirak();
         if (SiparisEngel()) return;
@@ -113,14 +113,14 @@ public partial class PosView
         // two-decimal value before it is recorded.
         a = Fmt.R2(a);
 
-        if (A.O("payConfirm"))
+        if (A.O("payConfirm") && !atla)
         {
             // With confirmation on, the key press only arms the payment; the key is keyed by type
             // and bank so a different key does not confirm it.
-            Arm("pay:" + type + bank, label + ": " + T.Money(a) + " ödeme", () => PayOnayli(type, label, a, bank, refCode), type == "NAKIT" ? btnCash : (bank >= 0 ? btnBank[bank] : null));
+            Arm("pay:" + type + bank, label + ": " + T.Money(a) + " ödeme", () => AddPayment(type, a, bank, label, refCode), type == "NAKIT" ? btnCash : (bank >= 0 ? btnBank[bank] : null));
             return;
         }
-        PayOnayli(type, label, a, bank, refCode);
+        AddPayment(type, a, bank, label, refCode);
     }
 
     /// <summary>Satış fatura olarak kaydedilecekse müşterinin e-Fatura mükellefiyeti öğrenilir, belgenin çeşidi (e-Fatura/e-Arşiv) ona göre kabul edilir.</summary>

@@ -40,8 +40,8 @@ public partial class PosView : Control
         [(0.25m, "Çeyrek"), (0.33m, "Üçte Bir"), (0.5m, "Yarım"), (0.75m, "Dörtte Üç"),
          (0.66m, "Üçte İki"), (1.5m, "Bir Buçuk"), (2, "İki"), (3, "Üç")];
 
-    string Kasa => cfg.Cashbox;
-    internal bool RestoranMod => A.B("restoranModu");
+    string Kasa => cfg.KasaNo;
+    // RestoranMod PosView.10.cs'de: ModDegistir ve ayarlar "calismaModu" anahtarını yazar.
 
     void ReportMenu()
     {
