@@ -656,13 +656,8 @@ public partial class PosView : Control
             // cancel key confirms it.
             Arm("cancel", $"Belge iptal edilecek ({T.Money(toplam)})",
                 () => {
-                cur = null;
-                sel = -1;
-                SaveCur();
-                load();
+                CancelAllFlow();
                 RenderTop();
-                SetDisp("Belge iptal", "", "");
-                RenderCart();
                 // A finished document left from the previous sale is shown once and then cleared.
                 if (done is not null) { PrintDocView.Show(done, A); done = null; }
             }, funcs["cancel"]);

@@ -270,7 +270,7 @@ public partial class PosView : Control
         else ZReportCore(false);
         var zSonra = Repo.LastZ(Kasa);
         if (zSonra != zOnce + 1) { d.H(m, "Z", $"Z raporu alınmadı (Z {zOnce} → {zSonra})"); return; }
-        var ozet = Repo.ZLogOzet(zSonra);
+        (DateTime Ts, decimal Toplam, decimal Vat, int Adet, string Cashier)? ozet = Repo.ZLogOzet(zSonra);
         if (ozet == null) d.H(m, "Z", "Z özeti gün sonu günlüğüne yazılmadı");
         else
         {

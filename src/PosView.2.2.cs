@@ -69,6 +69,8 @@ public partial class PosView
         // Needed before code page 1254 can be read on .NET 8.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); var enc = Encoding.GetEncoding(1254);
         var krdKod = new SortedDictionary<string, long>();
+        var kk = new KrediKodlari { enc = enc, krdKod = krdKod };
+        (int, long, long, long, string) Hara3(string yol, bool odemeli) => DosyaDenetle(yol, odemeli, ref kk);
         var (fis, top, nak, krd, hat) = Hara3(hr, true);
         rapor.AppendLine($"Hr: {fis} fiş · toplam {top / 100m:N2} · nakit {nak / 100m:N2} · kredi {krd / 100m:N2}");
         rapor.AppendLine("Hr kredi kodlarına göre: " + string.Join(" · ", krdKod.Select(k => $"{k.Key}: {k.Value / 100m:N2}")));

@@ -307,7 +307,7 @@ public partial class PosView : Control
 
     private void DocList(bool today = false, List<Doc>? ornek = null)
     {
-        var docs = ornek ?? (TestMode ? new List<Doc>() : Repo.Docs(Kasa, null, null, 2000, countOnly: true));
+        var docs = ornek ?? (TestMode ? new List<Doc>() : Repo.Docs(Kasa, null, null, 2000, iptalDahil: true));
         // Reverse runs only on the list from the repository; a supplied sample list keeps its own
         // order.
         if (ornek == null) docs.Reverse(); // en yeni en üstte

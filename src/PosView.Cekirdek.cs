@@ -441,6 +441,8 @@ public partial class PosView : Control
         }
     }
 
+    partial class YolListesi { internal List<string> yollar = new(); }
+
     static Guncelleme.Surum OrnekSurum() => new() { Commit = "ornek", Tarih = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm") };
 
     /// <summary>Belge listesi ekranı için örnek belgeler (test modunda veritabanı okunmaz).</summary>

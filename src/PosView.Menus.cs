@@ -228,7 +228,7 @@ public partial class PosView
         RenderAll();
         SetDisp("Z RAPORU " + no, "", "");
         // Z raporu kapanırken e-Fatura mükellef listesi de gerekiyorsa arka planda yenilenir.
-        if (!TestMode) EfMukellef.GerekirseGuncelle(A, r => { if (r.Ok) UI(() => this.Toast($"e-Fatura mükellef listesi güncellendi: {r.Eklenen:N0} mükellef.", BK.Success, 5000)); else Log.Write("e-Fatura mükellef listesi güncellenemedi: " + r.Mesaj); });
+        if (!TestMode) EfMukellef.GerekirseGuncelle(A, r => { if (r.Ok) UI(() => this.Toast($"e-Fatura mükellef listesi güncellendi: {r.Adet:N0} mükellef.", BK.Success, 5000)); else Log.Write("e-Fatura mükellef listesi güncellenemedi: " + r.Mesaj); });
         // Z sonrası güncelleme denetlenir.
         if (!TestMode) GuncellemeBak(true);
     }

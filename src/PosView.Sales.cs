@@ -142,7 +142,7 @@ public partial class PosView
         // Önbellek: aynı vergi no önceden öğrenildiyse ağa gidilmez
         if (cur.EbTip.Length > 0 && cur.EbVkn == EBelge.Rakam(c!.TaxNo)) return true;
 
-        var yerel = EBelge.MukellefYerel(c!.TaxNo);
+        (bool? mu, string etiket) yerel = EBelge.MukellefYerel(c!.TaxNo);
         if (yerel.mu != null)
         {
             cur.EbTip = yerel.mu == true ? "EFATURA" : "EARSIV";
