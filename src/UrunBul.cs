@@ -2,6 +2,7 @@ namespace OblaLin;
 
 /// <summary>Okutulan ya da yazılan koddan ürün: barkod, PLU, terazi etiketi.
 /// Terazi etiketi (13 hane): 2 hane bayrak + 5 hane ürün kodu + 5 hane değer + kontrol hanesi;
+/// ürün, bayraklı 7 haneli kodla, 5 haneli kodla ya da PLU ile bulunur;
 /// bayrak FlagsW ise değer gram, FlagsQ ise adet, FlagsA ise kuruş tutardır.</summary>
 public static class UrunBul
 {
@@ -23,8 +24,9 @@ public static class UrunBul
             bool w = Var(a.FlagsW), q = Var(a.FlagsQ), t = Var(a.FlagsA);
             if (w || q || t)
             {
-                var u = Plu(byCode, urun) ?? Plu(byCode, urun.TrimStart('0'))
-                        ?? (byCode.TryGetValue(urun, out var k) ? k : byCode.TryGetValue(urun.TrimStart('0'), out k) ? k : null);
+                // Ürün kodu bayrakla birlikte (7 hane), yalnız 5 hane ya da PLU olarak tanımlı olabilir
+                var u = byCode.TryGetValue(code[..7], out var k) ? k : byCode.TryGetValue(urun, out k) ? k
+                        : byCode.TryGetValue(urun.TrimStart('0'), out k) ? k : Plu(byCode, urun) ?? Plu(byCode, urun.TrimStart('0'));
                 if (u == null) return (null, null);
                 decimal deger = int.Parse(code.Substring(7, 5));
                 if (w) return (u, Fmt.R3(deger / 1000m));
