@@ -87,7 +87,7 @@ public sealed class ScaleReader : IDisposable
 
     public static (int bps, Parity par, int bits, StopBits stop) ParseSettings(string s)
     {
-        var p = (s ?? "").Split(',', StringSplitOptions.TrimEntries);
+        var p = (s ?? "").Split(',').Select(x => x.Trim()).ToArray();
         // Missing or unparsable fields fall back to 9600, no parity, 8 bits and 1 stop bit. Any
         // stop value other than "2" means one stop bit.
         int bps = p.Length > 0 && int.TryParse(p[0], out var b) ? b : 9600;
@@ -114,6 +114,7 @@ public sealed class ScaleReader : IDisposable
             };
             _port.DataReceived += (_, _) => { try { Feed(_port.ReadExisting()); } catch (Exception ex) { Error = ex.Message; } };
             _port.Open();
+            _port.MonoVeriOlayi();
             Error = "";
             // An empty-string query means the command is taken from the config, with escapes like
             // \r expanded. If that is empty too, "W" is used. A null query means nothing is sent.
