@@ -268,36 +268,21 @@ public partial class PosView : Control
         var mevcut = b.Data as Product; var grp = group;
         T.Strip(
             new Choice("✎  Etiketi değiştir", () => {
-                var (ustG, _, altM, renkG) = KParcala(grp);
+                // Kısayolun etiketi, o yere atanmış ürünün adı ve rengidir.
+                if (mevcut == null) { this.Toast("Bu yer boş; önce ürün atayın.", BK.Info, 2500); return; }
                 FormSheet? fs = null;
-                fs = new FormSheet($"{ustG} · {yer + 1}. kısayol · etiket", new() {
-                    new() { Key="ustg", Label="Üst geniş", Value=ustG, Capitalize=true, Hint="ana metin; boş UYGULANAMAZ" },
-                    new() { Key="altm", Label="Alt (küçük)", Value=altM, Capitalize=true, Hint="ikinci satır · boş bırakılabilir" },
+                fs = new FormSheet($"{grp} · {yer + 1}. kısayol · etiket", new() {
+                    new() { Key="ad", Label="Etiket", Value=mevcut.Name, Hint="kısayolda ve fişte görünen ürün adı" },
                     new() { Key="renk", Label="Etiket rengi", Type=FT.Color,
-                            Value=string.IsNullOrWhiteSpace(renkG)?"(otomatik)":renkG },
-                    new() { Key="boy", Label="Boyut (%)", Value = cfg.Get($"kKeyName{yer}", "100"), Type=FT.Number },
+                            Value=string.IsNullOrWhiteSpace(mevcut.Color)?"(otomatik)":mevcut.Color },
                 }, v => {
-                    var baslik = ((v["ustg"] ?? "").Trim() + " " + (v["altm"] ?? "").Trim()).Trim();
-                    if (baslik.Length == 0) return "Üst geniş etiket boş bırakılamaz.";
+                    var ad = (v["ad"] ?? "").Trim();
+                    if (ad.Length == 0) return "Etiket boş bırakılamaz.";
                     var secilen = (v["renk"] ?? "").Trim();
+                    mevcut.Name = ad;
                     // "(otomatik)" is stored as an empty string, which marks the automatic colour.
-                    cfg.Set($"kKeyFg{yer}",
-                        string.Equals(secilen,"(otomatik)",StringComparison.OrdinalIgnoreCase)?"":secilen);
-                    // The size is saved only when it parses as 60 to 150. Otherwise the earlier
-                    // value is kept without an error.
-                    if (int.TryParse((v["boy"]??"").Trim(), out int bz) && bz >= 60 && bz <= 150) cfg.Set($"kKeyName{yer}", bz.ToString());
-                    cfg.Save(cfg.Dir);
-                    var mevcutRenk=EtiketRengi(yer);
-                    foreach (var a in products.Where(p => p.Group == grp && p.Slot == yer))
-                    {
-                        a.Displayname = baslik; if (cfg.OzgunKodEtiketi) a.KodlamaEtiketi = baslik;
-                        a.SatisKime = string.IsNullOrWhiteSpace((v["altm"] ?? "").Trim()) ? null : (v["altm"] ?? "").Trim();
-                        a.SatisKimeRenk = string.Equals(mevcutRenk,
-                            string.IsNullOrWhiteSpace((v["renk"] ?? "").Trim())?"(senin boyaln)":(v["renk"] ?? "").Trim(),StringComparison.OrdinalIgnoreCase)?null:mevcutRenk;
-                        a.EkBilgi = null;
-                        Repo.SaveProduct(a);
-                    }
-                    cfg.Save(cfg.Dir); TextStore.Kaydet(cfg.Dir);
+                    mevcut.Color = string.Equals(secilen,"(otomatik)",StringComparison.OrdinalIgnoreCase)?"":secilen;
+                    Repo.SaveProduct(mevcut);
                     fs!.Close(); LoadProducts(); RenderGrid();
                     this.Toast("Kısayol etiketi kaydedildi.", BK.Success, 2200);
                     return null;
