@@ -336,7 +336,7 @@ public partial class PosView : Control
                     string text3 = Tsm.Dene(host, ip, tsmPort, 4000);
                     // The result is marshalled back to the UI thread before showing the toast; a
                     // message containing "erişilemedi" is treated as a warning.
-                    BeginInvoke(delegate
+                    BeginInvoke(delegate ()
                     {
                         Toast(text3, text3.Contains("erişilemedi") ? BK.Warning : BK.Success, 8000);
                     });
@@ -697,7 +697,7 @@ public partial class PosView : Control
             {
                 // BeginInvoke can throw if the control was disposed while the task ran, so that
                 // failure is swallowed and no toast appears.
-                BeginInvoke(delegate
+                BeginInvoke(delegate ()
                 {
                     Toast("QR Menü: " + sonuc.Mesaj,
                         sonuc.Ok ? BK.Success : BK.Danger, sonuc.Ok ? 6000 : 0);

@@ -119,12 +119,6 @@ namespace OblaLin
             }
         }
 
-        extension(Control c)
-        {
-            /// <summary>.NET 8'deki BeginInvoke(Action): "delegate { … }" bloğu Delegate'e kendiliğinden dönüşmez.</summary>
-            public IAsyncResult BeginInvoke(Action a) => c.BeginInvoke((Delegate)a);
-        }
-
         public static void Deconstruct<K, V>(this KeyValuePair<K, V> kv, out K key, out V value) { key = kv.Key; value = kv.Value; }
     }
 }
