@@ -372,6 +372,8 @@ public partial class PosView : Control
     /// <summary>Ekran testi senaryoları: ScreenTest her satırı ayrı görünümde çizer.</summary>
     internal void TestSetup(string ek)
     {
+        // ScreenTest yerleşimi kurduktan sonra çağırır: gruplar ve ızgara gerçek ölçülerle çizilsin
+        RenderAll();
         bool Sonu(string s) => ek == s || ek.EndsWith("-" + s);
         var ornek = products.Where(p => p.Unit != "KG").Take(3).ToList();
         void Sepet()
