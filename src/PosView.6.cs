@@ -26,9 +26,13 @@ public partial class PosView : Control
         // covers. Rows are rounded with +0.5 and columns are truncated, so adjacent cells stay
         // flush.
         void An(Btn t, int c, float r, float rs, int cs)
-            => t.Bounds = new Rectangle(pad + (int)(c * (cw + gap)), pad + (int)(r * (ch + gap) + 0.5f),
+        {
+            t.Bounds = new Rectangle(pad + (int)(c * (cw + gap)), pad + (int)(r * (ch + gap) + 0.5f),
                 (int)(cs * cw + (cs - 1) * gap + 0.5f),
                 (int)(rs * ch + (rs - 1) * gap + 0.5f));
+            // Yukarıda gizlenen tuşlar yerleşince görünür olur (derlenmiş ikizi Yerlestir gibi).
+            t.Visible = true; t.Radius = 0f;
+        }
 
         An(funcs["dsc"],0,0,1,1);  An(funcs["dtl"],1,0,1,1);  An(funcs["x"],2,0,1,1);  An(funcs["look"],3,0,1,1); An(funcs["cust"],4,0,1,1);
         An(kEk["belge"],5,0,1,1);  An(btnBank[0],6,0,1,1);    An(btnOther,7,0,1,1);

@@ -171,7 +171,9 @@ public partial class PosView : Control
         btnRemote.Click += OnRemoteClick;
         btnClean.Click += OnCleanMode;
         btnOkc.Click += OnKasaClick;
-        foreach (Control c in new Control[] { btnReports, btnOps, btnRemote, btnClean, btnOkc }) { Controls.Add(c); c.BringToFront(); }
+        // Üst şeridin düğmeleri şeridin içindedir (klasik görünümde şerit gizlenir; kısayol olanlar
+        // KlasikKisayolYerlestir'de görünüme taşınır).
+        top.Controls.AddRange(new Control[] { btnReports, btnOps, btnRemote, btnClean, btnOkc });
 
         // Sepet kartı
         btnDoc.Click += OnBelgeClick;
@@ -194,7 +196,7 @@ public partial class PosView : Control
         keyCard.Controls.Add(display);
         foreach (var (k, yazi) in NumKeys)
         {
-            var b = new Btn(yazi, BK.Key) { FontPx = k == "enter" ? 18 : 24 };
+            var b = new Btn(yazi, BK.Key) { FontPx = k == "enter" ? 15 : 21, SubPx = 10f };
             Btn.SayiTusu(b, k);
             b.Click += new TusBasma { k = k, view = this }.Tiklandi;
             b.MouseDown += OnTusSesi;
@@ -203,7 +205,7 @@ public partial class PosView : Control
         }
         foreach (var (k, yazi) in FuncKeys.Append(("hold", "Beklet")))
         {
-            var b = new Btn(yazi, BK.Secondary) { FontPx = 14, Visible = k != "hold" };
+            var b = new Btn(yazi, BK.Secondary) { FontPx = 12.5f, Visible = k != "hold" };
             b.Click += new EkTusBasma { k = k, view = this }.Tiklandi;
             b.MouseDown += OnTusSesi;
             funcs[k] = b;
