@@ -481,6 +481,9 @@ public partial class PosView : Control
                 case "repeat":
                     Repeat();
                     break;
+                case "hold":
+                    HeldMenu();
+                    break;
                 case "qvoid":
                     QtyVoid();
                     break;

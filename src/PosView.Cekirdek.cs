@@ -196,8 +196,9 @@ public partial class PosView : Control
         keyCard.Controls.Add(display);
         foreach (var (k, yazi) in NumKeys)
         {
-            var b = new Btn(yazi, BK.Key) { FontPx = k == "enter" ? 15 : 21, SubPx = 10f };
+            var b = new Btn(yazi, BK.Key) { FontPx = k == "enter" ? 13 : 24 };
             Btn.SayiTusu(b, k);
+            b.Sub = "";                  // harf grubu şifre ekranı içindir; satış tuşlarında yer kaplamasın
             b.Click += new TusBasma { k = k, view = this }.Tiklandi;
             b.MouseDown += OnTusSesi;
             keys[k] = b;
@@ -375,6 +376,8 @@ public partial class PosView : Control
     internal void TestSetup(string ek)
     {
         // ScreenTest yerleşimi kurduktan sonra çağırır: gruplar ve ızgara gerçek ölçülerle çizilsin
+        if (cfg.ScaleEnabled) StartScale();      // test modunda benzetilmiş terazi
+        try { okc?.Connect(); } catch (Exception ex) { Log.Sessiz(ex); }
         RenderAll();
         bool Sonu(string s) => ek == s || ek.EndsWith("-" + s);
         var ornek = products.Where(p => p.Unit != "KG").Take(3).ToList();
