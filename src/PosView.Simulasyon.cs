@@ -33,10 +33,11 @@ public partial class PosView
         var k = new EBelgeKontrol { d = d, view = this };
         try
         {
-            int reyonsuz = products.Count(p => !A.Depts.Any(new UrunReyonu { p = p }.ReyonUyar));
-            k.Dogrula(reyonsuz == 0, "reyon", $"{reyonsuz} ürünün KDV bölümü tanımlı değil");
             var urunler = products.Where(k.KdvliFiyatli).GroupBy(p => A.DeptOf(p.Dept).Vat).Select(g => g.First()).Take(4).ToList();
             k.Dogrula(urunler.Count > 0, "ürün", "KDV'li fiyatlı ürün yok");
+            // Faturaya giren ürünün KDV bölümü tanımlı olmalı (yoksa oran varsayılandır)
+            foreach (var p in urunler)
+                k.Dogrula(A.Depts.Any(new UrunReyonu { p = p }.ReyonUyar), "reyon", $"{p.Name}: KDV bölümü ({p.Dept}) tanımlı değil");
             if (urunler.Count == 0) return;
             var rc = new Receipt { Type = "FATURA", EbTip = "EARSIV", CustName = "SİMÜLASYON MÜŞTERİ", CustTaxNo = "11111111111" };
             for (int i = 0; i < urunler.Count; i++)
