@@ -196,7 +196,7 @@ public partial class PosView : Control
         keyCard.Controls.Add(display);
         foreach (var (k, yazi) in NumKeys)
         {
-            var b = new Btn(yazi, BK.Key) { FontPx = k == "enter" ? 13 : 24 };
+            var b = new Btn(yazi, BK.Key) { FontPx = k == "enter" ? 11.5f : 24 };
             Btn.SayiTusu(b, k);
             b.Sub = "";                  // harf grubu şifre ekranı içindir; satış tuşlarında yer kaplamasın
             b.Click += new TusBasma { k = k, view = this }.Tiklandi;
