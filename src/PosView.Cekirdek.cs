@@ -442,7 +442,8 @@ public partial class PosView : Control
             case "kart-guncel": GuncelKartAc(OrnekSurum()); break;
             case "guncel-soru": case "guncel-soru-yok": GuncellemeSor(OrnekSurum(), false, servis: ek == "guncel-soru"); break;
             case "fatura-musteri": case "fatura-musteri-il": Sepet(); SetDocType_("FATURA"); FaturaMusterisi(); break;
-            case "servis-giris": case "servis-giris-hata": user = null; ServisGir(() => { }); break;
+            // ServisGir test modunda sormadan geçer; ekran için aynı şifre penceresi açılır
+            case "servis-giris": case "servis-giris-hata": ShowSheet(new PinSheet("Servis Girişi", "Telefondaki 6 haneli kodu yazın", _ => null, _ => { }) { Uzun = ServisDene, Hane = 6 }); break;
             case "dizayn-fis": ShowSheet(new DizaynSheet(FrBelge.Anahtar("FIS"), "Fiş Dizaynı", A)); break;
             case "dizayn-fatura": ShowSheet(new DizaynSheet(FrBelge.Anahtar("FATURA"), "Fatura Dizaynı", A)); break;
             case "dizayn-adisyon": ShowSheet(new DizaynSheet(FrBelge.Anahtar("ADISYON"), "Adisyon Dizaynı", A)); break;

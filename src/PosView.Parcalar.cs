@@ -140,7 +140,8 @@ public class CartList : Control, IFitCheck
         T.Hq(g);
         if (rows.Count == 0)
         {
-            T.Text1(g, L.T(EmptyHint), T.F(14f), T.Muted, new Rectangle(T.P(16), 0, Width - T.P(32), Height), TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter | TextFormatFlags.WordBreak);
+            TextRenderer.DrawText(g, L.T(EmptyHint), T.F(14f), new Rectangle(T.P(24), 0, Width - T.P(48), Height), T.Muted,
+                TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter | TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
             return;
         }
         int y = 0, px = T.P(12);
