@@ -5,16 +5,17 @@ namespace OblaLin.Tests;
 
 /// <summary>SQL Server yerine geçen SQLite istemcisinin (stubs/Microsoft.Data.SqlClient) işlerin dayandığı çeviri kuralları:
 /// koruma (IF OBJECT_ID/COL_LENGTH), TOP, MERGE, OUTPUT INSERTED, tekil anahtar → 2627, Türkçe harf büyüklüğü, yedek dosyası.
-/// Veritabanları geçici bir klasörde durur (OBLALIN_SQL_KLASOR); bu değişkeni kuran testlerle aynı koleksiyonda, sırayla çalışır.</summary>
+/// Veritabanları geçici bir klasörde durur (OBLALIN_SQL_KLASOR).</summary>
 [Collection("Veri")]
 public class SqlTestleri : IDisposable
 {
-    const string db = "SQLTEST";
-    readonly string kok = Path.Combine(Path.GetTempPath(), "oblalin-sql-" + Guid.NewGuid().ToString("N"));
+    readonly string db = "SQLTEST_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+    readonly string kok;
 
     public SqlTestleri()
     {
-        Environment.SetEnvironmentVariable("OBLALIN_SQL_KLASOR", kok);
+        kok = Environment.GetEnvironmentVariable("OBLALIN_SQL_KLASOR") ?? "";
+        if (kok == "") Environment.SetEnvironmentVariable("OBLALIN_SQL_KLASOR", kok = Path.Combine(Path.GetTempPath(), "oblalin-sql-" + Guid.NewGuid().ToString("N")));
         using var m = Ac("master");
         Calis(m, "IF DB_ID(@n) IS NULL EXEC('CREATE DATABASE [' + @n + '] COLLATE Turkish_CI_AS')", ("@n", db));
         using var c = Ac(db);
@@ -24,7 +25,7 @@ public class SqlTestleri : IDisposable
 
     public void Dispose()
     {
-        try { Directory.Delete(kok, true); } catch { }
+        foreach (var f in Directory.GetFiles(kok, db + "*", SearchOption.AllDirectories)) File.Delete(f);
     }
 
     static SqlConnection Ac(string katalog)
