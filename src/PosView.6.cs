@@ -26,9 +26,13 @@ public partial class PosView : Control
         // covers. Rows are rounded with +0.5 and columns are truncated, so adjacent cells stay
         // flush.
         void An(Btn t, int c, float r, float rs, int cs)
-            => t.Bounds = new Rectangle(pad + (int)(c * (cw + gap)), pad + (int)(r * (ch + gap) + 0.5f),
+        {
+            t.Bounds = new Rectangle(pad + (int)(c * (cw + gap)), pad + (int)(r * (ch + gap) + 0.5f),
                 (int)(cs * cw + (cs - 1) * gap + 0.5f),
                 (int)(rs * ch + (rs - 1) * gap + 0.5f));
+            // Yukarıda gizlenen tuşlar yerleşince görünür olur (derlenmiş ikizi Yerlestir gibi).
+            t.Visible = true; t.Radius = 0f;
+        }
 
         An(funcs["dsc"],0,0,1,1);  An(funcs["dtl"],1,0,1,1);  An(funcs["x"],2,0,1,1);  An(funcs["look"],3,0,1,1); An(funcs["cust"],4,0,1,1);
         An(kEk["belge"],5,0,1,1);  An(btnBank[0],6,0,1,1);    An(btnOther,7,0,1,1);
@@ -268,36 +272,21 @@ public partial class PosView : Control
         var mevcut = b.Data as Product; var grp = group;
         T.Strip(
             new Choice("✎  Etiketi değiştir", () => {
-                var (ustG, _, altM, renkG) = KParcala(grp);
+                // Kısayolun etiketi, o yere atanmış ürünün adı ve rengidir.
+                if (mevcut == null) { this.Toast("Bu yer boş; önce ürün atayın.", BK.Info, 2500); return; }
                 FormSheet? fs = null;
-                fs = new FormSheet($"{ustG} · {yer + 1}. kısayol · etiket", new() {
-                    new() { Key="ustg", Label="Üst geniş", Value=ustG, Capitalize=true, Hint="ana metin; boş UYGULANAMAZ" },
-                    new() { Key="altm", Label="Alt (küçük)", Value=altM, Capitalize=true, Hint="ikinci satır · boş bırakılabilir" },
+                fs = new FormSheet($"{grp} · {yer + 1}. kısayol · etiket", new() {
+                    new() { Key="ad", Label="Etiket", Value=mevcut.Name, Hint="kısayolda ve fişte görünen ürün adı" },
                     new() { Key="renk", Label="Etiket rengi", Type=FT.Color,
-                            Value=string.IsNullOrWhiteSpace(renkG)?"(otomatik)":renkG },
-                    new() { Key="boy", Label="Boyut (%)", Value = cfg.Get($"kKeyName{yer}", "100"), Type=FT.Number },
+                            Value=string.IsNullOrWhiteSpace(mevcut.Color)?"(otomatik)":mevcut.Color },
                 }, v => {
-                    var baslik = ((v["ustg"] ?? "").Trim() + " " + (v["altm"] ?? "").Trim()).Trim();
-                    if (baslik.Length == 0) return "Üst geniş etiket boş bırakılamaz.";
+                    var ad = (v["ad"] ?? "").Trim();
+                    if (ad.Length == 0) return "Etiket boş bırakılamaz.";
                     var secilen = (v["renk"] ?? "").Trim();
+                    mevcut.Name = ad;
                     // "(otomatik)" is stored as an empty string, which marks the automatic colour.
-                    cfg.Set($"kKeyFg{yer}",
-                        string.Equals(secilen,"(otomatik)",StringComparison.OrdinalIgnoreCase)?"":secilen);
-                    // The size is saved only when it parses as 60 to 150. Otherwise the earlier
-                    // value is kept without an error.
-                    if (int.TryParse((v["boy"]??"").Trim(), out int bz) && bz >= 60 && bz <= 150) cfg.Set($"kKeyName{yer}", bz.ToString());
-                    cfg.Save(cfg.Dir);
-                    var mevcutRenk=EtiketRengi(yer);
-                    foreach (var a in products.Where(p => p.Group == grp && p.Slot == yer))
-                    {
-                        a.Displayname = baslik; if (cfg.OzgunKodEtiketi) a.KodlamaEtiketi = baslik;
-                        a.SatisKime = string.IsNullOrWhiteSpace((v["altm"] ?? "").Trim()) ? null : (v["altm"] ?? "").Trim();
-                        a.SatisKimeRenk = string.Equals(mevcutRenk,
-                            string.IsNullOrWhiteSpace((v["renk"] ?? "").Trim())?"(senin boyaln)":(v["renk"] ?? "").Trim(),StringComparison.OrdinalIgnoreCase)?null:mevcutRenk;
-                        a.EkBilgi = null;
-                        Repo.SaveProduct(a);
-                    }
-                    cfg.Save(cfg.Dir); TextStore.Kaydet(cfg.Dir);
+                    mevcut.Color = string.Equals(secilen,"(otomatik)",StringComparison.OrdinalIgnoreCase)?"":secilen;
+                    Repo.SaveProduct(mevcut);
                     fs!.Close(); LoadProducts(); RenderGrid();
                     this.Toast("Kısayol etiketi kaydedildi.", BK.Success, 2200);
                     return null;
@@ -349,8 +338,8 @@ public partial class PosView : Control
                     Tip("IRSALIYE", "İrsaliye", "ÖKC'ye gönderilmez", "kamyon") }),
                 ("ayar", "Belge İşlemleri", new() {
                     new Choice("Son Belgeyi Göster", ShowLastDoc, "yazdır / kopyala") { Ikon = "yazici" },
-                    new Choice("Bugünün Belgeleri", () => { var ls = new ListSheet("Bugünün Belgeleri", DocCols(), () => Repo.DocList(true, A.DefranWork), FrPanel.Show, DocActs(), "Belge ara…"); ShowSheet(ls); ls.KlavyeAcik(); }, "") { Ikon = "takvim" },
-                    new Choice("Tüm Belgeler", () => { var ls = new ListSheet("Tüm Belgeler", DocCols(), () => Repo.DocList(false, A.AccumWork), FrPanel.Show, DocActs(), "Belge ara…"); ShowSheet(ls); ls.KlavyeAcik(); }, "") { Ikon = "katman" },
+                    new Choice("Bugünün Belgeleri", () => DocList(true), "") { Ikon = "takvim" },
+                    new Choice("Tüm Belgeler", () => DocList(false), "") { Ikon = "katman" },
                     new Choice("e-Belge Gönderimleri", EBelgeListesi, "Hızlı Bilişim · gönderilen / hatalı") { Ikon = "belge" },
                     new Choice("Belgeyi İptal Et", CancelDoc, "") { Kind = BK.Danger, Disabled = cur == null, Ikon = "carpidaire" },
                 }),
@@ -381,9 +370,9 @@ public partial class PosView : Control
             new("Tarih", x => Fmt.D(((EBelge.Kayit)x).Ts) + " " + ((EBelge.Kayit)x).Ts.ToString("HH:mm"), 1.5f),
             new("Müşteri", x => ((EBelge.Kayit)x).Cari, 2f),
             new("Tutar", x => T.Num(((EBelge.Kayit)x).Tutar), 1f, true),
-            new("Durum", x => EbDurumYazisi((EBelge.Kayit)x), 2.1f),
+            new("Durum", x => GibDurumYazi((EBelge.Kayit)x), 2.1f),
         }, () => EBelge.Liste(A).Cast<object>(), null, "", x => { var k = (EBelge.Kayit)x; return
-            $"FATURA NO : {k.No}\nTÜR       : {(k.Tip == "EFATURA" ? "e-Fatura" : "e-Arşiv")}\nETTN      : {k.Ettn}\nTARİH     : {k.Ts:dd/MM/yyyy HH:mm}\nMÜŞTERİ   : {k.Cari}\nVERGİ/TC  : {k.Vkn}\nTUTAR     : {k.Tutar:N2} TL\nKASA/BELGE: {k.Kasa} / {k.BelgeNo:D6}\n\nDURUM     : {EbDurumYazisi(k)}\nDENEME    : {k.Deneme}" +
+            $"FATURA NO : {k.No}\nTÜR       : {(k.Tip == "EFATURA" ? "e-Fatura" : "e-Arşiv")}\nETTN      : {k.Ettn}\nTARİH     : {k.Ts:dd/MM/yyyy HH:mm}\nMÜŞTERİ   : {k.Cari}\nVERGİ/TC  : {k.Vkn}\nTUTAR     : {k.Tutar:N2} TL\nKASA/BELGE: {k.Kasa} / {k.BelgeNo:D6}\n\nDURUM     : {GibDurumYazi(k)}\nDENEME    : {k.Deneme}" +
             (k.Deneme > 0 ? " (son: " + k.SonDeneme.ToString("dd/MM HH:mm") + ")" : "") +
             (k.Durum == "GIDEN_BELGE" ? (k.GibDurum < 0 ? "\n\nGİB DURUMU: henüz sorulmadı («GİB Durumu» tuşu)"
                     : "\n\nGİB DURUMU: " + k.GibDurum + " · " + k.GibAciklama + (k.ZarfDurum > 0 ? "\nZARF      : " + k.ZarfDurum + " · " + k.ZarfAciklama : "") + "\nSORGU     : " + k.GibTs.ToString("dd/MM HH:mm")) : "") +
@@ -393,11 +382,11 @@ public partial class PosView : Control
             if (o is not EBelge.Kayit k) return;
             if (k.Durum == "GIDEN_BELGE") { sh.ShowError("Bu fatura zaten gönderildi"); return; }
             if (!EBelge.Aktif(A)) { sh.ShowError("Ayarlar › e-Belge › Entegratör bilgilerini girin"); return; }
-            EbIslemYap(sh, k.No + " gönderiliyor…", () => EBelge.Gonder(A, k), true);
+            EBelgeIsi(sh, k.No + " gönderiliyor…", () => EBelge.Gonder(A, k), true);
         }, 150);
         ls.AddAction("Tümünü Gönder", BK.Secondary, (o, sh) => {
             if (!EBelge.Aktif(A)) { sh.ShowError("Ayarlar › e-Belge › Entegratör bilgilerini girin"); return; }
-            EbIslemYap(sh, "Bekleyen ve hatalı faturalar gönderiliyor…", () =>
+            EBelgeIsi(sh, "Bekleyen ve hatalı faturalar gönderiliyor…", () =>
             { var (gonden, gonderilemedi) = EBelge.BekleyenleriGonder(A, true, false, false); return (gonderilemedi == 0, "Gönderilen: " + gonden + " · gönderilemeyen: " + gonderilemedi + (gonderilemedi > 0 && EBelge.SonGonderimHatasi.Length > 0 ? "\nSon neden: " + EBelge.SonGonderimHatasi : "")); }, true); }, 170);
         ls.AddAction("📄  Faturayı Göster", BK.Primary, (o, sh) => { if (o is EBelge.Kayit k) EbFaturaGoster(k, sh); }, 190);
         ls.AddAction("🔄  GİB Durumu", BK.Secondary, (o, sh) => {
@@ -405,17 +394,17 @@ public partial class PosView : Control
             // outside that list is added to it.
             var list = EBelge.DurumuBekleyenler(A, 7);
             if (o is EBelge.Kayit k && k.Durum == "GIDEN_BELGE" && !list.Any(x => x.No == k.No)) list.Add(k);
-            GibDurumSor(sh, list, true); }, 160);
+            DurumSor(sh, list, true); }, 160);
         ls.AddAction("👁  Önizle", BK.Secondary, (o, sh) => {
             if (o is not EBelge.Kayit k) return;
             if (!EBelge.Aktif(A)) { sh.ShowError("Ayarlar › e-Belge › Entegratör bilgilerini girin"); return; }
-            EbIslemYap(sh, k.No + " Hızlı'da denetleniyor (GİB'e gönderilmez)…", () => EBelge.Onizle(A, k), false); }, 140);
+            EBelgeIsi(sh, k.No + " Hızlı'da denetleniyor (GİB'e gönderilmez)…", () => EBelge.Onizle(A, k), false); }, 140);
         ls.AddAction("📂  Klasör", BK.Secondary, (o, sh) => {
             try { Process.Start(new ProcessStartInfo("explorer.exe", EBelge.Kok(A)) { UseShellExecute = true }); } catch (Exception e) { sh.ShowError(e.Message); } }, 130);
         ShowSheet(ls);
         // Opening the list also starts a status check for pending items, with false as the third
         // argument, unlike the button, which passes true.
-        GibDurumSor(ls, EBelge.DurumuBekleyenler(A, 7), false);
+        DurumSor(ls, EBelge.DurumuBekleyenler(A, 7), false);
     }
 
     void GibSorunKart(List<EBelge.Kayit>? l)
