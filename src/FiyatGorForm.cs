@@ -26,7 +26,6 @@ public class FiyatGorForm : Form
         BackColor = T.Bg;
         T.SetScale(1366, 768);
         A = Repo.LoadSettings();
-        Yukle();
 
         lBaslik = new Label { TextAlign = ContentAlignment.MiddleCenter, ForeColor = T.Muted, BackColor = T.Bg, Text = "FİYAT GÖR" };
         lAd = new Label { TextAlign = ContentAlignment.MiddleCenter, ForeColor = T.Text, BackColor = T.Bg, AutoEllipsis = true };

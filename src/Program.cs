@@ -208,6 +208,14 @@ internal static class Program
                 // "okc=hugin" gives the device type "HUGIN_TEST" and allows a fake device.
                 PosView.SimOkcTipi = okc[4..].ToUpperInvariant() + "_TEST";
             }
+            // The simulation rewrites settings and products and lifts the licence sales block, so it
+            // runs only against a throw-away database given in OBLALIN_CS, never the till's own.
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OBLALIN_CS")))
+            {
+                Directory.CreateDirectory(args[sim + 1]);
+                File.WriteAllText(Path.Combine(args[sim + 1], "simulasyon.txt"), "SİMÜLASYON BAŞLATILMADI: OBLALIN_CS (deneme veritabanı) verilmedi\n");
+                return 1;
+            }
             CevrimiciLisans.DenetimModu = true;
             return PosView.Simulasyon(args[sim + 1], adet, tohum);
         }
@@ -257,7 +265,9 @@ internal static class Program
         // to exit, then 1.5 seconds more, before competing for the mutex.
         if (bekle >= 0 && bekle + 1 < args.Length && int.TryParse(args[bekle + 1], out var apid))
         {
-            try { using var ap = System.Diagnostics.Process.GetProcessById(apid); ap.WaitForExit(20000); }
+            // Mono's WaitForExit returns at once for a process this one did not start, so HasExited is
+            // polled for the same 20 seconds.
+            try { using var ap = System.Diagnostics.Process.GetProcessById(apid); for (var t = 0; t < 200 && !ap.HasExited; t++) Thread.Sleep(100); }
             catch { }
             Thread.Sleep(1500);
         }
