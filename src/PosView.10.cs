@@ -137,7 +137,7 @@ namespace OblaLin
             {
                 new Choice("Sipariş Ekle / Düzelt", () => { CloseSheet(true); MasaAc(m); }, "ürün ekle, çıkar, not yaz", 0) { Back = T.C("#0F9D8A") },
                 new Choice("Hesap Al", () => { CloseSheet(true); MasaAc(m, true); }, T.Money(toplam) + " · ödeme ekranı", 0) { Back = T.C("#15803D") },
-                new Choice("Hesap Yazdır", () => { MasaHesapYazdir(m); }, "hesap dökümü (mali değeri yok)", 0) { Back = T.C("#4D7C0F") },
+                new Choice("Hesap Yazdır", () => { MasaHesapGoster(m); }, "hesap dökümü (mali değeri yok)", 0) { Back = T.C("#4D7C0F") },
                 new Choice("Adisyon Durumu", () => { MasaDurum(m); }, "garson, sipariş ve hesap zamanları", 0) { Back = T.C("#7C3AED") },
                 new Choice("Masa Taşı", () => MasaTasiHedef(m), "adisyonu boş bir masaya al", 0) { Back = T.C("#1D4ED8") },
                 new Choice("Adisyon Birleştir", () => MasaBirlestirSec(m), "başka masayla birleştir; adisyonun duracağı masayı siz seçin", 0) { Back = T.C("#BE185D") },
@@ -216,17 +216,19 @@ namespace OblaLin
             try { bos = Repo.Masalar().Where(x => !x.Dolu && x.Id != a.Id && x.Id != b.Id).ToList(); }
             catch (Exception ex) { Toast("Masalar okunamadı: " + ex.Message, BK.Danger, 3500); return; }
             decimal toplam = (a.Adisyon?.Calc().Total ?? 0m) + (b.Adisyon?.Calc().Total ?? 0m);
+            // Sonuç (ya da neden birleşmediği) bildirilir ve plan hedefin bölümüyle yeniden açılır.
+            var k = new MasaBirlestirKapsam { View = this, a = a, b = b, toplam = toplam };
             var hedef = new List<(string Baslik, List<Choice> Tuslar)>
             {
                 ("Birleşen masalardan biri", new List<Choice>
                 {
-                    new Choice(a.Ad, () => MasaBirlestirHedefe(a.Id, b.Id, a.Id, MasaCihaz), b.Ad + " boşalır", 0) { Kind = BK.Tile, Selected = true },
-                    new Choice(b.Ad, () => MasaBirlestirHedefe(a.Id, b.Id, b.Id, MasaCihaz), a.Ad + " boşalır", 0) { Kind = BK.Tile, Selected = true }
+                    new Choice(a.Ad, () => k.Birlestir(a), b.Ad + " boşalır", 0) { Kind = BK.Tile, Selected = true },
+                    new Choice(b.Ad, () => k.Birlestir(b), a.Ad + " boşalır", 0) { Kind = BK.Tile, Selected = true }
                 })
             };
             // Boş masa seçmek adisyonu oraya alır ve her iki açık masayı boşaltır.
             hedef.AddRange(BolumBolum(bos, x => new Choice(x.Ad,
-                () => MasaBirlestirHedefe(a.Id, b.Id, x.Id, MasaCihaz), "İki masa da boşalır; adisyon " + x.Ad + " masasında toplanır", 0) { Kind = BK.Tile }));
+                () => k.Birlestir(x), "İki masa da boşalır; adisyon " + x.Ad + " masasında toplanır", 0) { Kind = BK.Tile }));
             ShowSheet(new ChoiceSheet(a.Ad + " + " + b.Ad + " (" + T.Money(toplam) + ") hangi masada dursun?", hedef, 170f, 86f, false));
         }
 
