@@ -3,7 +3,9 @@ using Xunit;
 
 namespace OblaLin.Tests;
 
-/// <summary>Programın açılışta yaptığı işler: çalışma klasörleri, yerel ayar dosyası, günlük.</summary>
+/// <summary>Programın açılışta yaptığı işler: çalışma klasörleri, yerel ayar dosyası, günlük.
+/// oblalin.json'u --senk-testi de yazar (MerkezSenkTestleri): aynı koleksiyonda, sırayla.</summary>
+[Collection("Veri")]
 public class TemelTestleri
 {
     [Fact]
