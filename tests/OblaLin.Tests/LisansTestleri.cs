@@ -150,6 +150,28 @@ public class LisansTestleri
     }
 
     [Fact]
+    public void Lisans_testi_reddeden_sunucuya_karsi_sunucu_denetimlerini_hata_sayar()
+    {
+        // --lisans-testi <rapor> <sunucu> <ornek.json>: sunucu imzalayamaz ve anahtar tanımaz; çevrimdışı 42 denetim
+        // geçer, sunucudan izin bekleyenler hata olarak raporlanır (çökmeden).
+        ReddedenSunucuyla(klasor =>
+        {
+            string ornek = Path.Combine(klasor, "ornek.json");
+            File.WriteAllText(ornek, JsonSerializer.Serialize(new Dictionary<string, string>
+            {
+                ["pem"] = CevrimiciLisans.GomuluAcikAnahtar, ["normal"] = "TANIN-MAYAN-00000-00001", ["yok"] = "TANIN-MAYAN-00000-00002",
+                ["dolu"] = "TANIN-MAYAN-00000-00003", ["uyari"] = "TANIN-MAYAN-00000-00004", ["kisitli"] = "TANIN-MAYAN-00000-00005",
+                ["kisaizin"] = "TANIN-MAYAN-00000-00006", ["durduruldu"] = "TANIN-MAYAN-00000-00007",
+            }));
+            var (n, hatalar) = CevrimiciLisansTest.Calistir(CevrimiciLisans.Sunucu, ornek);
+            Assert.Equal(57, n);
+            Assert.Equal(14, hatalar.Count);
+            Assert.All(hatalar, h => Assert.StartsWith("SUNUCU:", h));
+            Assert.Contains(hatalar, h => h.Contains("tanınmadı"));
+        });
+    }
+
+    [Fact]
     public void Guncelleme_testi_hatasiz()
     {
         // --guncelleme-testi'nin çağırdığı öz denetim: surum.txt çözümü, sürüm karşılaştırması, indirilen dosyanın
