@@ -165,7 +165,7 @@ namespace OblaLin
             ("1", "1"), ("2", "2"), ("3", "3"), ("enter", "ENTER"),
             ("0", "0"), ("00", "00"), (".", ",")
         };
-        static readonly (string k, string e)[] FuncKeys =
+        internal static readonly (string k, string e)[] FuncKeys =
         {
             ("x", "Miktar ×"), ("look", "Fiyat Gör"), ("cust", "Müşteri"), ("dsc", "İndirim %"), ("dtl", "İndirim ₺"),
             ("fdeg", "Fiyat Değiştir"), ("void", "Satır İptal"), ("cancel", "Belge İptal"), ("qvoid", "İptal"), ("pl", "Plasiyer"),
