@@ -430,7 +430,7 @@ public class SettingsSheet : Sheet
             rol.Changed += () => k.Role = rol.Value;
             var sil = new Btn("Kaldır", BK.Danger) { FontPx = 13f };
             sil.Click += (s, e) => Arming.Click(sil, () => { a.Cashiers.Remove(k); YenileAktif(); });
-            Ekle(new Satir { Etiket = "Kasiyer " + k.Code + " " + k.Name, Lbl = Etk("Kasiyer " + k.Code), Ctl = new RowLine(new[] { 3f, 2f }, ad, sf, rol), Yan = sil });
+            Ekle(new Satir { Etiket = "Kasiyer " + k.Code + " " + k.Name, Lbl = Etk("Kasiyer " + k.Code), Ctl = new RowLine(new[] { 3f, 2f, 3f }, ad, sf, rol), Yan = sil });
         }
         Tuslar(("Kasiyer Ekle", "", () =>
         {
@@ -478,7 +478,7 @@ public class SettingsSheet : Sheet
             kdv.Box.TextChanged += (s, e) => { if (decimal.TryParse(kdv.Box.Text.Trim(), NumberStyles.Number, Fmt.Tr, out var v)) d.Vat = v; };
             var sil = new Btn("Kaldır", BK.Danger) { FontPx = 13f };
             sil.Click += (s, e) => Arming.Click(sil, () => { a.Depts.Remove(d); YenileAktif(); });
-            Ekle(new Satir { Etiket = "Departman " + d.No + " " + d.Name, Lbl = Etk("Departman " + d.No), Ctl = new RowLine(new[] { 4f }, ad, kdv), Yan = sil });
+            Ekle(new Satir { Etiket = "Departman " + d.No + " " + d.Name, Lbl = Etk("Departman " + d.No), Ctl = new RowLine(new[] { 4f, 1f }, ad, kdv), Yan = sil });
         }
         if (a.Depts.Count < 8)
             Tuslar(("Ekle", "", () =>
@@ -556,8 +556,8 @@ public class SettingsSheet : Sheet
         XBolumleri(13);
         OptBolumleri(13);
         Bolum("Dizayn");
-        Tuslar(("Fiş Dizaynı", "", () => Host?.ShowSheet(new DizaynSheet("fis", "Fiş Dizaynı", a)), false),
-               ("Fatura Dizaynı", "", () => Host?.ShowSheet(new DizaynSheet("fatura", "Fatura Dizaynı", a)), false),
+        Tuslar(("Fiş Dizaynı", "", () => Host?.ShowSheet(new DizaynSheet(FrBelge.Anahtar("FIS"), "Fiş Dizaynı", a)), false),
+               ("Fatura Dizaynı", "", () => Host?.ShowSheet(new DizaynSheet(FrBelge.Anahtar("FATURA"), "Fatura Dizaynı", a)), false),
                ("Adisyon Dizaynı", "", () => Host?.ShowSheet(new DizaynSheet("adisyon", "Adisyon Dizaynı", a)), false));
     }
 
@@ -809,6 +809,9 @@ public class SettingsSheet : Sheet
         ara.SetBounds(r.X, r.Y, mw, mh);
         ara.PerformLayout();
         int y = r.Y + mh + T.P(12f);
+        // Sekmeler sığmazsa kısalır.
+        int adet = Math.Max(1, sekmeler.Count(x => x.Tus.Visible));
+        mh = Math.Max(Math.Min(mh, (r.Bottom - y) / adet - gap), T.P(26f));
         foreach (var s in sekmeler)
         {
             if (!s.Tus.Visible) continue;
@@ -866,8 +869,8 @@ public class SettingsSheet : Sheet
             {
                 // Aç/kapa: uzun etiket satırı doldurur, düğme sağda.
                 cw = T.PM(130f, 110);
-                lw = Math.Max(lblW, w - cw - T.P(10f));
-                cx = lw + T.P(10f);
+                cx = alanX + alanW - cw;
+                lw = cx - T.P(10f);
             }
             else if (c is FlowLayoutPanel pal)
             {

@@ -1,0 +1,62 @@
+using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+using OblaLin;
+using Xunit;
+
+namespace OblaLin.Tests;
+
+/// <summary>Ayarlar ekranı satış ekranının içinde: kaydedilen ayarlar uygulanır. PosView derlemeye girene dek
+/// test projesinde dışarıda.</summary>
+[Collection("Veri")]
+public class AyarEkranTestleri
+{
+    static void Bekle() { for (int i = 0; i < 10; i++) Application.DoEvents(); }
+    static void Tikla(Control c) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+        .Invoke(c, new object[] { EventArgs.Empty });
+    static IEnumerable<Control> Hepsi(Control c) { foreach (Control k in c.Controls) { yield return k; foreach (var x in Hepsi(k)) yield return x; } }
+    /// <summary>Etiketi verilen alanın denetimi (aynı satırda).</summary>
+    static Control Alan(Control kok, string etiket)
+    {
+        var l = Hepsi(kok).OfType<Label>().Last(x => x.Text == etiket && x.Visible);
+        return l.Parent!.Controls.Cast<Control>().First(c => c != l && c.Top == l.Top && c is not Label);
+    }
+    static object? Alanı(PosView v, string ad) => typeof(PosView).GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(v);
+
+    [Fact]
+    public void Kaydedilen_ayarlar_satis_ekranina_uygulanir()
+    {
+        var kok = Path.Combine(Path.GetTempPath(), "oblalin-ayar-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(kok);
+        Environment.SetEnvironmentVariable("OBLALIN_SQL_KLASOR", kok);
+        try
+        {
+            var cfg = new LocalConfig();
+            Db.Init(cfg.ConnectionString);
+            using var f = new Form { Size = new Size(1366, 768) };
+            var view = new PosView(cfg, seed: true) { Dock = DockStyle.Fill };
+            f.Controls.Add(view);
+            f.Show(); Bekle();
+            typeof(PosView).GetMethod("TestSetup", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)!.Invoke(view, new object[] { "ayarlar" });
+            Bekle();
+            var sh = ((List<Sheet>)Alanı(view, "sheets")!).OfType<SettingsSheet>().Single();
+            Btn Sekme(string ad) => sh.Controls.OfType<Btn>().First(b => b.Text == ad);
+            Tikla(Sekme("Seçenekler")); Bekle();
+            Tikla(Alan(sh, "Satış Sırasında Miktar Birleştirme Yapılsın"));
+            Tikla(Sekme("Renk ve Dizayn")); Bekle();
+            Tikla(((PickBox)Alan(sh, "Tema")).Controls.OfType<Btn>().First(b => b.Text.StartsWith("Grafit")));
+            Tikla(Sekme("Kasa ve Cihaz")); Bekle();
+            ((PickBox)Alan(sh, "Yazarkasa (ÖKC)")).Sec("HUGIN");
+            ((InputBox)Alan(sh, "Sicil No")).Box.Text = "AB123";
+            var okcOnce = Alanı(view, "okc");
+            Tikla(sh.Controls.OfType<Btn>().First(b => b.Text == "Kaydet")); Bekle();
+
+            Assert.DoesNotContain(sh, (List<Sheet>)Alanı(view, "sheets")!);
+            Assert.False(Repo.LoadSettings().O("mergeQty"));
+            Assert.False(view.A.O("mergeQty"));
+            Assert.Equal(("GRAFIT", "HUGIN", "AB123"), (cfg.Theme, cfg.OkcType, cfg.OkcSicil));
+            Assert.NotSame(okcOnce, Alanı(view, "okc"));      // yazarkasa yeni ayarla yeniden kuruldu
+        }
+        finally { try { Directory.Delete(kok, true); } catch { } }
+    }
+}
