@@ -365,6 +365,8 @@ public class SettingsSheet : Sheet
         Metin("Kasa Kodu", () => c.KasaNo, v => c.KasaNo = v.Trim());
         Metin("SQL Server Bağlantısı", () => c.ConnectionString, v => c.ConnectionString = v);
         Onay("Müşteri Ekranı", () => c.CustomerDisplay, v => c.CustomerDisplay = v);
+        Onay("Windows Açılışında Programı Başlat", () => otoBaslat, v => otoBaslat = v);
+        Onay("Windows Görev Çubuğunu Gizle", () => a.XV("taskbarHide") != "0", v => AyarKurallari.XYaz(a, "taskbarHide", v ? "1" : "0"));
 
         Bolum("Yazarkasa (ÖKC)");
         Secim("Yazarkasa (ÖKC)", new[] { ("INPOS", "İnPOS"), ("ARABIRIM", "Arabirim"), ("HUGIN", "Hugin"), ("TOKEN", "Token"), ("SIMULATOR", "Simülatör") },
@@ -381,18 +383,18 @@ public class SettingsSheet : Sheet
         Metin("Fatura Yazdırma Tipi", () => c.InvoiceType, v => c.InvoiceType = v.Trim());
         Metin("Arabirim IP", () => c.ArabirimIp, v => c.ArabirimIp = v.Trim());
         Tam("Arabirim Port", () => c.ArabirimPort, v => c.ArabirimPort = v);
-        Yol("ÖKC Bağlantı Yolu", () => c.ArabirimPath, v => c.ArabirimPath = v, false);
+        Yol("Arabirim Programı", () => c.ArabirimPath, v => c.ArabirimPath = v, false);
         Tuslar(("Bağlan ve Test Et", "ayarlar kaydedilir, yazarkasaya bağlanılır", () => Kaydet(Oge("ÖKC Bağlantı Testi")?.Act), false),
                ("Kasa Bağlantı Paneli", "durum, eşleştirme", () => ServisCalistir(Oge("Kasa Bağlantı Paneli")), false));
 
         Bolum("Yazarkasa Bağlantısı (GMP3 / TSM)");
-        Secim("Yazarkasa Bağlantısı (GMP3 / TSM)", new[] { ("GMP3", "GMP3"), ("TSM", "TSM") }, () => c.OkcBaglanti, v => c.OkcBaglanti = v);
+        Secim("ÖKC Bağlantı Yolu", new[] { ("GMP3", "GMP3"), ("TSM", "TSM") }, () => c.OkcBaglanti, v => c.OkcBaglanti = v);
         Metin("TSM IP 1", () => c.TsmIp1, v => c.TsmIp1 = v.Trim());
         Metin("TSM IP 2", () => c.TsmIp2, v => c.TsmIp2 = v.Trim());
         Metin("TSM Port", () => c.TsmPort, v => c.TsmPort = v.Trim());
         Tuslar(("TSM Bağlan ve Test Et", "", TsmTest, false));
 
-        Bolum("Terazi Bağlantısı (gramaj ekranı)");
+        Bolum("Terazi");
         Onay("Terazi Bağlantısı (gramaj ekranı)", () => c.ScaleEnabled, v => c.ScaleEnabled = v);
         Secim("Terazi Tipi", ScaleReader.Protocols.Select(p => (p.Key, p.Name)), () => c.ScaleType, v => c.ScaleType = v);
         Metin("Port", () => c.ScalePort, v => c.ScalePort = v.Trim());
@@ -405,6 +407,9 @@ public class SettingsSheet : Sheet
         Metin("Tartılı Ürün Barkod Ön Ekleri", () => a.FlagsW, v => a.FlagsW = v.Trim());
         Metin("Adetli Ürün Barkod Ön Ekleri", () => a.FlagsQ, v => a.FlagsQ = v.Trim());
         XBolumleri(1);
+        Bolum("Dosya Yolları");
+        Yol("Uzak Destek (exe)", () => c.RemoteToolPath, v => c.RemoteToolPath = v, false);
+        Yol("POS Programı (exe)", () => c.PosAppPath, v => c.PosAppPath = v, false);
     }
 
     /// <summary>Girilen TSM adresleri, kaydetmeden denenir.</summary>
@@ -630,11 +635,6 @@ public class SettingsSheet : Sheet
     void Entegrasyon()
     {
         XBolumleri(9, 10);
-        Bolum("Dosya Yolları");
-        Yol("Uzak Destek (exe)", () => c.RemoteToolPath, v => c.RemoteToolPath = v, false);
-        Yol("POS Programı (exe)", () => c.PosAppPath, v => c.PosAppPath = v, false);
-        Onay("Windows Açılışında Programı Başlat", () => otoBaslat, v => otoBaslat = v);
-        Onay("Windows Görev Çubuğunu Gizle", () => a.XV("taskbarHide") != "0", v => AyarKurallari.XYaz(a, "taskbarHide", v ? "1" : "0"));
     }
 
     void Servis()
@@ -666,9 +666,9 @@ public class SettingsSheet : Sheet
                ("e-Belge kayıtlarını temizle", "SILINEN_ klasörüne taşınır", () => Toplu("e-Belge kayıtlarını temizle", "e-Belge kayıtları taşınıyor",
                     il => EBelge.KayitlariTemizle(asil) + " belge taşındı."), true));
 
-        Bolum("Program Lisansı (çevrimiçi)");
+        Bolum("Lisans Bilgileri");
         lisansYazi = Bilgi(CevrimiciLisans.Ayrinti());
-        Tuslar(("Lisans Anahtarı Gir", "", LisansAnahtari, false),
+        Tuslar(("Lisans Anahtarı Gir", "Program Lisansı (çevrimiçi)", LisansAnahtari, false),
                ("Lisansı Şimdi Doğrula", "", () =>
                {
                    string k = CevrimiciLisans.Durum.Anahtar ?? "";
