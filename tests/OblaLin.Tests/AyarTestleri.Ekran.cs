@@ -29,6 +29,9 @@ public class AyarEkranTestleri
         var kok = Path.Combine(Path.GetTempPath(), "oblalin-ayar-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(kok);
         Environment.SetEnvironmentVariable("OBLALIN_SQL_KLASOR", kok);
+        // Kaydet oblalin.json'u programın klasörüne yazar; test bitince eski hali geri konur.
+        string json = Path.Combine(AppContext.BaseDirectory, "oblalin.json");
+        string? eski = File.Exists(json) ? File.ReadAllText(json) : null;
         try
         {
             var cfg = new LocalConfig();
@@ -56,6 +59,41 @@ public class AyarEkranTestleri
             Assert.False(view.A.O("mergeQty"));
             Assert.Equal(("GRAFIT", "HUGIN", "AB123"), (cfg.Theme, cfg.OkcType, cfg.OkcSicil));
             Assert.NotSame(okcOnce, Alanı(view, "okc"));      // yazarkasa yeni ayarla yeniden kuruldu
+        }
+        finally
+        {
+            if (eski != null) File.WriteAllText(json, eski); else File.Delete(json);
+            try { Directory.Delete(kok, true); } catch { }
+        }
+    }
+
+    [Fact]
+    public void Servis_menusunde_Z_raporu_iki_dokunusla_calisir()
+    {
+        var kok = Path.Combine(Path.GetTempPath(), "oblalin-ayar-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(kok);
+        Environment.SetEnvironmentVariable("OBLALIN_SQL_KLASOR", kok);
+        try
+        {
+            var cfg = new LocalConfig();
+            Db.Init(cfg.ConnectionString);
+            using var f = new Form { Size = new Size(1366, 768) };
+            var view = new PosView(cfg, seed: true) { Dock = DockStyle.Fill };
+            f.Controls.Add(view);
+            f.Show(); Bekle();
+            typeof(PosView).GetMethod("TestSetup", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)!.Invoke(view, new object[] { "servis" });
+            Bekle();
+            var sheets = (List<Sheet>)Alanı(view, "sheets")!;
+            var sh = sheets.OfType<SettingsSheet>().Single();
+            Tikla(sh.Controls.OfType<Btn>().First(b => b.Text == "Servis")); Bekle();
+            var z = Hepsi(sh).OfType<Btn>().First(b => b.Text == "Z Raporu Al" && b.Parent is TileGrid);
+            int once = Repo.ZList(cfg.KasaNo).Count;
+            Tikla(z); Bekle();
+            Assert.Contains(sh, sheets);                       // ilk dokunuş yalnız kurar
+            Tikla(z);
+            for (int i = 0; i < 100 && Repo.ZList(cfg.KasaNo).Count == once; i++) { Bekle(); Thread.Sleep(50); }
+            Assert.DoesNotContain(sh, sheets);                 // cihaz işi: sayfa kapanıp çalışır
+            Assert.Equal(once + 1, Repo.ZList(cfg.KasaNo).Count);
         }
         finally { try { Directory.Delete(kok, true); } catch { } }
     }
