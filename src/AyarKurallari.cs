@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
 using System.Linq;
 using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace OblaLin;
 
@@ -34,11 +37,26 @@ public static class AyarKurallari
         if (key is "entKullanici" or "entParola") a.X["entSifreli"] = "0";
     }
 
-    /// <summary>Ekranda düzenlenen kopyadaki yerel ayarları, programın kullandığı nesneye aktarır.</summary>
-    public static void Aktar(LocalConfig kaynak, LocalConfig hedef)
+    /// <summary>Ekranda değiştirilen alanları (açılıştaki kopyaya göre) hedefe yazar. Ekran açıkken başka yerden
+    /// yapılan değişiklikler (servis işlemleri, senkron) kalır; sözlüklerde yalnız değişen anahtarlar yazılır.</summary>
+    public static void Aktar<TA>(TA ilk, TA duzenlenen, TA hedef)
     {
-        foreach (FieldInfo f in typeof(LocalConfig).GetFields(BindingFlags.Public | BindingFlags.Instance))
-            if (!f.IsDefined(typeof(System.Text.Json.Serialization.JsonIgnoreAttribute)))
-                f.SetValue(hedef, f.GetValue(kaynak));
+        static string S(object? o, Type t) => JsonSerializer.Serialize(o, t, J.O);
+        foreach (FieldInfo f in typeof(TA).GetFields(BindingFlags.Public | BindingFlags.Instance))
+        {
+            if (f.IsDefined(typeof(JsonIgnoreAttribute))) continue;
+            object? i = f.GetValue(ilk), d = f.GetValue(duzenlenen);
+            if (S(i, f.FieldType) == S(d, f.FieldType)) continue;
+            if (i is IDictionary di && d is IDictionary dd && f.GetValue(hedef) is IDictionary dh)
+            {
+                foreach (var k in di.Keys.Cast<object>().Concat(dd.Keys.Cast<object>()).Distinct().ToList())
+                {
+                    object? vi = di.Contains(k) ? di[k] : null, vd = dd.Contains(k) ? dd[k] : null;
+                    if (JsonSerializer.Serialize(vi, J.O) == JsonSerializer.Serialize(vd, J.O)) continue;
+                    if (dd.Contains(k)) dh[k] = vd; else dh.Remove(k);
+                }
+            }
+            else f.SetValue(hedef, d);
+        }
     }
 }

@@ -40,8 +40,8 @@ public class SettingsSheet : Sheet
 
     static readonly string[] ServisGruplari = { "Kasa", "Şifreler", "Diğer işlemler", "Cihaz ve Program" };
 
-    readonly Ayarlar asil, a;          // a: ekranda düzenlenen kopya
-    readonly LocalConfig cfgAsil, c;   // c: ekranda düzenlenen kopya
+    readonly Ayarlar asil, aIlk, a;          // a: ekranda düzenlenen kopya, aIlk: açılıştaki hali
+    readonly LocalConfig cfgAsil, cIlk, c;   // c: ekranda düzenlenen kopya, cIlk: açılıştaki hali
     readonly Cashier? user;
     readonly bool heldVar;
     bool otoBaslat;
@@ -75,7 +75,9 @@ public class SettingsSheet : Sheet
     public SettingsSheet(Ayarlar a, LocalConfig cfg, Cashier? user, bool heldVar) : base("Ayarlar")
     {
         asil = a; cfgAsil = cfg; this.user = user; this.heldVar = heldVar;
-        this.a = J.Clone(a); this.a.Normalize();
+        aIlk = J.Clone(a); aIlk.Normalize();
+        this.a = J.Clone(aIlk);
+        cIlk = J.Clone(cfg);
         c = J.Clone(cfg);
         otoBaslat = OtoBaslat.Acik;
         Area = SheetArea.Full;
@@ -794,8 +796,11 @@ public class SettingsSheet : Sheet
             if (ok) { a.X["entKullanici"] = kul; a.X["entParola"] = sif; a.X["entSifreli"] = "1"; }
             else SavedMessage = "Ayarlar kaydedildi; e-Belge kullanıcı bilgileri doğrulanamadı: " + mesaj;
         }
-        Repo.SaveSettings(a);
-        AyarKurallari.Aktar(c, cfgAsil);
+        // Yalnız bu ekranda değişenler yazılır; açıkken servis işlemlerinin kaydettikleri kalır.
+        var guncel = Repo.LoadSettings();
+        AyarKurallari.Aktar(aIlk, a, guncel);
+        Repo.SaveSettings(guncel);
+        AyarKurallari.Aktar(cIlk, c, cfgAsil);
         cfgAsil.Save();
         if (otoBaslat != OtoBaslat.Acik) OtoBaslat.Ayarla(otoBaslat);
         Close();

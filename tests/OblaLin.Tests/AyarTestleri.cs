@@ -31,12 +31,22 @@ public class AyarTestleri
     }
 
     [Fact]
-    public void Kaydedilen_kasa_ayarlari_programin_nesnesine_gecer()
+    public void Kaydederken_yalniz_ekranda_degisenler_yazilir()
     {
+        var ilk = Ayarlar.Default();
+        var ekran = J.Clone(ilk);
+        ekran.Msg1 = "MARKET"; ekran.X["entOrtam"] = "TEST"; ekran.Opt["mergeQty"] = false;
+        var guncel = J.Clone(ilk);                       // ekran açıkken servis işlemi kaydetti
+        guncel.X["qrMenuKod"] = "KOD"; guncel.ServicePass = "1234";
+        AyarKurallari.Aktar(ilk, ekran, guncel);
+        Assert.Equal(("MARKET", "TEST", false), (guncel.Msg1, guncel.XV("entOrtam"), guncel.O("mergeQty")));
+        Assert.Equal(("KOD", "1234"), (guncel.XV("qrMenuKod"), guncel.ServicePass));
+
         var cfg = new LocalConfig();
-        var kopya = J.Clone(cfg);
-        kopya.OkcType = "HUGIN"; kopya.Theme = "ACIK"; kopya.ScaleEnabled = true; kopya.UiZoom = 1.25;
-        AyarKurallari.Aktar(kopya, cfg);
-        Assert.Equal(("HUGIN", "ACIK", true, 1.25), (cfg.OkcType, cfg.Theme, cfg.ScaleEnabled, cfg.UiZoom));
+        var cIlk = J.Clone(cfg); var c = J.Clone(cfg);
+        c.OkcType = "HUGIN"; c.Theme = "ACIK";
+        cfg.MerkezSonDosya = 42;                         // senkron bu arada ilerledi
+        AyarKurallari.Aktar(cIlk, c, cfg);
+        Assert.Equal(("HUGIN", "ACIK", 42L), (cfg.OkcType, cfg.Theme, cfg.MerkezSonDosya));
     }
 }
