@@ -42,7 +42,6 @@ public class SettingsSheet : Sheet
 
     readonly Ayarlar asil, aIlk, a;          // a: ekranda düzenlenen kopya, aIlk: açılıştaki hali
     readonly LocalConfig cfgAsil, cIlk, c;   // c: ekranda düzenlenen kopya, cIlk: açılıştaki hali
-    readonly Cashier? user;
     readonly bool heldVar;
     bool otoBaslat;
     readonly InputBox ara;
@@ -74,14 +73,14 @@ public class SettingsSheet : Sheet
 
     public SettingsSheet(Ayarlar a, LocalConfig cfg, Cashier? user, bool heldVar) : base("Ayarlar")
     {
-        asil = a; cfgAsil = cfg; this.user = user; this.heldVar = heldVar;
+        asil = a; cfgAsil = cfg; this.heldVar = heldVar;
         aIlk = J.Clone(a); aIlk.Normalize();
         this.a = J.Clone(aIlk);
         cIlk = J.Clone(cfg);
         c = J.Clone(cfg);
         otoBaslat = OtoBaslat.Acik;
         Area = SheetArea.Full;
-        Subtitle = Defs.Version + "  ·  Kasa " + cfg.KasaNo;
+        Subtitle = Defs.Version + "  ·  Kasa " + cfg.KasaNo + (user != null ? "  ·  " + user.Name : "");
         rolSecili = this.a.Roles.Keys.FirstOrDefault() ?? "";
 
         ara = new InputBox("Ayar ara") { Icon = "⌕" };
@@ -97,7 +96,7 @@ public class SettingsSheet : Sheet
         Yeni("Yazıcılar", Yazicilar);
         Yeni("Bildirimler", () => { OptBolumleri(14); XBolumleri(14); });
         Yeni("Renk ve Dizayn", RenkDizayn);
-        Yeni("Entegrasyon", Entegrasyon);
+        Yeni("Entegrasyon", () => XBolumleri(9, 10));
         Yeni("Servis", Servis);
 
         klavye = new Osk(this, true) { Visible = false };
@@ -632,11 +631,6 @@ public class SettingsSheet : Sheet
             YenileAktif();
         }), File.GetLastWriteTime(f).ToString("dd.MM.yyyy HH:mm"))).ToList();
         Host?.ShowSheet(new ChoiceSheet("⇩  Dizayn al", new() { ("", l) }, 320, 70));
-    }
-
-    void Entegrasyon()
-    {
-        XBolumleri(9, 10);
     }
 
     void Servis()
