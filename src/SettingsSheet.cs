@@ -663,8 +663,10 @@ public class SettingsSheet : Sheet
                     il => EBelge.KayitlariTemizle(asil) + " belge taşındı."), true));
 
         Bolum("Lisans Bilgileri");
-        lisansYazi = Bilgi(CevrimiciLisans.Ayrinti());
-        Tuslar(("Lisans Anahtarı Gir", "Program Lisansı (çevrimiçi)", LisansAnahtari, false),
+        lisansYazi = Bilgi(CevrimiciLisans.Ozet());
+        kurulan!.Satirlar[^1].Etiket = "Program Lisansı (çevrimiçi) " + lisansYazi.Text;
+        Tuslar(("Lisans Bilgileri", "Program Lisansı (çevrimiçi)", () => Host?.ShowSheet(new TextSheet("Lisans Bilgileri", CevrimiciLisans.Ayrinti())), false),
+               ("Lisans Anahtarı Gir", "", LisansAnahtari, false),
                ("Lisansı Şimdi Doğrula", "", () =>
                {
                    string k = CevrimiciLisans.Durum.Anahtar ?? "";
@@ -749,7 +751,7 @@ public class SettingsSheet : Sheet
     {
         if (IsDisposed) return;
         Subtitle = mesaj ?? "";
-        if (lisansYazi != null && !lisansYazi.IsDisposed) lisansYazi.Text = L.T(CevrimiciLisans.Ayrinti());
+        if (lisansYazi != null && !lisansYazi.IsDisposed) lisansYazi.Text = L.T(CevrimiciLisans.Ozet());
         Invalidate();
         PerformLayout();
     }
