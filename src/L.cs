@@ -1010,6 +1010,69 @@ Klasörler|Folders|Папки
 Diğer Cihazlar|Other devices|Другие устройства
 Sağ el · ödeme sağda|Right hand · payment right|Правая рука · оплата справа
 Sol el · ödeme solda|Left hand · payment left|Левая рука · оплата слева
+Simülatör|Simulator|Симулятор
+Model|Model|Модель
+ÖKC IP|Register IP|IP ККМ
+ÖKC Port|Register port|Порт ККМ
+Bilgisayar IP|Computer IP|IP компьютера
+Uygulama No|Application no.|Номер приложения
+Kasiyer No|Cashier no.|Номер кассира
+Kasiyer Şifresi|Cashier password|Пароль кассира
+Fatura Slip|Invoice slip|Слип счёта
+Fatura Yazdırma Tipi|Invoice print type|Тип печати счёта
+Arabirim IP|Interface IP|IP интерфейса
+Arabirim Port|Interface port|Порт интерфейса
+Arabirim Programı|Interface program|Программа интерфейса
+ayarlar kaydedilir, yazarkasaya bağlanılır|settings are saved, then the register connects|настройки сохраняются, затем подключается касса
+Kasa Bağlantı Paneli|Register connection panel|Панель связи с кассой
+durum, eşleştirme|status, pairing|состояние, сопряжение
+TSM IP 1|TSM IP 1|TSM IP 1
+TSM IP 2|TSM IP 2|TSM IP 2
+TSM Port|TSM port|Порт TSM
+Port|Port|Порт
+1 Puanın TL Karşılığı|Value of 1 point (TL)|Стоимость 1 балла (TL)
+Puan Oranı (%)|Point rate (%)|Процент баллов (%)
+Tip Adı|Type name|Название типа
+Tüm Yetkiler|All permissions|Все права
+giriş ve kontör|login and credits|вход и кредиты
+Firma Bilgilerini Getir|Fetch company info|Получить данные компании
+entegratördeki hesaptan|from the integrator account|из учётной записи интегратора
+vergi / TC kimlik no|tax / ID no.|ИНН / номер удостоверения
+Vergi / TC Kimlik No|Tax / ID no.|ИНН / номер удостоверения
+SecretKey ile Şifrele|Encrypt with SecretKey|Зашифровать через SecretKey
+kullanıcı adı ve parola|user name and password|имя пользователя и пароль
+Şifrele|Encrypt|Зашифровать
+Ünvan|Company title|Наименование
+Vergi No|Tax no.|ИНН
+Mersis No|Mersis no.|Номер Mersis
+Web Adresi|Web address|Веб-адрес
+Bina No|Building no.|Номер дома
+Posta Kodu|Postal code|Почтовый индекс
+Gider Pusulası Seri|Expense voucher series|Серия расходной квитанции
+Fatura Sıra No|Invoice sequence no.|Порядковый номер счёта
+e-Arşiv Sıra No|e-Archive sequence no.|Порядковый номер e-Archive
+Gider Pusulası Sıra No|Expense voucher sequence no.|Порядковый номер расходной квитанции
+Klasik|Classic|Классическая
+Kapla|Fill|Заполнить
+Üstte|On top|Сверху
+Disari klasörüne|to the Disari folder|в папку Disari
+Disari klasöründen|from the Disari folder|из папки Disari
+kaydedince boşaltılır|cleared on save|очищаются при сохранении
+bekleyen belge yok|no held documents|нет отложенных документов
+tüm stok kartları|all stock cards|все карточки товаров
+tüm cari kartlar|all account cards|все карточки клиентов
+Eski satışları arşivle|Archive old sales|Архивировать старые продажи
+tarihten önceki fişler|receipts before a date|чеки до даты
+Bu kasanın satışlarını sil|Delete this register's sales|Удалить продажи этой кассы
+Eski yedekleri sil|Delete old backups|Удалить старые копии
+en yeni 7 yedek kalır|the newest 7 backups stay|остаются 7 последних копий
+e-Belge kayıtlarını temizle|Clear e-Document records|Очистить записи e-документов
+SILINEN_ klasörüne taşınır|moved to a SILINEN_ folder|перемещаются в папку SILINEN_
+Bu tarihten önceki fişler|Receipts before this date|Чеки до этой даты
+Arşivle|Archive|Архивировать
+Yeni Şifre|New password|Новый пароль
+Yeni Şifre (tekrar)|New password (again)|Новый пароль (повтор)
+Lisans anahtarı|Licence key|Ключ лицензии
 Oto|Auto|Авто
 Kasiyer girişi|Cashier login|Вход кассира
 Şifrenizi girin|Enter your password|Введите пароль

@@ -349,7 +349,7 @@ public class SettingsSheet : Sheet
         for (int i = 0; i < 3; i++)
         {
             int k = i;
-            Metin("Fiyat Tipleri · " + (k + 1), () => a.PriceNames[k], v => a.PriceNames[k] = v);
+            Metin((k + 1) + " - Fiyat Tipi", () => a.PriceNames[k], v => a.PriceNames[k] = v);
         }
         Para("1 Puanın TL Karşılığı", () => a.PointTL, v => a.PointTL = v);
         Para("Puan Oranı (%)", () => a.PointRate, v => a.PointRate = v);
@@ -436,7 +436,7 @@ public class SettingsSheet : Sheet
             rol.Changed += () => k.Role = rol.Value;
             var sil = new Btn("Kaldır", BK.Danger) { FontPx = 13f };
             sil.Click += (s, e) => Arming.Click(sil, () => { a.Cashiers.Remove(k); YenileAktif(); });
-            Ekle(new Satir { Etiket = "Kasiyer " + k.Code + " " + k.Name, Lbl = Etk("Kasiyer " + k.Code), Ctl = new RowLine(new[] { 3f, 2f, 3f }, ad, sf, rol), Yan = sil });
+            Ekle(new Satir { Etiket = "Kasiyer " + k.Code + " " + k.Name, Lbl = Etk(k.Code + " - Kasiyer"), Ctl = new RowLine(new[] { 3f, 2f, 3f }, ad, sf, rol), Yan = sil });
         }
         Tuslar(("Kasiyer Ekle", "", () =>
         {
@@ -484,7 +484,7 @@ public class SettingsSheet : Sheet
             kdv.Box.TextChanged += (s, e) => { if (decimal.TryParse(kdv.Box.Text.Trim(), NumberStyles.Number, Fmt.Tr, out var v)) d.Vat = v; };
             var sil = new Btn("Kaldır", BK.Danger) { FontPx = 13f };
             sil.Click += (s, e) => Arming.Click(sil, () => { a.Depts.Remove(d); YenileAktif(); });
-            Ekle(new Satir { Etiket = "Departman " + d.No + " " + d.Name, Lbl = Etk("Departman " + d.No), Ctl = new RowLine(new[] { 4f, 1f }, ad, kdv), Yan = sil });
+            Ekle(new Satir { Etiket = "Departman " + d.No + " " + d.Name, Lbl = Etk(d.No + " - Departman (KDV)"), Ctl = new RowLine(new[] { 4f, 1f }, ad, kdv), Yan = sil });
         }
         if (a.Depts.Count < 8)
             Tuslar(("Ekle", "", () =>
@@ -583,20 +583,20 @@ public class SettingsSheet : Sheet
         for (int i = 0; i < a.Groups.Count && i < a.GroupColors.Count; i++)
         {
             int k = i;
-            Metin("Grup " + (k + 1), () => a.Groups[k] == "." ? "" : a.Groups[k], v => a.Groups[k] = v.Trim().Length == 0 ? "." : v.Trim());
+            Metin((k + 1) + " - Kısayol Grubu", () => a.Groups[k] == "." ? "" : a.Groups[k], v => a.Groups[k] = v.Trim().Length == 0 ? "." : v.Trim());
         }
         Bolum("Reyon Renkleri");
         for (int i = 0; i < a.GroupColors.Count; i++)
         {
             int k = i;
-            Renk("Grup " + (k + 1), () => a.GroupColors[k], v => a.GroupColors[k] = v);
+            Renk((k + 1) + " - Kısayol Grubu", () => a.GroupColors[k], v => a.GroupColors[k] = v);
         }
         Bolum("Kart Tuşu Renkleri");
         for (int i = 0; i < a.Banks.Count; i++)
         {
             var b = a.Banks[i];
-            Metin("Kart tuşları · " + (i + 1), () => b.Label, v => b.Label = v);
-            Renk("Kart Rengi · " + (i + 1), () => b.Color, v => b.Color = v);
+            Metin((i + 1) + " - Kredi Kartı / Banka", () => b.Label, v => b.Label = v);
+            Renk((i + 1) + " - Kart Rengi", () => b.Color, v => b.Color = v);
         }
         Bolum("Menü Tuşu Renkleri");
         foreach (var (id, ad) in PosView.FuncKeys)
@@ -614,8 +614,8 @@ public class SettingsSheet : Sheet
         Bilgi("Boş bırakılırsa OblaLin logosu yazılır.");
         Yol("Fotoğraf", () => a.XV("girisResim"), v => AyarKurallari.XYaz(a, "girisResim", v), false);
         Bolum("Müşteri Ekranı");
-        Metin("Müşteri Ekranında · 1", () => a.Cd1, v => a.Cd1 = v);
-        Metin("Müşteri Ekranında · 2", () => a.Cd2, v => a.Cd2 = v);
+        Metin("1 - Müşteri Ekranında", () => a.Cd1, v => a.Cd1 = v);
+        Metin("2 - Müşteri Ekranında", () => a.Cd2, v => a.Cd2 = v);
         Secim("Giriş Ekranı", new[] { ("", "Reklamlar"), ("GIRIS", "Giriş Ekranı") }, () => a.XV("cdGiris"), v => AyarKurallari.XYaz(a, "cdGiris", v));
         Yol("Reklamlar", () => a.CdImageFolder, v => a.CdImageFolder = v, true);
     }
