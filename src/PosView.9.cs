@@ -327,7 +327,7 @@ public partial class PosView : Control
                     string text3 = Tsm.Dene(host, ip, tsmPort, 4000);
                     // The result is marshalled back to the UI thread before showing the toast; a
                     // message containing "erişilemedi" is treated as a warning.
-                    BeginInvoke(delegate
+                    BeginInvoke(delegate ()
                     {
                         Toast(text3, text3.Contains("erişilemedi") ? BK.Warning : BK.Success, 8000);
                     });
@@ -336,7 +336,7 @@ public partial class PosView : Control
             new SettingsSheet.ServisOge(3, "Kasa Bağlantı Paneli", "Durum, eşleştirme, arabirim ayarları", KasaPaneli),
             new SettingsSheet.ServisOge(3, "Kasa Bağlantısını Yenile", "Arabirimi yeniden başlatır", delegate
             {
-                OkcReconnect(byDemand: true, setFlag: true);
+                OkcReconnect(restart: true, elle: true);
             }),
             new SettingsSheet.ServisOge(3, "Terazi Testi", cfg.ScaleEnabled ? cfg.ScalePort : "Kapalı", delegate
             {
@@ -552,7 +552,7 @@ public partial class PosView : Control
                 }
                 // Demo mode always uses the simulator regardless of the saved device type.
                 okc = OkcFactory.Create(Tanitim.Acik ? new LocalConfig { OkcType = "SIMULATOR" } : cfg, A);
-                OkcReconnect(byDemand: false, setFlag: false);
+                OkcReconnect(restart: false, elle: false);
             }
 
             if (s.HeldCleared)
@@ -688,7 +688,7 @@ public partial class PosView : Control
             {
                 // BeginInvoke can throw if the control was disposed while the task ran, so that
                 // failure is swallowed and no toast appears.
-                BeginInvoke(delegate
+                BeginInvoke(delegate ()
                 {
                     Toast("QR Menü: " + sonuc.Mesaj,
                         sonuc.Ok ? BK.Success : BK.Danger, sonuc.Ok ? 6000 : 0);
@@ -702,7 +702,7 @@ public partial class PosView : Control
     /// Only digits are kept before parsing, so "01.03.2024" and "01032024" both parse as ddMMyyyy;
     /// null input parses as empty and fails.
     /// </summary>
-    private static bool RTarih(string s, out DateTime d)
+    internal static bool RTarih(string s, out DateTime d)
     {
         return DateTime.TryParseExact(new string((s ?? "").Where(char.IsDigit).ToArray()), "ddMMyyyy", null, DateTimeStyles.None, out d);
     }
