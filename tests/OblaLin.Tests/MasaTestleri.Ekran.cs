@@ -1,4 +1,5 @@
 using System.Reflection;
+using Microsoft.Data.SqlClient;
 using OblaLin;
 using Xunit;
 
@@ -9,7 +10,7 @@ namespace OblaLin.Tests;
 [Collection("Veri")]
 public class MasaEkranTestleri : IDisposable
 {
-    readonly string kok = Path.Combine(Path.GetTempPath(), "oblalin-masa-" + Guid.NewGuid().ToString("N"));
+    readonly string katalog = "MASAE_" + Guid.NewGuid().ToString("N").Substring(0, 8);
     readonly Form form = new() { Width = 1366, Height = 768 };
     readonly PosView view;
     readonly Ayarlar A;
@@ -17,9 +18,7 @@ public class MasaEkranTestleri : IDisposable
 
     public MasaEkranTestleri()
     {
-        Directory.CreateDirectory(kok);
-        Environment.SetEnvironmentVariable("OBLALIN_SQL_KLASOR", kok);
-        Db.Init(new LocalConfig().ConnectionString);
+        Db.Init(new SqlConnectionStringBuilder(new LocalConfig().ConnectionString) { InitialCatalog = katalog }.ConnectionString);
         view = new PosView(new LocalConfig { KasaNo = "001", OkcType = "SIMULATOR" }) { Dock = DockStyle.Fill };
         form.Controls.Add(view); form.Show(); Bekle();
         A = (Ayarlar)Al("A")!;
@@ -33,7 +32,8 @@ public class MasaEkranTestleri : IDisposable
     public void Dispose()
     {
         form.Dispose();
-        try { Directory.Delete(kok, true); } catch { }
+        var kok = Environment.GetEnvironmentVariable("OBLALIN_SQL_KLASOR")!;
+        foreach (var f in Directory.GetFiles(kok, katalog + "*", SearchOption.AllDirectories)) File.Delete(f);
     }
 
     const BindingFlags B = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
