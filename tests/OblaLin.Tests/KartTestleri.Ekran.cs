@@ -125,7 +125,9 @@ public class KartEkranTestleri : IDisposable
         var ls = (ListSheet)Ust!;
         Assert.Equal(DateTime.Now.ToString("dd/MM/yyyy"), ls.Search.Box.Text);
         var d = Assert.IsType<Doc>(ls.Grid.Current);
-        Assert.Null(Cagir("BelgeYazdir", d));
+        // Yeniden basım yazıcı yoluna ulaşır: yazıcısı olmayan makinede yazıcı yolunun kendi cevabı döner.
+        var sonuc = (string?)Cagir("BelgeYazdir", d);
+        Assert.True(sonuc is null || sonuc.StartsWith("Yazıcı bulunamadı"), sonuc);
         ls.Close(); Bekle();
 
         d.Rc.Type = "FATURA"; d.Rc.EbTip = "EARSIV"; d.Rc.EbNo = "KRT2026000000001"; d.Rc.EbEttn = Guid.NewGuid().ToString();
