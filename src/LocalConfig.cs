@@ -10,6 +10,8 @@ namespace OblaLin;
 /// </summary>
 public class LocalConfig
 {
+    /// <summary>Öz denetimin kendi ayarı: kasanın oblalin.json'una hiç yazılmaz.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public bool Deneme;
     // OblaLin'ı kasaya bağlayan temel bilgiler
     public string ConnectionString = @"Server=.\SQLEXPRESS;Database=OBLALIN;Trusted_Connection=True;TrustServerCertificate=True";
     public string KasaNo = "001";
@@ -102,7 +104,7 @@ public class LocalConfig
     public void Save()
     {
         // In Tanitim mode nothing is written, so Load creates defaults on every start there.
-        if (Tanitim.Acik) return;   // tanıtım modunda ayar dosyası yazılmaz
+        if (Tanitim.Acik || Deneme) return;   // tanıtım modunda ve öz denetimin ayarıyla dosya yazılmaz
         // A write failure is only logged, so callers cannot tell whether the settings were saved.
         try { File.WriteAllText(FilePath, JsonSerializer.Serialize(this, J.Pretty)); }
         catch (Exception ex) { Log.Write($"oblalin.json yazılamadı: {ex.Message}"); }

@@ -249,8 +249,8 @@ internal static class Program
             {
                 Db.Init(string.IsNullOrEmpty(veriKaynak) ? cfg.ConnectionString : veriKaynak);
                 // A fresh config with till "001" and a simulator device keeps the screen test away
-                // from the real till settings.
-                return ScreenTest.Run(new LocalConfig { KasaNo = "001", OkcType = "SIMULATOR" }, klasor);
+                // from the real till settings; it is never saved over the till's oblalin.json.
+                return ScreenTest.Run(new LocalConfig { KasaNo = "001", OkcType = "SIMULATOR", Deneme = true }, klasor);
             }
             catch (Exception ex)
             {

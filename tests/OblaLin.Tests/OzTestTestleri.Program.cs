@@ -99,7 +99,11 @@ public class OzTestProgramTestleri : IDisposable
     [Fact]
     public void Ekran_testi_her_ekrani_icerigiyle_cizer()
     {
+        // Kasanın kendi ayar dosyası: ekran testinin ayarı (restoran ekranlarında kaydedilir) üzerine yazılmamalı.
+        File.WriteAllText(Yol("app/oblalin.json"), "{\"ConnectionString\":\"Server=.\\\\SQLEXPRESS;Database=KASAM\",\"KasaNo\":\"005\"}");
         Assert.Equal(0, Calistir(300, ["--ekran-testi", Yol("out")], DenemeCs));
+        Assert.Contains("Database=KASAM", Oku("app/oblalin.json"));
+        Assert.Contains("\"005\"", Oku("app/oblalin.json"));
         var r = Oku("out/rapor.txt");
         Assert.Contains("Toplam görüntü: 213", r);
         Assert.DoesNotContain("ÇİZİLEMEDİ", r);
