@@ -163,7 +163,7 @@ public partial class PosView : Control
         btnOther.Click += OnCreditClick;
         btnMasa.Click += OnMasaClick;
 
-        // Üst şerit ve durum çubuğu; düğmeler şeridin üstünde kalsın diye sonra eklenir.
+        // Üst şerit ve durum çubuğu
         Controls.Add(top);
         Controls.Add(status);
         btnReports.Click += OnReportsClick;
@@ -197,8 +197,7 @@ public partial class PosView : Control
         foreach (var (k, yazi) in NumKeys)
         {
             var b = new Btn(yazi, BK.Key) { FontPx = k == "enter" ? 11.5f : 24 };
-            Btn.SayiTusu(b, k);
-            b.Sub = "";                  // harf grubu şifre ekranı içindir; satış tuşlarında yer kaplamasın
+            // Renk ApplyKeyColors'tan (Btn.SayiTusu); harf grubu şifre ekranı içindir, burada yer kaplamaz
             b.Click += new TusBasma { k = k, view = this }.Tiklandi;
             b.MouseDown += OnTusSesi;
             keys[k] = b;
@@ -221,7 +220,7 @@ public partial class PosView : Control
         MouseUp += OnGridMouse;
         Controls.AddRange(new Control[] { searchBox, btnPrev, btnNext, pageLbl });
 
-        // Kartlar ve bildirim en üstte
+        // Kartlar ve bildirim (gösterilirken öne alınır)
         alertCard.Click += OnAlertClick;
         alertCard.Kapat = HideAlert;
         alertCard.Ayrinti = HideAlert;
@@ -314,26 +313,29 @@ public partial class PosView : Control
         else OkcReconnect(false, true);
     }
 
-    /// <summary>Ayarlardaki tuş renkleri (A.KeyColors) modern görünümdeki tuşlara uygulanır.</summary>
+    /// <summary>Ayarlardaki tuş renkleri (A.KeyColors; TusRengi yazar) tuşlara uygulanır; rengi silinen tuş
+    /// ilk rengine döner. Klasik görünümün renklerini KlasikRenkUygula verir.</summary>
     void ApplyKeyColors()
     {
-        void Boya(Btn b, string id, BK kind)
+        string? Renk(string id) => A.KeyColors.TryGetValue(id, out var r) && r.Length > 0 ? r : null;
+        void Boya(Btn b, string? renk, BK kind)
         {
-            bool var = A.KeyColors.TryGetValue(id, out var renk) && renk.Length > 0;
-            if (!var && b.Kind != BK.Custom) return;
-            b.Kind = var ? BK.Custom : kind;
-            b.CustomBack = var ? T.C(renk!) : Color.Empty;
+            b.Kind = renk != null ? BK.Custom : kind;
+            b.CustomBack = renk != null ? T.C(renk) : Color.Empty;
             b.Invalidate();
         }
-        foreach (var (id, b) in funcs) Boya(b, id, BK.Secondary);
+        foreach (var (id, b) in funcs) Boya(b, Renk(id), BK.Secondary);
         foreach (var (id, b) in keys)
         {
-            if (id is "bs" or "clr" or "enter") { if (A.KeyColors.ContainsKey(id == "enter" ? "enter" : id)) Boya(b, id, BK.Key); continue; }
-            if (A.KeyColors.TryGetValue("num", out var n) && n.Length > 0) { b.Kind = BK.Custom; b.CustomBack = T.C(n); b.Invalidate(); }
+            Btn.SayiTusu(b, id);
+            b.Sub = "";
+            if (id is not ("bs" or "clr") && Renk(id == "enter" ? "enter" : "num") is { } r)
+            { b.CustomBack = T.C(r); b.ParlakUst = b.ParlakAlt = Color.Empty; }
+            b.Invalidate();
         }
-        Boya(btnSub, "subbtn", BK.Secondary);
-        Boya(btnCash, "cash", BK.Primary);
-        Boya(btnOther, "other", BK.Secondary);
+        Boya(btnSub, Renk("subbtn"), BK.Secondary);
+        Boya(btnCash, Renk("cash"), BK.Primary);
+        Boya(btnOther, Renk("other"), BK.Secondary);
     }
 
     /// <summary>Belge tipi değişir; ekran yeni tipe göre çizilir.</summary>
