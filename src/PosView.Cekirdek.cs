@@ -423,7 +423,7 @@ public partial class PosView : Control
         switch (ek)
         {
             case "bos": case "ana": case "kasa-baglaniyor": case "kasa-yok": case "kasa-bagli": case "kilit": break;
-            case "giris": user = null; Login(); break;
+            case "giris": Login(); break;
             case "arama": searchBox.Box.Text = ornek.FirstOrDefault()?.Name.Split(' ')[0] ?? "a"; break;
             case "islemler": case "solel-islemler": Sepet(); OpsMenu(); break;
             case "odeme": case "solel-odeme": Sepet(); CreditMenu(); break;
