@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Reflection;
 using OblaLin;
 using Xunit;
 
@@ -66,4 +67,54 @@ public partial class FastReportTestleri
         Assert.Empty(FrBelge.Sayfalar("iade", veri, out var bozuk));
         Assert.StartsWith("Dizayn hatası", bozuk);
     });
+}
+
+/// <summary>Belge listesinden yeniden basım (PosView.BelgeYazdir): dizayn varsa dizaynla yazıcıya, dizayn bozuksa düz yazıyla.</summary>
+[Collection("Veri")]
+public class BelgeBaskiTestleri : IDisposable
+{
+    readonly string katalog = "FRB_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+    readonly Form form = new() { Width = 1366, Height = 768 };
+    readonly PosView view;
+    readonly bool printVardi = Directory.Exists(FrBelge.Klasor);
+
+    public BelgeBaskiTestleri()
+    {
+        Db.Init(new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(new LocalConfig().ConnectionString) { InitialCatalog = katalog }.ConnectionString);
+        view = new PosView(new LocalConfig { KasaNo = "001", OkcType = "SIMULATOR" }) { Dock = DockStyle.Fill };
+        form.Controls.Add(view); form.Show();
+        for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(5); }
+    }
+
+    public void Dispose()
+    {
+        form.Dispose();
+        File.Delete(FrBelge.Yol("fis"));
+        if (!printVardi && Directory.Exists(FrBelge.Klasor)) Directory.Delete(FrBelge.Klasor, true);
+        var kok = Environment.GetEnvironmentVariable("OBLALIN_SQL_KLASOR")!;
+        foreach (var f in Directory.GetFiles(kok, katalog + "*", SearchOption.AllDirectories)) File.Delete(f);
+    }
+
+    [Fact]
+    public void Yeniden_basim_dizaynla_yazici_yoluna_gider_bozuk_dizaynda_duz_yaziya_duser()
+    {
+        const BindingFlags B = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+        var a = (Ayarlar)view.GetType().GetField("A", B)!.GetValue(view)!;
+        // CUPS'ta olmayan bir yazıcı: baskı yazıcı adımına dek gider, kâğıda çıkmaz.
+        a.X["prnFis"] = "OBLALIN-DENEME-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        var d = FrBelge.OrnekBelge("fis");
+        var gunluk = Path.Combine(Klasorler.LogPos, DateTime.Now.ToString("yyyyMMdd") + ".log");
+        int Dusus() => File.Exists(gunluk) ? File.ReadAllLines(gunluk).Count(l => l.Contains("DİZAYN (fis)")) : 0;
+        string Bas() => (string)view.GetType().GetMethod("BelgeYazdir", B)!.Invoke(view, new object[] { d })!;
+
+        FrBelge.VarsayilanYaz("fis", a);
+        var once = Dusus();
+        static void YaziciHatasi(string h) => Assert.True(h.StartsWith("Yazıcı bulunamadı") || h.StartsWith("Yazdırılamadı"), h);
+        YaziciHatasi(Bas());                                            // dizayn çizildi, yazıcıda durdu
+        Assert.Equal(once, Dusus());                                    // düz yazıya düşülmedi
+
+        File.WriteAllText(FrBelge.Yol("fis"), "bozuk");
+        YaziciHatasi(Bas());                                            // düz yazı da aynı yazıcıya
+        Assert.Equal(once + 1, Dusus());
+    }
 }
