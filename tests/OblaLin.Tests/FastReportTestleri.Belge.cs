@@ -67,6 +67,23 @@ public partial class FastReportTestleri
         Assert.Empty(FrBelge.Sayfalar("iade", veri, out var bozuk));
         Assert.StartsWith("Dizayn hatası", bozuk);
     });
+
+    [Fact]
+    public void Dizayn_ekrani_dizaynin_ilk_sayfasini_onizler_bozuksa_hatayi_gosterir() => DizaynlarlaCalis(a =>
+    {
+        using var f = new Form { Width = 1366, Height = 768 };
+        var s = new DizaynSheet("fatura", "Fatura dizaynı", a) { Dock = DockStyle.Fill };
+        f.Controls.Add(s); f.Show();
+        Assert.Equal(0, s.SonSayfa);                          // dizayn yok: düz yazı bilgisi
+        FrBelge.VarsayilanYaz("fatura", a);
+        s.Yenile(false);
+        Assert.Equal("", s.SonHata);
+        Assert.Equal((1, new Size(1679, 2374)), (s.SonSayfa, s.SonBoyut));
+        File.WriteAllText(FrBelge.Yol("fatura"), "bozuk");
+        s.Yenile(false);
+        Assert.Equal(0, s.SonSayfa);
+        Assert.StartsWith("Dizayn hatası", s.SonHata);
+    });
 }
 
 /// <summary>Belge listesinden yeniden basım (PosView.BelgeYazdir): dizayn varsa dizaynla yazıcıya, dizayn bozuksa düz yazıyla.</summary>
