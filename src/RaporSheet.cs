@@ -23,9 +23,7 @@ public class RaporSheet : Sheet
     int _aktif;
     DateTime _ay;
 
-    string _metin = "";
-    /// <summary>Son gösterilen rapor metni; atanınca rapor olarak gösterilir.</summary>
-    public string Metin { get => _metin; set => Goster(value, true); }
+    public string Metin { get; private set; } = "";
 
     /// <summary>Alanlardaki değerler — Goruntule/Yazdir bunu alır.
     /// Tarih modunda sırayla gün ddMMyyyy (Alanlar'daki etiketlerle aynı sırayla); boşluk yok.</summary>
@@ -131,7 +129,7 @@ public class RaporSheet : Sheet
         if (IsDisposed) return;
         // Only a real report is kept in Metin; otherwise Metin is cleared so YAZDIR refuses to
         // print an error or status text.
-        _metin = rapor ? metin ?? "" : "";
+        Metin = rapor ? metin ?? "" : "";
         // A multiline TextBox needs CRLF; stray CRs are removed first so existing CRLF pairs are
         // not doubled.
         _tb.Text = (metin ?? "").Replace("\r", "").Replace("\n", "\r\n");
@@ -154,13 +152,6 @@ public class RaporSheet : Sheet
         _tb.Text = (Metin.Length > 0 ? yazi + "\n\n" + Metin : yazi).Replace("\r", "").Replace("\n", "\r\n");
         _yazdir.Enabled = _goruntule.Enabled = true;
         _yazdir.Invalidate(); _goruntule.Invalidate();
-    }
-
-    /// <summary>Alanlar etiketleriyle, ilk değerleri ilk'ten; ust belge alanında ilk görünen açıklamadır.</summary>
-    public RaporSheet(string title, string[] alanlar, string[] ilk, Action<string[], RaporSheet> goruntule, Action<string[], RaporSheet> yazdir, string ust = "", bool tarih = false)
-        : this(title, ust, goruntule, yazdir, alanlar, null, tarih)
-    {
-        for (int i = 0; i < _alan.Count && i < (ilk?.Length ?? 0); i++) _alan[i].inb.Box.Text = ilk[i];
     }
 
     public RaporSheet(string title, string ust, Action<string[], RaporSheet> goruntule, Action<string[], RaporSheet> yazdir,
