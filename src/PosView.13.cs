@@ -104,7 +104,8 @@ public partial class PosView : Control
     {
         if (p is null || Busy()) return;
         if (SalesLocked) { LockToast(); return; }
-        if (cur is null && !TestMode && CevrimiciLisans.SatisEngeli() is { Length: > 0 } eng)
+        // Müşteri ya da plasiyer seçimi boş bir belge açabilir: denetim belgenin ilk ürününde de yapılır.
+        if ((cur is null || !cur.Entries.Any(e => e.K == "I")) && !TestMode && CevrimiciLisans.SatisEngeli() is { Length: > 0 } eng)
         { ShowAlert(eng, BK.Danger, 0); return; }
         // While a quantity void is waiting, pressing a product voids that product instead of
         // selling it.
