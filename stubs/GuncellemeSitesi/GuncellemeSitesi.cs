@@ -114,7 +114,7 @@ public sealed class Site : IDisposable
         if (sira.Length == 0 || !File.Exists(sira[0])) { Console.Error.WriteLine("kullanım: GuncellemeSitesi.exe <exe> [port=8766] [--imzasiz]"); return 2; }
         int port = sira.Length > 1 && int.TryParse(sira[1], out var p) ? p : 8766;
         using var s = new Site(sira[0], port, args.Contains("--imzasiz"));
-        Console.WriteLine("Güncelleme sitesi (kendi anahtarıyla imzalar): " + s.Kok + " · " + sira[0]);
+        Console.WriteLine("Güncelleme sitesi (" + (args.Contains("--imzasiz") ? "imzasız" : "kendi anahtarıyla imzalar") + "): " + s.Kok + " · " + sira[0]);
         Thread.Sleep(Timeout.Infinite);
         return 0;
     }
