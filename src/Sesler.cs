@@ -38,11 +38,13 @@ static class Ses
 
     public static void Cal(byte[] wav)
     {
-        Task.Run(() =>
+        // PlaySync sesin süresince iş parçacığını tutar: havuzdan alınırsa art arda tuş sesleri havuzu
+        // doldurur, ÖKC kapanışı gibi Task.Run işleri sıra bekler. Her ses kendi iş parçacığında çalar.
+        Task.Factory.StartNew(() =>
         {
             try { using var p = new SoundPlayer(new MemoryStream(wav)); p.PlaySync(); }
             catch (Exception ex) { Log.Sessiz(ex); }
-        });
+        }, TaskCreationOptions.LongRunning);
     }
 }
 
