@@ -208,14 +208,6 @@ internal static class Program
                 // "okc=hugin" gives the device type "HUGIN_TEST" and allows a fake device.
                 PosView.SimOkcTipi = okc[4..].ToUpperInvariant() + "_TEST";
             }
-            // The simulation rewrites settings and products and lifts the licence sales block, so it
-            // runs only against a throw-away database given in OBLALIN_CS, never the till's own.
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OBLALIN_CS")))
-            {
-                Directory.CreateDirectory(args[sim + 1]);
-                File.WriteAllText(Path.Combine(args[sim + 1], "simulasyon.txt"), "SİMÜLASYON BAŞLATILMADI: OBLALIN_CS (deneme veritabanı) verilmedi\n");
-                return 1;
-            }
             CevrimiciLisans.DenetimModu = true;
             return PosView.Simulasyon(args[sim + 1], adet, tohum);
         }

@@ -6,8 +6,7 @@ using Xunit;
 
 namespace OblaLin.Tests;
 
-/// <summary>Ayarlar ekranı satış ekranının içinde: kaydedilen ayarlar uygulanır. PosView derlemeye girene dek
-/// test projesinde dışarıda.</summary>
+/// <summary>Ayarlar ekranı satış ekranının içinde: kaydedilen ayarlar uygulanır.</summary>
 [Collection("Veri")]
 public class AyarEkranTestleri
 {

@@ -142,7 +142,7 @@ public class LisansTestleri
     [Fact]
     public void Lisans_testi_cevrimdisi_denetimleri_hatasiz()
     {
-        // --lisans-testi'nin çağırdığı yol (Program.cs derlemeye girene dek doğrudan): sunucusuz 42 denetim.
+        // --lisans-testi'nin çağırdığı yol, doğrudan: sunucusuz 42 denetim.
         var (n, hatalar) = CevrimiciLisansTest.Calistir();
         Assert.Equal(42, n);
         Assert.Empty(hatalar);

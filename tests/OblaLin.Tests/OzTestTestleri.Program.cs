@@ -113,15 +113,13 @@ public class OzTestProgramTestleri : IDisposable
     }
 
     [Fact]
-    public void Simulasyon_deneme_veritabaninda_hatasiz_biter_OBLALIN_CS_yoksa_baslamaz()
+    public void Simulasyon_OBLALIN_CS_yoksa_ayarli_veritabaninda_hatasiz_biter()
     {
-        Assert.Equal(1, Calistir(60, ["--simulasyon", Yol("yok"), "2", "7"]));
-        Assert.Contains("BAŞLATILMADI", Oku("yok/simulasyon.txt"));
-        Assert.Empty(Directory.GetFiles(Yol("sql"), "*.sqlite", SearchOption.AllDirectories));
-        var rc = Calistir(300, ["--simulasyon", Yol("out"), "2", "7"], DenemeCs);
+        var rc = Calistir(300, ["--simulasyon", Yol("out"), "2", "7"]);
         var r = Oku("out/simulasyon.txt");
         Assert.True(rc == 0, r);
         Assert.Contains("SONUÇ: HATA YOK · program hatası (istisna) 0", r);
+        Assert.Single(Directory.GetFiles(Yol("sql"), "OBLALIN.sqlite", SearchOption.AllDirectories));   // oblalin.json'daki veritabanı
     }
 
     [Fact]
