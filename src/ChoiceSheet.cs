@@ -57,7 +57,7 @@ public class ChoiceSheet : Sheet
                         ? c.Ikon.Length > 0 ? $"{c.No} - {c.Text}" : $"{c.No}  ·  {c.Text}"
                         : c.Text),
                     c.Back.IsEmpty ? c.Kind : BK.Tile)
-                { Sub = c.Sub, CustomBack = c.Back, Selected = c.Selected, FontPx = 15.5f, SubPx = 12.5f,
+                { Sub = c.Sub, CustomBack = c.Back, Tint = c.Back, Selected = c.Selected, FontPx = 15.5f, SubPx = 12.5f,
                     Align = c.Kind == BK.Tile && c.Back.IsEmpty ? ContentAlignment.MiddleLeft : ContentAlignment.MiddleCenter,
                     Enabled = !c.Disabled };
                 // Copied into locals so every click handler keeps its own choice.

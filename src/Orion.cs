@@ -59,12 +59,12 @@ public static class Orion
         return Commands.ContainsKey(kod) ? kod : null;
     }
 
-    /// <summary>Komutun dosyasını DATA klasöründen içeri alır; sonucu yazı olarak döner.</summary>
+    /// <summary>Komutun dosyasını DATA klasöründen içeri alır; sonucu yazı olarak döner, dosya yoksa FileNotFoundException atar.</summary>
     public static string Al(string kod, Ayarlar a, List<string> rapor)
     {
         if (!Commands.TryGetValue(kod, out var k)) return "Bilinmeyen Orion komutu: " + kod;
         var dosya = Path.Combine(DataDir(a), k.Dosya);
-        if (!File.Exists(dosya)) return $"{k.Dosya} bulunamadı: {dosya}";
+        if (!File.Exists(dosya)) throw new FileNotFoundException($"{k.Dosya} bulunamadı: {dosya}");
         if (kod == "1070")
         {
             var (eklenen, guncellenen) = ImportUrun(dosya, rapor);

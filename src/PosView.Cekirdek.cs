@@ -261,13 +261,19 @@ public partial class PosView : Control
             try
             {
                 held = Repo.LoadHeld(Kasa, out cur);
-                if (cur?.MasaId is int mid) { aktifMasa = mid; aktifMasaAd = cur.MasaAd; }
+                if (cur?.MasaId is int mid)
+                {
+                    aktifMasa = mid; aktifMasaAd = cur.MasaAd;
+                    // MasaAc'ın sakladığı açılış hâli yerine masanın veri tabanındaki adisyonu: VAZGEÇ masayı boşaltmaz.
+                    masaAcilisVeri = Repo.Masalar().FirstOrDefault(m => m.Id == mid)?.Adisyon is { } ara ? J.S(ara) : null;
+                    masaCurVardi = masaAcilisVeri != null;
+                }
             }
             catch (Exception ex) { Log.Write("Bekleyen belgeler okunamadı: " + ex.Message); }
         }
         StartScale();
         OkcReconnect(false);
-        if (!TestMode) SenkServis.Baslat(cfg, GetAyarlar);
+        if (!TestMode && !Tanitim.Acik) SenkServis.Baslat(cfg, GetAyarlar);   // tanıtım ağa çıkmaz
         PerformLayout();
         IdleDisp();
         RenderAll();
@@ -445,7 +451,7 @@ public partial class PosView : Control
             case "servis-giris": case "servis-giris-hata": ShowSheet(new PinSheet("Servis Girişi", "Telefondaki 6 haneli kodu yazın", _ => null, _ => { }) { Uzun = ServisDene, Hane = 6 }); break;
             case "dizayn-fis": ShowSheet(new DizaynSheet(FrBelge.Anahtar("FIS"), "Fiş Dizaynı", A)); break;
             case "dizayn-fatura": ShowSheet(new DizaynSheet(FrBelge.Anahtar("FATURA"), "Fatura Dizaynı", A)); break;
-            case "dizayn-adisyon": ShowSheet(new DizaynSheet(FrBelge.Anahtar("ADISYON"), "Adisyon Dizaynı", A)); break;
+            case "dizayn-adisyon": ShowSheet(new DizaynSheet("adisyon", "Adisyon Dizaynı", A)); break;
             default:
                 // satis, solel*, renkli*, resim*, terazi, reyon-cok: dolu sepetle satış ekranı
                 if (!Sonu("bos")) Sepet();

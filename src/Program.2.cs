@@ -139,12 +139,13 @@ public partial class PosView : Control
         };
         // Any card that only has an on-screen view gets a print action here, and only when the
         // register is an InposOkc. It prints the narrow Dar text if the card has one, otherwise
-        // the preview text now on screen, fitted to 32 columns. Cards with their own Yazdir,
+        // the preview text now on screen, fitted to 32 columns; with nothing viewed yet it asks for
+        // the document to be viewed first (RaporBelgeKapsam). Cards with their own Yazdir,
         // YazdirDogrudan or Ac keep them, and MaliR and HareketlerR are left out of this loop.
         if (ipz != null)
             foreach (var o in GunSonuR.Concat(SatisR).Concat(IslemlerR))
                 if (o.Yerel != null && o.Yazdir == null && o.YazdirDogrudan == null && o.Ac == null)
-                    o.Yazdir = (tr, m) => ("", "", () => YazarkasaMetinBas(ipz, Dar32(o.Dar?.Invoke(tr) ?? m)), false);
+                    o.Yazdir = new RaporBelgeKapsam { oo = o, Rapor = r }.YazarkasadaBas;
         ShowSheet(new RaporMerkezSheet("Raporlar",
         [
                 ("takvim", "Gün Sonu", GunSonuR),

@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Reflection;
 using Microsoft.Data.SqlClient;
 using OblaLin;
@@ -113,6 +114,24 @@ public class MasaEkranTestleri : IDisposable
     }
 
     [Fact]
+    public void Yeniden_acilista_masadan_vazgecilince_adisyon_masada_kalir()
+    {
+        Repo.MasaBirak(ms[0].Id, Adisyon(1));
+        Dokun(ms[0]); Sec("Sipariş Ekle / Düzelt");
+        var ilk = Cur!.Entries[0].Pid;
+        Cagir("AddProduct", Repo.Products().First(x => x.Unit != "KG" && x.Prices[0] > 0 && x.Id != ilk), null, null);
+        // Program kapatılmadan düşer ve yeniden açılır: yarım kalan belge (masa) geri yüklenir, kasiyer girer.
+        using var f2 = new Form { Width = 1366, Height = 768 };
+        var v2 = new PosView(new LocalConfig { KasaNo = "001", OkcType = "SIMULATOR" }) { Dock = DockStyle.Fill };
+        f2.Controls.Add(v2); f2.Show(); v2.Start(); Bekle();
+        Assert.Equal(ms[0].Id, (int?)Alan(v2, "aktifMasa"));
+        v2.GetType().GetField("user", B)!.SetValue(v2, A.Cashiers[0]);
+        v2.GetType().GetMethod("SiparisVazgec", B)!.Invoke(v2, null); Bekle();
+        Assert.Null(Alan(v2, "aktifMasa"));
+        Assert.Contains(Oku(ms[0].Id).Adisyon!.Entries, e => e.Pid == ilk);   // VAZGEÇ adisyonu silmez
+    }
+
+    [Fact]
     public void Menuden_tasinir_birlestirilir_hesap_dokumu_durum_iptal_ve_hesap_alinir()
     {
         Repo.MasaBirak(ms[0].Id, Adisyon(1));
@@ -157,7 +176,11 @@ public class MasaEkranTestleri : IDisposable
         var f = Form(); f.Set("ad", "Masa 13"); f.Set("bolum", "Bahçe"); Kaydet(f);
         var m = Repo.Masalar().Single(x => x.Ad == "Masa 13");
         Assert.Equal("Bahçe", m.Bolum);
-        Cagir("MasaDuzenMenu", m); Sec("Mavi");
+        Cagir("MasaDuzenMenu", m);
+        static IEnumerable<Control> Hepsi(Control c) => c.Controls.Cast<Control>().SelectMany(k => Hepsi(k).Prepend(k));
+        var mavi = Hepsi(Ust!).OfType<Btn>().First(b => b.Text == "Mavi");
+        Assert.Equal(ColorTranslator.FromHtml("#BFDBFE").ToArgb(), (((Color, Color, Color))typeof(Btn).GetMethod("Colors", B)!.Invoke(mavi, null)!).Item1.ToArgb());   // seçenek kendi renginde
+        Sec("Mavi");
         Cagir("MasaAdForm", m); f = Form(); f.Set("ad", "Bahçe 1"); Kaydet(f);
         m = Oku(m.Id);
         Assert.Equal(("Bahçe 1", "#BFDBFE"), (m.Ad, m.Renk));
