@@ -26,11 +26,12 @@ public class InputBox : Control
             BorderStyle = BorderStyle.None,
             BackColor = T.Surface,
             ForeColor = T.Text,
-            UseSystemPasswordChar = password,
             Multiline = multi,
             AcceptsReturn = multi,
             WordWrap = multi,
             ScrollBars = multi ? ScrollBars.Vertical : ScrollBars.None,
+            // Mono'da Multiline ataması maskeyi siler; maske ondan sonra verilir.
+            UseSystemPasswordChar = password,
         };
         Box.PlaceholderText = hint ?? "";
         // İpucu kutunun üstünde duran soluk bir etikettir; yalnız kutu boşken görünür.

@@ -168,7 +168,8 @@ namespace OblaLin
         {
             ("x", "Miktar ×"), ("look", "Fiyat Gör"), ("cust", "Müşteri"), ("dsc", "İndirim %"), ("dtl", "İndirim ₺"),
             ("fdeg", "Fiyat Değiştir"), ("void", "Satır İptal"), ("cancel", "Belge İptal"), ("qvoid", "İptal"), ("pl", "Plasiyer"),
-            ("stock", "Stok Listesi"), ("drawer", "Çekmece Aç"), ("price", "Fiyat Tipi"), ("ebelge", "e-Belge"), ("docs", "Belge Listesi")
+            ("stock", "Stok Listesi"), ("drawer", "Çekmece Aç"), ("price", "Fiyat Tipi"), ("ebelge", "e-Belge"), ("docs", "Belge Listesi"),
+            ("repeat", "Tekrar")
         };
         static readonly List<GCol> CustCols = new()
         {

@@ -44,6 +44,8 @@ public partial class PosView : Control
         // Enter spans two rows (rs=2), so it covers column 3 in rows 3 and 4, and row 4 leaves
         // column 3 free.
         An(keys["1"],0,r3,1,1);   An(keys["2"],1,r3,1,1);   An(keys["3"],2,r3,1,1);   An(keys["enter"],3,3,2,1); An(funcs["hold"],4,3,1,1); An(funcs["cancel"],5,3,1,1);  An(kEk["rapor"],6,3,1,1);
+        // Belge iptal kısayol şeridine taşındığından boş kalan yerde TEKRAR durur.
+        An(funcs["repeat"],5,3,1,1);
         An(keys["bs"],0,4,1,1);   An(keys["0"],1,4,1,1);    An(keys["."],2,4,1,1);    An(kEk["pl"],4,4,1,1); An(funcs["stock"],5,4,1,1); An(kEk["islem"],6,4,1,1);
 
         // Subtotal and cash are placed outside the grid helper. They fill column 7 from row 2 to

@@ -153,7 +153,7 @@ public partial class PosView : Control
         btnBank = new Btn[3];
         for (int i = 0; i < 3; i++)
         {
-            var bt = btnBank[i] = new Btn("", BK.Secondary) { FontPx = 14.5f };
+            var bt = btnBank[i] = new Btn("", BK.Custom) { FontPx = 14.5f };
             var bk = new BankaTusu { idx = i, view = this };
             bt.Click += bk.Tiklandi;
             bt.MouseUp += bk.FareBasildi;

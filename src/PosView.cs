@@ -214,8 +214,8 @@ namespace OblaLin
             // Function keys are laid out three per row; rounding up gives the number of rows.
             int funcRows = (FuncKeys.Length + 2) / 3;
             // With more than four function rows the number pad gets 50% of the height instead of
-            // 56%.
-            int numH = (int)(available * (funcRows > 4 ? 0.50 : 0.56));
+            // 56%, and 40% with six rows, so the function keys keep their touch height.
+            int numH = (int)(available * (funcRows > 5 ? 0.40 : funcRows > 4 ? 0.50 : 0.56));
             int funcH = available - numH - gap;
             int numW = (w - 3 * gap) / 4;
             int numHaneH = (numH - 3 * gap) / 4;

@@ -9,8 +9,8 @@ namespace OblaLin;
 
 /// <summary>Tanıtım modunda sağdaki sanal yazarkasa: üstte iki satırlık cihaz ekranı
 /// (SimulatorOkc.Ekran), altında açık belgenin ürün tahtası (SimulatorOkc.Akis), ortada basılan
-/// kâğıt rulosu (SimulatorOkc.Basildi; satırlar kısa aralıklarla "basılır") ve altta X / Z /
-/// çekmece / çıkış tuşları.</summary>
+/// kâğıt rulosu (SimulatorOkc.Basildi; satırlar kısa aralıklarla "basılır") ve altta açma-kapama (O),
+/// X / Z / çekmece / çıkış tuşları.</summary>
 public class SanalOkcPanel : Control
 {
     public Action? XIstek, ZIstek, CekmeceIstek, CikisIstek;
@@ -33,11 +33,13 @@ public class SanalOkcPanel : Control
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
         SetStyle(ControlStyles.Selectable, false);
         BackColor = T.C("#1F2329");
-        foreach (var (ad, k) in new[] { ("X RAPORU", 0), ("Z RAPORU", 1), ("ÇEKMECE", 2), ("ÇIKIŞ", 3) })
+        foreach (var (ad, k) in new[] { ("O", 4), ("X RAPORU", 0), ("Z RAPORU", 1), ("ÇEKMECE", 2), ("ÇIKIŞ", 3) })
         {
-            var b = new Btn(ad, k == 1 ? BK.Warning : k == 3 ? BK.Danger : BK.Secondary) { FontPx = 14f };
+            var b = new Btn(ad, k == 4 ? BK.Success : k == 1 ? BK.Warning : k == 3 ? BK.Danger : BK.Secondary) { FontPx = 14f };
             int kk = k;
-            b.Click += (s, e) => (kk == 0 ? XIstek : kk == 1 ? ZIstek : kk == 2 ? CekmeceIstek : CikisIstek)?.Invoke();
+            // Yeşil O tuşu sanal yazarkasayı kapatıp açar; satış ekranı kapalıyken satışı kilitler.
+            if (kk == 4) b.Click += (s, e) => { SimulatorOkc.Kapali = !SimulatorOkc.Kapali; Ekran(SimulatorOkc.Kapali ? "YAZARKASA KAPALI" : "YAZARKASA AÇIK", ""); };
+            else b.Click += (s, e) => (kk == 0 ? XIstek : kk == 1 ? ZIstek : kk == 2 ? CekmeceIstek : CikisIstek)?.Invoke();
             _tuslar.Add(b);
             Controls.Add(b);
         }

@@ -50,6 +50,7 @@ public class SettingsSheet : Sheet
     Sekme? aktif, kurulan;
     Label? lisansYazi;
     string rolSecili = "";
+    Design? alinanDizayn;                    // «Dizayn al» ile okunan; Kaydet'te uygulanır
 
     sealed class Sekme
     {
@@ -626,9 +627,8 @@ public class SettingsSheet : Sheet
         if (dosyalar.Count == 0) { Host?.Toast("Disari klasöründe dizayn dosyası yok: " + Design.Dir, BK.Info, 6000); return; }
         var l = dosyalar.Select(f => new Choice(Path.GetFileName(f), () => Safe(() =>
         {
-            int n = Design.Load(f).ApplyTo(a, c);
-            Host?.Toast($"Dizayn alındı ({n} ürün rengi). Kaydet'e basınca uygulanır.", BK.Success, 6000);
-            YenileAktif();
+            alinanDizayn = Design.Load(f);
+            Host?.Toast($"Dizayn alındı ({alinanDizayn.ProductColors.Count} ürün rengi). Kaydet'e basınca uygulanır.", BK.Success, 6000);
         }), File.GetLastWriteTime(f).ToString("dd.MM.yyyy HH:mm"))).ToList();
         Host?.ShowSheet(new ChoiceSheet("⇩  Dizayn al", new() { ("", l) }, 320, 70));
     }
@@ -693,7 +693,7 @@ public class SettingsSheet : Sheet
         var host = Host;
         if (host == null) return;
         Close();
-        host.TopluIslem(baslik, ne, is_);
+        host.TopluIslem(baslik, ne, is_, host.UrunleriYenile);
     }
 
     void SatisArsivle()
@@ -785,6 +785,7 @@ public class SettingsSheet : Sheet
     {
         string hata = AyarKurallari.Denetle(a);
         if (hata.Length > 0) { ShowError(hata); return; }
+        alinanDizayn?.ApplyTo(a, c);
         // Değişen e-Belge kullanıcı adı / parolası, gömülü anahtarla yeniden şifrelenir (internet gerekir).
         if (a.XV("entSifreli") != "1" && EBelge.AnahtarGomulu && a.XV("entKullanici").Trim().Length > 0 && a.XV("entParola").Length > 0)
         {

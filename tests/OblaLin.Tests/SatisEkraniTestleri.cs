@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Reflection;
 using OblaLin;
 using Xunit;
@@ -81,5 +82,19 @@ public class SatisEkraniTestleri : IDisposable
         Assert.Null(Cur);
         Tikla(Tus("docs"));
         Assert.IsType<ListSheet>(((List<Sheet>)Al("sheets")).Last());
+    }
+
+    [Fact]
+    public void Tekrar_tusu_son_urunu_yeniden_ekler_banka_tusu_kendi_renginde()
+    {
+        Tikla(Tus("repeat"));                                      // boş sepette: tekrarlanacak ürün yok
+        Assert.Null(Cur);
+        var kutu = ((List<Btn>)Al("tiles")).First(b => b.Visible && b.Data is Product p && p.Unit != "KG");
+        Tikla(kutu); Tikla(Tus("repeat"));
+        var id = ((Product)kutu.Data).Id;
+        Assert.True(Cur!.Live.Count(e => e.Pid == id) == 2 || Cur.Live.Single(e => e.Pid == id).Qty == 2);   // miktar birleştirme açıksa tek satır
+        var renk = typeof(Btn).GetMethod("Colors", H)!;
+        var banka = ((Btn[])Al("btnBank"))[0];
+        Assert.Equal(T.C(((Ayarlar)Al("A")).Banks[0].Color).ToArgb(), (((Color, Color, Color))renk.Invoke(banka, null)!).Item1.ToArgb());
     }
 }
