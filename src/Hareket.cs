@@ -43,6 +43,7 @@ public static class Hareket
     /// <summary>bas..son günlerinin (ikisi dahil) Hr / Hi dosyalarını yazar; belgesi olmayan günün dosyası silinir.</summary>
     public static string Uret(Ayarlar a, LocalConfig cfg, DateTime bas, DateTime son)
     {
+        if (Tanitim.Acik) return "Tanıtım modunda hareket dosyası yazılmaz.";   // kasanın dosyaları değişmez
         string dir = Klasor(a), kasa3 = Orion.Kasa3(a, cfg);
         Directory.CreateDirectory(dir);
         var sb = new StringBuilder();
@@ -160,6 +161,7 @@ public static class Hareket
     /// <summary>Var olan dosyaları HAREKET\YDK\ altına zip olarak yedekler, sonra veritabanından yeniden yazar.</summary>
     public static string TekrarOlustur(Ayarlar a, LocalConfig cfg, DateTime bas, DateTime son)
     {
+        if (Tanitim.Acik) return Uret(a, cfg, bas, son);
         var mev = Mevcutlar(a, cfg, bas, son);
         string yedek = "";
         if (mev.Count > 0)

@@ -19,7 +19,7 @@ public static class SenkTesti
         void Ln(string s) { sb.AppendLine($"{DateTime.Now:HH:mm:ss} {s}"); try { File.WriteAllText(sonuc, sb.ToString()); } catch { } }
         try
         {
-            var cfg = new LocalConfig();
+            var cfg = new LocalConfig { Deneme = true };   // kasanın oblalin.json'u değişmez
             cfg.KasaNo = "001";
             cfg.OkcType = "SIMULATOR";
             var ay = Repo.LoadSettings();

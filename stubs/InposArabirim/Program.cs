@@ -234,10 +234,10 @@ namespace InposArabirim
                 case "ESLE": esleme = false; esli = true; mesaj = "Eşleşme tamam."; break;
                 case "ESLEDURDUR": esleme = false; mesaj = "Eşleme durduruldu."; break;
                 case "AYAR":
-                    sicil = Al(r, "sicil").Length > 0 ? Al(r, "sicil") : sicil;
-                    ip = Al(r, "ip").Length > 0 ? Al(r, "ip") : ip;
-                    cihazPort = Al(r, "cihazPort").Length > 0 ? Al(r, "cihazPort") : cihazPort;
-                    uygulamaNo = Al(r, "uygulamaNo").Length > 0 ? Al(r, "uygulamaNo") : uygulamaNo;
+                    sicil = Al(r, "Sicil").Length > 0 ? Al(r, "Sicil") : sicil;
+                    ip = Al(r, "Ip").Length > 0 ? Al(r, "Ip") : ip;
+                    cihazPort = Al(r, "CihazPort").Length > 0 ? Al(r, "CihazPort") : cihazPort;
+                    uygulamaNo = Al(r, "UygulamaNo").Length > 0 ? Al(r, "UygulamaNo") : uygulamaNo;
                     mesaj = "Ayarlar kaydedildi."; break;
                 default:
                     return JsonSerializer.Serialize(new Dictionary<string, object> { ["ok"] = false, ["mesaj"] = "Bilinmeyen komut: " + komut });

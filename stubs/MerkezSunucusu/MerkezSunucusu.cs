@@ -382,7 +382,7 @@ public sealed class Sunucu : IDisposable
             {
                 string ad = Path.GetFileName(Alan(v, "dosya")?.ToString() ?? "");
                 if (ad.Length == 0) return;
-                string klasor = Path.Combine(veri, "hr", new string(sube.Where(char.IsLetterOrDigit).ToArray()));
+                string klasor = Path.Combine(this.veri, "hr", new string(sube.Where(char.IsLetterOrDigit).ToArray()));
                 Directory.CreateDirectory(klasor);
                 File.WriteAllBytes(Path.Combine(klasor, ad), Convert.FromBase64String(Alan(v, "icerik")?.ToString() ?? ""));
                 break;

@@ -16,6 +16,9 @@ public class MerkezSenkTestleri
         string ad = "SENK_" + Guid.NewGuid().ToString("N").Substring(0, 8);
         string Cs(string db) => @"Server=.\SQLEXPRESS;Database=" + db + ";Trusted_Connection=True;TrustServerCertificate=True";
         string klasor = Path.Combine(Path.GetTempPath(), "senk-test-" + Guid.NewGuid().ToString("N"));
+        // Kasanın kendi ayar dosyası: öz denetimin ayarları (merkez, şube, kasa anahtarı) üzerine yazılmamalı.
+        string json = Path.Combine(AppContext.BaseDirectory, "oblalin.json");
+        File.WriteAllText(json, "{\"KasaNo\":\"005\"}");
         try
         {
             using var merkez = new MerkezSunucusu.Sunucu(0, klasor, Cs(ad + "_MERKEZ"));
@@ -24,6 +27,7 @@ public class MerkezSenkTestleri
             int kod = SenkTesti.Run(Path.Combine(klasor, "BAGLANTI_KODU.txt"), sonuc, Cs(ad + "_MERKEZ"));
             Assert.True(kod == 0, File.ReadAllText(sonuc));
             Assert.Contains("SONUÇ: BAŞARILI", File.ReadAllText(sonuc));
+            Assert.Equal("{\"KasaNo\":\"005\"}", File.ReadAllText(json));
         }
         finally
         {

@@ -4,7 +4,7 @@ using Xunit;
 namespace OblaLin.Tests;
 
 /// <summary>Programın açılışta yaptığı işler: çalışma klasörleri, yerel ayar dosyası, günlük.
-/// oblalin.json'u --senk-testi de yazar (MerkezSenkTestleri): aynı koleksiyonda, sırayla.</summary>
+/// oblalin.json'u MerkezSenkTestleri de kullanır: aynı koleksiyonda, sırayla.</summary>
 [Collection("Veri")]
 public class TemelTestleri
 {
