@@ -349,6 +349,9 @@ public partial class PosView : Control
     {
         if (cur?.OkcOpen == true && cur.Type != v)
         { Toast("ÖKC'de açık fiş var. Belge tipi, fiş tamamlanınca ya da iptal edilince değişir.", BK.Warning, 5000); return; }
+        // Faturalı satışa e-Belge lisansı ve ayarları tamamken geçilir (ödemedeki denetimin aynısı)
+        if (v == "FATURA" && !TestMode && FaturaEksikleri() is { Length: > 0 } eksik)
+        { Toast(FaturaLisansMesaji(eksik), BK.Danger, 0); return; }
         EnsureCur();
         cur!.Type = v;
         if (v != "FATURA" && v != "IADE") { cur.EbTip = ""; cur.EbAlias = ""; }
