@@ -161,7 +161,7 @@ public static class Hareket
     /// <summary>Var olan dosyaları HAREKET\YDK\ altına zip olarak yedekler, sonra veritabanından yeniden yazar.</summary>
     public static string TekrarOlustur(Ayarlar a, LocalConfig cfg, DateTime bas, DateTime son)
     {
-        if (Tanitim.Acik) return Uret(a, cfg, bas, son);
+        if (Tanitim.Acik) return Uret(a, cfg, bas, son);   // tanıtımda yedek de alınmaz
         var mev = Mevcutlar(a, cfg, bas, son);
         string yedek = "";
         if (mev.Count > 0)
