@@ -72,7 +72,7 @@ public partial class PosView : Control
                 {
                     if (!tr[0].TryParseDate(out var d1)) return ("Birinci tarihi geçersiz.", "", false);
                     if (!tr[1].TryParseDate(out var d2)) return ("İkinci tarihi geçersiz.", "", false);
-                    return (null, SatisAdetMetni(SatisAdetleri(d1, d2), d1, d2.AddDays(1), false), false);
+                    return (null, SatisAdetMetni(SatisAdetleri(d1, d2), d1, d2.AddDays(1), false), true);
                 },
                 Dar = tr => { if (!tr[0].TryParseDate(out var d1) || !tr[1].TryParseDate(out var d2)) return null;
                     return SatisAdetMetni(SatisAdetleri(d1, d2), d1, d2.AddDays(1), false); } },
@@ -81,7 +81,7 @@ public partial class PosView : Control
                 Yerel = tr =>
                 {
                     if (!tr[0].TryParseDate(out var d)) return ("Tarihi geçersiz.", "", false);
-                    return (null, AyMetni(d, false), false);
+                    return (null, AyMetni(d, false), true);
                 },
                 Dar = tr => tr[0].TryParseDate(out var d) ? AyMetni(d, false) : null },
             new() { Ikon = "katman", Ad = "Belge Listesi", Alt = "tüm belgeler", Ac = () => DocList(false) },

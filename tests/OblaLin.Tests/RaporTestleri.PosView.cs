@@ -221,12 +221,21 @@ public class RaporMerkeziTestleri : IDisposable
             var pos = Panel(Merkez(4, pv), 0);
             pos.GoruntuleIstendi!(pos);
             pos.YazdirIstendi!(pos);
-            Bekle(pos, t => t.Contains("tamamlandı"));
+            Assert.Contains("BELGE YAZARKASADAN YAZDIRILDI", Bekle(pos, t => t.Contains("YAZDIRILDI") || t.Contains("YAPILAMADI")));
+            var adet = Panel(Merkez(1, pv), 0);                         // Satış Adetleri: önce görüntüle, sonra yazdır
+            string? hata = null;
+            adet.Hata = m => hata = m;
+            adet.YazdirIstendi!(adet);
+            Assert.Equal("Önce belgeyi görüntüleyin", hata);
+            Assert.Contains("SATIŞ ADETLERİ RAPORU", Goruntule(adet));
+            adet.YazdirIstendi!(adet);
+            Assert.Contains("BELGE YAZARKASADAN YAZDIRILDI", Bekle(adet, t => t.Contains("YAZDIRILDI") || t.Contains("YAPILAMADI")));
             Merkez(0, pv).TestOgeSec(2);                                // Kasiyer Hesap Alım → Yazarkasadan Yazdır
             typeof(Control).GetMethod("OnClick", H)!.Invoke(Al(Assert.IsType<HesapAlimSheet>(Ust(pv)), "_okcBtn"), [EventArgs.Empty]);
             for (var t = DateTime.Now; DateTime.Now - t < TimeSpan.FromSeconds(10) && !cikti.ToString().Contains("KASA TESLİM FÖYÜ"); Thread.Sleep(20)) Application.DoEvents();
             Assert.Contains("FİŞ KOPYASI EKÜ 1 Z 1 FİŞ 1", cikti.ToString());
             Assert.Contains("POS İŞLEMLERİ (Z ALINMAMIŞ)", cikti.ToString());
+            Assert.Contains("SATIŞ ADETLERİ RAPORU", cikti.ToString());
             Assert.Contains("MALİ DEĞERİ YOKTUR", cikti.ToString());
             Assert.Contains("KASA TESLİM FÖYÜ", cikti.ToString());
         }
