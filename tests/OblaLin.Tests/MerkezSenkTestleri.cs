@@ -18,6 +18,7 @@ public class MerkezSenkTestleri
         string klasor = Path.Combine(Path.GetTempPath(), "senk-test-" + Guid.NewGuid().ToString("N"));
         // Kasanın kendi ayar dosyası: öz denetimin ayarları (merkez, şube, kasa anahtarı) üzerine yazılmamalı.
         string json = Path.Combine(AppContext.BaseDirectory, "oblalin.json");
+        string? eski = File.Exists(json) ? File.ReadAllText(json) : null;
         File.WriteAllText(json, "{\"KasaNo\":\"005\"}");
         try
         {
@@ -32,6 +33,7 @@ public class MerkezSenkTestleri
         finally
         {
             SenkServis.Aktif?.Durdur();
+            if (eski != null) File.WriteAllText(json, eski); else File.Delete(json);
             try { Directory.Delete(klasor, true); } catch { }
             foreach (var f in Directory.GetFiles(kok, ad + "*", SearchOption.AllDirectories)) File.Delete(f);
         }
