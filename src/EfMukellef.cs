@@ -300,6 +300,7 @@ public static class EfMukellef
                 // 4'ün katına tamamlanmayan artık bir sonraki parçaya taşınır.
                 var arabellek = new char[65536];
                 int dolu = 0;
+                bool kacis = false;
                 while (true)
                 {
                     // New characters are read in after the leftover base64 characters that were
@@ -314,12 +315,16 @@ public static class EfMukellef
                         for (int r = dolu; r < bitis; r++)
                         {
                             char c = arabellek[r];
+                            // The character after a backslash belongs to a JSON escape. Only the
+                            // slash of \/ is kept; escapes such as \n are dropped whole.
+                            if (kacis) { kacis = false; if (c == '/') arabellek[w++] = c; continue; }
                             // The closing quote ends the base64 value. Nothing after it is read,
                             // and the chunk counts as the last one.
                             if (c == '"') { son = true; break; }
-                            // Line breaks, spaces and backslashes (from JSON escapes such as \/ or
-                            // \n) are removed in place, so only base64 characters are left. The
-                            // write index w never moves ahead of the read index r.
+                            if (c == '\\') { kacis = true; continue; }
+                            // Line breaks, spaces and JSON escapes are removed in place, so only
+                            // base64 characters are left. The write index w never moves ahead of
+                            // the read index r.
                             if (c != '\r' && c != '\n' && c != ' ' && c != '\\') arabellek[w++] = c;
                         }
                         dolu = w;
