@@ -188,8 +188,8 @@ public static class L
         r = s;
         // An empty string, such as a blank part between separators, never matches.
         if (s.Length == 0) return false;
-        // The dictionary already ignores case under Turkish rules. The second lookup uses the
-        // Turkish lowercase form of s.
+        // The dictionary compares keys exactly. The second lookup uses the Turkish lowercase form
+        // of s, which meets the lowercase copy that Build stores for every key.
         if (_d!.TryGetValue(s, out var v) || _d.TryGetValue(s.ToLower(Tr), out v))
         {
             // Every code other than "RU" reads the English column.
@@ -212,13 +212,13 @@ public static class L
     }
 
     /// <summary>
-    /// Parses Data into a case-insensitive dictionary that uses Turkish rules.
+    /// Parses Data into an exact-match dictionary that also holds a Turkish lowercase copy of each key.
     /// </summary>
     private static Dictionary<string, (string Tr, string Li)> Build()
     {
-        // Ignoring case means keys differing only in case are one entry. Of rows such as "Ara
-        // toplam", "ARA TOPLAM" and "Ara Toplam", only the last one parsed survives.
-        var d = new Dictionary<string, (string Tr, string Li)>(StringComparer.Create(Tr, true));
+        // Keys are compared exactly, so rows such as "Ara toplam", "ARA TOPLAM" and "Ara Toplam"
+        // stay separate entries. Their shared lowercase key takes the first of them.
+        var d = new Dictionary<string, (string Tr, string Li)>(StringComparer.Ordinal);
         // Data begins with a line break, so its first line is empty. The length check below skips
         // it, along with any other line that has fewer than two '|'.
         foreach (var satir in Data.Split('\n'))

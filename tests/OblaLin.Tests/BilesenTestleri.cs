@@ -66,4 +66,16 @@ public class BilesenTestleri
         Assert.Null(g.Current);
         Assert.Equal(5, degisti);
     }
+
+    [Fact]
+    public void Ingilizcede_tekrar_tusu_ve_iki_satirli_onay_ayri_cevrilir()
+    {
+        L.Code = "EN";
+        try
+        {
+            Assert.Equal("Repeat", L.T("Tekrar"));
+            Assert.Equal("PRESS AGAIN\nTO CONFIRM", L.T("ONAYLAMAK İÇİN\nTEKRAR BASIN"));
+        }
+        finally { L.Code = "TR"; }
+    }
 }
