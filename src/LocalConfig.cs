@@ -89,13 +89,18 @@ public class LocalConfig
     {
         try
         {
-            // A missing file, an unreadable file or malformed JSON all end in a new default config
-            // written back to disk. A file that parses to null gives defaults but is not
-            // rewritten.
+            // A missing file ends in a new default config written back to disk. An unreadable
+            // file or malformed JSON gives defaults without overwriting the file. A file that
+            // parses to null gives defaults but is not rewritten.
             if (File.Exists(FilePath))
                 return J.D<LocalConfig>(File.ReadAllText(FilePath)) ?? new LocalConfig();
         }
-        catch { /* bozuksa varsayılan */ }
+        catch (Exception ex)
+        {
+            /* bozuksa varsayılan */
+            Log.Write($"oblalin.json okunamadı: {ex.Message}");
+            return new LocalConfig();
+        }
         var cfg = new LocalConfig();
         cfg.Save();
         return cfg;

@@ -33,5 +33,6 @@ public class TemelTestleri
         Assert.Equal("7", LocalConfig.Load().KasaNo);
         File.WriteAllText(yol, "{ bozuk");
         Assert.NotEqual("7", LocalConfig.Load().KasaNo);   // bozuk dosya varsayılana döner
+        Assert.Equal("{ bozuk", File.ReadAllText(yol));    // ama üstüne varsayılan yazılmaz
     }
 }
