@@ -198,10 +198,9 @@ public class CustomerDisplayForm : Form
             // The old image is disposed only after the new one loads, so a failed read leaves the
             // current picture shown.
             var eski = _pic.Image;
-            // Loading through a stream that is closed right away keeps the file from being locked
+            // Loading from an in-memory copy keeps the file from being locked
             // while it is displayed.
-            using (var fs = new FileStream(f, FileMode.Open, FileAccess.Read))
-                _pic.Image = Image.FromStream(fs);
+            _pic.Image = Image.FromStream(new MemoryStream(File.ReadAllBytes(f)));
             eski?.Dispose();
         }
         catch { }
