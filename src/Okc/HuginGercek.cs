@@ -129,7 +129,9 @@ public class HuginGercek : IHuginYazici
 
         // Connect is picked by arity only; the two-argument overload takes the open socket and the
         // DeviceInfo, and it returns a bool that has to be unboxed.
-        bool baglandi = (bool)_metodlar["Connect"].First(m => m.GetParameters().Length == 2).Invoke(_yazici, new object[] { _soket, devInfo })!;
+        bool baglandi;
+        try { baglandi = (bool)_metodlar["Connect"].First(m => m.GetParameters().Length == 2).Invoke(_yazici, new object[] { _soket, devInfo })!; }
+        catch { Kapat(); throw; }
         if (!baglandi)
         {
             Kapat();
