@@ -2084,6 +2084,8 @@ public class InposDirectOkc : InposOkc
 
             // r.Ok is checked so that a failed status query keeps its own error; an answered query
             // that is not Ready cancels the sale.
+            if (!r.Ok) { return r; }
+
             if (r.Ok && durum != InposEcrState.Ready)
 
             {
