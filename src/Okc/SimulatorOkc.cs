@@ -249,7 +249,7 @@ public class SimulatorOkc : IOkcDevice, IDisposable
         _rc = rc;
         Goster(docType == "FATURA" ? "FATURA" : "FİŞ", "BELGE AÇILDI");
         Ak("acik");
-        W($"BELGE AC tip={docType} cari={rc.CustName} vkn={rc.CustTaxNo}");
+        W($"BELGE AC tip={docType} cari={rc?.CustName} vkn={rc?.CustTaxNo}");
         return OkcResult.Success();
     }
 
