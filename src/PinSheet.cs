@@ -373,7 +373,7 @@ namespace OblaLin
                     // dosya değiştiyse yeniden oku
                     using (var f = new System.IO.FileStream(yol, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                     {
-                        _img = System.Drawing.Image.FromStream(f);
+                        using (var t = System.Drawing.Image.FromStream(f)) _img = new System.Drawing.Bitmap(t);
                         _yol = yol; _zaman = d;
                     }
                 }
