@@ -288,10 +288,21 @@ public partial class PosView
         {
             // The previous table is released and saved first; its bill is then no longer on
             // screen, so nothing is carried over.
+            var oncekiAd = aktifMasaAd; var oncekiToplam = cur?.Calc().Total ?? 0m; bool birakildi = aktifMasa != null, oncekiDolu = ekrandaKalem;
             if (aktifMasa != null) { MasayiBirak(); ekrandaKalem = false; }   // yazılmamış adisyon AÇIK bırakılmaz
             var (ok, ara, owner) = Repo.MasaAl(m.Id, MasaCihaz);
             // An empty owner means the table was not found rather than held by another device.
-            if (!ok) { Toast((owner.Length > 0 ? m.Ad + " şu an " + owner + " üzerinde açık." : m.Ad + " bulunamadı."), BK.Warning, 6000); return; }
+            if (!ok)
+            {
+                Toast((owner.Length > 0 ? m.Ad + " şu an " + owner + " üzerinde açık." : m.Ad + " bulunamadı."), BK.Warning, 6000);
+                if (birakildi)
+                {
+                    SaveCur();
+                    SetDisp(oncekiAd, oncekiDolu ? "Adisyon kaydedildi" : "Masa boş bırakıldı", oncekiDolu ? T.Num(oncekiToplam) : "");
+                    RenderCart();
+                }
+                return;
+            }
             aktifMasa = m.Id; aktifMasaAd = m.Ad; masaHesap = false; bekleyenNot = ""; bekleyenKisi = 0;
             // sabit bölüm seçili değilse son açılan masanın bölümü hatırlanır
             var acBolum = MasaSheet.BolumAdi(m);

@@ -132,6 +132,21 @@ public class MasaEkranTestleri : IDisposable
     }
 
     [Fact]
+    public void Baska_kasada_acik_masaya_gecilemeyince_birakilan_masa_ekrana_geri_gelmez()
+    {
+        Repo.MasaBirak(ms[0].Id, Adisyon(1));
+        Dokun(ms[0]); Sec("Sipariş Ekle / Düzelt");
+        Repo.MasaAl(ms[1].Id, "KASA 002");
+        Dokun(ms[1]);                                                 // boş ama başka kasada açık masa
+        Assert.Null(Al("aktifMasa"));
+        Assert.Equal("", Oku(ms[0].Id).Kilit);
+        using var f2 = new Form { Width = 1366, Height = 768 };
+        var v2 = new PosView(new LocalConfig { KasaNo = "001", OkcType = "SIMULATOR" }) { Dock = DockStyle.Fill };
+        f2.Controls.Add(v2); f2.Show(); v2.Start(); Bekle();
+        Assert.Null(Alan(v2, "aktifMasa"));                           // yeniden açılışta masa geri alınmaz
+    }
+
+    [Fact]
     public void Menuden_tasinir_birlestirilir_hesap_dokumu_durum_iptal_ve_hesap_alinir()
     {
         Repo.MasaBirak(ms[0].Id, Adisyon(1));
