@@ -102,7 +102,7 @@ namespace OblaLin
                 try { r = is_(); } catch (Exception e) { r = (false, e.Message); }
                 UI(() =>
                 {
-                    sh.Reload();
+                    if (!sh.IsDisposed) sh.Reload();
                     // Running out of credit gets its own warning instead of the generic error
                     // card.
                     if (!r.ok && EBelge.KontorBitti) KontorBittiUyar();
