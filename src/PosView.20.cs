@@ -57,7 +57,11 @@ namespace OblaLin
             {
                 // The register receipt is cancelled only if one is open. A document that never
                 // reached the register is just discarded locally.
-                if (cur.OkcOpen) okc.CancelReceipt();
+                if (cur.OkcOpen)
+                {
+                    OkcResult cr = okc.CancelReceipt();
+                    if (!cr.Ok) { OkcErr(cr); RenderCart(); return; }
+                }
                 // Test mode skips the cancel record and the movement update, so test runs leave no
                 // cancel history.
                 if (!TestMode)

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Reflection;
 using OblaLin;
+using OblaLin.Okc;
 using Xunit;
 
 namespace OblaLin.Tests;
@@ -82,6 +83,23 @@ public class SatisEkraniTestleri : IDisposable
         Assert.Null(Cur);
         Tikla(Tus("docs"));
         Assert.IsType<ListSheet>(((List<Sheet>)Al("sheets")).Last());
+    }
+
+    [Fact]
+    public void Yazarkasa_belgeyi_iptal_edemeyince_belge_ekranda_kalir()
+    {
+        OkcFactory.SahteIzin = true;
+        try
+        {
+            typeof(PosView).GetField("okc", H)!.SetValue(v, OkcFactory.Create(new LocalConfig { OkcType = "HUGIN_TEST" }, (Ayarlar)Al("A")));
+            Barkod(Repo.Products().First(x => x.Unit != "KG" && x.Code.Length > 0 && x.Prices[0] > 1).Code);
+            Yaz("1"); Tikla(((Btn[])Al("btnBank"))[0]);                // 1 TL kartla: fiş yazarkasada açılır
+            Assert.True(Cur!.OkcOpen);
+            HuginSahte.Arizalar.Enqueue(("VoidReceipt", 5));
+            Tikla(Tus("cancel")); Tikla(Tus("cancel"));
+            Assert.NotNull(Cur);                                       // yazarkasada açık kalan belge ekrandan silinmez
+        }
+        finally { OkcFactory.SahteIzin = false; HuginSahte.Arizalar.Clear(); }
     }
 
     [Fact]
