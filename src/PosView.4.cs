@@ -525,7 +525,7 @@ public partial class PosView : Control
         if (buf.Length > 0)
         {
             var t = TakeBuf();
-            if (Fmt.TryNum(t, out var n)) { Uygula(n, t); return; }
+            if (Fmt.TryNum(t, out var n) && (enCok >= 9_999_999 || n <= enCok)) { Uygula(n, t); return; }
             RenderDisp();
             return;
         }
