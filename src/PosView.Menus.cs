@@ -117,10 +117,16 @@ public partial class PosView
 
     private void ZReport()
     {
-        // The pre-send step is skipped in test mode, while a send is already running, when
-        // e-documents are off, when automatic sending is set to "0", or when nothing is pending;
-        // in every such case the Z report is tried at once.
-        if (TestMode || ebGonderiliyor || !EBelge.Aktif(A)
+        // A press while a send is already running is ignored; the Z is taken when that send ends.
+        // The pre-send step is skipped in test mode, when e-documents are off, when automatic
+        // sending is set to "0", or when nothing is pending; in every such case the Z report is
+        // tried at once.
+        if (ebGonderiliyor)
+        {
+            this.Toast("E-belge gönderimi sürüyor; Z raporu bitince alınır.", BK.Info, 3500);
+            return;
+        }
+        if (TestMode || !EBelge.Aktif(A)
             || A.XV("entOtomatik") == "0" || EBelge.GonderilmeyenSayisi(A) == 0)
         {
             ZReportCore(false);
@@ -137,7 +143,7 @@ public partial class PosView
         var ayar = A;
         var sayi = EBelge.GonderilmeyenSayisi(ayar);
         // This flag is set before the task starts so a second press of the Z key while sending
-        // goes straight to ZReportCore instead of starting another send.
+        // is ignored instead of starting another send or taking a Z.
         ebGonderiliyor = true;
         CloseAllSheets();
         ShowUpdateCard(sayi + " fatura Hızlı Bilişim'e yeniden gönderiliyor. Lütfen bekleyin.");
