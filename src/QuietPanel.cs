@@ -150,7 +150,7 @@ public class QuietPanel : Panel
     private void BarKur()
     {
         if (Parent == null) return;
-        _bar ??= new SlimScroll { Get = () => (Dikey, DisplayRectangle.Height, ClientSize.Height), Set = v => Dikey = v };
+        _bar ??= new SlimScroll { Get = () => (Dikey, DisplayRectangle.Height, Visible ? ClientSize.Height : 0), Set = v => Dikey = v };
         // The bar lives in the parent beside the panel, not inside it, so it does not scroll with
         // the content. It moves when the parent changes.
         if (_bar.Parent != Parent) { _bar.Parent?.Controls.Remove(_bar); Parent.Controls.Add(_bar); }
