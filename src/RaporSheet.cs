@@ -21,7 +21,7 @@ public class RaporSheet : Sheet
     Btn _once, _sonra;
     Label _ayAd;
     int _aktif;
-    DateTime _ay;
+    DateTime _ay = new(DateTime.Today.Year, DateTime.Today.Month, 1);
 
     public string Metin { get; private set; } = "";
 
