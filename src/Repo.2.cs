@@ -190,14 +190,16 @@ public static partial class Repo
             { ("@a", Kes(cu.Name, KrediAcik)), ("@t", Kes(cu.Phone, 20)), ("@v", Kes(cu.TaxNo, 20)), ("@id", cu.Id), ("@vd", Kes(cu.TaxOffice ?? "", 20)), ("@ad", Kes(cu.Address ?? "", 60)), ("@em", cu.Email ?? "") };
         if (cu.Id == 0)
         {
-            // MAX+1 is read without a lock, so two saves running together can get the same number.
-            int no = Convert.ToInt32(Db.Scalar(c, null, "SELECT ISNULL(MAX(CARINO),0)+1 FROM TBL_CARI_MAIN"));
+            // MAX+1 is read under a lock held until the insert commits, so two saves get different numbers.
+            using var tx = c.BeginTransaction();
+            int no = Convert.ToInt32(Db.Scalar(c, tx, "SELECT ISNULL(MAX(CARINO),0)+1 FROM TBL_CARI_MAIN WITH (UPDLOCK, HOLDLOCK)"));
             // An empty code defaults to the new customer number.
             if (code.Length == 0) code = no.ToString();
             prm.Add(("@k", code)); prm.Add(("@no", no));
-            cu.Id = Convert.ToInt32(Db.Scalar(c, null, @"INSERT INTO TBL_CARI_MAIN(CARINO,CARIKODU,CARIADI,ADRES,VERGIDAIRESI,VERGINO,INDIRIM,GRUP,CREATEDATE,CREATEUSERCODE,
+            cu.Id = Convert.ToInt32(Db.Scalar(c, tx, @"INSERT INTO TBL_CARI_MAIN(CARINO,CARIKODU,CARIADI,ADRES,VERGIDAIRESI,VERGINO,INDIRIM,GRUP,CREATEDATE,CREATEUSERCODE,
                     FIYATTIPNO,ISEFATURA,EMAIL,TELEFON,CARITIPI,ISVERESIYE)
                 OUTPUT INSERTED.ID VALUES(@no,@k,@a,@ad,@vd,@v,0,'GENEL',GETDATE(),'OblaLin',1,0,@em,@t,'T',1)", prm.ToArray()));
+            tx.Commit();
             cu.Code = code;
             Kuyruk.Ekle("CARI", cu);
         }
