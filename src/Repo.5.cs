@@ -38,7 +38,7 @@ public static partial class Repo
                 {
                     // İptal satırı: önce aynı miktarlı satış satırı, yoksa aynı barkodlu satır iptal edilir.
                     // Bulunamazsa satır negatif miktarla, iptalli olarak eklenir
-                    var onceki = rc.Entries.LastOrDefault(x => x is { K: "I", X: false } && x.Code == e.Code && x.Qty == -e.Qty)
+                    var onceki = rc.Entries.LastOrDefault(x => x is { K: "I", X: false } && x.Code == e.Code && x.Qty == Math.Abs(e.Qty))
                               ?? rc.Entries.LastOrDefault(x => x is { K: "I", X: false } && x.Code == e.Code);
                     // A matched cancel only flags the earlier line. The cancel row itself is not
                     // added, and neither are its own discount or surcharge rows, because
