@@ -42,7 +42,8 @@ public static partial class Repo
     /// the 15-minute expiry; ACILIS keeps its first value.
     /// </summary>
     public static void MasaGuncelle(int id, Receipt rc, string cihaz) =>
-        Db.Exec("UPDATE TBL_PM_MASA SET VERI=@v, ACILIS=ISNULL(ACILIS,GETDATE()), GUNCELLEME=GETDATE(), KILIT=@k, KILITZAMAN=GETDATE() WHERE ID=@i",
+        Db.Exec("UPDATE TBL_PM_MASA SET VERI=@v, ACILIS=ISNULL(ACILIS,GETDATE()), GUNCELLEME=GETDATE(), KILIT=@k, KILITZAMAN=GETDATE() WHERE ID=@i " +
+                "AND (KILIT IS NULL OR KILIT=@k OR KILITZAMAN IS NULL OR KILITZAMAN < DATEADD(MINUTE,-15,GETDATE()))",
             ("@v", J.S(rc)), ("@k", cihaz), ("@i", id));
 
     public static void MasaBirak(int id, Receipt? rc)

@@ -43,6 +43,8 @@ public class MasaTestleri : IDisposable
         Assert.Equal("", Oku(m1).Kilit);                       // eski kilit planda görünmez
         Assert.True(Repo.MasaAl(m1, "KASA 002").ok);
         Assert.Equal("KASA 002", Oku(m1).Kilit);
+        Repo.MasaGuncelle(m1, Adisyon("Eski"), "KASA 001");    // kilidi düşen kasanın kaydı masaya yazılmaz
+        Assert.True(!Oku(m1).Dolu && Oku(m1).Kilit == "KASA 002");
     }
 
     [Fact]
