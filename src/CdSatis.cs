@@ -139,9 +139,9 @@ public class CdBant : Control
             _resimYol = yol;
             _resim?.Dispose();
             _resim = null;
-            // Dosya kilitlenmesin diye akıştan okunur.
+            // Dosya kilitlenmesin diye bellekteki kopyasından okunur; akış resim durdukça açık kalır.
             if (yol.Length > 0)
-                try { using var fs = new FileStream(yol, FileMode.Open, FileAccess.Read); _resim = Image.FromStream(fs); }
+                try { _resim = Image.FromStream(new MemoryStream(File.ReadAllBytes(yol))); }
                 catch { _resim = null; }
         }
         Invalidate();
