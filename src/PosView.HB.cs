@@ -387,7 +387,7 @@ namespace OblaLin
         }
 
         // EditCustomer ve CariDetayDoldur, bu alanların dolu ikizlerini kullanır: CustomerEditor,
-        // IdBoxGuard, TaxpayerLookup (PosView.20.cs).
+        // IdBoxGuard, TaxpayerLookup (PosView.OdemeIptal.cs).
         private sealed partial class CariKartFormu
         {
             public bool faturaIcin;

@@ -2,7 +2,7 @@ namespace OblaLin;
 
 public partial class PosView
 {
-    // --- Masa menüsü: adisyon durumu ve iptali (PosView.19'daki MasaKapsam ile aynı yoldan) ---
+    // --- Masa menüsü: adisyon durumu ve iptali (PosView.Kapsamlar'daki MasaKapsam ile aynı yoldan) ---
 
     /// <summary>Dolu masanın bilgi kartını (garson, sipariş ve hesap zamanları) masa planında açar.</summary>
     private void MasaDurum(Masa m) => new MasaKapsam { View = this, m = m }.Bilgi();

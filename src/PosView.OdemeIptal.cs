@@ -16,7 +16,7 @@ namespace OblaLin
     public partial class PosView : Control
     {
         // ------------------------------------------------------------------ satış akışı
-        // AddProduct PosView.13.cs'de (tartı, izinler, limitler); miktar birleştirme ve bölüm KDV'si oraya alındı.
+        // AddProduct PosView.SatisIslemleri.cs'de (tartı, izinler, limitler); miktar birleştirme ve bölüm KDV'si oraya alındı.
 
         // ------------------------------------------------------------------ ödeme
         /// <summary>Ödemeyi mali belgede ÖKC'ye işler ve belgeye ekler; kalan kalmazsa belgeyi kapatır.</summary>

@@ -153,7 +153,7 @@ namespace OblaLin
             ["hold"] = "BEKLETME", ["drawer"] = "ÇEKMECE AÇ", ["cancel"] = "BELGE İPTAL", ["price"] = "FİYAT TİPİ",
             ["stock"] = "STOK LİSTESİ", ["docs"] = "BELGE LİSTESİ", ["bs"] = "<- SİL", ["."] = ".", ["enter"] = "ENTER"
         };
-        // Porsiyonlar Program.2.cs'de (K/Ad): PorsiyonAd/PorsiyonUygula o tabloya göre.
+        // Porsiyonlar PosView.RaporSiparis.cs'de (K/Ad): PorsiyonAd/PorsiyonUygula o tabloya göre.
         static readonly (string Ad, string Renk)[] MasaRenkleri =
             [("Sarı", "#FDE68A"), ("Yeşil", "#BBF7D0"), ("Mavi", "#BFDBFE"), ("Pembe", "#FBCFE8"),
              ("Mor", "#DDD6FE"), ("Turuncu", "#FED7AA"), ("Turkuaz", "#99F6E4"), ("Gri", "#D1D5DB")];

@@ -41,7 +41,7 @@ public partial class PosView : Control
          (0.66m, "Üçte İki"), (1.5m, "Bir Buçuk"), (2, "İki"), (3, "Üç")];
 
     string Kasa => cfg.KasaNo;
-    // RestoranMod PosView.10.cs'de: ModDegistir ve ayarlar "calismaModu" anahtarını yazar.
+    // RestoranMod PosView.MasaMenusu.cs'de: ModDegistir ve ayarlar "calismaModu" anahtarını yazar.
 
     void ReportMenu()
     {

@@ -1,5 +1,5 @@
 // Stand-in for İnPOS's external report-printer library (namespace InposExt.Printers.ReportPrinter), used by the
-// till's cash-up screen (src/Program.2.cs HesapAlimAc) to print a non-fiscal endorsement on the register and keep
+// till's cash-up screen (src/PosView.RaporSiparis.cs HesapAlimAc) to print a non-fiscal endorsement on the register and keep
 // the library's persistent authorisation data. The real library drives the register's printer; this one keeps
 // what was printed and the persistent data in memory. Only the members the till calls are here.
 using System;
