@@ -49,7 +49,7 @@ public partial class PosView : Control
         // The title is read in the background and not awaited, so the menu opens at once. Previews
         // built before the read finishes may still lack the register title.
         if (ipz != null && !unvanDenendi) _ = Task.Run(() => UnvanOku(ipz));
-        var r = new rl { ip = ipz, dsr = this };
+        var r = new RaporKapsam { ip = ipz, View = this };
         var GunSonuR = new List<RaporOge>
         {
             new() { Ikon = "sayfa", Ad = "X Raporu", Alt = "bilgi amaçlı, kapatmaz", Yetki = Yetki.XRapor,
@@ -145,7 +145,7 @@ public partial class PosView : Control
         if (ipz != null)
             foreach (var o in GunSonuR.Concat(SatisR).Concat(IslemlerR))
                 if (o.Yerel != null && o.Yazdir == null && o.YazdirDogrudan == null && o.Ac == null)
-                    o.Yazdir = new RaporBelgeKapsam { oo = o, Rapor = r }.YazarkasadaBas;
+                    o.Yazdir = new RaporBelgeKapsam { Oge = o, Rapor = r }.YazarkasadaBas;
         ShowSheet(new RaporMerkezSheet("Raporlar",
         [
                 ("takvim", "Gün Sonu", GunSonuR),

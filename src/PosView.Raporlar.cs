@@ -5,15 +5,15 @@ namespace OblaLin;
 public partial class PosView
 {
     // ReportMenu'nün kapsamı: rapor kartlarının yazarkasası ve ekranı
-    private sealed partial class rl
+    private sealed partial class RaporKapsam
     {
         internal InposOkc ip;
-        internal PosView dsr;
-        Func<OkcResult> dst;
+        internal PosView View;
+        Func<OkcResult> bankaIsi;
     }
 
     /// <summary>Rapor kartının (hata, başlık, yazarkasa işi, metin gösterilsin) isteğini panelde çalıştırır.
-    /// ReportMenu'nün kartları hatasızı "" ile, rl / Raporlar null ile verir; işi olmayan istek hiçbir şey yapmaz.</summary>
+    /// ReportMenu'nün kartları hatasızı "" ile, RaporKapsam / Raporlar null ile verir; işi olmayan istek hiçbir şey yapmaz.</summary>
     void Birlestir(RaporPanel p, (string, string, Func<OkcResult>, bool) h)
     {
         if (string.IsNullOrEmpty(h.Item1) && h.Item3 == null) return;
