@@ -211,6 +211,6 @@ public partial class PosView : Control
             internal bool MasaB9(OblaLin.Masa x){return x.Id==b;}
             internal bool DolanMasa(OblaLin.Masa x){return x.Id==dolan.Id;
     }}
-        private sealed partial class uh{public OblaLin.PosView View;public OblaLin.Product p;public System.Nullable<decimal> qty;public System.Nullable<decimal> price;public decimal pr;public decimal qq;internal void Ekle(){View.AddProduct(p,qty,price);}internal void EkleYeniden(){View.AddProduct(p,qty,price);
+        private sealed partial class UrunEkleKapsam{public OblaLin.PosView View;public OblaLin.Product p;public System.Nullable<decimal> qty;public System.Nullable<decimal> price;public decimal fiyat;public decimal miktar;internal void Ekle(){View.AddProduct(p,qty,price);}internal void EkleYeniden(){View.AddProduct(p,qty,price);
     }}
 }
