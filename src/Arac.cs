@@ -226,7 +226,7 @@ public class MBtn : Control
             int tx = rc.X + solBosluk + ws + (ws > 0 ? T.P(10f) : 0);
             int hizmetli = rc.Right - solBosluk - tx;
             // The available title height leaves room for the subtitle line and a T.P(6f) margin.
-            var (font, yH) = alf(g, baslik, hizmetli, rc.Height - subH - T.P(6f));
+            var (font, yH) = BaslikFontuSec(g, baslik, hizmetli, rc.Height - subH - T.P(6f));
             int by = rc.Y + (rc.Height - yH - subH) / 2;
             if (ws > 0)
                 Mo.IkonCiz(g, ikon,
@@ -246,7 +246,7 @@ public class MBtn : Control
         int yBos = T.P(ustOrta ? 8 : 18);
         int ikonH = ikon.Length > 0 ? ikonPx + T.P(ustOrta ? 5 : 10) : 0;
         int hizm = rc.Width - 2 * yBos;
-        var (fb, baslikH) = alf(g, baslik, hizm, rc.Height - ikonH - subH - T.P(8f));
+        var (fb, baslikH) = BaslikFontuSec(g, baslik, hizm, rc.Height - ikonH - subH - T.P(8f));
         int blokH = ikonH + baslikH + (subH > 0 ? subH + T.P(2f) : 0);
         int top = rc.Y + Math.Max(T.P(4f), (rc.Height - blokH) / 2);
         var bsf = ustOrta ? TextFormatFlags.HorizontalCenter : TextFormatFlags.Left;
@@ -281,7 +281,7 @@ public class MBtn : Control
     /// wrapped height fits two lines plus 2 px and enYuksek. The loop always runs at least once,
     /// because k starts at 1.
     /// </summary>
-    private (Font, int) alf(Graphics g, string baslik, int w, int enYuksek)
+    private (Font, int) BaslikFontuSec(Graphics g, string baslik, int w, int enYuksek)
     {
         Font f = T.F(FontPx, FontStyle.Bold);
         int h = f.Height;

@@ -29,7 +29,7 @@ public class InposDirectOkc : InposOkc
 
     private readonly LocalConfig cfg;
 
-    private const uint T = 5000;
+    private const uint ZamanAsimiMs = 5000;
 
     private volatile bool bagli, baglaniyor;
 
@@ -654,7 +654,7 @@ public class InposDirectOkc : InposOkc
 
                 // Sağlık denetimi: kasa penceresi gitmişse/ağ düşmüşse her şeyi temizle, yeniden kur
 
-                try { if (InposExt.EcrState(T, out _) == InposExtError.Success) { _lastOk = true; return OkcResult.Success(""); } } catch (Exception ex) { Log.Sessiz(ex, "Connect"); }
+                try { if (InposExt.EcrState(ZamanAsimiMs, out _) == InposExtError.Success) { _lastOk = true; return OkcResult.Success(""); } } catch (Exception ex) { Log.Sessiz(ex, "Connect"); }
 
                 bagli = false;
 
@@ -1227,7 +1227,7 @@ public class InposDirectOkc : InposOkc
 
     {
 
-        InposExtError err = InposExt.EcrState(T, out st);
+        InposExtError err = InposExt.EcrState(ZamanAsimiMs, out st);
 
         if (err == InposExtError.Success) { return OkcResult.Success(""); }
 
@@ -1253,7 +1253,7 @@ public class InposDirectOkc : InposOkc
 
         // Fills the shared totals and receipt fields; SatisAkisi reads receiptNo, zNo and eruNo
         // from them after this call.
-        InposExtError err = InposExt.SaleState(T, out ss, ref totals, ref receipt);
+        InposExtError err = InposExt.SaleState(ZamanAsimiMs, out ss, ref totals, ref receipt);
 
         if (err != InposExtError.Success) { return OkcResult.Fail(HataMetni("Hata: ", err)); }
 
@@ -1267,7 +1267,7 @@ public class InposDirectOkc : InposOkc
 
     {
 
-        try { InposExt.CancelSale(T); }
+        try { InposExt.CancelSale(ZamanAsimiMs); }
 
         catch (Exception ex) { Log.Write("İnPOS: cihazdaki satış iptal edilemedi (cihazda açık fiş kalmış olabilir): " + ex.Message); }
 
@@ -1320,7 +1320,7 @@ public class InposDirectOkc : InposOkc
 
         };
 
-        InposExtError err = InposExt.AddSaleItem(T, ref kalem, ref toplam);
+        InposExtError err = InposExt.AddSaleItem(ZamanAsimiMs, ref kalem, ref toplam);
 
         if (err != InposExtError.Success) { return OkcResult.Fail(HataMetni("Satış kalem(ler)i eklenemedi. Hata: ", err)); }
 
@@ -1892,7 +1892,7 @@ public class InposDirectOkc : InposOkc
 
         {
 
-            InposExtError kasiyer = InposExt.SetCashierName(T, req.Notlar[0].Note);
+            InposExtError kasiyer = InposExt.SetCashierName(ZamanAsimiMs, req.Notlar[0].Note);
 
             if (kasiyer != InposExtError.Success) { return OkcResult.Fail(HataMetni("Kasiyer adı değiştirilemedi. Hata: ", kasiyer)); }
 
@@ -1902,7 +1902,7 @@ public class InposDirectOkc : InposOkc
         // previous sale is never reported for this one.
         receipt = default;
 
-        InposExtError err = req.BelgeTipi == "0" ? InposExt.StartSale(T) : InposExt.StartSaleWithInvoice(T);
+        InposExtError err = req.BelgeTipi == "0" ? InposExt.StartSale(ZamanAsimiMs) : InposExt.StartSaleWithInvoice(ZamanAsimiMs);
 
         if (err != InposExtError.Success) { return OkcResult.Fail(HataMetni("Satış başlatılamadı. Hata: ", err)); }
 
@@ -2036,7 +2036,7 @@ public class InposDirectOkc : InposOkc
                 // If the paper runs out while the receipt prints, the method waits up to 15
                 // minutes for the device to reach Ready instead of cancelling, because the receipt
                 // may already be recorded in fiscal memory.
-                if (durum == InposEcrState.Busy && InposExt.CheckPrinterPaper(T) == InposExtError.NoPrinterPaper)
+                if (durum == InposEcrState.Busy && InposExt.CheckPrinterPaper(ZamanAsimiMs) == InposExtError.NoPrinterPaper)
 
                 {
 
