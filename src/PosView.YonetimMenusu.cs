@@ -272,11 +272,11 @@ public partial class PosView : Control
     {
         return new List<SettingsSheet.ServisOge>
         {
-            new SettingsSheet.ServisOge(0, "Z Raporu Al", "ÖKC + program gün sonu", ZReport, b1: true, cihaz: true),
+            new SettingsSheet.ServisOge(0, "Z Raporu Al", "ÖKC + program gün sonu", ZReport, ikiDokunus: true, cihaz: true),
             new SettingsSheet.ServisOge(0, "Program Z Raporu (ÖKC'siz)", "ÖKC Z'si cihazdan alındıysa", delegate
             {
                 ZReportCore(skipOkc: true);
-            }, b1: true, cihaz: true),
+            }, ikiDokunus: true, cihaz: true),
             new SettingsSheet.ServisOge(0, "X Raporu Al", "Bilgi amaçlı, gün sonunu kapatmaz", XReport),
             new SettingsSheet.ServisOge(0, "Z Raporu Tekrarı", "Geçmiş Z raporları", ZRepeat),
             new SettingsSheet.ServisOge(0, "Z Raporu İşlemi", "Tarih aralığındaki Z'leri yazdır", delegate
@@ -284,7 +284,7 @@ public partial class PosView : Control
                 RangeThen("Z Raporu İşlemi · Tarih Aralığı", ZRangePrint);
             }),
             new SettingsSheet.ServisOge(1, "Aktif Kasiyer Şifre Değiştirme", user?.Name ?? "", ChangeMyPass),
-            new SettingsSheet.ServisOge(2, RestoranMod ? "Market moduna geç" : "Restoran moduna geç", RestoranMod ? "Şu an: restoran (masalar ve adisyon)" : "Şu an: market (hızlı satış)", ModDegistir, b1: false, cihaz: true),
+            new SettingsSheet.ServisOge(2, RestoranMod ? "Market moduna geç" : "Restoran moduna geç", RestoranMod ? "Şu an: restoran (masalar ve adisyon)" : "Şu an: market (hızlı satış)", ModDegistir, ikiDokunus: false, cihaz: true),
             new SettingsSheet.ServisOge(2, "QR Menüye Ürünleri Gönder", (QrMenuSenk.SonDurum.Length > 0) ? QrMenuSenk.SonDurum : QrMenuSenk.Tanimli(A) ? "Hızlı satış gruplarındaki ürünler" : "Önce bağlantı kodu üretin", QrMenuGonder),
             new SettingsSheet.ServisOge(2, "QR Menü Bağlantı Kodu", QrMenuSenk.Tanimli(A) ? A.XV("qrMenuKod") : "Kod yok; üretmek için basın", QrMenuKod),
             new SettingsSheet.ServisOge(2, "Şube Bağlantısı (POS Online)", SenkServis.Tanimli(cfg) ? "Şube " + cfg.SubeKodu : "Merkeze bağlı değil", SubeBaglantisi),
@@ -351,9 +351,9 @@ public partial class PosView : Control
             new SettingsSheet.ServisOge(3, "Ürünler", "Stok kartları", ProductManager),
             new SettingsSheet.ServisOge(3, "Müşteriler", "Cari kartlar", CustomerManager),
             new SettingsSheet.ServisOge(3, "Uzak Destek", "", Remote),
-            new SettingsSheet.ServisOge(3, "Programı Yeniden Başlat", "", RestartApp, b1: false, cihaz: true),
-            new SettingsSheet.ServisOge(3, "Programdan Çık", "", ExitProg, b1: true, cihaz: true),
-            new SettingsSheet.ServisOge(3, "Servis Çıkışı", "Servis girişi yeniden sorulur", ServiceExit, b1: false, cihaz: true)
+            new SettingsSheet.ServisOge(3, "Programı Yeniden Başlat", "", RestartApp, ikiDokunus: false, cihaz: true),
+            new SettingsSheet.ServisOge(3, "Programdan Çık", "", ExitProg, ikiDokunus: true, cihaz: true),
+            new SettingsSheet.ServisOge(3, "Servis Çıkışı", "Servis girişi yeniden sorulur", ServiceExit, ikiDokunus: false, cihaz: true)
         };
     }
 

@@ -16,16 +16,16 @@ namespace OblaLin;
 public class SettingsSheet : Sheet
 {
     /// <summary>Servis listesindeki tek işlem. grup: 0 Z/X raporları, 1 kasiyer, 2 program ve veri, 3 cihaz ve test.
-    /// b1: iki dokunuşla onaylanır. cihaz: satış ekranını ya da cihazı kullanır, sayfa kapanıp öyle çalışır.</summary>
+    /// ikiDokunus: iki dokunuşla onaylanır. cihaz: satış ekranını ya da cihazı kullanır, sayfa kapanıp öyle çalışır.</summary>
     public class ServisOge
     {
         public readonly int Grup;
         public readonly string Ad, Alt;
         public readonly Action Act;
-        public readonly bool B1, Cihaz;
-        public ServisOge(int grup, string ad, string alt, Action act, bool b1 = false, bool cihaz = false)
+        public readonly bool IkiDokunus, Cihaz;
+        public ServisOge(int grup, string ad, string alt, Action act, bool ikiDokunus = false, bool cihaz = false)
         {
-            Grup = grup; Ad = ad; Alt = alt ?? ""; Act = act; B1 = b1; Cihaz = cihaz;
+            Grup = grup; Ad = ad; Alt = alt ?? ""; Act = act; IkiDokunus = ikiDokunus; Cihaz = cihaz;
         }
     }
 
@@ -638,7 +638,7 @@ public class SettingsSheet : Sheet
         foreach (var g in ServisIslemleri.GroupBy(o => o.Grup).OrderBy(g => g.Key))
         {
             Bolum(g.Key >= 0 && g.Key < ServisGruplari.Length ? ServisGruplari[g.Key] : "Servis işlemleri");
-            var l = g.Select(o => (o.Ad, o.Alt, (Action)(() => ServisCalistir(o)), o.B1)).ToList();
+            var l = g.Select(o => (o.Ad, o.Alt, (Action)(() => ServisCalistir(o)), o.IkiDokunus)).ToList();
             if (g.Key == 1) l.Add(("Servis şifresi değiştirme", "", ServisSifresi, false));
             if (g.Key == 2) l.Add(("Bekletilen belgeleri temizle", heldVar ? "kaydedince boşaltılır" : "bekleyen belge yok", () =>
             {
@@ -680,7 +680,7 @@ public class SettingsSheet : Sheet
         Bilgi("Versiyon: " + Defs.Version);
     }
 
-    /// <summary>Servis işlemi: b1 olanlar iki dokunuşla gelir (Tuslar); cihaz olanlarda önce sayfa kapanır.</summary>
+    /// <summary>Servis işlemi: ikiDokunus olanlar iki dokunuşla gelir (Tuslar); cihaz olanlarda önce sayfa kapanır.</summary>
     void ServisCalistir(ServisOge? o)
     {
         if (o == null) return;
