@@ -104,7 +104,7 @@ public static class Orion
         return Repo.UpsertProducts(list);
     }
 
-    public sealed class R
+    public sealed class ReyonSonucu
     {
         public int Atanan, Yeni, AdDegisen, Cikarilan, Elle, Bulunamayan;
     }
@@ -116,9 +116,9 @@ public static class Orion
     /// ürün reyondan çıkarılır; elle başka bir reyona konmuş ürüne dokunulmaz; ürünü kalmayan eski Orion reyonunun tuşu
     /// kaldırılır. Ayarlar kaydedilir.
     /// </summary>
-    public static R ImportReyon(string dosya, Ayarlar a, List<string> rapor)
+    public static ReyonSonucu ImportReyon(string dosya, Ayarlar a, List<string> rapor)
     {
-        var r = new R();
+        var r = new ReyonSonucu();
         var satirlar = new List<(string Barkod, string Ad, string No)>();
         foreach (var s in File.ReadAllLines(dosya, Kod))
         {
