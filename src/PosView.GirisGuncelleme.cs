@@ -635,8 +635,9 @@ public partial class PosView : Control
         foreach (Control c in new Control[] { kBaslik, kToplam }) c.Visible = klasik;
         kDeger.Visible = klasik && ScaleOn;
         if (klasik) list.BackColor = Color.White;
-        // The held-sale slots and the classic shortcuts take the same space. When the right side
-        // is covered, the slots are hidden and the shortcuts stay.
+        // In the classic layout the held-sale slots (right column) and the shortcut strip (bottom
+        // row of the product grid) both hide while a sheet covers the right side. Outside it the
+        // shortcuts are ordinary function keys and always show.
         foreach (var b in kAski) b.Visible = klasik && !coverRight;
         foreach (var c in KlasikKisayollar()) c.Visible = !klasik || !coverRight;
     }

@@ -447,9 +447,8 @@ namespace OblaLin
             {
                 string s = Fmt.Lo(search); var toks = s.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 // Rows must contain every space-separated token of the lowercased search, in name
-                // or code; names starting with the first token come first. A search of only spaces
-                // gives no tokens, so every product matches, but toks[0] would then throw once the
-                // ordering runs.
+                // or code; names starting with the first token come first. The search is trimmed as it
+                // is typed (OnSearchChanged), so there is always a first token.
                 return products.Where(p => { string h = Fmt.Lo(p.Name + " " + p.Code); return toks.All(t => h.Contains(t)); }).OrderBy(p => Fmt.Lo(p.Name).StartsWith(toks[0]) ? 0 : 1).ThenBy(p => p.Name).ToList();
             }
             // With no search and no group, the grid is empty.

@@ -166,8 +166,9 @@ public static partial class Repo
                 var tip = rk.Substring(0, 1);
                 foreach (var yId in yetkiIdler)
                 {
-                    // Permission ids here are stored 1-based while Role.Perms is 0-based, so id 5
-                    // matches Perms entry 4. The reader subtracts 1 the same way.
+                    // Role.Perms holds permission numbers from 1 (see Perm and SettingsSheet), and the
+                    // ids written above are one higher, so id 5 is permission 4. The reader subtracts
+                    // 1 the same way.
                     bool on = role.All || role.Perms.Contains(yId - 1);
                     if (Db.Exec(c, tx, "UPDATE TBL_YETKI_TIP SET AKTIF=@a WHERE TIP=@t AND YETKIID=@y",
                         ("@a", on), ("@t", tip), ("@y", yId)) == 0)
