@@ -278,8 +278,7 @@ public class Btn : System.Windows.Forms.Control, IFitCheck {
         // a 2px gap.
         int subH = sub.Length > 0 ? T.Measure("Ag", subFont).Height + T.P(2) : 0;
         // Alt etiket kendi yüksekliğini ayırır; ana metin kalan alana sığdırılır.
-        int extra = (Corner.Length > 0 && Kind == BK.Tile) ? 0 : 0;
-        var ta = new System.Drawing.Rectangle(io.X, io.Y, io.Width, io.Height - subH - extra);
+        var ta = new System.Drawing.Rectangle(io.X, io.Y, io.Width, io.Height - subH);
         var flags = System.Windows.Forms.TextFormatFlags.NoPadding | System.Windows.Forms.TextFormatFlags.WordBreak
                   | System.Windows.Forms.TextFormatFlags.EndEllipsis | System.Windows.Forms.TextFormatFlags.TextBoxControl
                   | T.AlignFlags(Align);
