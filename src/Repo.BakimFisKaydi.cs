@@ -25,7 +25,7 @@ public static partial class Repo
         int.TryParse(surum.ElementAtOrDefault(0), out int major);
         int.TryParse(surum.ElementAtOrDefault(1), out int min);
         // Express: 10.50 (2008 R2) ve sonrası 10 GB, öncesi 4 GB
-        double sinir = motor == 4 ? (major > 10 || (major == 10 && min >= KrediAcik) ? 10240d : 4096d) : 0d;
+        double sinir = motor == 4 ? (major > 10 || (major == 10 && min >= 50) ? 10240d : 4096d) : 0d;
         // index_id 0 or 1 picks the heap or the clustered index, so each row is counted once and
         // nonclustered indexes do not multiply the total.
         long satir = Convert.ToInt64(Db.Scalar(c, null,
@@ -253,13 +253,13 @@ public static partial class Repo
                         KASIYERKODU,KASIYERADI,PARAUSTU,VERGINO,ISEFATURA,EFATURAKODU,UUID,ALIAS,PUAN,ISSENDPUAN,ACIKLAMA,YETKILIKODU,YETKILIADI,ISSEND,OKCFISNO,ORDERNO)
                     OUTPUT INSERTED.ID VALUES(@k,@bk,@t,@tp,@ck,@ca,@tt,0,@ind,0,@art,@kk,@ka,@pu,@vn,0,'',@uuid,'',@puan,0,@ac,'','',0,@okc,'')",
                     ("@k", kasa), ("@bk", belgeKodu), ("@t", ts), ("@tp", tip),
-                    ("@ck", Kes(CariKodu(c, tx, rc?.CustId), 20)), ("@ca", Kes(rc?.CustName, KrediAcik)),
+                    ("@ck", Kes(CariKodu(c, tx, rc?.CustId), 20)), ("@ca", Kes(rc?.CustName, 50)),
                     ("@tt", F(tutar)), ("@ind", F(ind)), ("@art", F(art)),
-                    ("@kk", Kes(ks.Code, 4)), ("@ka", Kes(ks.Name, KrediAcik)), ("@pu", F(paraUstu)),
+                    ("@kk", Kes(ks.Code, 4)), ("@ka", Kes(ks.Name, 50)), ("@pu", F(paraUstu)),
                     ("@vn", Kes(rc?.CustTaxNo, 20)), ("@uuid", Guid.NewGuid().ToString().ToUpperInvariant()),
                     ("@puan", F(puan)), ("@ac", aciklama ?? ""), ("@okc", okc ?? "")));
             }
-            catch (SqlException e) when ((e.Number == 2601 || e.Number == 2627) && hataSayisi < KrediAcik)
+            catch (SqlException e) when ((e.Number == 2601 || e.Number == 2627) && hataSayisi < 50)
             {
                 // On a duplicate key (2601/2627) the time is moved 10 ms later and the insert is
                 // retried. Once hataSayisi reaches the limit, the filter no longer matches and the
@@ -323,10 +323,10 @@ public static partial class Repo
                     KASIYERKODU,KASIYERADI,PLASIYERKODU,PLASIYERADI,ACIKLAMA,BARKODTYPE,DOVIZKODU,DOVIZKURU,DOVIZTUTARI,PUAN,STOKKODU,
                     TEVKIFATKODU,TEVKIFATACIKLAMA,TEVKIFATORANI,OTVKODU,OTVACIKLAMA,OTVORANI)
                 VALUES(@f,@s,@tp,@plu,@bk,@ad,@kdv,@dp,@m,@br,@fy,@tt,0,@ind,0,@art,@kk,@ka,'',@pl,'',0,'TL',1,@tt,0,@sk,'','',0,'','',0)",
-                ("@f", fisId), ("@s", ++satir), ("@tp", tip), ("@plu", plu), ("@bk", Kes(u.Code, 20)), ("@ad", Kes(u.Name, KrediAcik)),
+                ("@f", fisId), ("@s", ++satir), ("@tp", tip), ("@plu", plu), ("@bk", Kes(u.Code, 20)), ("@ad", Kes(u.Name, 50)),
                 ("@kdv", F(u.Vat)), ("@dp", u.Dept), ("@m", F(miktar)), ("@br", u.Unit == "KG" ? "KG" : "ADET"), ("@fy", F(u.Price)),
-                ("@tt", F(tutar)), ("@ind", F(ia.Ind)), ("@art", F(ia.Art)), ("@kk", Kes(ks.Code, 4)), ("@ka", Kes(ks.Name, KrediAcik)),
-                ("@pl", Kes(pl, KrediAcik)), ("@sk", Kes(u.Plu, 20)));
+                ("@tt", F(tutar)), ("@ind", F(ia.Ind)), ("@art", F(ia.Art)), ("@kk", Kes(ks.Code, 4)), ("@ka", Kes(ks.Name, 50)),
+                ("@pl", Kes(pl, 50)), ("@sk", Kes(u.Plu, 20)));
         }
 
         foreach (var k in girdiler.Where(x => x.K == "I"))

@@ -122,7 +122,7 @@ public static partial class Repo
         // the named credit codes.
         if (m.Card != 0m)
             Db.Exec(c, tx, "INSERT INTO TBL_FIS_ODEME(FISID,KREDINO,KREDITIPI,TUTAR,DOVIZKODU,DOVIZKURU,DOVIZTUTARI,ISTICKET) VALUES(@f,1,@a,@t,'TL',1,@t,0)",
-                ("@f", fisId), ("@a", Kes(string.IsNullOrWhiteSpace(m.PayLabel) ? "KREDİ KARTI" : m.PayLabel, KrediAcik)), ("@t", F(Math.Abs(m.Card))));
+                ("@f", fisId), ("@a", Kes(string.IsNullOrWhiteSpace(m.PayLabel) ? "KREDİ KARTI" : m.PayLabel, 50)), ("@t", F(Math.Abs(m.Card))));
         // `ts` is passed by ref to FisMainYaz, so the move is saved with the timestamp that was
         // actually written.
         m.Ts = ts;
@@ -231,7 +231,7 @@ public static partial class Repo
         // with that code.
         do { f = (1000000000L + (long)(BitConverter.ToUInt64(RandomNumberGenerator.GetBytes(8)) % 8999999999UL)).ToString(); } while (FindGift(f) is not null);
         Db.Exec("INSERT INTO TBL_HEDIYE_CEK(KASANO,CEKNO,CARIADI,TUTAR,TARIH,KASIYERADI) VALUES(@ks,@k,'',@t,@d,@ka);\r\n                  INSERT INTO TBL_PM_HEDIYE(CEKNO,KALAN) VALUES(@k,@t)",
-            ("@ks", Kes(kasa, 10)), ("@k", f), ("@t", F(amount)), ("@d", DateTime.Now), ("@ka", Kes(cashier, KrediAcik)));
+            ("@ks", Kes(kasa, 10)), ("@k", f), ("@t", F(amount)), ("@d", DateTime.Now), ("@ka", Kes(cashier, 50)));
         return f;
     }
 
@@ -263,7 +263,7 @@ public static partial class Repo
                 ("@k", cn), ("@z", zno), ("@t", ts), ("@m", text));
             // Standart X/Z logu
             Db.Exec(c, tx, "INSERT INTO TBL_XZ_LOG(TIP,FISNO,TARIH,TOPLAM,TOPKDV,KDVHRC,ADET,KASIYERADI,CREATEDATE,POSKREDITOPLAMI) VALUES('Z',@n,@t,@tt,@kd,@kh,@ad,@ks,GETDATE(),0)",
-                ("@n", Fmt.No6(zno)), ("@t", ts), ("@tt", F(top)), ("@kd", F(vat)), ("@kh", F(top - vat)), ("@ad", acik.Count), ("@ks", Kes(cashier, KrediAcik)));
+                ("@n", Fmt.No6(zno)), ("@t", ts), ("@tt", F(top)), ("@kd", F(vat)), ("@kh", F(top - vat)), ("@ad", acik.Count), ("@ks", Kes(cashier, 50)));
             tx.Commit();
         }
         catch { tx.Rollback(); throw; }

@@ -11,7 +11,7 @@ public static partial class Repo
         string bk = Kes(p.Code, 20);
         bool kg = p.Unit == "KG";
         double kdv = F(Ay.DeptOf(p.Dept).Vat);
-        var extra = new[] { ("@id", (object)p.Id), ("@bk", bk), ("@ad", Kes(p.Name, KrediAcik)), ("@dp", p.Dept), ("@kdv", kdv), ("@br", kg ? "KG" : "ADET"), ("@tr", kg ? "E" : "H"), ("@f1", F(p.Prices[0])), ("@f2", F(p.Prices[1])), ("@f3", F(p.Prices[2])) };
+        var extra = new[] { ("@id", (object)p.Id), ("@bk", bk), ("@ad", Kes(p.Name, 50)), ("@dp", p.Dept), ("@kdv", kdv), ("@br", kg ? "KG" : "ADET"), ("@tr", kg ? "E" : "H"), ("@f1", F(p.Prices[0])), ("@f2", F(p.Prices[1])), ("@f3", F(p.Prices[2])) };
         // An ID of zero or less, or an ID whose row no longer exists, makes this null and sends
         // the product down the insert path, which assigns a new ID.
         string? mevcutBk = p.Id > 0 ? Db.Scalar(c, tx, "SELECT BARKOD FROM TBL_STOK_MAIN WHERE ID=@id", ("@id", p.Id)) as string : null;
@@ -88,7 +88,7 @@ public static partial class Repo
                 // are kept, so a row without a PLU never clears a stored one.
                 int n = Db.Exec(c, tx, @"UPDATE TBL_STOK_MAIN SET STOKADI=@ad, FIYAT=@f1, DEPARTMAN=@dp, KDV=@kdv, BIRIM=@br, TARTILI=@tr,
                         PLUNO=ISNULL(@plu,PLUNO), STOKKODU=CASE WHEN @plu IS NULL THEN STOKKODU ELSE @sk END WHERE BARKOD=@bk",
-                    ("@ad", Kes(p.Name, KrediAcik)), ("@f1", F(p.Prices[0])), ("@dp", p.Dept), ("@kdv", kdv), ("@br", kg ? "KG" : "ADET"),
+                    ("@ad", Kes(p.Name, 50)), ("@f1", F(p.Prices[0])), ("@dp", p.Dept), ("@kdv", kdv), ("@br", kg ? "KG" : "ADET"),
                     ("@tr", kg ? "E" : "H"), ("@plu", plu), ("@sk", Kes(string.IsNullOrWhiteSpace(p.StokKodu) ? digits : p.StokKodu!.Trim(), 20)), ("@bk", bk));
                 if (n > 0) { guncellenen++; }
                 else
@@ -101,7 +101,7 @@ public static partial class Repo
                     Db.Exec(c, tx, @"INSERT INTO TBL_STOK_MAIN(PLUNO,BARKOD,STOKADI,DEPARTMAN,KDV,BIRIM,FIYAT,FIYAT2,FIYAT3,TARTILI,CREATEDATE,CREATEUSERCODE,
                         REYONADI,DOVIZKODU,ALISDEPARTMAN,ALISKDV,STOKKODU,TEVKIFATORANI,OTVORANI,ALISFIYAT,ISINDIRIM,MIKTARLISATISYAPILAMAZ,ISYEMEKKARTLISATIS)
                     VALUES(@plu,@bk,@ad,@dp,@kdv,@br,@f1,@f1,@f1,@tr,GETDATE(),'Orion','','TL',@dp,@kdv,@sk,0,0,0,1,0,0)",
-                        ("@plu", pno), ("@bk", bk), ("@ad", Kes(p.Name, KrediAcik)), ("@dp", p.Dept), ("@kdv", kdv), ("@br", kg ? "KG" : "ADET"),
+                        ("@plu", pno), ("@bk", bk), ("@ad", Kes(p.Name, 50)), ("@dp", p.Dept), ("@kdv", kdv), ("@br", kg ? "KG" : "ADET"),
                         ("@tr", kg ? "E" : "H"), ("@f1", F(p.Prices[0])), ("@sk", Kes(string.IsNullOrWhiteSpace(p.StokKodu) ? digits : p.StokKodu!.Trim(), 20)));
                     eklenen++;
                 }
@@ -187,7 +187,7 @@ public static partial class Repo
         using var c = Db.Open();
         string code = Kes(cu.Code, 20);
         var prm = new List<(string, object?)>
-            { ("@a", Kes(cu.Name, KrediAcik)), ("@t", Kes(cu.Phone, 20)), ("@v", Kes(cu.TaxNo, 20)), ("@id", cu.Id), ("@vd", Kes(cu.TaxOffice ?? "", 20)), ("@ad", Kes(cu.Address ?? "", 60)), ("@em", cu.Email ?? "") };
+            { ("@a", Kes(cu.Name, 50)), ("@t", Kes(cu.Phone, 20)), ("@v", Kes(cu.TaxNo, 20)), ("@id", cu.Id), ("@vd", Kes(cu.TaxOffice ?? "", 20)), ("@ad", Kes(cu.Address ?? "", 60)), ("@em", cu.Email ?? "") };
         if (cu.Id == 0)
         {
             // MAX+1 is read under a lock held until the insert commits, so two saves get different numbers.
