@@ -13,7 +13,7 @@ public static class Norm
     }
 
     /// <summary>Renk kodunu "#rrggbb" biçimine getirir; boş ya da okunamayan renk boş (otomatik) olur.</summary>
-    public static string NVuIl(string renk)
+    public static string RenkKodu(string renk)
     {
         renk = (renk ?? "").Trim();
         if (renk.Length == 0) return "";

@@ -194,14 +194,14 @@ public partial class PosView : Control
                 Q.Stock = stock;
                 Q.Image = v["img"].Trim();
                 string text4;
-                // The word "auto" is kept as is; any other value is normalised by Norm.NVuIl.
+                // The word "auto" is kept as is; any other value is normalised by Norm.RenkKodu.
                 if (string.Equals(v["color"], "auto", StringComparison.OrdinalIgnoreCase))
                 {
                     text4 = "auto";
                 }
                 else
                 {
-                    text4 = Norm.NVuIl(v["color"].Trim());
+                    text4 = Norm.RenkKodu(v["color"].Trim());
                 }
                 Q.Color = text4;
             }))
