@@ -114,9 +114,9 @@ public partial class PosView : Control
         {
             // The name is cut to 40 characters and uppercased with the current culture, so Turkish
             // i becomes İ; names shorter than 2 characters after that are rejected.
-            string text = Norm.Kes(v["name"].Trim(), 40).ToUpper(CultureInfo.CurrentCulture);
+            string ad = Norm.Kes(v["name"].Trim(), 40).ToUpper(CultureInfo.CurrentCulture);
 
-            if (text.Length < 2)
+            if (ad.Length < 2)
             {
                 return Tr.TX("TR_ad2");
             }
@@ -127,34 +127,34 @@ public partial class PosView : Control
             {
                 return "Bu barkod/PLU başka bir ürüne ait; aynı kodu kullanamazsınız.";
             }
-            if (!F(v["p1"], out var v2))
+            if (!F(v["p1"], out var fiyat1))
             {
                 return "Fiyat 1 geçersiz";
             }
             // Price 2 and 3 are optional; a failed parse leaves them at the value F writes to its
             // out parameter.
-            F(v["p2"], out var v3);
-            F(v["p3"], out var v4);
-            string text2 = Norm.Kes(v["group"].Trim(), 12).ToUpper(CultureInfo.CurrentCulture);
-            if (text2.Length > 0 && !A.Groups.Contains(text2))
+            F(v["p2"], out var fiyat2);
+            F(v["p3"], out var fiyat3);
+            string grup = Norm.Kes(v["group"].Trim(), 12).ToUpper(CultureInfo.CurrentCulture);
+            if (grup.Length > 0 && !A.Groups.Contains(grup))
             {
                 return "Bilinmeyen grup";
             }
 
-            int num2;
+            int sira;
             if (!IsNull(v["slot"]))
             {
                 // The user enters slot 1–12, stored as 0–11; e.g. entering 3 stores 2.
-                if (!M(v["slot"], out var v5) || v5 < 1 || v5 > 12)
+                if (!M(v["slot"], out var girilen) || girilen < 1 || girilen > 12)
                 {
                     return "Kısayol sırası 1-12 olmalı";
                 }
-                num2 = v5 - 1;
+                sira = girilen - 1;
             }
             else
             {
                 // Both branches give -1, meaning no fixed slot whether or not a group is chosen.
-                num2 = (text2.Length > 0) ? -1 : (-1);
+                sira = (grup.Length > 0) ? -1 : (-1);
             }
             decimal? stock;
             if (IsNull(v["stock"]))
@@ -163,47 +163,47 @@ public partial class PosView : Control
             }
             else
             {
-                if (!F(v["stock"], out var v6))
+                if (!F(v["stock"], out var girilenStok))
                 {
                     return "Geçersiz stok";
                 }
-                stock = v6;
+                stock = girilenStok;
             }
             // For a new product p is null and Prod receives the object to fill; the callback
             // writes every field so no old value survives.
-            if (!Prod(p, Q =>
+            if (!Prod(p, u =>
             {
-                string text3;
+                string birim;
                 if (string.Equals(v["unit"], "KG", StringComparison.OrdinalIgnoreCase))
                 {
-                    text3 = "KG";
+                    birim = "KG";
                 }
                 else
                 {
-                    text3 = "ADET";
+                    birim = "ADET";
                 }
-                Q.Name = text;
-                Q.Code = v["code"].Trim();
+                u.Name = ad;
+                u.Code = v["code"].Trim();
                 // An unparsable department falls back to 3, the same default used for a new
                 // product.
-                Q.Dept = M(v["dept"], 3);
-                Q.Prices = new decimal[3] { v2, v3, v4 };
-                Q.Unit = text3;
-                Q.Group = text2;
-                Q.Slot = num2;
-                Q.Stock = stock;
-                Q.Image = v["img"].Trim();
-                string text4;
+                u.Dept = M(v["dept"], 3);
+                u.Prices = new decimal[3] { fiyat1, fiyat2, fiyat3 };
+                u.Unit = birim;
+                u.Group = grup;
+                u.Slot = sira;
+                u.Stock = stock;
+                u.Image = v["img"].Trim();
+                string renk;
                 // The word "auto" is kept as is; any other value is normalised by Norm.RenkKodu.
                 if (string.Equals(v["color"], "auto", StringComparison.OrdinalIgnoreCase))
                 {
-                    text4 = "auto";
+                    renk = "auto";
                 }
                 else
                 {
-                    text4 = Norm.RenkKodu(v["color"].Trim());
+                    renk = Norm.RenkKodu(v["color"].Trim());
                 }
-                Q.Color = text4;
+                u.Color = renk;
             }))
             {
                 // Prod returning false means the save failed; the message shows up to 200
