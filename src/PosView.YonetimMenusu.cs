@@ -153,8 +153,8 @@ public partial class PosView : Control
             }
             else
             {
-                // Both branches give -1, meaning no fixed slot whether or not a group is chosen.
-                sira = (grup.Length > 0) ? -1 : (-1);
+                // -1 means no fixed slot, whether or not a group is chosen.
+                sira = -1;
             }
             decimal? stock;
             if (IsNull(v["stock"]))
