@@ -44,12 +44,11 @@ namespace OblaLin
                         Font f = T.F((base.Height > T.P(54f)) ? 21 : 18, FontStyle.Bold, "Courier New");
                         Rectangle bounds = new Rectangle(T.P(8f), 0, base.Width - T.P(16f), base.Height);
                         TextFormatFlags tf = TextFormatFlags.HorizontalCenter | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding;
-                        int num = base.Height;
                         Size size = TextRenderer.MeasureText(g, Metin, f, new Size(bounds.Width, int.MaxValue), tf);
                         // The wrapped text is centred vertically and limited to the row height;
                         // the ellipsis cuts off whatever does not fit.
-                        int num2 = Math.Min(num, size.Height);
-                        TextRenderer.DrawText(g, L.T(Metin), f, new Rectangle(bounds.X, (base.Height - num2) / 2, bounds.Width, num2), c, tf | TextFormatFlags.EndEllipsis);
+                        int metinH = Math.Min(base.Height, size.Height);
+                        TextRenderer.DrawText(g, L.T(Metin), f, new Rectangle(bounds.X, (base.Height - metinH) / 2, bounds.Width, metinH), c, tf | TextFormatFlags.EndEllipsis);
                         break;
                     }
                 case Tur.Deger:
@@ -59,12 +58,12 @@ namespace OblaLin
                         // the upper line just below the middle.
                         um = ((Ust.Length > 0) ? T.P(24f) : 0);
                         Font f2 = T.F((um > 0) ? 20 : 28, FontStyle.Bold);
-                        float size2 = ((um > 0) ? 20 : 28);
+                        float punto = ((um > 0) ? 20 : 28);
                         // Shrinks by 1 pt until the text fits the width minus 8 px, stopping at
                         // 12. Text that is still too wide ends in an ellipsis.
-                        for (; size2 >= 12f; size2 -= 1f)
+                        for (; punto >= 12f; punto -= 1f)
                         {
-                            f2 = T.F(size2, FontStyle.Bold);
+                            f2 = T.F(punto, FontStyle.Bold);
                             Size size = TextRenderer.MeasureText(g, Metin, f2);
                             if (size.Width <= base.Width - T.P(8f))
                             {
@@ -83,12 +82,12 @@ namespace OblaLin
                         g.Clear(Color.Black);
                         TextRenderer.DrawText(g, L.T(Ust), T.F(12f, FontStyle.Bold), new Rectangle(T.P(6f), T.P(6f), base.Width - T.P(12f), T.P(18f)), T.C("#FFD200"), TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                         Font f3 = T.F(28f, FontStyle.Bold);
-                        float size3 = 28f;
+                        float punto = 28f;
                         // Shrinks in 2 pt steps from 28 down to 14; the area below the 22 px label
                         // strip is used for the total.
-                        for (; size3 >= 14f; size3 -= 2f)
+                        for (; punto >= 14f; punto -= 2f)
                         {
-                            f3 = T.F(size3, FontStyle.Bold);
+                            f3 = T.F(punto, FontStyle.Bold);
                             Size size = TextRenderer.MeasureText(g, Metin, f3);
                             if (size.Width <= base.Width - T.P(8f))
                             {
