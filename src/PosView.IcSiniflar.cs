@@ -94,61 +94,54 @@ namespace OblaLin
 
         private sealed class HarfSuzgeci
         {
-            public string yz;
+            public string izinli;
             internal bool Disinda(char ch)
             {
-                return !yz.Contains(ch);
+                return !izinli.Contains(ch);
             }
         }
 
         private sealed class CikisSayaci
         {
-            public int cik;
+            public int cikis;
             internal void Say()
             {
-                int cik = this.cik;
-                this.cik = cik + 1;
+                cikis++;
             }
         }
 
         private sealed class EvetHayirSayaci
         {
-            public int ev;
-            public int ha;
+            public int evet;
+            public int hayir;
             internal void EvetSay()
             {
-                int ev = this.ev;
-                this.ev = ev + 1;
+                evet++;
             }
 
             internal void HayirSay()
             {
-                int ha = this.ha;
-                this.ha = ha + 1;
+                hayir++;
             }
 
             internal void EvetSay2()
             {
-                int ev = this.ev;
-                this.ev = ev + 1;
+                evet++;
             }
 
             internal void HayirSay2()
             {
-                int ha = this.ha;
-                this.ha = ha + 1;
+                hayir++;
             }
 
             internal void EvetSay3()
             {
-                int ev = this.ev;
-                this.ev = ev + 1;
+                evet++;
             }
 
             internal void HayirSay3()
             {
-                int ha = this.ha;
-                this.ha = ha + 1;
+                hayir++;
             }
         }
 
