@@ -466,7 +466,7 @@ namespace OblaLin
                 decimal d2 = view.cur.Calc().Total;
                 // Records the simulator's violation count before paying so that only violations
                 // caused by this payment are counted.
-                int num3 = SimulatorOkc.Ihlaller.Count;
+                int ihlalOnce = SimulatorOkc.Ihlaller.Count;
                 // Tries to pay 5 more than the total by card. Card change cannot be given, so the
                 // fiscal device must not receive the excess amount.
                 view.Pay("BANK", "KART", d2 + 5m, 0, "", atla: false);
@@ -475,7 +475,7 @@ namespace OblaLin
                 {
                     view.HideAlert();
                 }
-                if (SimulatorOkc.Ihlaller.Count > num3)
+                if (SimulatorOkc.Ihlaller.Count > ihlalOnce)
                 {
                     d.H(0, "sınır: kartla fazla ödeme", "Kalan tutardan fazla kart ödemesi ÖKC'ye gönderildi");
                 }
@@ -770,32 +770,32 @@ namespace OblaLin
             // All text rows are placed relative to the vertical middle, above the boxes, which
             // start 44 px below it.
             int my = Height / 2;
-            using (SolidBrush brush = new SolidBrush(T.Text))
-            using (SolidBrush brush2 = new SolidBrush(T.Muted))
-            using (SolidBrush brush3 = new SolidBrush(T.Blue))
+            using (SolidBrush yazi = new SolidBrush(T.Text))
+            using (SolidBrush soluk = new SolidBrush(T.Muted))
+            using (SolidBrush mavi = new SolidBrush(T.Blue))
             {
-                g.DrawString(L.T("YENİ SÜRÜM HAZIR"), T.F(40f, FontStyle.Bold), brush3,
+                g.DrawString(L.T("YENİ SÜRÜM HAZIR"), T.F(40f, FontStyle.Bold), mavi,
                     new RectangleF(0f, my - T.P(210f), Width, T.P(70f)), sf);
                 if (_tarih.Length > 0)
                 {
-                    g.DrawString(L.T(_tarih), T.F(18f), brush2,
+                    g.DrawString(L.T(_tarih), T.F(18f), soluk,
                         new RectangleF(0f, my - T.P(140f), Width, T.P(36f)), sf);
                 }
 
                 if (_anlasma)
                 {
-                    g.DrawString(L.T("Programı şimdi güncellemek istiyor musunuz?"), T.F(24f, FontStyle.Bold), brush,
+                    g.DrawString(L.T("Programı şimdi güncellemek istiyor musunuz?"), T.F(24f, FontStyle.Bold), yazi,
                         new RectangleF(0f, my - T.P(92f), Width, T.P(56f)), sf);
-                    using SolidBrush brush4 = new SolidBrush(T.Green);
-                    g.DrawString(L.T("Güncelleme ve destek anlaşması kapsamında ücretsiz güncelleyebilirsiniz."), T.F(17f, FontStyle.Bold), brush4,
+                    using SolidBrush yesil = new SolidBrush(T.Green);
+                    g.DrawString(L.T("Güncelleme ve destek anlaşması kapsamında ücretsiz güncelleyebilirsiniz."), T.F(17f, FontStyle.Bold), yesil,
                         new RectangleF(T.P(20f), my - T.P(34f), Width - T.P(40f), T.P(48f)), sf);
                 }
                 else
                 {
-                    using SolidBrush brush5 = new SolidBrush(T.Red);
-                    g.DrawString(L.T("Güncelleme ve destek anlaşmanız yok ya da süresi bitmiş."), T.F(24f, FontStyle.Bold), brush5,
+                    using SolidBrush kirmizi = new SolidBrush(T.Red);
+                    g.DrawString(L.T("Güncelleme ve destek anlaşmanız yok ya da süresi bitmiş."), T.F(24f, FontStyle.Bold), kirmizi,
                         new RectangleF(T.P(20f), my - T.P(92f), Width - T.P(40f), T.P(56f)), sf);
-                    g.DrawString(L.T("Bu sürüme geçmek için lütfen OblaLin'ı arayın."), T.F(20f, FontStyle.Bold), brush,
+                    g.DrawString(L.T("Bu sürüme geçmek için lütfen OblaLin'ı arayın."), T.F(20f, FontStyle.Bold), yazi,
                         new RectangleF(T.P(20f), my - T.P(34f), Width - T.P(40f), T.P(48f)), sf);
                 }
             }
