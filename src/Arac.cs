@@ -180,8 +180,8 @@ public class MBtn : Control
         string ikon = Mo.IkonVar && !Armed ? Ikon ?? "" : "";
         var rc = Rectangle.Round(bounds);
         int ikonPx = T.P(IkonPx * 1.3f);
-        var font2 = T.F(SubPx, FontStyle.Regular);
-        int subH = alt2.Length > 0 ? font2.Height : 0;
+        var altFont = T.F(SubPx, FontStyle.Regular);
+        int subH = alt2.Length > 0 ? altFont.Height : 0;
         const TextFormatFlags TF = TextFormatFlags.NoPadding | TextFormatFlags.SingleLine
                                                              | TextFormatFlags.NoPrefix;
         if (Yer == MY.Orta)
@@ -237,7 +237,7 @@ public class MBtn : Control
                                   TextFormatFlags.NoPadding | TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl
                                   | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
             if (subH > 0)
-                TextRenderer.DrawText(g, L.T(alt2), font2,
+                TextRenderer.DrawText(g, L.T(alt2), altFont,
                                       new Rectangle(tx, by + yH, hizmetli, subH), sub, TF | TextFormatFlags.EndEllipsis);
             return;
         }
@@ -261,7 +261,7 @@ public class MBtn : Control
                               ad, bsf | TextFormatFlags.NoPadding | TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl
                                      | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         if (subH > 0)
-            TextRenderer.DrawText(g, L.T(alt2), font2,
+            TextRenderer.DrawText(g, L.T(alt2), altFont,
                                   new Rectangle(rc.X + yBos, top + baslikH + T.P(2f), hizm, subH),
                                   sub, bsf | TextFormatFlags.NoPadding | TextFormatFlags.SingleLine
                                             | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);

@@ -324,12 +324,12 @@ public partial class PosView : Control
                 string tsmPort = cfg.TsmPort;
                 Task.Run(delegate
                 {
-                    string text3 = Tsm.Dene(host, ip, tsmPort, 4000);
+                    string sonuc = Tsm.Dene(host, ip, tsmPort, 4000);
                     // The result is marshalled back to the UI thread before showing the toast; a
                     // message containing "erişilemedi" is treated as a warning.
                     BeginInvoke(delegate ()
                     {
-                        Toast(text3, text3.Contains("erişilemedi") ? BK.Warning : BK.Success, 8000);
+                        Toast(sonuc, sonuc.Contains("erişilemedi") ? BK.Warning : BK.Success, 8000);
                     });
                 });
             }),
@@ -340,8 +340,8 @@ public partial class PosView : Control
             }),
             new SettingsSheet.ServisOge(3, "Terazi Testi", cfg.ScaleEnabled ? cfg.ScalePort : "Kapalı", delegate
             {
-                string text2 = ((scale != null) ? (scale.Ok ? $"{scale.ProtoName}: {Fmt.F3(scale.Kg)} kg {(scale.Stable ? "· sabit" : "· hareketli")}" : (scale.ProtoName + ": veri gelmiyor (" + cfg.ScalePort + ") " + scale.Error)) : "Terazi bağlantısı kapalı (Ayarlar > Kasa ve Cihaz > Terazi).");
-                Toast(text2, scale?.Ok ?? false ? BK.Success : BK.Warning, 6000);
+                string durum = ((scale != null) ? (scale.Ok ? $"{scale.ProtoName}: {Fmt.F3(scale.Kg)} kg {(scale.Stable ? "· sabit" : "· hareketli")}" : (scale.ProtoName + ": veri gelmiyor (" + cfg.ScalePort + ") " + scale.Error)) : "Terazi bağlantısı kapalı (Ayarlar > Kasa ve Cihaz > Terazi).");
+                Toast(durum, scale?.Ok ?? false ? BK.Success : BK.Warning, 6000);
             }),
             new SettingsSheet.ServisOge(3, "Yazıcı Testi", A.XV("prnRapor"), delegate
             {
