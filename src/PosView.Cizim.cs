@@ -261,7 +261,7 @@ public partial class PosView : Control
                     // or is at 50 or less.
                     if (kontorUyariGunu == DateTime.Today) return;
                     if (EBelge.KontorBitti) { kontorUyariGunu = DateTime.Today; KontorBittiUyar(); return; }
-                    if (EBelge.KontorKalan is int k && k <= 50) { kontorUyariGunu = DateTime.Today; this.Toast($"e-Belge kontörünüz azaldı: {k:N0} kontör kaldı.", BK.Warning, 8000); }
+                    if (EBelge.KontorKalan is int k && k <= EBelge.KontorAzSiniri) { kontorUyariGunu = DateTime.Today; this.Toast($"e-Belge kontörünüz azaldı: {k:N0} kontör kaldı.", BK.Warning, 8000); }
                 }); });
             }
         }

@@ -594,7 +594,7 @@ public partial class PosView : Control
         };
         s.RunZ = delegate
         {
-            Perm(19, ZReport);
+            Perm(Yetki.ZRapor, ZReport);
         };
         ShowSheet(s);
     }

@@ -30,7 +30,7 @@ public static partial class Repo
         // negative index treated as bank 0.
         return tip switch
         {
-            "NAKIT" => 0,
+            "NAKIT" => KrediNakit,
             "VERESIYE" => x("krdAcik", KrediAcik),
             "YEMEK" => x("krdYemek", KrediYemek),
             "HEDIYE" => x("krdHediye", KrediHediye),
@@ -42,7 +42,7 @@ public static partial class Repo
     /// <summary>Ödemenin kredi numarası, ödeme-kırılımındaki (TBL_FIS_ODEME) adı ve bilet bayrağı.</summary>
     private static (int Kredi, string Ad, bool Ticket) KrediOf(Payment p) => p.Type switch
     {
-        "NAKIT" => (0, "NAKİT", false),
+        "NAKIT" => (KrediNakit, "NAKİT", false),
         "VERESIYE" => (KrediKodu(p.Type), "AÇIK ÖDEME", true),
         "YEMEK" => (KrediKodu(p.Type), string.IsNullOrWhiteSpace(p.Label) ? "YEMEK KARTI" : p.Label, true),
         "HEDIYE" => (KrediKodu(p.Type), "HEDİYE ÇEKİ", false),
@@ -143,7 +143,7 @@ public static partial class Repo
         // at rate 1 gives 2.00.
         var pts = rc.CustId != null && rc.Sign > 0 && a.PointRate > 0 ? Fmt.R2(calc.Total * a.PointRate / 100m) : 0m;
         // A cancellation write uses type 3 and a description naming the document number.
-        var fid = FisMainYaz(c, tx, kasa, Fmt.No6(no), ref ts, iptal ? 3 : TipOf(rc.Type), rc,
+        var fid = FisMainYaz(c, tx, kasa, Fmt.No6(no), ref ts, iptal ? TipIptal : TipOf(rc.Type), rc,
             calc.Total, ind, art, ks, paraUstu, pts, okcNo, iptal ? "BELGE " + Fmt.No6(no) + " İPTAL" : "");
         DetayYaz(c, tx, "TBL_FIS_DETAY", fid, rc, ks, true);
         // Payment rows store net amounts, so the receipt total matches the payment sum.
@@ -293,8 +293,8 @@ public static partial class Repo
             liste.Add(new Doc
             {
                 Id = h.Id, No = no, Kasa = kasa ?? h.Kasa.ToString("D3"), Ts = h.Ts, Cashier = h.Kasiyer,
-                Total = h.Tutar, Vat = h.Kdv ?? calc!.Vat, Change = h.ParaUstu, Sign = h.Isaret ?? (h.Tip == 2 ? -1 : 1),
-                Z = h.Ek ? h.Z : 0, OkcNo = h.Okc, Cancelled = h.Tip == 3, Rc = rc
+                Total = h.Tutar, Vat = h.Kdv ?? calc!.Vat, Change = h.ParaUstu, Sign = h.Isaret ?? (h.Tip == TipIade ? -1 : 1),
+                Z = h.Ek ? h.Z : 0, OkcNo = h.Okc, Cancelled = h.Tip == TipIptal, Rc = rc
             });
         }
         return liste;

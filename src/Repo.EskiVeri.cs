@@ -235,7 +235,7 @@ public static partial class Repo
                     // Reads the till's current highest SATIS or IPTAL document number, with 0 when
                     // there is none.
                     var bno = Convert.ToInt32(Db.Scalar(c, tx, "SELECT ISNULL(MAX(BELGENO),0) FROM TBL_PM_FIS WHERE KASANO=@k AND TUR IN ('SATIS','IPTAL')", ("@k", kasa)));
-                    var id = FisMainYaz(c, tx, kasa, Fmt.No6(bno), ref ts, 3, fis, top, 0, 0, kas, 0, 0, "", aciklama);
+                    var id = FisMainYaz(c, tx, kasa, Fmt.No6(bno), ref ts, TipIptal, fis, top, 0, 0, kas, 0, 0, "", aciklama);
                     decimal kdv = 0;
                     if (fis != null && fis.Entries.Count > 0) { DetayYaz(c, tx, "TBL_FIS_DETAY", id, fis, kas, false); var cr = fis.Calc(); kdv = cr.Vat; KdvYaz(c, tx, id, fis, cr); }
                     EkFisYaz(c, tx, id, kasa, bno, "SEPET", z, kdv, 1, fis == null ? null : J.S(fis));

@@ -61,7 +61,7 @@ public static partial class Repo
                     // Amounts are stored as absolute values, so the sign of TUTAR is lost here.
                     var o = new Payment { Amount = Math.Abs(D(r, "TUTAR")), Label = Db.S(r, "KREDITIPI") };
                     // Code 0 is cash, and its label is forced to "NAKİT" whatever KREDITIPI holds.
-                    if (kod == 0) { o.Type = "NAKIT"; o.Label = "NAKİT"; }
+                    if (kod == KrediNakit) { o.Type = "NAKIT"; o.Label = "NAKİT"; }
                     else if (kod == KrediKodu("VERESIYE", -1)) o.Type = "VERESIYE";
                     else if (kod == KrediKodu("YEMEK", -1)) o.Type = "YEMEK";
                     else if (kod == KrediKodu("HEDIYE", -1)) o.Type = "HEDIYE";
@@ -95,10 +95,10 @@ public static partial class Repo
 
     private static int HareketTipi(string tur) => Fmt.Up(tur ?? "") switch
     {
-        _ when Fmt.Up(tur ?? "").Contains("ÇIKIŞ") => 5,
-        _ when Fmt.Up(tur ?? "").Contains("TAHSİLAT") => 6,
-        "ÖDEME" => 7,
-        _ => 4 // para alma / normal nakit hareketi
+        _ when Fmt.Up(tur ?? "").Contains("ÇIKIŞ") => TipKasaCikis,
+        _ when Fmt.Up(tur ?? "").Contains("TAHSİLAT") => TipTahsilat,
+        "ÖDEME" => TipOdeme,
+        _ => TipKasaGiris // para alma / normal nakit hareketi
     };
 
     private static void HareketYaz(SqlConnection c, SqlTransaction? tx, int kasa, CashMove m, DateTime ts, int? zno)
@@ -165,7 +165,7 @@ public static partial class Repo
             int belge = Convert.ToInt32(Db.Scalar(c, tx,
                 "SELECT ISNULL(MAX(BELGENO),0) FROM TBL_PM_FIS WHERE KASANO=@k AND TUR IN ('SATIS','IPTAL')", ("@k", kasa2)));
             var ts = DateTime.Now;
-            int fisId = FisMainYaz(c, tx, kasa2, Fmt.No6(belge), ref ts, 3, rc, total, 0m, 0m, kv, 0m, 0m, "", Kes(note, 4000));
+            int fisId = FisMainYaz(c, tx, kasa2, Fmt.No6(belge), ref ts, TipIptal, rc, total, 0m, 0m, kv, 0m, 0m, "", Kes(note, 4000));
             decimal kdv = 0m;
             // Lines, VAT and log rows are written only for a non-empty basket. Without a receipt,
             // only the header and a SEPET record with null content are stored.

@@ -71,7 +71,7 @@ public static partial class Repo
         {
             // New PLUs without a usable number from the file are numbered upward from here, never
             // below 990001; the first one is enAz+1.
-            int enAz = Math.Max(YerelPlu(c, tx) - 1, 990000);
+            int enAz = Math.Max(YerelPlu(c, tx) - 1, YerelPluBas - 1);
             foreach (var p in list)
             {
                 // Reports after every 250th item and once more after the last, so the caller
