@@ -237,7 +237,7 @@ namespace OblaLin
                 float olcek = Math.Min((Width - 2f * kenar) / resim.Width, (Height - 2f * kenar - altyazi) / resim.Height);
                 // This puts an upper limit on the zoom so a narrow receipt does not fill the whole
                 // panel.
-                olcek = Math.Min(olcek, 1.6f * T.P(100) / 100f * 96f / 203f * 2f);   // küçük fişler aşırı büyütülmesin
+                olcek = Math.Min(olcek, 1.6f * T.P(100) / 100f * 96f / FrBelge.Dpi * 2f);   // küçük fişler aşırı büyütülmesin
                 int en = Math.Max(1, (int)(resim.Width * olcek));
                 int boy = Math.Max(1, (int)(resim.Height * olcek));
                 var alan = new Rectangle((Width - en) / 2, kenar, en, boy);

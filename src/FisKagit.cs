@@ -50,7 +50,7 @@ namespace OblaLin
                 Invalidate();
             }
         }
-        int Kar => 40;  // fiş genişliği (karakter)
+        int Kar => Fmt.W;  // fiş genişliği (karakter)
         /// <summary>
         /// This font size makes 40 Consolas characters, at about 0.55 em each, take 90% of the
         /// width. For w=440: 440/22*0.9 = 18 px.

@@ -651,7 +651,7 @@ public static class FrBelge
             // the size, the driver's own paper is used.
             if (Rulo(key) && sayfalar.Count == 1)
             {
-                try { pd.DefaultPageSettings.PaperSize = new PaperSize("OblaLin fiş", (int)Math.Ceiling(sayfalar[0].Width * 100f / 203f), (int)Math.Ceiling(sayfalar[0].Height * 100f / 203f) + 10); } catch { }
+                try { pd.DefaultPageSettings.PaperSize = new PaperSize("OblaLin fiş", (int)Math.Ceiling(sayfalar[0].Width * 100f / Dpi), (int)Math.Ceiling(sayfalar[0].Height * 100f / Dpi) + 10); } catch { }
             }
             var si = 0;
             var y0 = 0f; // geçerli sayfada basılmış kısım (px)
@@ -660,14 +660,14 @@ public static class FrBelge
                 var b = sayfalar[si];
                 var pa = e.PageSettings.PrintableArea;
                 // sayfa genişliği 1/100 inç cinsine; kağıdı aşıyorsa ölçekle
-                var genMm = b.Width * 100f / 203f;
+                var genMm = b.Width * 100f / Dpi;
                 // The image is scaled down only when it is wider than the printable area, e.g. 316
                 // on a 288 area gives 288 / 316 ≈ 0,91. It is never enlarged. Areas of 10 or less
                 // are treated as unknown.
                 var oran = pa.Width > 10 && genMm > pa.Width ? pa.Width / genMm : 1f;
                 // This is the source pixel height that fits one printed page after scaling. With
                 // an unknown printable height, the whole image goes onto one page.
-                var pencereMm = pa.Height > 10 ? pa.Height / oran * 203f / 100f : b.Height;
+                var pencereMm = pa.Height > 10 ? pa.Height / oran * Dpi / 100f : b.Height;
                 // A bitmap taller than one page is sliced: each PrintPage call draws the next
                 // slice, starting at y0.
                 var aralik = Math.Min(b.Height - y0, pencereMm);
@@ -675,7 +675,7 @@ public static class FrBelge
                 // blurring text.
                 e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
                 e.Graphics.DrawImage(b,
-                    new RectangleF(0, 0, genMm * oran, aralik * 100f / 203f * oran),
+                    new RectangleF(0, 0, genMm * oran, aralik * 100f / Dpi * oran),
                     new RectangleF(0, y0, b.Width, aralik), GraphicsUnit.Pixel);
                 y0 += aralik;
                 // The 1 px tolerance stops a float remainder from creating an empty extra page.

@@ -65,7 +65,7 @@ public static class FrDeneme
                     // sibling file: "a.png" becomes "a-duz.png".
                     string png = ifadeli ? pngYolu : Path.ChangeExtension( pngYolu, null ) + "-duz.png";
                     // At 203 dpi the 80 mm width comes to about 640 pixels.
-                    using var ix = new global::FastReport.Export.Image.ImageExport { ImageFormat = global::FastReport.Export.Image.ImageExportFormat.Png, Resolution = 203 };
+                    using var ix = new global::FastReport.Export.Image.ImageExport { ImageFormat = global::FastReport.Export.Image.ImageExportFormat.Png, Resolution = FrBelge.Dpi };
                     rep.Export( ix, png );
                     sb.AppendLine( $"FASTREPORT: {( ifadeli ? "alan (ifade) içeren" : "düz yazılı" )} fiş · hazırlama {( hazir ? "tamam" : "BAŞARISIZ" )} · {sw.ElapsedMilliseconds} ms · resim {( File.Exists( png ) ? ( new FileInfo( png ).Length / 1024 ) + " KB" : "YOK" )}" );
                 }

@@ -45,7 +45,7 @@ public partial class PosView : Control
         // the till's last stored document.
         var d = done ?? Repo.LastDoc(Kasa);
         if (d == null) { Toast("Belge yok.", BK.Info, 3500); return; }
-        var line = new string('=', 40);
+        var line = new string('=', Fmt.W);
         var body = $"{Fmt.Center(A.Unvan)}\n{line}\n{Fmt.Center("HEDİYE DEĞİŞİM KARTI")}\n{line}\n"
             + $"Belge No: {Fmt.No6(d.No)}   {Fmt.D(d.Ts)}\n{Fmt.Line}\n"
             + string.Join("\n", d.Rc.Live.Select(e => e.Name)) + $"\n{Fmt.Line}\n" + A.ChangeNote;

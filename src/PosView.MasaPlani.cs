@@ -233,33 +233,33 @@ public partial class PosView
     {
         // Centres text in the 40-column layout, e.g. a 12-character title gets 14 leading spaces;
         // text of 40 or more is left unchanged.
-        string Orta(string t) => t.Length < 40 ? new string(' ', (40 - t.Length) / 2) + t : t;
+        string Orta(string t) => t.Length < Fmt.W ? new string(' ', (Fmt.W - t.Length) / 2) + t : t;
         var b = new StringBuilder();
         b.AppendLine(Orta("HESAP DÖKÜMÜ")).AppendLine(Orta(masa));
         b.AppendLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm") + (rc.SiparisGarson.Length > 0 ? "   Garson: " + rc.SiparisGarson : ""));
         if (rc.Kisi > 0) b.AppendLine("Kişi sayısı: " + rc.Kisi);
         if (rc.MasaNot.Length > 0) b.AppendLine("Not: " + rc.MasaNot);
-        b.AppendLine(new string('-', 40));
+        b.AppendLine(Fmt.Line);
         foreach (var e in rc.Live)
         {
             var ad = e.Name.Length > 26 ? e.Name[..26] : e.Name;
             var tot = T.Num(e.LineTotal);
             // The name is cut to 26 characters and the amount is right-aligned to column 40.
-            b.AppendLine(ad.PadRight(40 - tot.Length) + tot);
+            b.AppendLine(ad.PadRight(Fmt.W - tot.Length) + tot);
             if (e.Qty != 1) b.AppendLine("  " + Fmt.Q(e.Qty, e.Unit) + (e.Unit == "KG" ? " kg" : " ad") + " × " + T.Num(e.Price));
             var por = PorsiyonAd(e); if (por is { Length: > 0 }) b.AppendLine("  " + por);
             if (!string.IsNullOrEmpty(e.Not)) b.AppendLine("  Not: " + (e.Not.Length > 33 ? e.Not[..33] : e.Not));
         }
-        b.AppendLine(new string('-', 40));
+        b.AppendLine(Fmt.Line);
         var c = rc.Calc(); var tot2 = T.Num(c.Total);
         // Subtotal and discount lines appear only when a discount changes the total; the discount
         // is printed as Total minus Items.
         if (c.Items != c.Total)
         {
-            var ara = T.Num(c.Items); b.AppendLine("Ara toplam".PadRight(40 - ara.Length) + ara);
-            var ind = T.Num(c.Total - c.Items); b.AppendLine("İndirim".PadRight(40 - ind.Length) + ind);
+            var ara = T.Num(c.Items); b.AppendLine("Ara toplam".PadRight(Fmt.W - ara.Length) + ara);
+            var ind = T.Num(c.Total - c.Items); b.AppendLine("İndirim".PadRight(Fmt.W - ind.Length) + ind);
         }
-        b.AppendLine("TOPLAM".PadRight(40 - tot2.Length) + tot2);
+        b.AppendLine("TOPLAM".PadRight(Fmt.W - tot2.Length) + tot2);
         b.AppendLine().AppendLine(Orta("Mali değeri yoktur.")).AppendLine(Orta("Fişinizi ödeme sırasında alınız."));
         return b.ToString();
     }

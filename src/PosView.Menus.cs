@@ -493,7 +493,7 @@ public partial class PosView
         var nakit = v["t"] == "NAKİT";
         Repo.AddMove(Kasa, new CashMove { Type = "HEDİYE ÇEKİ SATIŞ", Amount = nakit ? am : 0,
             Card = nakit ? 0 : am, PayLabel = v["t"], Note = code, Cashier = user?.Name ?? "" });
-        var text = $"{Fmt.Center(A.Unvan)}\n{new string('=', 40)}\n{Fmt.Center("HEDİYE ÇEKİ")}\n{new string('=', 40)}\n"
+        var text = $"{Fmt.Center(A.Unvan)}\n{new string('=', Fmt.W)}\n{Fmt.Center("HEDİYE ÇEKİ")}\n{new string('=', Fmt.W)}\n"
                    + $"ÇEK KODU : {code}\nTUTAR    : {Fmt.F2(am)} TL\nTARİH    : {Fmt.D(DateTime.Now)}\n{Fmt.Line}\n"
                    + "Bu çek alışverişlerinizde ödeme olarak\nkullanılabilir.";
         BeginInvoke(() => ShowSheet(new TextSheet("Hediye Çeki", text)));
