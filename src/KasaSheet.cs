@@ -374,7 +374,7 @@ public class KasaSheet : Sheet
         using (var soft = new SolidBrush(Color.FromArgb(45, color)))
             g.FillEllipse(soft, ir);
         const float penW = 2.5f;
-        using (var pn = new Pen(color, Math.Max(penW, (float)T.P(3f))))
+        using (var pn = new Pen(color, Math.Max(penW, T.P(3f))))
         {
             pn.StartCap = pn.EndCap = System.Drawing.Drawing2D.LineCap.Round;
             // The icon is a check mark when connected, an open arc while connecting or pairing,

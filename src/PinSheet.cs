@@ -403,7 +403,7 @@ namespace OblaLin
                     int ascCh = System.Windows.Forms.TextRenderer.MeasureText(g, "POS", f, System.Drawing.Size.Empty, System.Windows.Forms.TextFormatFlags.NoPadding).Height;
                     float logoY = p.Y + ascCh * 0.04f;
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                    g.DrawImage(Logo, (float)p.X, logoY, ascCh * 0.92f, ascCh * 0.92f);
+                    g.DrawImage(Logo, p.X, logoY, ascCh * 0.92f, ascCh * 0.92f);
                     p = new System.Drawing.Point(p.X + (int)(ascCh * 1.12f), p.Y);  // metin logonun sağına
                 }
                 System.Windows.Forms.TextRenderer.DrawText(g, "POS", f, p, System.Drawing.Color.White, System.Windows.Forms.TextFormatFlags.NoPadding);

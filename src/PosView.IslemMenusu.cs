@@ -242,7 +242,7 @@ public partial class PosView : Control
     {
         var cur = user;
         var sh = new PinSheet("Tuş Kilidi", cur?.Name + " · şifrenizle açın",
-            v => v == cur?.Pass || A.Cashiers.Any(c => c.Pass == v && A.TamYetkili(c)) ? (object)"ok" : null,
+            v => v == cur?.Pass || A.Cashiers.Any(c => c.Pass == v && A.TamYetkili(c)) ? "ok" : null,
             _ => { RenderAll(); IdleDisp(); }, digit: true)
         { Brand1 = A.Msg1, Brand2 = "Kasa kilitli", SolGenislik = () => T.Klasik && rCart.X <= rBody.X ? rCart.Right : 0 };
         ShowSheet(sh);

@@ -221,7 +221,7 @@ public partial class PosView : Control {
             if (!yazdir) {
                 // Each Z in the preview is a separate register read, so the range is capped. For
                 // example, 1 to 100 is refused, while 1 to 99 (99 reads) is allowed.
-                if (z2 - z1 >= 100) return ("Önizleme en çok 100 Z içindir; daha geniş aralığı doğrudan «Yazarkasadan Yazdır» ile alın", (string)null, (Func<OkcResult>)null, false);
+                if (z2 - z1 >= 100) return ("Önizleme en çok 100 Z içindir; daha geniş aralığı doğrudan «Yazarkasadan Yazdır» ile alın", null, null, false);
                 return (null, $"Z {z1} – {z2} önizlemesi hazırlanıyor (kağıt çıkmaz)", () => {
                     var (sonZ, hata) = AlinmisSonZ(ip);
                     if (hata != null) return hata;
@@ -311,7 +311,7 @@ public partial class PosView : Control {
         var ip = InposKasa(); if (ip == null) return;
         MbEkran("Mali Bellek · İki Tarih Arası", new[] { "İlk Tarih", "Son Tarih" }, null,
             (v, s) => {
-                if (!TarihOku(v[0], out DateTime d1) || !TarihOku(v[1], out DateTime d2) || d2 < d1) return ("Son tarih ilk tarihten önce olamaz", (string)null, (Func<OkcResult>)null, false);
+                if (!TarihOku(v[0], out DateTime d1) || !TarihOku(v[1], out DateTime d2) || d2 < d1) return ("Son tarih ilk tarihten önce olamaz", null, null, false);
                 return (null, Fmt.D(d1) + " – " + Fmt.D(d2) + " önizlemesi hazırlanıyor (kağıt çıkmaz)", () => {
                     var (zler, hata) = TarihtekiZler(ip, d1, d2);
                     if (hata != null) return hata;
@@ -319,7 +319,7 @@ public partial class PosView : Control {
                 }, true);
             },
             (v, s) => {
-                if (!TarihOku(v[0], out DateTime d1) || !TarihOku(v[1], out DateTime d2) || d2 < d1) return ("Son tarih ilk tarihten önce olamaz", (string)null, (Func<OkcResult>)null, false);
+                if (!TarihOku(v[0], out DateTime d1) || !TarihOku(v[1], out DateTime d2) || d2 < d1) return ("Son tarih ilk tarihten önce olamaz", null, null, false);
                 return (null, $"Mali bellek raporu ({Fmt.D(d1)} – {Fmt.D(d2)}) yazarkasadan yazdırılıyor", () => {
                     var (zler, hata) = TarihtekiZler(ip, d1, d2);
                     // If there is no error, TarihtekiZler has returned at least one Z, so indexing

@@ -507,7 +507,7 @@ namespace OblaLin
                 try { string sonuc = MasaSayisiAyarla(bolum, n); if (sonuc.Length > 0) return sonuc; }
                 catch (Exception ex) { return "Masa sayısı değiştirilemedi: " + ex.Message; }
                 // Queued with BeginInvoke so the plan reopens after the form has finished closing.
-                BeginInvoke(new Action(() => MasaEkrani(n == 0 ? (string)null : bolum, duzen)));
+                BeginInvoke(new Action(() => MasaEkrani(n == 0 ? null : bolum, duzen)));
                 // Bölüm boşaldıysa Masalar ekranı bölüm seçilmeden açılır.
                 return "";
             }, "Kaydet", true));

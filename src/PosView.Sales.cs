@@ -500,7 +500,7 @@ public partial class PosView
         {
             var p = products!.FirstOrDefault(x => x.Id == e.Pid);
             // Sign makes returns add stock back; only products with a tracked stock are changed.
-            if (p?.Stock != null) p.Stock -= (decimal)rc.Sign * e.Qty;
+            if (p?.Stock != null) p.Stock -= rc.Sign * e.Qty;
         }
 
         // cur is set to null before the display and e-invoice steps, so later failures cannot

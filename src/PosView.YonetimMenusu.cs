@@ -236,14 +236,14 @@ public partial class PosView : Control
     {
         ListSheet ls = new ListSheet("Müşteriler", CustCols, () => CariSatirlar(null), delegate (object o, ListSheet sh)
                                                                     {
-                                                                        EditCustomer((Customer)o, new Action(sh.Reload), null, false);
+                                                                        EditCustomer((Customer)o, sh.Reload);
                                                                     }, "Düzenle", null, "")
         {
             Area = SheetArea.Full
         };
         CariRenklendir(ls);
-        ls.AddAction("➕  Yeni Müşteri", BK.Secondary, delegate { EditCustomer(null, new Action(ls.Reload), null, false); }, 170f);
-        ls.AddAction("🔎  e-Fatura Mükellefleri", BK.Secondary, delegate { MukellefListesi(new Action(ls.Reload)); }, 230f);
+        ls.AddAction("➕  Yeni Müşteri", BK.Secondary, delegate { EditCustomer(null, ls.Reload); }, 170f);
+        ls.AddAction("🔎  e-Fatura Mükellefleri", BK.Secondary, delegate { MukellefListesi(ls.Reload); }, 230f);
         ls.AddArmedAction("Sil", delegate (object o, ListSheet sh)
         {
             if (o is Customer c2)
@@ -496,7 +496,7 @@ public partial class PosView : Control
                 Toast(msg, ok ? BK.Success : BK.Danger, 10000);
             });
         }
-        Task.Run((Action)bak);
+        Task.Run(bak);
     }
 
     private void DbIndex()
@@ -520,7 +520,7 @@ public partial class PosView : Control
                 Toast(msg, ok ? BK.Success : BK.Danger, 8000);
             });
         }
-        Task.Run((Action)bak);
+        Task.Run(bak);
     }
 
     private void OpenSettings()

@@ -176,7 +176,7 @@ public static partial class Repo
             var (fid, ts, calc, paraUstu, pts) = BelgeYaz(c, tx, rc, a, kn, no, DateTime.Now, ks, okcNo, null, false);
             // Voided items are skipped; the sign turns a return into a stock increase.
             foreach (var e in rc.Entries.Where(e => e.K == "I" && !e.X))
-                Db.Exec(c, tx, "UPDATE TBL_PM_STOK SET MIKTAR=MIKTAR-@q WHERE BARKOD=@bk AND MIKTAR IS NOT NULL", ("@q", (decimal)sign * e.Qty), ("@bk", Kes(e.Code, 20)));
+                Db.Exec(c, tx, "UPDATE TBL_PM_STOK SET MIKTAR=MIKTAR-@q WHERE BARKOD=@bk AND MIKTAR IS NOT NULL", ("@q", sign * e.Qty), ("@bk", Kes(e.Code, 20)));
             foreach (var p in rc.Payments)
             {
                 // Credit raises the customer balance by sign times amount.
@@ -207,7 +207,7 @@ public static partial class Repo
         {
             // Reverses the stock move of the sale using live entries and the same sign.
             foreach (var e in d.Rc.Live)
-                Db.Exec(c, tx, "UPDATE TBL_PM_STOK SET MIKTAR=MIKTAR+@q WHERE BARKOD=@bk AND MIKTAR IS NOT NULL", ("@q", (decimal)d.Sign * e.Qty), ("@bk", Kes(e.Code, 20)));
+                Db.Exec(c, tx, "UPDATE TBL_PM_STOK SET MIKTAR=MIKTAR+@q WHERE BARKOD=@bk AND MIKTAR IS NOT NULL", ("@q", d.Sign * e.Qty), ("@bk", Kes(e.Code, 20)));
             foreach (var p in d.Rc.Payments)
             {
                 // Each step mirrors SaveDoc with the opposite sign, and must stay in step with it.

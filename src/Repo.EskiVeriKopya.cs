@@ -37,15 +37,15 @@ public static partial class Repo
         /// for them, so the list can go straight into an INSERT column list.
         /// </summary>
         internal List<string> Columns(string t) =>
-            Db.Query(Conn, (SqlTransaction?)null, "SELECT name FROM sys.columns WHERE object_id=OBJECT_ID(@t) AND is_identity=0 AND is_computed=0 ORDER BY column_id",
-                r => Db.S(r, "name"), ("@t", (object)("dbo." + t)));
+            Db.Query(Conn, null, "SELECT name FROM sys.columns WHERE object_id=OBJECT_ID(@t) AND is_identity=0 AND is_computed=0 ORDER BY column_id",
+                r => Db.S(r, "name"), ("@t", "dbo." + t));
         /// <summary>
         /// Table names are looked up under the dbo schema only; a table elsewhere counts as having
         /// no FISID.
         /// </summary>
         internal bool HasFisId(string t) =>
-            Convert.ToInt32(Db.Scalar(Conn, (SqlTransaction?)null, "SELECT COUNT(*) FROM sys.columns WHERE object_id=OBJECT_ID(@t) AND name='FISID'",
-                ("@t", (object)("dbo." + t)))) > 0;
+            Convert.ToInt32(Db.Scalar(Conn, null, "SELECT COUNT(*) FROM sys.columns WHERE object_id=OBJECT_ID(@t) AND name='FISID'",
+                ("@t", "dbo." + t))) > 0;
         internal (string, List<string>) ColumnsOf(string t) => (t, Columns(t));
     }
 }

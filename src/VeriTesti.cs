@@ -98,14 +98,14 @@ public static class VeriTesti
 
             // The payment rows must sum to the document total within one cent, which means the
             // 0.75 change is not stored as part of the tendered amounts.
-            var odm = Db.Query("SELECT KREDINO, TUTAR FROM TBL_FIS_ODEME WHERE FISID=@f", r => (Db.I(r, "KREDINO"), Convert.ToDecimal(r["TUTAR"])), ("@f", (object)(int)doc.Id));
+            var odm = Db.Query("SELECT KREDINO, TUTAR FROM TBL_FIS_ODEME WHERE FISID=@f", r => (Db.I(r, "KREDINO"), Convert.ToDecimal(r["TUTAR"])), ("@f", (int)doc.Id));
             Kontrol(Math.Abs(odm.Sum(x => x.Item2) - doc.Total) < 0.01m, "TBL_FIS_ODEME toplamı = belge tutarı (" + string.Join(", ", odm.Select(x => $"{x.Item1}:{x.Item2}")) + ")");
-            var det = Db.Query("SELECT TIP, MIKTAR, INDTUTAR FROM TBL_FIS_DETAY WHERE FISID=@f ORDER BY SATIRNO", r => $"{Db.S(r, "TIP")} {r["MIKTAR"]} ind {r["INDTUTAR"]}", ("@f", (object)(int)doc.Id));
+            var det = Db.Query("SELECT TIP, MIKTAR, INDTUTAR FROM TBL_FIS_DETAY WHERE FISID=@f ORDER BY SATIRNO", r => $"{Db.S(r, "TIP")} {r["MIKTAR"]} ind {r["INDTUTAR"]}", ("@f", (int)doc.Id));
             Y("  Detay: " + string.Join(" | ", det));
             Kontrol(det.Count(x => x.StartsWith("IPT")) == 1, "İptal edilen ürün SAT + IPT olarak yazıldı");
-            var log = Db.Query("SELECT TIP, ACIKLAMA FROM TBL_FIS_LOG WHERE FISID=@f ORDER BY ID", r => Db.S(r, "TIP") + " " + Db.S(r, "ACIKLAMA"), ("@f", (object)(int)doc.Id));
+            var log = Db.Query("SELECT TIP, ACIKLAMA FROM TBL_FIS_LOG WHERE FISID=@f ORDER BY ID", r => Db.S(r, "TIP") + " " + Db.S(r, "ACIKLAMA"), ("@f", (int)doc.Id));
             Y("  Fiş görüntüsü:\n" + string.Join("\n", log.Select(l => "      " + l)));
-            var kdv = Db.Query("SELECT KDV, KDVTUTAR, TUTAR FROM TBL_FIS_KDV WHERE FISID=@f", r => $"%{r["KDV"]}: {r["KDVTUTAR"]} / {r["TUTAR"]}", ("@f", (object)(int)doc.Id));
+            var kdv = Db.Query("SELECT KDV, KDVTUTAR, TUTAR FROM TBL_FIS_KDV WHERE FISID=@f", r => $"%{r["KDV"]}: {r["KDVTUTAR"]} / {r["TUTAR"]}", ("@f", (int)doc.Id));
             Y("  KDV: " + string.Join(" · ", kdv));
 
             // --- İptal edilen belge ---
