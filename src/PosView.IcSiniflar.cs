@@ -221,20 +221,17 @@ namespace OblaLin
 
             internal void TekUrun()
             {
-                int f = 1;
-                view.AddProduct(Urun("SNR0001"), f);
+                view.AddProduct(Urun("SNR0001"), 1);
             }
 
             internal void CokAdet()
             {
-                int f = 999;
-                view.AddProduct(Urun("SNR0001"), f);
+                view.AddProduct(Urun("SNR0001"), 999);
             }
 
             internal void UcAdet()
             {
-                int f = 3;
-                view.AddProduct(Urun("SNR0002"), f);
+                view.AddProduct(Urun("SNR0002"), 3);
             }
 
             internal void Tartili40()
@@ -283,8 +280,7 @@ namespace OblaLin
 
             internal void SatirIndirimi()
             {
-                int i = 1;
-                view.AddProduct(Urun("SNR0002"), i);
+                view.AddProduct(Urun("SNR0002"), 1);
                 // Selects the last item line (K "I") so the discount applies to that line and not
                 // to a discount or subtotal row.
                 view.sel = view.cur.Entries.FindLastIndex((Entry e) => e.K == "I");
@@ -294,8 +290,7 @@ namespace OblaLin
 
             internal void CiftIndirim()
             {
-                int i = 3;
-                view.AddProduct(Urun("SNR0002"), i);
+                view.AddProduct(Urun("SNR0002"), 3);
                 view.sel = view.cur.Entries.FindLastIndex((Entry e) => e.K == "I");
                 view.buf = "10";
                 view.Adjust(-1, keepAlert: true);
@@ -307,8 +302,7 @@ namespace OblaLin
 
             internal void BuyukIndirim()
             {
-                int k = 1;
-                view.AddProduct(Urun("SNR0002"), k);
+                view.AddProduct(Urun("SNR0002"), 1);
                 view.sel = view.cur.Entries.FindLastIndex((Entry e) => e.K == "I");
                 view.buf = "40";
                 view.Adjust(-1);
@@ -443,26 +437,22 @@ namespace OblaLin
 
             internal void IkiAdet()
             {
-                int f = 2;
-                view.AddProduct(Urun("SNR0002"), f);
+                view.AddProduct(Urun("SNR0002"), 2);
             }
 
             internal void DortAdet()
             {
-                int f = 4;
-                view.AddProduct(Urun("SNR0002"), f);
+                view.AddProduct(Urun("SNR0002"), 4);
             }
 
             internal void TekAdet()
             {
-                int f = 1;
-                view.AddProduct(Urun("SNR0002"), f);
+                view.AddProduct(Urun("SNR0002"), 1);
             }
 
             internal void KartlaFazlaOdeme()
             {
-                int h = 1;
-                view.AddProduct(Urun("SNR0002"), h);
+                view.AddProduct(Urun("SNR0002"), 1);
                 decimal d2 = view.cur.Calc().Total;
                 // Records the simulator's violation count before paying so that only violations
                 // caused by this payment are counted.

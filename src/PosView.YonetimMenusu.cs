@@ -304,10 +304,9 @@ public partial class PosView : Control
             }),
             new SettingsSheet.ServisOge(2, "e-Fatura Carilerini Güncelle", "Entegratörden mükellef listesi", delegate
             {
-                string @in = A.XV("integrator");
+                string entegrator = A.XV("integrator");
                 // Both an empty value and "YOK" mean no integrator is configured.
-                bool flag = @in == "" || @in == "YOK";
-                Toast(flag ? "Entegratör tanımlı değil: Ayarlar > Firma ve e-Belge > Entegratör Firma." : A.XV("integrator") + " bağlantısı için kullanıcı bilgileri gerekiyor (Entegrasyon sekmesi).", BK.Info, 6000);
+                Toast(entegrator == "" || entegrator == "YOK" ? "Entegratör tanımlı değil: Ayarlar > Firma ve e-Belge > Entegratör Firma." : A.XV("integrator") + " bağlantısı için kullanıcı bilgileri gerekiyor (Entegrasyon sekmesi).", BK.Info, 6000);
             }),
             new SettingsSheet.ServisOge(3, "ÖKC Bağlantı Testi", (cfg.OkcType == "INPOS") ? cfg.OkcModel + " " + cfg.OkcSicil : "Simülatör", delegate
             {
@@ -506,8 +505,7 @@ public partial class PosView : Control
             string msg; bool ok;
             try
             {
-                int num = Repo.RebuildIndexes();
-                msg = $"Veritabanı hızlandırıldı: {num} tablo";
+                msg = $"Veritabanı hızlandırıldı: {Repo.RebuildIndexes()} tablo";
                 ok = true;
             }
             catch (Exception ex)
@@ -533,10 +531,9 @@ public partial class PosView : Control
             A = Repo.LoadSettings();
             // A zoom of zero or less falls back to 1.
             T.Zoom = (cfg.UiZoom <= 0.0) ? 1f : ((float)cfg.UiZoom);
-            bool flag = cur?.OkcOpen ?? false;
             // The fiscal device is not recreated while a document is open on it or a connection
             // attempt is running, to avoid dropping an in-progress receipt.
-            if (flag || okcConnecting)
+            if ((cur?.OkcOpen ?? false) || okcConnecting)
             {
                 Toast("ÖKC ayarları açık belge kapandıktan sonra, program yeniden başlatılınca uygulanır.", BK.Info, 6000);
             }
