@@ -305,13 +305,15 @@ public static partial class Repo
             foreach (var t in bagimli) sql.Append($"IF OBJECT_ID('dbo.{t}') IS NOT NULL DELETE FROM dbo.{t} WHERE FISID IN (SELECT ID FROM @ids);\n");
             sql.Append("DELETE FROM TBL_PM_FIS WHERE KASANO=@k OR FISID IN (SELECT ID FROM @ids);\n");
             sql.Append("DELETE FROM TBL_FIS_MAIN WHERE ID IN (SELECT ID FROM @ids);\n");
-            // This clears queued BELGE, IPTAL and HR entries for every till, not only this one.
-            sql.Append("IF OBJECT_ID('dbo.TBL_PM_GIDEN') IS NOT NULL DELETE FROM TBL_PM_GIDEN WHERE TUR IN ('BELGE','IPTAL','HR');");
+            // Only this till's queued entries are cleared: BELGE and IPTAL by the deleted receipt
+            // IDs, HR by the till suffix of the movement file name.
+            sql.Append("IF OBJECT_ID('dbo.TBL_PM_GIDEN') IS NOT NULL DELETE FROM TBL_PM_GIDEN WHERE (TUR IN ('BELGE','IPTAL') AND JSON_VALUE(VERI,'$.Id') IN (SELECT ID FROM @ids)) OR (TUR='HR' AND JSON_VALUE(VERI,'$.dosya') LIKE '%.' + @k3);");
             using var del = c.CreateCommand();
             del.Transaction = tx;
             del.CommandTimeout = 600;
             del.CommandText = sql.ToString();
             del.Parameters.AddWithValue("@k", kasaNo);
+            del.Parameters.AddWithValue("@k3", Orion.Kasa3(Ay, new LocalConfig { KasaNo = kasa }));
             del.ExecuteNonQuery();
             tx.Commit();
             // Returns the receipt count taken before deletion.

@@ -1,6 +1,6 @@
 // SQL Server istemcisinin yerine geçen parça (SQLite üzerinde çalışır): T-SQL ifadelerinin SQLite karşılıkları.
 //   ISNULL→IFNULL, GETDATE→yerel saat metni, DATEADD/DATEDIFF→işlev, CAST(x AS DATE)→date(x), LEN/LEFT/RIGHT/SUBSTRING/
-//   CHARINDEX, dizi '+' → '||', N'..' → '..', TOP n → LIMIT n, OUTER APPLY (tek sütun) → alt sorgu, tablo ipuçları
+//   CHARINDEX, JSON_VALUE→json_extract, dizi '+' → '||', N'..' → '..', TOP n → LIMIT n, OUTER APPLY (tek sütun) → alt sorgu, tablo ipuçları
 //   (WITH (UPDLOCK…)) atılır, dbo. atılır, msdb.dbo.X → ekli msdb, #geçici → temp tablo, sys.* → sqlite_master'dan
 //   görünümler, OBJECT_ID/OBJECT_NAME/COL_LENGTH/DB_ID/DB_NAME/SERVERPROPERTY/FILEPROPERTY/QUOTENAME.
 using System;
@@ -244,6 +244,7 @@ namespace Microsoft.Data.SqlClient
                 case "CONCAT": return Ham1("(" + string.Join(" || ", Enumerable.Range(0, a.Count).Select(k => "IFNULL(CAST(" + ArgM(a, k) + " AS TEXT),'')")) + ")");
                 case "NEWID": return Ham1("upper(substr(hex(randomblob(16)),1,8)||'-'||substr(hex(randomblob(16)),1,4)||'-4'||substr(hex(randomblob(16)),1,3)||'-A'||substr(hex(randomblob(16)),1,3)||'-'||substr(hex(randomblob(16)),1,12))");
                 case "SCOPE_IDENTITY": return Ham1("last_insert_rowid()");
+                case "JSON_VALUE": return Ham1("json_extract(" + ArgM(a, 0) + ", " + ArgM(a, 1) + ")");
                 case "OBJECT_ID": return Ham1(ObjeId(ArgM(a, 0)));
                 case "OBJECT_NAME": return Ham1("(SELECT name FROM sqlite_master WHERE type IN ('table','view') AND rootpage=(" + ArgM(a, 0) + ") UNION ALL SELECT name FROM sqlite_temp_master WHERE type='table' AND -rootpage=(" + ArgM(a, 0) + ") LIMIT 1)");
                 case "COL_LENGTH": return Ham1("(SELECT 1 FROM pragma_table_info(_OBJAD(" + ArgM(a, 0) + ")) WHERE name=(" + ArgM(a, 1) + ") COLLATE NOCASE)");

@@ -132,6 +132,28 @@ public class VeriTestleri : IDisposable
     }
 
     [Fact]
+    public void Kasanin_satislari_silinince_baska_kasanin_kuyrugu_kalir()
+    {
+        Kuyruk.Acik = true;
+        try
+        {
+            var d1 = Sat(("2000000000017", 1));
+            var rc = new Receipt { Cashier = a.Cashiers[0].Name };
+            rc.Entries.Add(Kalem(Urun("2000000000017"), 1));
+            rc.Payments.Add(new Payment { Type = "NAKIT", Amount = rc.Calc().Total });
+            var d2 = Repo.SaveDoc(rc, a, "002", rc.Cashier, "");
+            Repo.CancelDoc(d1, a, cfg.KasaNo, rc.Cashier);
+            Kuyruk.Ekle("HR", new { dosya = "Hr171226.001", icerik = "" });
+            Kuyruk.Ekle("HR", new { dosya = "Hr171226.002", icerik = "" });
+            Assert.Equal(1, Repo.SatislariSil(cfg.KasaNo));
+            var kalan = Db.Query("SELECT TUR, VERI FROM TBL_PM_GIDEN ORDER BY ID", r => (Db.S(r, "TUR"), J.D<System.Text.Json.JsonElement>(Db.S(r, "VERI"))));
+            Assert.Equal(new[] { ("BELGE", d2.Id.ToString()), ("HR", "Hr171226.002") },
+                kalan.Select(k => (k.Item1, k.Item1 == "HR" ? k.Item2.GetProperty("dosya").GetString()! : k.Item2.GetProperty("Id").ToString())));
+        }
+        finally { Kuyruk.Acik = false; }
+    }
+
+    [Fact]
     public void Bekleyen_fisler_yazilir_okunur_temizlenir()
     {
         var rc = new Receipt { Cashier = a.Cashiers[0].Name };
