@@ -189,6 +189,7 @@ public class RaporSheet : Sheet
         _yazdir = new Btn("YAZDIR", BK.Primary) { FontPx = 20f, Style = FontStyle.Bold, Enabled = false };
         _goruntule = new Btn("Görüntüle", BK.Secondary) { FontPx = 17f, Style = FontStyle.Bold };
         _sol.Controls.Add(_goruntule);
+        _sol.Controls.Add(_yazdir);
 
         _osk = new Osk(InputBox.Set, InputBox.Back, InputBox.Shift, InputBox.CapsLock);
         // The on-screen keyboard starts out typing into the first field.
@@ -273,7 +274,8 @@ public class RaporSheet : Sheet
             int hucre = Math.Max(T.P(34f), Math.Min(T.PM(54f, 46), (r.Height - y - d - T.P(20f) - 5 * bosluk) / 6));
             for (int i = 0; i < 42; i++)
                 _gunBtn[i].SetBounds((i % 7) * (hgw + bosluk), y + (i / 7) * (hucre + bosluk), hgw, hucre);
-            _goruntule.SetBounds(0, y + 6 * (hucre + bosluk) + T.P(6f), pw, d);
+            _goruntule.SetBounds(0, y + 6 * (hucre + bosluk) + T.P(6f), (pw - bosluk) / 2, d);
+            _yazdir.SetBounds(_goruntule.Right + bosluk, _goruntule.Top, pw - _goruntule.Width - bosluk, d);
             // Date mode has no text fields, so the keyboard layout below is skipped.
             return;
         }
@@ -291,7 +293,9 @@ public class RaporSheet : Sheet
         int hosk = Math.Min(_osk.PreferredHeight, Math.Max(T.P(150f), r.Height - y - d - T.P(22f)));
         _osk.SetBounds(0, y + T.P(6f), pw, hosk);
 
-        _goruntule.SetBounds(T.P(6f), _osk.Bottom + T.P(8f), pw - T.P(12f), d);
+        // Görüntüle and YAZDIR share the row under the keyboard, half each.
+        _goruntule.SetBounds(T.P(6f), _osk.Bottom + T.P(8f), (pw - T.P(20f)) / 2, d);
+        _yazdir.SetBounds(_goruntule.Right + T.P(8f), _goruntule.Top, pw - T.P(20f) - _goruntule.Width, d);
 
         // Focus goes to the first field only when no field and not the document already has it, so
         // a relayout does not take focus away from the user.

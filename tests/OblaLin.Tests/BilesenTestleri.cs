@@ -78,4 +78,26 @@ public class BilesenTestleri
         }
         finally { L.Code = "TR"; }
     }
+
+    [Fact]
+    public void Rapor_ekraninda_yazdir_tusu_goruntule_yaninda_cikar()
+    {
+        foreach (bool tarih in new[] { false, true })
+        {
+            using var f = new Form { Size = new System.Drawing.Size(1200, 800) };
+            var s = new RaporSheet("Z Kopyası", "", (v, r) => r.Goster("Z " + v[0], true), (v, r) => { }, new[] { "Z No" }, null, tarih)
+                { Dock = DockStyle.Fill };
+            f.Controls.Add(s);
+            f.Show();
+            Bekle();
+            var tuslar = s.Controls.OfType<Panel>().Single().Controls.OfType<Btn>().ToList();
+            var goruntule = tuslar.Single(b => b.Text == "Görüntüle");
+            Tikla(goruntule);
+            var yazdir = tuslar.SingleOrDefault(b => b.Text == "YAZDIR");
+            Assert.NotNull(yazdir);
+            Assert.True(yazdir.Visible && yazdir.Enabled && yazdir.Width > 0 && yazdir.Top == goruntule.Top
+                        && !yazdir.Bounds.IntersectsWith(goruntule.Bounds) && yazdir.Parent.ClientRectangle.Contains(yazdir.Bounds), tarih + " " + yazdir.Bounds);
+            f.Close();
+        }
+    }
 }
