@@ -1,8 +1,9 @@
 // SQL Server istemcisinin yerine geçen parça (SQLite üzerinde çalışır): T-SQL ifadelerinin SQLite karşılıkları.
 //   ISNULL→IFNULL, GETDATE→yerel saat metni, DATEADD/DATEDIFF→işlev, CAST(x AS DATE)→date(x), LEN/LEFT/RIGHT/SUBSTRING/
-//   CHARINDEX, JSON_VALUE→json_extract, dizi '+' → '||', N'..' → '..', TOP n → LIMIT n, OUTER APPLY (tek sütun) → alt sorgu, tablo ipuçları
+//   CHARINDEX, dizi '+' → '||', N'..' → '..', TOP n → LIMIT n, OUTER APPLY (tek sütun) → alt sorgu, tablo ipuçları
 //   (WITH (UPDLOCK…)) atılır, dbo. atılır, msdb.dbo.X → ekli msdb, #geçici → temp tablo, sys.* → sqlite_master'dan
-//   görünümler, OBJECT_ID/OBJECT_NAME/COL_LENGTH/DB_ID/DB_NAME/SERVERPROPERTY/FILEPROPERTY/QUOTENAME.
+//   görünümler, OBJECT_ID/OBJECT_NAME/COL_LENGTH/DB_ID/DB_NAME/SERVERPROPERTY/FILEPROPERTY/QUOTENAME,
+//   JSON_VALUE→json_extract.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
